@@ -1,0 +1,43 @@
+namespace LORMETRO
+{
+    public class NancyColor : Lua.ISerializeToLua
+    {
+        public float a;
+        public float r;
+        public float g;
+        public float b;
+
+        public NancyColor(float a, float r, float g, float b)
+        {
+            this.a = a;
+            this.r = r;
+            this.g = g;
+            this.b = b;
+        }
+
+        /// <summary>
+        /// Channels here are on a 0-255 scale.
+        /// </summary>
+        public static NancyColor WhiteOpaque = new NancyColor(255f, 255f, 255f, 255f);
+
+        public static NancyColor Combine(float a, NancyColor b)
+        {
+            return new NancyColor(a, b.r, b.g, b.b);
+        }
+
+        public static NancyColor MakeOpaque(NancyColor color)
+        {
+            // Alpha is set to 1.0, not 255, so the result uses a 0-1 scale.
+            return new NancyColor(1.0f, color.r, color.g, color.b);
+        }
+
+        public static void Separate(NancyColor color, ref byte ra, ref byte rr, ref byte rg, ref byte rb)
+        {
+            // Casting to byte drops the fraction, so channels should already be in 0-255.
+            ra = (byte)color.a;
+            rr = (byte)color.r;
+            rg = (byte)color.g;
+            rb = (byte)color.b;
+        }
+    }
+}

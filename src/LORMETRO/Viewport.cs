@@ -1,0 +1,12 @@
+namespace LORMETRO
+{
+    /// <summary>
+    /// Has no state or behaviour.
+    /// </summary>
+    public class Viewport
+    {
+        public Viewport()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace LORMETRO
+{
+    /// <summary>
+    /// An empty type with no members.
+    /// </summary>
+    public class lua_State
+    {
+     }
+}

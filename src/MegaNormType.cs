@@ -1,0 +1,9 @@
+/// <summary>
+/// Normals is 0, so unset fields select it.
+/// </summary>
+public enum MegaNormType
+{
+	Normals,
+	Vertices,
+	Average,
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Values are sequential, not flags, so modes cannot be combined.
+/// </summary>
+public enum MegaRepeatMode
+{
+	Loop,
+	Clamp,
+	PingPong,
+}
