@@ -104,7 +104,7 @@ public class AnimatedPrefabMan
 
 	public void Render(string id, bool paused)
 	{
-		float depth = DepthRender.GetNextRenderZ();
+		float depth = DepthRender.GetNextRenderZ(true, false, false, false);
 		
 		
 		// cut somehow, maybe make id include //

@@ -1,6 +1,5 @@
 using System;
 using LORMETRO;
-using Cogs;
 
 /// <summary>
 /// Bridges the external interface to a single StackingPuzzle instance; only the most recently

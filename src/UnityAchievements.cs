@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using LORMETRO;
-using Cogs;
 
 public class UnityAchievements : UnityEngine.MonoBehaviour
 {

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using LORMETRO;
-using LORMETRO.Lever;
-using LORMETRO.Lever.CAR;
+using static LORMETRO.Lever;
+using static LORMETRO.Lever.CAR;
 using TextData = LORMETRO.Lever.CAutotext.TextData;
 using LORMETRO.Text;
 

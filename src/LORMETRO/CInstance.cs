@@ -1,7 +1,5 @@
 using System;
-using Systems.Mouse;
 using KeraLua;
-using Systems.Lever;
 using UnityEngine;
 
 namespace LORMETRO

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Systems.Lever;
-using Lua;
 
 namespace LORMETRO
 {
@@ -64,12 +62,12 @@ namespace LORMETRO
 				{
 					buffer.Write(item);
 				}
-				Storage.Add(SaveKey, buffer);
+				Systems.Lever.Storage.Add(SaveKey, buffer);
 			}
 
 			public static void LoadDefinitions()
 			{
-				InventoryInit init = new InventoryInit("InventoryInit_SC");
+				Lua.InventoryInit init = new Lua.InventoryInit("InventoryInit_SC");
 				if (Systems.Lever.Log.LoadAndCheck("Inventory", "InventoryInit_SC") == false)
 				{
 					ErrHand.ASSERT(false);
@@ -97,7 +95,7 @@ namespace LORMETRO
 			public static void LoadSaveData()
 			{
 				ErrHand.ASSERT(items.Count != 0);
-				OutputBuffer buffer = Storage.Find(SaveKey);
+				OutputBuffer buffer = Systems.Lever.Storage.Find(SaveKey);
 				if (buffer == null)
 				{
 					return;

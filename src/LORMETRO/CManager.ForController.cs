@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Systems.Lever;
 using UnityEngine;
 
 namespace LORMETRO

@@ -1,5 +1,3 @@
-using Lua;
-using Systems.Lever;
 using UnityEngine;
 
 namespace LORMETRO

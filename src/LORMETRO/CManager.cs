@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Systems.Lever;
-using Lua;
 
 namespace LORMETRO
 {
@@ -108,7 +106,7 @@ namespace LORMETRO
 					{
 						buffer.Write(key);
 					}
-					Storage.Add(saveKey, buffer);
+					Systems.Lever.Storage.Add(saveKey, buffer);
 				}
 
 				/// <summary>

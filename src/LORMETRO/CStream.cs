@@ -1,12 +1,8 @@
-using Systems.Lever;
-using Systems.Mouse;
-using Systems.Time;
 using KeraLua;
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using Systems.Localization;
 
 namespace LORMETRO
 {

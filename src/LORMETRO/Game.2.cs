@@ -1,6 +1,6 @@
 using KeraLua;
 using System;
-using Lever;
+using static LORMETRO.Lever;
 
 namespace LORMETRO
 {

@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using BlockT = System.Collections.Generic.Dictionary<LORMETRO.Lever.CAR.BaseI
-  , System.Collections.Generic.List<LORMETRO.LEP.BlockPair>>;
-using Event;
-using LORMETRO.Systems.Lever;
 using LuaNativeFunction = KeraLua.LuaNativeFunction;
 using KeraLua;
 
@@ -416,7 +412,7 @@ namespace LORMETRO {
 
         #region local
         void Run() {
-          lastElapsedTime = CManager.ElapsedTime();
+          lastElapsedTime = Event.CManager.ElapsedTime();
 
           // The timer advances even after a crash; only script-side work is skipped.
           timer.Update(lastElapsedTime);

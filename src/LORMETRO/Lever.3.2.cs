@@ -1,7 +1,3 @@
-using Event;
-using Generic.HaveFun.Exception;
-using BlockT = System.Collections.Generic.Dictionary<LORMETRO.Lever.CAR.BaseI, System.Collections.Generic.List<LORMETRO.LEP.BlockPair>>;
-using Systems.Lever;
 
 namespace LORMETRO {
   public partial class Lever {

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Event;
-using BlockT = System.Collections.Generic.Dictionary<LORMETRO.Lever.CAR.BaseI, System.Collections.Generic.List<LORMETRO.LEP.BlockPair>>;
 using KeraLua;
 
 namespace LORMETRO {
@@ -11,7 +9,7 @@ namespace LORMETRO {
       /// Lua-facing animation-sheet element; advances a frame timer while unpaused, pauses itself
       /// on the last frame and calls the script's OnPause override once.
       /// </summary>
-      public class XSheet : Base {
+      public partial class XSheet : Base {
         FrequencyTimer freqTimer;
         /// <summary>
         /// Field keys are compared by string hash, so renaming a key means updating both the
@@ -25,7 +23,7 @@ namespace LORMETRO {
         string xsheetFile = string.Empty;
         string loadedXsheetFile = string.Empty;
         public XSheet(LuaState luaState, string localName, CScene.CInstance parent
-            , CHub parentHub) : base("ND.XsheetAR", luaState, localName, parent
+            , Event.CHub parentHub) : base("ND.XsheetAR", luaState, localName, parent
             , parentHub) {
           xsheetFile = string.Empty;
           loadedXsheetFile = string.Empty;
@@ -122,7 +120,7 @@ namespace LORMETRO {
           // While paused the timer does not advance, so the frame stays where OnPause left it.
           if (hub.Paused()) return;
 
-          freqTimer.Update(CManager.ElapsedTime());
+          freqTimer.Update(Event.CManager.ElapsedTime());
 
           // check done
           if (freqTimer.GetDone() && !hub.Paused()) {

@@ -308,7 +308,7 @@ namespace LORMETRO
 				}
 			}
 
-			public static object GetUD(KeraLua.LuaState luaState, string metatableName, int stackIdx)
+			public static object GetUD(KeraLua.LuaState luaState, string metatableName, int stackIdx = 1)
 			{
 				KeraLua.Lua.LuaLCheckUData(luaState, stackIdx, metatableName);
 				return UncheckedGetUD(luaState, stackIdx);
@@ -751,7 +751,7 @@ namespace LORMETRO
 			}
 
 			// Checks if value a has field
-			public static bool HasField(KeraLua.LuaState luaState, string key, bool keepOnStack, int stackIdx)
+			public static bool HasField(KeraLua.LuaState luaState, string key, bool keepOnStack, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
 				// A missing field and a nil field are treated the same, and nothing is left on the
@@ -773,7 +773,7 @@ namespace LORMETRO
 				}
 			}
 			// Same as above, but for an int
-			public static bool HasField(KeraLua.LuaState luaState, int key, bool keepOnStack, int stackIdx)
+			public static bool HasField(KeraLua.LuaState luaState, int key, bool keepOnStack, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaPushInteger(luaState, key);
 				// The integer key was pushed first, so a negative table index has to be shifted by
@@ -795,7 +795,7 @@ namespace LORMETRO
 			}
 
 			// Set an expectation, that a key should be the right type, and push to your value
-			public static bool GetBool(KeraLua.LuaState luaState, string key, ref bool val, int stackIdx)
+			public static bool GetBool(KeraLua.LuaState luaState, string key, ref bool val, int stackIdx = -1)
 			{
 				// On success the field value is popped after reading, so the stack is unchanged.
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key); // push key to top
@@ -806,7 +806,7 @@ namespace LORMETRO
 				KeraLua.Lua.LuaPop(luaState, 1);
 				return true;
 			}
-			public static bool GetBool(KeraLua.LuaState luaState, int key, ref bool val, int stackIdx)
+			public static bool GetBool(KeraLua.LuaState luaState, int key, ref bool val, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaPushInteger(luaState, key);
 				KeraLua.Lua.LuaGetTable(luaState, FixIndex(stackIdx));
@@ -818,7 +818,7 @@ namespace LORMETRO
 				return true;
 			}
 
-			public static bool GetDouble(KeraLua.LuaState luaState, string key, ref double val, int stackIdx)
+			public static bool GetDouble(KeraLua.LuaState luaState, string key, ref double val, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
 				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TNUMBER))
@@ -840,7 +840,7 @@ namespace LORMETRO
 				return true;
 			}
 
-			public static bool GetInt(KeraLua.LuaState luaState, string key, ref int val, int stackIdx)
+			public static bool GetInt(KeraLua.LuaState luaState, string key, ref int val, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
 				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TNUMBER))
@@ -863,7 +863,7 @@ namespace LORMETRO
 				return true;
 			}
 
-			public static bool GetString(KeraLua.LuaState luaState, string key, ref string val, int stackIdx)
+			public static bool GetString(KeraLua.LuaState luaState, string key, ref string val, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
 				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TSTRING))
@@ -873,7 +873,7 @@ namespace LORMETRO
 				KeraLua.Lua.LuaPop(luaState, 1);
 				return true;
 			}
-			public static bool GetString(KeraLua.LuaState luaState, int key, ref string val, int stackIdx)
+			public static bool GetString(KeraLua.LuaState luaState, int key, ref string val, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaPushInteger(luaState, key);
 				KeraLua.Lua.LuaGetTable(luaState, FixIndex(stackIdx));
@@ -885,7 +885,7 @@ namespace LORMETRO
 				return true;
 			}
 
-			public static bool GetColor(KeraLua.LuaState luaState, string key, ref NancyColor val, int stackIdx)
+			public static bool GetColor(KeraLua.LuaState luaState, string key, ref NancyColor val, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
 				// Only userdata passes this check; the ColorHelper metatable itself is not checked
@@ -909,7 +909,7 @@ namespace LORMETRO
 				return true;
 			}
 
-			public static bool GetRect(KeraLua.LuaState luaState, string key, ref NancyRect val, int stackIdx)
+			public static bool GetRect(KeraLua.LuaState luaState, string key, ref NancyRect val, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
 				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TUSERDATA))

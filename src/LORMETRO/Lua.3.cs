@@ -273,7 +273,7 @@ namespace LORMETRO
              * \param val What to place here
              * \param stackIdx Table position on stack
              */
-            public static void SetInt(LuaState luaState, string key, int val, Int32 stackIdx)
+            public static void SetInt(LuaState luaState, string key, int val, Int32 stackIdx = -1)
             {
                 KeraLua.Lua.LuaPushInteger(luaState, val);
                 KeraLua.Lua.LuaSetField(luaState, FixIndex(stackIdx), key);
@@ -319,7 +319,7 @@ namespace LORMETRO
              * \param val What to place here
              * \param stackIdx Table position on stack
              */
-            public static void SetString(LuaState luaState, string key, string val, Int32 stackIdx)
+            public static void SetString(LuaState luaState, string key, string val, Int32 stackIdx = -1)
             {
                 KeraLua.Lua.LuaPushString(luaState, val);
                 KeraLua.Lua.LuaSetField(luaState, FixIndex(stackIdx), key);
@@ -330,7 +330,7 @@ namespace LORMETRO
              * \param val What to place here
              * \param stackIdx Table position on stack
              */
-            public static void SetString(LuaState luaState, Int32 key, string val, Int32 stackIdx)
+            public static void SetString(LuaState luaState, Int32 key, string val, Int32 stackIdx = -1)
             {
                 KeraLua.Lua.LuaPushInteger(luaState, key);
                 KeraLua.Lua.LuaPushString(luaState, val);
@@ -342,7 +342,7 @@ namespace LORMETRO
              * \param val What to place here
              * \param stackIdx Table position on stack
              */
-            public static void SetFunction(LuaState luaState, string key, LuaNativeFunction val, Int32 stackIdx)
+            public static void SetFunction(LuaState luaState, string key, LuaNativeFunction val, Int32 stackIdx = -1)
             {
                 PushFunction(luaState, val);
                 KeraLua.Lua.LuaSetField(luaState, FixIndex(stackIdx), key);

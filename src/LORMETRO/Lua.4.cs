@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Profiling;
 using KeraLua;
 using PfLua = KeraLua.Lua;
 
@@ -26,6 +25,7 @@ namespace LORMETRO
 	{
 		private delegate void SerializeCallback(LuaState luaState, int stackIdx, OutputBuffer output);
 		private delegate void DeserializeCallback(LuaState luaState, OutputBuffer input);
+		private static class PExtendedType { public const int Table = (int)KeraLua.LuaType.Table; }
 
 		public partial class VarTableInit : InstanceAPI
 		{
@@ -238,7 +238,7 @@ namespace LORMETRO
 					else
 					{
 						double x = 0.0, y = 0.0;
-						Param.GetXY(luaState, ref x, ref y, 2);
+						Param.GetXY(luaState, ref x, ref y, 2, false);
 						v = new NancyVector((float)x, (float)y, 0.0f);
 					}
 				}

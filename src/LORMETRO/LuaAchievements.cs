@@ -1,9 +1,7 @@
-using TopHat;
 using System.Text;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System;
-using Systems.Lever;
 using KeraLua;
 
 namespace LORMETRO
@@ -66,7 +64,7 @@ namespace LORMETRO
 
                 // Any key that is not a method name is treated as an achievement ID, so scripts
                 // read "Achievements.SomeID" as a bool unlock check.
-                return Lua.Return.Bool( luaState, Systems.Lever.CAchievements.IsUnlocked( key ) ); //We use IsUnlcoked here!
+                return Lua.Return.Bool( luaState, Lever.CAchievements.IsUnlocked( key ) ); //We use IsUnlcoked here!
             }
 
             [MonoPInvokeCallbackAttribute(typeof(LuaCallback))]
@@ -75,7 +73,7 @@ namespace LORMETRO
                 Achievements achievements = Param.GetUD( luaState, "ND.Achievements", 1 ) as Achievements;
                 string achievementID = Param.GetString( luaState, 2 );
 
-                Systems.Lever.CAchievements.Unlock( achievementID );
+                Lever.CAchievements.Unlock( achievementID );
 
                 return 0;
             }
@@ -84,7 +82,7 @@ namespace LORMETRO
             private static int ClearAll( System.IntPtr luaState )
             {
                 Achievements achievements = Param.GetUD( luaState, "ND.Achievements", 1 ) as Achievements;
-                Systems.Lever.CAchievements.ClearAll();
+                Lever.CAchievements.ClearAll();
                 return 0;
             }
 
@@ -105,7 +103,7 @@ namespace LORMETRO
                 }
                 // InitIDs reports false when IDs were already set, and this turns that into a Lua
                 // error; the list has been fully built from the table before the check is made.
-                if (!Systems.Lever.CAchievements.InitIDs( allAchievementIDs ))
+                if (!Lever.CAchievements.InitIDs( allAchievementIDs ))
                 {
                     KeraLua.Lua.LuaLError( luaState, "Achievements are already loaded" );
                 }
@@ -245,7 +243,7 @@ namespace LORMETRO
                 if ( isCheckingStaticVariable == 1)
                     return 1;
 
-                string val = Systems.Lever.CAutotext.Lookup( key );
+                string val = Lever.CAutotext.Lookup( key );
                 // A missing key gives nil to Lua rather than raising an error, so scripts can test
                 // whether a text exists.
                 if ( val == null )
@@ -338,7 +336,7 @@ namespace LORMETRO
                 // through the scene constructor this would fail on a null reference.
                 s_singleton.Copy( (Param.GetUD(luaState, "ND.BrainInit", 1) as CBrainInit) );
                 int nElementsToGet = 0;
-                KeraLua.Lua.LuaLCheckType(luaState, 2, (int) (Lua.LuaType.LUA_TTABLE) );
+                KeraLua.Lua.LuaLCheckType(luaState, 2, (int) (KeraLua.Lua.Type.LUA_TTABLE) );
                 // Drops any extra arguments so the table sits at index 2 and the iterator's key
                 // and value land at known indices.
                 KeraLua.Lua.LuaSetTop(luaState, 2);
@@ -434,9 +432,9 @@ namespace LORMETRO
 
 				// Flag names are checked before method names, so a flag called, say, "Logic" hides
 				// the Logic function.
-				if ( Brain.Contains(key) )
+				if ( Systems.Lever.Brain.Contains(key) )
 				{
-                    KeraLua.Lua.LuaPushBoolean(luaState, ((Brain.Get(key) == true) ? 1 : 0) );
+                    KeraLua.Lua.LuaPushBoolean(luaState, ((Systems.Lever.Brain.Get(key) == true) ? 1 : 0) );
 					return 1;
 				}
 
@@ -479,17 +477,17 @@ namespace LORMETRO
 
                 // Assignment only changes existing, writable flags; new flags cannot be created
                 // from script this way.
-                if (!Brain.Contains(key))
+                if (!Systems.Lever.Brain.Contains(key))
                 {
                     return KeraLua.Lua.LuaLError(luaState, string.Format("There is no flag named {0}", key));
                 }
 
-                if (!Brain.IsWritable(key))
+                if (!Systems.Lever.Brain.IsWritable(key))
                 {
                     return KeraLua.Lua.LuaLError(luaState, string.Format("Flag {0} is not writable", key));
                 }
 
-                Brain.Set( key, Param.GetBool(luaState, 3) );
+                Systems.Lever.Brain.Set( key, Param.GetBool(luaState, 3) );
 
                 return 0;
 			}
@@ -498,7 +496,7 @@ namespace LORMETRO
             private static int LuaAllNames(System.IntPtr luaState)
             {
                 s_singleton = Param.GetUD( luaState, "ND.Brain", 1 ) as CBrain;
-                List<string> returnNames = Brain.GetNames();
+                List<string> returnNames = Systems.Lever.Brain.GetNames();
 
                 //sends the flag names from the brain system to Lua
                 KeraLua.Lua.LuaNewTable( luaState ); //pushes an empty table onto the stack
@@ -519,12 +517,12 @@ namespace LORMETRO
                 s_singleton = Param.GetUD( luaState, "ND.Brain", 1 ) as CBrain;
                 string flagName = Param.GetString( luaState, 2 );
 
-                if ( !Brain.Contains( flagName ) )
+                if ( !Systems.Lever.Brain.Contains( flagName ) )
                 {
                     return KeraLua.Lua.LuaLError( luaState, string.Format( "There is no flag named {0}", flagName ) );
                 }
 
-                return Return.Bool( luaState, Brain.IsCached( flagName ) );
+                return Return.Bool( luaState, Systems.Lever.Brain.IsCached( flagName ) );
             }
 
             [MonoPInvokeCallbackAttribute(typeof(LuaCallback))]
@@ -533,12 +531,12 @@ namespace LORMETRO
                 s_singleton = Param.GetUD( luaState, "ND.Brain", 1 ) as CBrain;
                 string flagName = Param.GetString( luaState, 2 );
 
-                if ( !Brain.Contains( flagName ) )
+                if ( !Systems.Lever.Brain.Contains( flagName ) )
                 {
                     return KeraLua.Lua.LuaLError( luaState, string.Format( "There is no flag named {0}", flagName ) );
                 }
 
-                return Return.Bool( luaState, Brain.IsWritable( flagName ) );
+                return Return.Bool( luaState, Systems.Lever.Brain.IsWritable( flagName ) );
             }
 
             [MonoPInvokeCallbackAttribute(typeof(LuaCallback))]
@@ -547,12 +545,12 @@ namespace LORMETRO
                 s_singleton = Param.GetUD( luaState, "ND.Brain", 1 ) as CBrain;
                 string flagName = Param.GetString( luaState, 2 );
 
-                if ( !Brain.Contains( flagName ) )
+                if ( !Systems.Lever.Brain.Contains( flagName ) )
                 {
                     return KeraLua.Lua.LuaLError( luaState, string.Format( "There is no flag named {0}", flagName ) );
                 }
 
-                return Return.String( luaState, Brain.Logic( flagName ) );
+                return Return.String( luaState, Systems.Lever.Brain.Logic( flagName ) );
             }
 
             [MonoPInvokeCallbackAttribute(typeof(LuaCallback))]
@@ -561,24 +559,24 @@ namespace LORMETRO
                 s_singleton = Param.GetUD( luaState, "ND.Brain", 1 ) as CBrain;
                 string flagName = Param.GetString( luaState, 2 );
 
-                if ( !Brain.Contains( flagName ) )
+                if ( !Systems.Lever.Brain.Contains( flagName ) )
                 {
                     return KeraLua.Lua.LuaLError( luaState, string.Format( "There is no flag named {0}", flagName ) );
                 }
 
                 // Update and OverrideFromCheat apply only to flags that are read-only and cached;
                 // each failed check raises its own error.
-                if (Brain.IsWritable(flagName))
+                if (Systems.Lever.Brain.IsWritable(flagName))
                 {
                     return KeraLua.Lua.LuaLError( luaState, string.Format( "Flag {0} is writable", flagName ) );
                 }
 
-                if ( !Brain.IsCached( flagName ) )
+                if ( !Systems.Lever.Brain.IsCached( flagName ) )
                 {
                     return KeraLua.Lua.LuaLError( luaState, string.Format( "Flag {0} is not cached", flagName ) );
                 }
 
-                Brain.Update( flagName );
+                Systems.Lever.Brain.Update( flagName );
 
                 return 0;
             }
@@ -592,22 +590,22 @@ namespace LORMETRO
                 // first, before the flag name is validated.
                 bool overrideVal = Param.GetBool( luaState, 3 );
 
-                if ( !Brain.Contains( flagName ) )
+                if ( !Systems.Lever.Brain.Contains( flagName ) )
                 {
                     return KeraLua.Lua.LuaLError( luaState, string.Format( "There is no flag named {0}", flagName ) );
                 }
 
-                if ( Brain.IsWritable( flagName ) )
+                if ( Systems.Lever.Brain.IsWritable( flagName ) )
                 {
                     return KeraLua.Lua.LuaLError( luaState, string.Format( "Flag {0} is writable", flagName ) );
                 }
 
-                if ( !Brain.IsCached( flagName ) )
+                if ( !Systems.Lever.Brain.IsCached( flagName ) )
                 {
                     return KeraLua.Lua.LuaLError( luaState, string.Format( "Flag {0} is not cached", flagName ) );
                 }
 
-                Brain.Override( flagName, overrideVal );
+                Systems.Lever.Brain.Override( flagName, overrideVal );
 
                 return 0;
             }

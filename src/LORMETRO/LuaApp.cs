@@ -1,3 +1,5 @@
+using static KeraLua.Lua;
+
 namespace LORMETRO
 {
 	public partial class Lua
@@ -12,13 +14,13 @@ namespace LORMETRO
 			static int IsContinue(System.IntPtr luaState)
 			{
 				Lua.Game game = Param.GetUD(luaState, "ND.Game", 1) as Lua.Game;
-				Lua.LuaLArgCheck(luaState, Lua.LuaIsTable(luaState, 2), 2, "Game:IsContinue expects a table as a parameter");
+				KeraLua.Lua.LuaLArgCheck(luaState, KeraLua.Lua.LuaIsTable(luaState, 2), 2, "Game:IsContinue expects a table as a parameter");
 				// Trims any extra arguments so the table stays at index 2, where the Table getters
 				// read from.
-				Lua.LuaSetTop(luaState, 2);
+				KeraLua.Lua.LuaSetTop(luaState, 2);
 
 				string name = string.Empty;
-				if (!Table.GetString(luaState, "name", ref name)) return Lua.LuaLError(luaState, "Game:IsContinue input must have a 'name' field");
+				if (!Table.GetString(luaState, "name", ref name)) return KeraLua.Lua.LuaLError(luaState, "Game:IsContinue input must have a 'name' field");
 
 				// The name goes through autotext unless the caller passes useAutotext = false,
 				// because this stays true when the field is absent.
@@ -30,7 +32,7 @@ namespace LORMETRO
 				{
 					saveName = Lever.CAutotext.Lookup(name);
 					// A null lookup is raised as a Lua error rather than passed on as a save name.
-					if (saveName == null) return Lua.LuaLError(luaState, string.Format("Save game autotext reference '{0}' does not exist", name));
+					if (saveName == null) return KeraLua.Lua.LuaLError(luaState, string.Format("Save game autotext reference '{0}' does not exist", name));
 				}
 
 				return Return.Bool(luaState, Lever.CGame.IsContinue(saveName));
@@ -44,12 +46,12 @@ namespace LORMETRO
 			static int Load(System.IntPtr luaState)
 			{
 				Lua.Game game = Param.GetUD(luaState, "ND.Game", 1) as Lua.Game;
-				Lua.LuaLArgCheck(luaState, Lua.LuaIsTable(luaState, 2), 2, "Game:Load expects a table as a parameter");
-				Lua.LuaSetTop(luaState, 2);
+				KeraLua.Lua.LuaLArgCheck(luaState, KeraLua.Lua.LuaIsTable(luaState, 2), 2, "Game:Load expects a table as a parameter");
+				KeraLua.Lua.LuaSetTop(luaState, 2);
 
 				// Save name
 				string name = string.Empty;
-				if (!Table.GetString(luaState, "name", ref name)) return Lua.LuaLError(luaState, "Game:Load input must have a 'name' field");
+				if (!Table.GetString(luaState, "name", ref name)) return KeraLua.Lua.LuaLError(luaState, "Game:Load input must have a 'name' field");
 
 				bool resolveName = true;
 				Table.GetBool(luaState, "useAutotext", ref resolveName);
@@ -58,7 +60,7 @@ namespace LORMETRO
 				if (resolveName)
 				{
 					saveName = Lever.CAutotext.Lookup(name);
-					if (saveName == null) return Lua.LuaLError(luaState, "Save game autotext reference '" + name + "' does not exist");
+					if (saveName == null) return KeraLua.Lua.LuaLError(luaState, "Save game autotext reference '" + name + "' does not exist");
 				}
 
 				Systems.Lever.Game.Load(saveName);
@@ -323,11 +325,11 @@ namespace LORMETRO
 			static int Create(System.IntPtr luaState)
 			{
 				Lua.InventoryInit initer = Param.GetUD(luaState, "ND.InventoryInit", 1) as Lua.InventoryInit;
-				Lua.LuaLCheckType(luaState, 2, (int)Lua.LuaType.TABLE);
+				KeraLua.Lua.LuaLCheckType(luaState, 2, (int)KeraLua.LuaType.Table);
 				// Trims the stack to the table, so the iterator leaves the current key at index 3
 				// and its value at index 4.
 				LuaSetTop(luaState, 2);
-				Table.Iter invIter = new Table.Iter(luaState, 2);
+				Table.Iter invIter = new Table.Iter(luaState, 2, true);
 				while (!invIter.IsDone())
 				{
 					// Dictionary.Add throws on a key that is already present, so a second Create
@@ -412,7 +414,7 @@ namespace LORMETRO
 					}
 					return 1;
 				}
-				return Lua.LuaLError(luaState, "There is no inventory item " + index);
+				return KeraLua.Lua.LuaLError(luaState, "There is no inventory item " + index);
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
@@ -429,7 +431,7 @@ namespace LORMETRO
 					if (LuaIsNil(luaState, 3)) { Lever.CInventory.SetInHand(string.Empty); }
 					else Lever.CInventory.SetInHand(Param.GetString(luaState, 3));
 				}
-				else return Lua.LuaLError(luaState, "Inventory does not allow setting of field " + index);
+				else return KeraLua.Lua.LuaLError(luaState, "Inventory does not allow setting of field " + index);
 				return 0;
 			}
 

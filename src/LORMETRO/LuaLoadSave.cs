@@ -1,9 +1,15 @@
 using System.Collections.Generic;
+using static KeraLua.Lua;
 
 namespace LORMETRO
 {
 	public partial class Lua
 	{
+		/// <summary>
+		/// Type codes in a save buffer; Save writes the raw Lua type codes, with None as end of table.
+		/// </summary>
+		public enum LoadSaveType { EOT = -1, NIL = 0, BOOLEAN = 1, NUMBER = 3, STRING = 4, TABLE = 5, SERIAL = 7 }
+
 		/// <summary>
 		/// Reads back data written by Save and rebuilds it as a Lua value. The keys in
 		/// deserializationMap must match the ones in Save's serializationMap.

@@ -292,7 +292,7 @@ namespace LORMETRO
             {
                 var m = Pull(luaState, 1);
                 double x = 0, y = 0;
-                Param.GetXY(luaState, ref x, ref y, 2);
+                Param.GetXY(luaState, ref x, ref y, 2, true);
                 // With w set to 1, the translation is applied, so this transforms a position.
                 var v = new NancyVector((float)x, (float)y, 0, 1);
                 NancyVector r = NancyVector.TransformCoord(v, m);
@@ -304,7 +304,7 @@ namespace LORMETRO
             {
                 var m = Pull(luaState, 1);
                 double x = 0, y = 0;
-                Param.GetXY(luaState, ref x, ref y, 2);
+                Param.GetXY(luaState, ref x, ref y, 2, true);
                 // With w set to 0, the translation is dropped, so only rotation and scale apply to
                 // a direction.
                 var v = new NancyVector((float)x, (float)y, 0, 0);

@@ -158,6 +158,19 @@ namespace LORMETRO
             return new NancyVector((float)retX, (float)retY);
         }
 
+        /// <summary>
+        /// Axis-aligned min and max corners of the four corners of r transformed by m.
+        /// </summary>
+        public static void BoundsAfterTransform(NancyRect r, NancyTRS m, out NancyVector min, out NancyVector max)
+        {
+            NancyVector a = new NancyVector(r.left, r.top).Transform(m);
+            NancyVector b = new NancyVector(r.right, r.top).Transform(m);
+            NancyVector c = new NancyVector(r.left, r.bottom).Transform(m);
+            NancyVector d = new NancyVector(r.right, r.bottom).Transform(m);
+            min = new NancyVector(System.Math.Min(System.Math.Min(a.x, b.x), System.Math.Min(c.x, d.x)), System.Math.Min(System.Math.Min(a.y, b.y), System.Math.Min(c.y, d.y)));
+            max = new NancyVector(System.Math.Max(System.Math.Max(a.x, b.x), System.Math.Max(c.x, d.x)), System.Math.Max(System.Math.Max(a.y, b.y), System.Math.Max(c.y, d.y)));
+        }
+
         //---------------------------------------------------------------------------
 
         public static bool Intersects(NancyRect r1, NancyRect r2)

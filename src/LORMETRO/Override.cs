@@ -1,4 +1,5 @@
 using System;
+using static KeraLua.Lua;
 using LuaState=KeraLua.LuaState;
 
 namespace LORMETRO {

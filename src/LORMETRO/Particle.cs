@@ -1,4 +1,6 @@
 using System;
+using static KeraLua.Lua;
+using static LORMETRO.Lua;
 using System.Text;
 using LuaState = KeraLua.LuaState;
 

@@ -7,7 +7,7 @@ namespace LORMETRO
 			/// <summary>
 			/// Fields only. Behaviour is defined elsewhere in the partial classes.
 			/// </summary>
-			public class Sound : CAR.Base
+			public partial class Sound : CAR.Base
 			{
 				string playingSound;
 				int ccID;

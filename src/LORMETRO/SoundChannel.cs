@@ -16,6 +16,14 @@ namespace LORMETRO
         {
         }
 
+        public enum TYPE
+        {
+            Ambience = (int)CSound.ChannelType.SPECIAL_EFFECTS_CHANNEL,
+            Sfx = (int)CSound.ChannelType.SPECIAL_EFFECTS_CHANNEL,
+            Music = (int)CSound.ChannelType.MUSIC_CHANNEL,
+            DefaultSound = (int)CSound.ChannelType.UNDEFINED_CHANNEL
+        }
+
         static Dictionary<string, int> channelNames = new Dictionary<string, int>();
         static Dictionary<int, string> channelNumbers = new Dictionary<int, string>();
 

@@ -134,7 +134,7 @@ public class TranslationStage : TransformStage {
     public override void            Set(LuaState luaState, int stackIdx) {
         double x = 0.0;
         double y = 0.0;
-        Lua.Param.GetXY(luaState, ref x, ref y, stackIdx);
+        Lua.Param.GetXY(luaState, ref x, ref y, stackIdx, false);
         pT.x = (float)x; pT.y = (float)y;
         p1 = p2 = pT;
         UpdateTransform(0.0f);
@@ -149,7 +149,7 @@ public class TranslationStage : TransformStage {
     public override void            SetBlend(LuaState luaState, int stackIdx) {
         double x = 0.0;
         double y = 0.0;
-        Lua.Param.GetXY(luaState, ref x, ref y, stackIdx);
+        Lua.Param.GetXY(luaState, ref x, ref y, stackIdx, false);
         p2.x = (float)x; p2.y = (float)y;
         blendedTransform = NancyTRS.T(p2.x, p2.y);
         p1 = pT;
@@ -209,7 +209,7 @@ public class ScaleStage : TransformStage {
     public override void          Set(LuaState luaState, int stackIdx) {
         double x = 0.0;
         double y = 0.0;
-        Lua.Param.GetXY(luaState, ref x, ref y, stackIdx);
+        Lua.Param.GetXY(luaState, ref x, ref y, stackIdx, false);
         sT.x = (float)x; sT.y = (float)y;
         s1 = s2 = sT;
         UpdateTransform(0.0f);
@@ -224,7 +224,7 @@ public class ScaleStage : TransformStage {
     public override void           SetBlend(LuaState luaState, int stackIdx) {
         double x = 0.0;
         double y = 0.0;
-        Lua.Param.GetXY(luaState, ref x, ref y, stackIdx);
+        Lua.Param.GetXY(luaState, ref x, ref y, stackIdx, false);
         s2.x = (float)x; s2.y = (float)y;
         blendedTransform = NancyTRS.S(s2.x, s2.y);
         s1 = sT;
@@ -407,7 +407,6 @@ public class Transformer : Base {
 }//class Transformer : Base
 
 public partial class XSheet : Base {
-    private FrequencyTimer freqTimer;
 
 }//class XSheet : Base
 }//class CAR

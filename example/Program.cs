@@ -1,0 +1,105 @@
+// The start: plays Unity's part for the game. It builds the scene objects the code finds but never
+// creates, runs frames and feeds the mouse, reading one command a line from a file or standard input.
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Hosting;
+
+static class Program
+{
+	const string Usage =
+		"usage: Example [--resources DIR] [--prefs FILE] [--size WxH] [COMMANDS-FILE]\n" +
+		"commands: frames N | mouse X Y | press|release|click left|right | clickobj NAME |\n" +
+		"          type TEXT | pause | resume | screen | quit";
+
+	static int Main(string[] args)
+	{
+		Host.ResourcesPath = "src/Resources";
+		int width = 1024, height = 768;
+		TextReader input = Console.In;
+		for (int i = 0; i < args.Length; i++)
+		{
+			switch (args[i])
+			{
+				case "--resources": Host.ResourcesPath = args[++i]; break;
+				case "--prefs": Host.PrefsPath = args[++i]; break;
+				case "--size":
+					string[] wh = args[++i].Split('x');
+					width = int.Parse(wh[0]); height = int.Parse(wh[1]);
+					break;
+				case "-h": case "--help": Console.WriteLine(Usage); return 0;
+				default: input = new StreamReader(args[i]); break;
+			}
+		}
+		Host.SetScreen(width, height);
+
+		// The scene: one object holding the game's components, and the background camera.
+		GameObject game = new GameObject("Game");
+		game.AddComponent<UnitySound>();
+		game.AddComponent<UnityText>();
+		game.AddComponent<UnityAchievements>();
+		game.AddComponent<UnityIAPs>();
+		game.AddComponent<UnityGame>();
+		new GameObject("CAM_Background").AddComponent<Camera>();
+
+		string line;
+		while ((line = input.ReadLine()) != null)
+		{
+			string[] w = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+			if (w.Length == 0 || w[0].StartsWith("#"))
+				continue;
+			string arg = w.Length > 1 ? w[1] : "";
+			switch (w[0])
+			{
+				case "frames": Frames(int.Parse(arg)); break;
+				case "mouse":
+					string[] xy = arg.Split(' ');
+					Host.SetMouse(float.Parse(xy[0]), float.Parse(xy[1]));
+					break;
+				case "press": Host.SetButton(Button(arg), true); Frames(1); break;
+				case "release": Host.SetButton(Button(arg), false); Frames(1); break;
+				case "click":
+					Host.SetButton(Button(arg), true); Frames(1);
+					Host.SetButton(Button(arg), false); Frames(1);
+					break;
+				case "clickobj":
+					if (!Host.Click(arg)) Console.WriteLine("no object " + arg);
+					Frames(1);
+					break;
+				case "type": Host.Type(arg); Frames(1); break;
+				case "pause": Host.Pause(true); break;
+				case "resume": Host.Pause(false); break;
+				case "screen": PrintScreen(); break;
+				case "quit": Host.Quit(); return 0;
+				default: Console.WriteLine("unknown command: " + line + "\n" + Usage); break;
+			}
+		}
+		Host.Quit();
+		return 0;
+	}
+
+	static void Frames(int n)
+	{
+		for (int i = 0; i < n; i++)
+			Host.Frame();
+	}
+
+	static int Button(string name)
+	{
+		return name == "right" ? 1 : 0;
+	}
+
+	static void PrintScreen()
+	{
+		Console.WriteLine("--- screen ---");
+		foreach (GameObject o in Host.Objects.Where(o => o.active))
+		{
+			Vector3 p = o.transform.position, s = o.transform.localScale;
+			Console.WriteLine("object {0} at ({1:0.##}, {2:0.##}, {3:0.##}) scale ({4:0.##}, {5:0.##}, {6:0.##})", o.name, p.x, p.y, p.z, s.x, s.y, s.z);
+		}
+		foreach (Drawn d in Host.Drawn)
+			Console.WriteLine("{0} ({1:0}, {2:0}, {3:0}, {4:0}) \"{5}\"", d.Kind, d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height, d.Text);
+		Console.WriteLine("--------------");
+	}
+}

@@ -1,0 +1,2 @@
+-- Brain entries: { guid, present, name, _, isWritable, isCached, fn, logicText }. None yet.
+BrainInit:Create{}

@@ -1,0 +1,2 @@
+-- Build number (Game.buildNumber).
+BuildNumberInit:Define("1.0")

@@ -1,0 +1,2 @@
+-- Stream CHEAT's start scene.
+AR:Summary{ env = "UI" }

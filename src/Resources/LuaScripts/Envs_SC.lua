@@ -1,0 +1,2 @@
+-- Environments: ENV = "scene run in stream ENV while MAIN is in that environment" ("" = none).
+EnvInit:Create{ START = "" }

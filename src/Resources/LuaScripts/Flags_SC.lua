@@ -1,0 +1,2 @@
+-- Flag names (global Flags, all false at start). None yet.
+FlagsInit:Create{}

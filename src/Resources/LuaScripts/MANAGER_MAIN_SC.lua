@@ -1,0 +1,2 @@
+-- Stream MANAGER's start scene.
+AR:Summary{ env = "UI" }

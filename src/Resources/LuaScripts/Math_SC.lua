@@ -1,0 +1,1 @@
+-- Standard file run first in every scene: maths helpers. None yet.

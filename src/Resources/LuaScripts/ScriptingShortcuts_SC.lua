@@ -1,0 +1,1 @@
+-- Standard file run last in every scene before its own script: scripting shortcuts. None yet.

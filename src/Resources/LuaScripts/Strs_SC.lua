@@ -1,0 +1,2 @@
+-- String variable names (global StrTable); each name ends in _ST. None yet.
+StrTableInit:Create{}

@@ -1,0 +1,2 @@
+-- Stream UI's start scene.
+AR:Summary{ env = "UI" }

@@ -1,0 +1,1 @@
+-- Standard file run in every scene: string helpers. None yet.
