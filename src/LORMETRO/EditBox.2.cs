@@ -29,8 +29,8 @@ namespace LORMETRO
 				private NancyColor caretColor;
 				
 				/// <summary>
-				/// Text colours are font colour indexes (the <c…> tag), not colours. Index 0 is the one
-				/// the text renderer uses when no colour is given.
+				/// Text colours are font colour indexes for the colour tag of the formatted text, not
+				/// colours. Index 0 is the one the text renderer uses when no colour is given.
 				/// </summary>
 				private int selectedColor;
 				private int unselectedColor;
@@ -48,7 +48,7 @@ namespace LORMETRO
 				private const double CaretFPS = 2.0;
 				
 				/// <summary>
-				/// Font index of the <f…> tag; 0 is the engine's default font.
+				/// Font index for the font tag of the formatted text; 0 is the engine's default font.
 				/// </summary>
 				private int fontIdx;
 				private const int DefaultFontIdx = 0;
