@@ -621,7 +621,7 @@ namespace LORMETRO
 				private float inventoryHeight = 120.0f;         // This is if the screen is 1024x768 (default)
 
 				private string env;
-				private string bgFilename;
+				private string bgFilename = string.Empty;
 				private LORMETRO.Movie bg;
 
 				private bool wrapNode;
