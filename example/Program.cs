@@ -99,7 +99,8 @@ static class Program
 			Console.WriteLine("object {0} at ({1:0.##}, {2:0.##}, {3:0.##}) scale ({4:0.##}, {5:0.##}, {6:0.##})", o.name, p.x, p.y, p.z, s.x, s.y, s.z);
 		}
 		foreach (Drawn d in Host.Drawn)
-			Console.WriteLine("{0} ({1:0}, {2:0}, {3:0}, {4:0}) \"{5}\"", d.Kind, d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height, d.Text);
+			Console.WriteLine("{0} ({1:0}, {2:0}, {3:0}, {4:0}) \"{5}\"{6}", d.Kind, d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height, d.Text,
+				d.Kind == "Label" ? string.Format(" color ({0:0.##}, {1:0.##}, {2:0.##}, {3:0.##})", d.Color.r, d.Color.g, d.Color.b, d.Color.a) : "");
 		Console.WriteLine("--------------");
 	}
 }

@@ -45,9 +45,14 @@ public class UnityGame : MonoBehaviour
 
 		public TextBoxInfo(NancyRect r, string s, ExternalInterface.TextBoxCallback cb)
 		{
-			// Converts left/top/right/bottom into Unity's x, y, width, height. For example,
-			// LTRB(10,20,110,70) becomes Rect(10,20,100,50).
-			this.r = new Rect(r.left, r.top, NancyRect.Width(r), NancyRect.Height(r));
+			// Converts left/top/right/bottom in game units into Unity's x, y, width, height in screen
+			// pixels, scaled as UnityText scales text. For example, at 1024x768 LTRB(10,20,110,70)
+			// becomes Rect(10,20,100,50).
+			bool wide = !LORMETRO.Globals.APP.fourByThree;
+			float sy = Screen.height / (wide ? 800f : UnityText.baseScreenSize.y);
+			float sx = wide ? sy : Screen.width / UnityText.baseScreenSize.x;
+			float dx = wide ? (Screen.width - 1280 * sy) / 2 : 0f;
+			this.r = new Rect(r.left * sx + dx, r.top * sy, NancyRect.Width(r) * sx, NancyRect.Height(r) * sy);
 			this.s = s;
 			this.cb = cb;
 		}

@@ -279,6 +279,10 @@ public class UnityText : MonoBehaviour {
 			
 			
 			GUIContent content = new GUIContent(line_string.Substring(startIdx, endIdx));
+			// Only the characters from renderStartIdx on, renderLen of them (-1: all), are drawn, where the whole line would put them.
+			int shownStart = Math.Max(startIdx, request.text.RenderStartIdx());
+			int shownEnd = request.text.RenderLen() < 0 ? startIdx + endIdx : Math.Min(startIdx + endIdx, request.text.RenderStartIdx() + request.text.RenderLen());
+			if (shownEnd <= shownStart) continue;
 			UInt32 colorid = request.override_color == -1 ?
 								markup.ColorAt(word.startIdx) : (UInt32)request.override_color;
 			// A background box carries on to the next line while the colour id stays the same as
@@ -311,12 +315,15 @@ public class UnityText : MonoBehaviour {
 			Rect rect = new Rect(x * left_scale, y * up_scale, dims.x * left_scale, dims.y * up_scale);
 
 			// Each line is centered in whatever the max bounds for this text is
-			if(markup.HorzAlignAt(word_starti) == HorzAlign.Center) {
+			if(line.hAlign == HorzAlign.Center) {
 				rect.x = ( bounds.left + request.transform.x +(max_width - dims.x) * 0.5f) * left_scale;
-			} else if(markup.HorzAlignAt(word_starti) == HorzAlign.Right) {
+			} else if(line.hAlign == HorzAlign.Right) {
 				rect.x = ( bounds.left + request.transform.x + (max_width - dims.x )) * left_scale;
 			}
 			
+			rect.x += fd.style.CalcSize(new GUIContent(line_string.Substring(startIdx, shownStart - startIdx))).x * left_scale;
+			content = new GUIContent(line_string.Substring(shownStart, shownEnd - shownStart));
+
 			// x is rescaled by the vertical scale and centred. For example, on 1920x1080 up_scale
 			// is 1.35, so 1280*1.35 = 1728 and each side gets diff = 96.
 			if(!LORMETRO.Globals.APP.fourByThree) {

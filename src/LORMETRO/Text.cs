@@ -60,6 +60,8 @@ public class Text : Base {
        hasOverrideFontColor = Lua.Table.GetInt(luaState, "overrideFontColor", ref overrideFontColor);
        text.SetUseAutotext(useAutotext);
        text.SetAllowRender(allowRender);
+       text.SetRenderStartIdx(renderStartIdx);
+       text.SetRenderLen(renderLen);
        text.SetDest(onScreen);
        text.SetText(text2);
        text.SetModColor(color);

@@ -6,7 +6,7 @@ namespace LORMETRO
 
 		private bool ownsHub = true, ownsParsers = true;
 		/// <summary>
-		/// Holds the key passed to SetText; textData holds what FindText returned for it.
+		/// Holds the key passed to SetText (with useAutotext off, the text itself); textData holds its parsed data.
 		/// </summary>
 		private string text; // looked-up text!
 		private bool useAutotext = false;
@@ -80,8 +80,7 @@ namespace LORMETRO
 		/// </summary>
 		public NancyRect Bounds()
 		{
-			var t = UnityText.FindText(text);
-			if (t != null)
+			if (GetData() != null)
 				return GetLayout().Bounds();
 			return new NancyRect();
 		}
@@ -121,7 +120,20 @@ namespace LORMETRO
 
 		void ClearLayout() { layout = null; }
 		void ClearText() { text = string.Empty; textData = null; }
-		void Lookup(string newText) { text = newText; textData = UnityText.FindText(newText); ClearLayout(); }
+		void Lookup(string newText)
+		{
+			text = newText;
+			textData = useAutotext ? UnityText.FindText(newText) : null;
+			// Text that is not autotext is laid out as it is, markup included, and is not added to the autotext.
+			if (!useAutotext && !string.IsNullOrEmpty(newText))
+			{
+				textData = new Lever.CAutotext.TextData(newText);
+				textData.markup = new LORMETRO.Text.MarkupParser(newText);
+				textData.delimiter = new LORMETRO.Text.DelimiterParser(textData.markup);
+				textData.wordSize = new LORMETRO.Text.WordSizeParser(textData.markup, textData.delimiter);
+			}
+			ClearLayout();
+		}
 
 		private void Render()
 		{
@@ -130,7 +142,9 @@ namespace LORMETRO
 
 			var matrix = hub.Transform();
 			var xyWorld = matrix.GetTRS().t;
-			ExternalInterface.RenderText(this, xyWorld, OverrideFontColor(), ModColor());
+			// The text fades with its hub: the hub's alpha (0-1) scales the colour's alpha (0-255).
+			NancyColor color = ModColor() ?? NancyColor.WhiteOpaque;
+			ExternalInterface.RenderText(this, xyWorld, OverrideFontColor(), new NancyColor(color.a * hub.Alpha(), color.r, color.g, color.b));
 		}
 
 		public int RenderStartIdx() { return renderStartIdx; }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUIContent, GUIStyle, GUIStyleState, Font, FontStyle):
-// nothing is drawn; each call is recorded (kind, rect, text) for the host, and text is measured with a
+// nothing is drawn; each call is recorded (kind, rect, text; a label also its text colour) for the host, and text is measured with a
 // fixed advance per character.
 using System;
 using System.Collections.Generic;
@@ -18,9 +18,9 @@ namespace UnityEngine
             drawn.Add(new Drawn { Kind = kind, Rect = rect, Text = text });
         }
 
-        public static void Label(Rect position, string text, GUIStyle style) { Record("Label", position, text); }
+        public static void Label(Rect position, string text, GUIStyle style) { Record("Label", position, text); drawn[drawn.Count - 1].Color = style.normal.textColor; }
 
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { Record("Label", position, content.text); }
+        public static void Label(Rect position, GUIContent content, GUIStyle style) { Record("Label", position, content.text); drawn[drawn.Count - 1].Color = style.normal.textColor; }
 
         public static void Box(Rect position, string text) { Record("Box", position, text); }
 

@@ -9,6 +9,8 @@ namespace UnityEngine.Hosting
         public string Kind;
         public Rect Rect;
         public string Text;
+        // The text colour of a styled label.
+        public Color Color;
     }
 
     public static class Host

@@ -39,6 +39,9 @@ namespace Game.Tests
 
 		public string PrefsFile { get { return Path.Combine(Root, "prefs.txt"); } }
 
+		/// <summary>Screen size of the next starts as "WxH"; null is the start's own 1024x768.</summary>
+		public string Size;
+
 		/// <summary>Starts the program, runs the commands (one a line) and returns its output.</summary>
 		public string Start(params string[] commands)
 		{
@@ -49,6 +52,9 @@ namespace Game.Tests
 			ProcessStartInfo psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
 			foreach (string a in new[] { exe, "--resources", Root, "--prefs", PrefsFile, cmds })
 				psi.ArgumentList.Add(a);
+			if (Size != null)
+				foreach (string a in new[] { "--size", Size })
+					psi.ArgumentList.Add(a);
 			using (Process p = Process.Start(psi))
 			{
 				var err = p.StandardError.ReadToEndAsync();

@@ -87,8 +87,7 @@ namespace LORMETRO.Text {
 				//output
 				_widths.Add( width );
 				_heights.Add( height );
-				// The advance is the word width plus one more width of the last character.
-				_advances.Add( width + _fontFace.Kern( outText[ stopIdx ], outText[ stopIdx + 1 ] ) );
+				_advances.Add( width );
 			}
 		}
 
