@@ -977,6 +977,9 @@ namespace LORMETRO
             /// </summary>
             private bool TrySendAs(string name, string recipient, string action, LuaState luaState)
             {
+                // Hub names and stream aliases are stored upper-cased; "Tooltip" finds "TOOLTIP".
+                if (!idHash.ContainsKey(recipient.GetHashCode()))
+                    recipient = recipient.AcroToUpper();
                 if (!idHash.ContainsKey(recipient.GetHashCode()))
                     return false;
                 CHub hub = idHash[recipient.GetHashCode()];
@@ -1259,12 +1262,12 @@ namespace LORMETRO
                 /// down.
                 /// </summary>
                 public void OnLeftMouseDown() { leftDowned = true; }
-                public void OnLeftMouseDoubleDown() { }
+                public void OnLeftMouseDoubleDown() { leftDoubled = true; }
 
                 public void OnLeftMouseUp() { leftUpped = true; }
 
                 public void OnRightMouseDown() { rightDowned = true; }
-                public void OnRightMouseDoubleDown() { }
+                public void OnRightMouseDoubleDown() { rightDoubled = true; }
 
                 public void OnRightMouseUp() { rightUpped = true; }
 
