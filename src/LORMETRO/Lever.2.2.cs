@@ -532,9 +532,9 @@ namespace LORMETRO
 					overHotspotStart = curTime;
 					if (wrapNode || (!wrapNode && curFrame < totalFrames - 1))
 					{
-						int totFrames = totalFrames;
-						// Wraps forward, for example with 8 frames 7 → 0. Leaving totalFrames at 0
-						// divides by zero here.
+						int totFrames = Math.Max(totalFrames, 1);
+						// Wraps forward, for example with 8 frames 7 → 0. A node without nodeFrames
+						// counts as one frame and stays on it.
 						desiredFrame = (curFrame + 1) % totFrames;
 					}
 				}
@@ -543,13 +543,13 @@ namespace LORMETRO
 					overHotspotStart = curTime;
 					if (wrapNode || (!wrapNode && curFrame > 0))
 					{
-						int totFrames = totalFrames;
+						int totFrames = Math.Max(totalFrames, 1);
 						desiredFrame = (curFrame - 1 + totFrames) % totFrames;
 					}
 				}
 				private void Uturn()
 				{
-					int totFrames = totalFrames;
+					int totFrames = Math.Max(totalFrames, 1);
 					// A U-turn moves half the frame count, for example frame 1 of 8 → 5. It starts
 					// from desiredFrame and wraps even when wrap is off.
 					desiredFrame = (desiredFrame + totFrames / 2) % totFrames;
