@@ -111,7 +111,8 @@ namespace LORMETRO
 
 				/// <summary>
 				/// Collects the keys of saving active streams plus saving delayed starts, which get
-				/// their own records so a save taken before they run still restores them.
+				/// their own records so a save taken before they run still restores them, and
+				/// rewrites the manager record with them.
 				/// </summary>
 				private static void Save()
 				{
@@ -133,6 +134,14 @@ namespace LORMETRO
 							streamSaveKeys.Add(strmSaveKey);
 						}
 					}
+
+					OutputBuffer buffer = new OutputBuffer(saveKey);
+					buffer.Write(streamSaveKeys.Count);
+					foreach (string key in streamSaveKeys)
+					{
+						buffer.Write(key);
+					}
+					Systems.Lever.Storage.Add(saveKey, buffer);
 				}
 
 				/// <summary>
