@@ -103,6 +103,7 @@ AR:Hotspot{ onScreen = Rect:LTWH(0, 700, 100, 68), OnLeftUp = function(self)
 				Assert.Contains("streams MANAGER,CHEAT,MAIN,UI:", output);
 			}
 		}
+
 		[Fact]
 		public void EnvStreamRunsTheSceneTheEnvironmentTableNames()
 		{
