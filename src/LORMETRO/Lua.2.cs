@@ -279,7 +279,7 @@ namespace LORMETRO
 			/// Reverse map so the same reference object always maps to the same id, however many
 			/// times it is pushed.
 			/// </summary>
-			private static Dictionary<object, int> s_UDStoreReverseLookup= new Dictionary<object, int>();
+			private static Dictionary<object, int> s_UDStoreReverseLookup= new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
 			private static Dictionary<int, object> s_ValueTypeUDStore= new Dictionary<int, object>();
 			private static int s_countNotCountingColors;
 
@@ -312,6 +312,16 @@ namespace LORMETRO
 			{
 				KeraLua.Lua.LuaLCheckUData(luaState, stackIdx, metatableName);
 				return UncheckedGetUD(luaState, stackIdx);
+			}
+
+			/// <summary>
+			/// Puts a new object behind the id of a reference userdata (a colour a script changed).
+			/// </summary>
+			public static void UpdateUD(object userdata, object newUserdata) {
+				int uniqueID = s_UDStoreReverseLookup[userdata];
+				s_UDStoreReverseLookup.Remove(userdata);
+				s_UDStore[uniqueID] = newUserdata;
+				s_UDStoreReverseLookup.Add(newUserdata, uniqueID);
 			}
 
 			public static void UpdateValueTypeUD(int uniqueID, object userdata) {

@@ -279,10 +279,9 @@ namespace LORMETRO
 				if (Metatable.NeedsInit(luaState, "ND.Vector"))
 				{
 					Table.SetFunction(luaState, "__index", InstanceOnIndex);
-					// __newindex is bound to OnNewIndex, which changes only the local copy, so a
-					// field assignment from a script does not reach the stored value;
-					// InstanceOnNewIndex writes back through UpdateValueTypeUD.
-					Table.SetFunction(luaState, "__newindex", OnNewIndex);
+					// InstanceOnNewIndex writes back through UpdateValueTypeUD, so a field
+					// assignment from a script reaches the stored value.
+					Table.SetFunction(luaState, "__newindex", InstanceOnNewIndex);
 
 					Table.SetFunction(luaState, "__add", OnAdd);
 					Table.SetFunction(luaState, "__sub", OnSubtract);

@@ -289,7 +289,7 @@ namespace LORMETRO
 			private static int OnToString(IntPtr luaState)
 			{
 				NancyVector pt = Pull((LuaState) luaState, 1);
-				return Return.String((LuaState) luaState, pt.ToString());
+				return Return.String((LuaState) luaState, NancyVector.ToString(pt));
 			}
 
 			/// <summary>

@@ -692,7 +692,7 @@ namespace LORMETRO
                 {
                     if (KeraLua.Lua.LuaIsNumber(luaState, 2))
                     {
-                        int color = (int)KeraLua.Lua.LuaLCheckNumber(luaState, 2);
+                        long color = (long)KeraLua.Lua.LuaLCheckNumber(luaState, 2);
                         // For example 0x80FF0000 splits into a 128, r 255, g 0, b 0.
                         ncolor = new NancyColor((color & 0xFF000000L) >> 24,
                                                 (color & 0x00FF0000) >> 16,
@@ -701,7 +701,8 @@ namespace LORMETRO
                     }
                     else
                     {
-                        ncolor = Pull(luaState, 2);
+                        NancyColor src = Pull(luaState, 2);
+                        ncolor = new NancyColor(src.a, src.r, src.g, src.b);
                     }
                 }
                 else
@@ -774,8 +775,8 @@ namespace LORMETRO
                     int color_r = (int)color.r;
                     int color_g = (int)color.g;
                     int color_b = (int)color.b;
-                    double number = (color_a << 24) + (color_r << 16) + (color_g << 8) + color_b;
-                    return Return.Double( luaState, 0 );
+                    double number = ((long)color_a << 24) + (color_r << 16) + (color_g << 8) + color_b;
+                    return Return.Double( luaState, number );
                 }
                 
                 // Names other than the channel names fall back to static data on the metatable.
@@ -813,13 +814,17 @@ namespace LORMETRO
                     color = new NancyColor((byte)value, r, g, b);
                 else if (key.Equals("number", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    int number = (int)value;
+                    long number = (long)value;
+                    color = new NancyColor((number >> 24) & 0xFF, (number >> 16) & 0xFF, (number >> 8) & 0xFF, number & 0xFF);
                 }
                 else
                 {
                     return KeraLua.Lua.LuaLError( luaState, string.Format( "color does not have {0} as a field", key ) );
                 }
                 
+                // The new colour takes the old one's place behind this userdata; whoever holds
+                // the old object (an AR, another colour) keeps it unchanged.
+                Param.UpdateUD( Pull( luaState, 1 ), color );
                 return 0;
             }
 
@@ -829,9 +834,7 @@ namespace LORMETRO
                 NancyColor lhs = Pull( luaState, 1 );
                 NancyColor rhs = Pull( luaState, 2 );
                 
-                // Two colours count as equal only when both values refer to one object; equal
-                // channels alone are not enough.
-                return Return.Bool( luaState, object.ReferenceEquals( lhs, rhs ) );
+                return Return.Bool( luaState, lhs.Equals( rhs ) );
             }
         }
         #endregion

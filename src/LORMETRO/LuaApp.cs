@@ -516,12 +516,9 @@ namespace LORMETRO
 		{
 			public KeyHelper() : base("Key", typeof(Lua.KeyHelper)) {}
 
-			/// <summary>
-			/// The metatable is registered under "ND.WindowInit", not a Key name.
-			/// </summary>
 			public override void PushMetatable(KeraLua.LuaState luaState)
 			{
-				if (Lua.Metatable.NeedsInit(luaState, "ND.WindowInit"))
+				if (Lua.Metatable.NeedsInit(luaState, MetatableNames.KeyHelper))
 				{
 					Table.SetFunction(luaState, "__index", Metatable.OnIndex);
 				}

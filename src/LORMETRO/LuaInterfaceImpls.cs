@@ -150,7 +150,7 @@ namespace LORMETRO
                 RefTile tile = refobj.Resolve(x, y);
                 if (tile == null)
                 {
-                    return Return.Bool(luaState, refobj.borderColor == color);
+                    return Return.Bool(luaState, refobj.borderColor.Equals(color));
                 }
                 return Return.Bool(luaState, tile.myRef.IsAt((int)x - tile.area.left, (int)y - tile.area.top, refobj.mode, color));
             }

@@ -31,6 +31,20 @@ namespace LORMETRO
             return new NancyColor(1.0f, color.r, color.g, color.b);
         }
 
+        /// <summary>
+        /// Colours are equal when all four channels are.
+        /// </summary>
+        public override bool Equals(object obj)
+        {
+            NancyColor c = obj as NancyColor;
+            return c != null && c.a == a && c.r == r && c.g == g && c.b == b;
+        }
+
+        public override int GetHashCode()
+        {
+            return ((int)a << 24) ^ ((int)r << 16) ^ ((int)g << 8) ^ (int)b;
+        }
+
         public static void Separate(NancyColor color, ref byte ra, ref byte rr, ref byte rg, ref byte rb)
         {
             // Casting to byte drops the fraction, so channels should already be in 0-255.

@@ -33,8 +33,8 @@ namespace LORMETRO
 
 		/// <summary>
 		/// Recovers translation, rotation in degrees and scale by transforming a unit square
-		/// centred on the origin. Scale is measured only when the angle is exactly 0; otherwise it
-		/// stays 1. Translation z is always 0.
+		/// centred on the origin. Scale is the length of the transformed sides, so it carries no
+		/// mirror sign. Translation z is always 0.
 		/// </summary>
 		public TRS GetTRS()
 		{
@@ -47,12 +47,8 @@ namespace LORMETRO
 			UnityEngine.Vector4 mD = affine * ptD;
 			UnityEngine.Vector4 dR = mD - mL;	// r as a direction vector
 			float angle = 57.29578f * UnityEngine.Mathf.Atan2(dR.y, dR.x);
-			NancyVector scale = new NancyVector(1.0f, 1.0f, 1.0f);
-			if (angle == 0)
-			{
-				// For S(2,3), mD-mL is (2,0), so the angle is 0 and the scale is (2,3).
-				scale = new NancyVector(UnityEngine.Mathf.Abs((mD - mL).x), UnityEngine.Mathf.Abs((mU - mL).y), 1.0f);
-			}
+			// For S(2,3), mD-mL is (2,0), so the angle is 0 and the scale is (2,3).
+			NancyVector scale = new NancyVector((mD - mL).magnitude, (mU - mL).magnitude, 1.0f);
 			TRS t = new TRS(new NancyVector(affine.m03, affine.m13, 0.0f), angle, scale);
 			return t;
 		}

@@ -234,7 +234,7 @@ public static NancyVector Reflect(NancyVector v1, NancyVector v2)
 }
 
 /// <summary>
-/// Coord and Normal share one path, so both apply the translation part of `m`.
+/// Coord applies the translation part of `m`; Normal, a direction, leaves it out (w=0).
 /// </summary>
 public static NancyVector TransformCoord(NancyVector v, NancyTRS m)
 {
@@ -243,7 +243,10 @@ public static NancyVector TransformCoord(NancyVector v, NancyTRS m)
 
 public static NancyVector TransformNormal(NancyVector v, NancyTRS m)
 { 
-    return v.Transform(m);
+    Vector4 r = m.affine * new Vector4(v.x, v.y, v.z, 0);
+    NancyVector result = v;
+    result.x = r.x; result.y = r.y; result.z = r.z;
+    return result;
 }
 
 /// <summary>

@@ -224,8 +224,7 @@ namespace LORMETRO
         public bool IsAt(int x, int y, Ref.SampleMode mode, NancyColor testColor)
         {
             NancyColor atColor = this.At(x, y, mode);
-            // Compares colour objects by reference, not by channel values.
-            return (atColor == testColor);
+            return atColor.Equals(testColor);
         }
 
         public bool IsOpaqueAt(int x, int y, Ref.SampleMode mode)
