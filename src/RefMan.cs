@@ -43,7 +43,7 @@ public class RefMan
 		
 		Texture2D tex = id_to_gameobject[id];
 		// Callers count y from the top, while Texture2D counts from the bottom.
-		y = tex.height - y;
+		y = tex.height - 1 - y;
 		Color pixel = tex.GetPixel(x, y);
 
 		// Components are scaled by 1/256, so 255 maps to just under 1.
@@ -67,7 +67,7 @@ public class RefMan
 			return false;
 		
 		Texture2D tex = id_to_gameobject[id];
-		y = tex.height - y;
+		y = tex.height - 1 - y;
 		Color pixel = tex.GetPixel(x, y);
 		
 		if(pixel.a < 0.1f)
