@@ -73,7 +73,7 @@ namespace LORMETRO
             {
                 string entry = name.AcroToUpper();
                 if (vars.ContainsKey(entry))
-                    return (int)vars[entry];
+                    return (float)vars[entry];
                 ErrHand.ASSERT(false);
                 return 0;
             }
