@@ -309,10 +309,8 @@ namespace LORMETRO
                     if(skip || ser.isDeleted)
                         continue;
 
-                    // Elements are keyed by the hash of the upper-cased name, and the save holds
-                    // that hash. A saved value only finds its element again when
-                    // string.GetHashCode gives the same number for that name in the loading run.
-                    // Two kept entries whose names hash alike make elements.Add throw.
+                    // Elements are keyed by the hash of the upper-cased name; the save holds the
+                    // name. Two kept entries whose names hash alike make elements.Add throw.
                     int hash = ser.name.AcroToUpper().GetHashCode();
 
 
@@ -364,7 +362,7 @@ namespace LORMETRO
             
             public void SaveToStorage()
             {
-                Dictionary<int, bool> vals = new Dictionary<int,bool>();
+                Dictionary<string, bool> vals = new Dictionary<string,bool>();
                 foreach(KeyValuePair<int, ElementData> kvp in elements)
                 {
                     // Writable elements reload as False, so only True ones are saved. Cached
@@ -374,15 +372,15 @@ namespace LORMETRO
                     bool isCachedAndSet = kvp.Value.isCached && kvp.Value.cachedValue != ElementState.Uninitialized;
                     if(isWrittenAndTrue || isCachedAndSet)
                     {
-                        vals.Add(kvp.Key, ToBool(kvp.Value.cachedValue));
+                        vals.Add(kvp.Value.name, ToBool(kvp.Value.cachedValue));
                     }
                 }
                 
-                // Layout is an int count, then an int hash and a bool for each entry. Two entries
-                // give: 2, hash, bool, hash, bool.
+                // Layout is an int count, then a name and a bool for each entry. Two entries
+                // give: 2, name, bool, name, bool.
                 OutputBuffer buffer = new OutputBuffer(saveKey);
                 buffer.Write(vals.Count);
-                foreach(KeyValuePair<int, bool> kvp in vals)
+                foreach(KeyValuePair<string, bool> kvp in vals)
                 {
                     buffer.Write(kvp.Key);
                     buffer.Write(kvp.Value);
@@ -401,7 +399,7 @@ namespace LORMETRO
                 int count = buffer.GetNextInt();
                 for(int i = 0; i < count; ++i)
                 {
-                    int hash = buffer.GetNextInt();
+                    int hash = buffer.GetNextString().AcroToUpper().GetHashCode();
                     bool val = buffer.GetNextBool();
                     
                     // Every pair is read even when its hash matches no element, which keeps the
