@@ -747,5 +747,13 @@ public class UnityGame : MonoBehaviour
 		}
 	}
 
+	/// <summary>
+	/// The driver's unload writes the attic storage ("Attic.hia") that the next start loads.
+	/// </summary>
+	void OnApplicationQuit()
+	{
+		LORMETRO.Systems.Lever.Controller.ForDriver.OnUnload();
+	}
+
 	#endregion
 }

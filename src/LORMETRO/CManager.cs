@@ -133,6 +133,7 @@ namespace LORMETRO
 							streamSaveKeys.Add(strmSaveKey);
 						}
 					}
+					Systems.Lever.Scene.Manager.Save(streamSaveKeys);
 				}
 
 				/// <summary>

@@ -309,9 +309,8 @@ namespace LORMETRO
                     if(skip || ser.isDeleted)
                         continue;
 
-                    // Elements are keyed by the hash of the upper-cased name, and the save holds
-                    // that hash. A saved value only finds its element again when
-                    // string.GetHashCode gives the same number for that name in the loading run.
+                    // Elements are keyed by the hash of the upper-cased name; the save holds
+                    // NameHash of the name instead, which is the same in every run.
                     // Two kept entries whose names hash alike make elements.Add throw.
                     int hash = ser.name.AcroToUpper().GetHashCode();
 
@@ -348,6 +347,13 @@ namespace LORMETRO
                 }
             }
             
+            /// <summary>
+            /// The saved key of an element: string.GetHashCode differs from run to run on .NET, so
+            /// a save written with it lost every brain value on the next start. h * 31 + c, as
+            /// Mono's string hash.
+            /// </summary>
+            static int NameHash(string s)                                { int h = 0; foreach(char c in s) h = h * 31 + c; return h; }
+
             [AOT.MonoPInvokeCallback(typeof(KeraLua.Lua.LuaReaderCallback))]
             public static System.IntPtr _Reader(System.IntPtr luaState, System.IntPtr ud, int sz)
             {
@@ -374,7 +380,7 @@ namespace LORMETRO
                     bool isCachedAndSet = kvp.Value.isCached && kvp.Value.cachedValue != ElementState.Uninitialized;
                     if(isWrittenAndTrue || isCachedAndSet)
                     {
-                        vals.Add(kvp.Key, ToBool(kvp.Value.cachedValue));
+                        vals.Add(NameHash(kvp.Value.name.AcroToUpper()), ToBool(kvp.Value.cachedValue));
                     }
                 }
                 
@@ -407,7 +413,7 @@ namespace LORMETRO
                     // Every pair is read even when its hash matches no element, which keeps the
                     // iterator aligned. Values for elements that are neither cached nor writable
                     // are ignored.
-                    ElementData element; elements.TryGetValue(hash, out element);
+                    ElementData element = null; foreach(ElementData e in elements.Values) if(NameHash(e.name.AcroToUpper()) == hash) element = e;
                     if(element != null)
                         if(element.isCached || element.isWritable)
                             element.cachedValue = ToState(val);

@@ -31,9 +31,9 @@ namespace LORMETRO
         }
 
         /// <summary>
-        /// Removes only buffer 0 from the meta record. Each list buffer's data is deleted through
-        /// the key named by its stored buffer name. Convert.ToInt32 returns 0 for a null count and
-        /// throws on text that is not a number.
+        /// Removes only buffer 0 from the meta record, then each list buffer's name and data and
+        /// the count. Convert.ToInt32 returns 0 for a null count and throws on text that is not a
+        /// number.
         /// </summary>
         public void DeleteSaveFile(string name)
         {
@@ -44,10 +44,10 @@ namespace LORMETRO
             int bufNum = System.Convert.ToInt32(bufCount);
             for( int i = 0; i < bufNum; ++i)
             {
-                string bufName = ExternalInterface.LoadDataString(name, "BufName" + i);
                 ExternalInterface.DeleteSaveDataString(name, "BufName" + i);
-                ExternalInterface.DeleteSaveDataString(name, bufName);
+                ExternalInterface.DeleteSaveDataString(name, "BufData" + i);
             }
+            ExternalInterface.DeleteSaveDataString(name, "BufCount");
         }
     }
 }

@@ -93,7 +93,7 @@ namespace LORMETRO
 						LuaPushBoolean(luaState, input.GetNextBool() ? 1 : 0);
 						break;
 					case (int)LoadSaveType.NUMBER:
-						LuaPushNumber(luaState, input.GetNextFloat());
+						LuaPushNumber(luaState, double.Parse(input.GetNextString(), System.Globalization.CultureInfo.InvariantCulture));
 						break;
 					case (int)LoadSaveType.STRING:
 						LuaPushString(luaState, input.GetNextString());

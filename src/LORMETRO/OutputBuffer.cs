@@ -39,9 +39,8 @@ namespace LORMETRO
 
         public void Write(float f)      
         {
-            // Uses the current culture, so a reader with another decimal separator may fail to
-            // parse it.
-            data.Add(f.ToString());
+            // Invariant, so a reader with another decimal separator parses it alike.
+            data.Add(f.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
         
         public void Write(string s)     {
@@ -71,7 +70,7 @@ namespace LORMETRO
         public float GetNextFloat()     { 
             if (internalIndex >= data.Count) 
                 return 0.0f;
-            return Convert.ToSingle(data[internalIndex++]); 
+            return Convert.ToSingle(data[internalIndex++], System.Globalization.CultureInfo.InvariantCulture); 
         }
 
         #endregion

@@ -24,7 +24,7 @@ namespace LORMETRO
                         output.Write(Param.GetBool(luaState, stackIdx));
                         break;
                     case (int)KeraLua.LuaType.Number:
-                        output.Write((float)LuaApi.LuaToNumber(luaState, stackIdx));
+                        output.Write(LuaApi.LuaToNumber(luaState, stackIdx).ToString("R", System.Globalization.CultureInfo.InvariantCulture));
                         break;
                     case (int)KeraLua.LuaType.String:
                         output.Write(LuaApi.LuaToString(luaState, stackIdx));
