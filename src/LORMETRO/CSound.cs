@@ -343,7 +343,7 @@ namespace LORMETRO
 
         public bool OwnsChannel(int channel, ref bool preemptFlag)
         {
-            return false;
+            return ExternalInterface.OwnsChannel(channel, ref preemptFlag);
         }
 
         public void Unregister(int channel, ref bool preemptFlag)
