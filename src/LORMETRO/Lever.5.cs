@@ -265,7 +265,7 @@ namespace LORMETRO
 						// The new volume goes to the channel only if this AR still owns it;
 						// otherwise it is stored and used on the next Play.
 						volume = KeraLua.Lua.LuaLCheckNumber(luaState, -1);
-						if (Globals.SOUND.OwnsChannel(channel, ref preempted))
+						if (HasRun() && Globals.SOUND.OwnsChannel(channel, ref preempted))
 						{
 							Globals.SOUND.SetVolume(channel, volume, volume);
 						}
@@ -408,8 +408,10 @@ namespace LORMETRO
 					BaseRun();
 
 					// The timer only moves while the channel is owned and not paused, so the
-					// elapsed time follows the time the sound has actually played.
-					if (Globals.SOUND.OwnsChannel(channel, ref preempted))
+					// elapsed time follows the time the sound has actually played. Owners are
+					// told apart only by their flag's value, so an AR that has not played since
+					// its last reset never counts as owner of a channel another AR plays on.
+					if (HasRun() && Globals.SOUND.OwnsChannel(channel, ref preempted))
 					{
 						if (hub.Paused())
 						{
