@@ -183,7 +183,7 @@ namespace LORMETRO
 
         /// <summary>
         /// Returns false when the channel is already playing and no restart was asked for. Silence
-        /// names return true without loading, so Play still plays on that channel.
+        /// names empty the channel and return false, so nothing plays on it.
         /// </summary>
         private bool Load(string file, int channel, int numLoops, int volume, bool restart)
         {
@@ -194,7 +194,7 @@ namespace LORMETRO
             string ext = file.AcroToUpper();
             foreach (var k in this.silenceNames.Keys)
             {
-                if (ext == k.AcroToUpper()) return true;
+                if (ext == k.AcroToUpper()) { UnloadChannel(channel); return false; }
             }
             return ExternalInterface.LoadSound(file, channel, numLoops, volume);
         } //Load
