@@ -45,7 +45,8 @@ public class UnitySoundChannel
 		restoreThisChannel = false;
 		isPaused = false;
 		preemptFlag = null;
-		// Channels 11 to 18 use PlayOneShot, so repeated plays overlap instead of restarting.
+		// Channels 11 to 18 use PlayOneShot, so repeated plays overlap instead of restarting; a
+		// looping clip is played as on any other channel, since PlayOneShot ignores loop.
 		if
 		(
 			(index >= 11) &&
@@ -136,7 +137,7 @@ public class UnitySoundChannel
 	{
 		if (audioSource != null)
 		{
-			if (playOneShot)
+			if (playOneShot && !audioSource.loop)
 			{
 				audioSource.PlayOneShot(clip);
 				cleanupTimer = 0f;
