@@ -324,13 +324,13 @@ namespace LORMETRO
         }
 
         /// <summary>
-        /// Effects channels 11 to 25 and the silence channel fall outside these ranges and return
-        /// the undefined type. Ambient channels count as effects.
+        /// Ambient and effects channels 3 to 25 are effects; the silence channel falls outside these
+        /// ranges and returns the undefined type.
         /// </summary>
         public static int ChannelToType(int channel)
         {
             if (channel >= (int)Channels.VOICE_CHANNEL_BEGIN && channel < (int)Channels.VOICE_CHANNEL_END) return (int)ChannelType.VOICE_CHANNEL;
-            if (channel >= (int)Channels.AMB_CHANNEL_BEGIN && channel < (int)Channels.AMB_CHANNEL_END) return (int)ChannelType.SPECIAL_EFFECTS_CHANNEL;
+            if (channel >= (int)Channels.AMBFX_CHANNEL_BEGIN && channel < (int)Channels.AMBFX_CHANNEL_END) return (int)ChannelType.SPECIAL_EFFECTS_CHANNEL;
             if (channel >= (int)Channels.MUSIC_CHANNEL_BEGIN && channel < (int)Channels.MUSIC_CHANNEL_END) return (int)ChannelType.MUSIC_CHANNEL;
 
             return (int)ChannelType.UNDEFINED_CHANNEL;
