@@ -239,8 +239,9 @@ public class UnitySound : MonoBehaviour
 		}
 		else
 		{
-			// An unmuted group gets its fixed default, not the stored value: a stored 0.3 for
-			// music still returns 0.75.
+			// An unmuted group gets its stored level; a group never saved gets its fixed default.
+			if (PlayerPrefs.HasKey(string.Concat("SavedChannelGroupVolume", channelGroup)))
+				return PlayerPrefs.GetFloat(string.Concat("SavedChannelGroupVolume", channelGroup));
 			switch (channelGroup)
 			{
 				case SOUND_GROUP_VOICE:
@@ -257,8 +258,7 @@ public class UnitySound : MonoBehaviour
 
     private void _SetSavedVolume(int channelGroup, float volume)
     {
-        // The stored value keeps the muted state between sessions, and _GetSavedVolume only checks
-        // whether it is at or below zero.
+        // The stored value keeps the group's level between sessions; zero or below means muted.
         PlayerPrefs.SetFloat(string.Concat("SavedChannelGroupVolume", channelGroup), volume);
 		bool mutevol = volume <= 0f;
 		if (mutevol)

@@ -105,6 +105,8 @@ namespace LORMETRO
             { "SILENCE_SFX", 1 }
         };
         public float[] MasterVolume = new float[(int)ChannelType.NUM_CHANNELTYPES];
+        // Each channel's own level, 0 to 1, before the master volume of its type is applied.
+        private double[] channelVolume = Enumerable.Repeat(1.0, DS_MAXCHANNELS).ToArray();
 
         public CSound()
         {
@@ -127,9 +129,9 @@ namespace LORMETRO
             MasterVolume[(int)ChannelType.MUSIC_CHANNEL] = GetVolumeAbsolute((int)ChannelType.MUSIC_CHANNEL) * 0.01f;
             MasterVolume[(int)ChannelType.SPECIAL_EFFECTS_CHANNEL] = GetVolumeAbsolute((int)ChannelType.SPECIAL_EFFECTS_CHANNEL) * 0.01f;
 
-            SetVolumeAbsolute((int)(MasterVolume[(int)ChannelType.VOICE_CHANNEL] * 100f), (int)ChannelType.VOICE_CHANNEL);
-            SetVolumeAbsolute((int)(MasterVolume[(int)ChannelType.MUSIC_CHANNEL] * 100f), (int)ChannelType.MUSIC_CHANNEL);
-            SetVolumeAbsolute((int)(MasterVolume[(int)ChannelType.SPECIAL_EFFECTS_CHANNEL] * 100f), (int)ChannelType.SPECIAL_EFFECTS_CHANNEL);
+            SetVolumeAbsolute((int)Math.Round(MasterVolume[(int)ChannelType.VOICE_CHANNEL] * 100f), (int)ChannelType.VOICE_CHANNEL);
+            SetVolumeAbsolute((int)Math.Round(MasterVolume[(int)ChannelType.MUSIC_CHANNEL] * 100f), (int)ChannelType.MUSIC_CHANNEL);
+            SetVolumeAbsolute((int)Math.Round(MasterVolume[(int)ChannelType.SPECIAL_EFFECTS_CHANNEL] * 100f), (int)ChannelType.SPECIAL_EFFECTS_CHANNEL);
             return true;
         }
 
@@ -276,12 +278,13 @@ namespace LORMETRO
 
         public void SetVolume(int channel, double leftVol, double rightVol)
         {
+            channelVolume[channel] = (leftVol + rightVol) * 0.5;
             ExternalInterface.SetChannelVolume(channel, (float)leftVol, (float)rightVol, this.MasterVolume[ChannelToType(channel)]);
         }
 
         /// <summary>
         /// Clamps the master volume for one type to 0..1, then reapplies every channel of that
-        /// type. Each channel keeps its current volume on both sides.
+        /// type. Each channel keeps its own level on both sides.
         /// </summary>
         private void SetVolume(int soundtype)
         {
@@ -289,7 +292,7 @@ namespace LORMETRO
 
             for (int i = 0; i < DS_MAXCHANNELS; i++)
             {
-                if (ChannelToType(i) == soundtype) SetVolume(i, GetVolume((short)i), GetVolume((short)i));
+                if (ChannelToType(i) == soundtype) SetVolume(i, channelVolume[i], channelVolume[i]);
             }
         }
 
@@ -310,7 +313,7 @@ namespace LORMETRO
 
         public int GetVolumeAbsolute(int channelGroup)
         {
-            return (int)(ExternalInterface.GetSavedVolume(channelGroup) * 100);
+            return (int)Math.Round(ExternalInterface.GetSavedVolume(channelGroup) * 100);
         }
 
         private int GetDebugList(string[] strs)
@@ -370,6 +373,7 @@ namespace LORMETRO
 
             if (Load(file, channel, numLoops, volume, restart))
             {
+                channelVolume[channel] = volume * 0.01;
                 toReturn = ExternalInterface.PlaySound(channel, restart);
             }
             else toReturn = false;

@@ -545,9 +545,9 @@ namespace LORMETRO
             {
                 string grouptype = Param.GetString(luaState, 2);
                 double volume = KeraLua.Lua.LuaLCheckNumber(luaState, 3);
-                // Scripts use a 0..1 scale while the engine uses integer percent; the cast
-                // truncates, so 0.555 becomes 55.
-                Globals.SOUND.SetVolumeAbsolute((int)(volume * 100), SoundChannel.TypeToInt(grouptype));
+                // Scripts use a 0..1 scale while the engine uses integer percent, rounded to
+                // the nearest, so 0.29 stays 29.
+                Globals.SOUND.SetVolumeAbsolute((int)Math.Round(volume * 100), SoundChannel.TypeToInt(grouptype));
                 return 0;
             }
             [AOT.MonoPInvokeCallbackAttribute(typeof(LuaCallback))]
