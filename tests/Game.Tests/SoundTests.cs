@@ -86,6 +86,7 @@ r = AR:Sound{ sounds = { 'Beep', 'Tone' }, channel = 'NPCVOICE',
 			using (GameRun run = Run(@"
 s = AR:Sound{ sounds = 'Beep', channel = 'AMBIENT1', volume = 0.8,
   OnDone = function(self) Log:Write(string.format('beep done %.1f', Scene.time)) end }
+AR:Sound{ sounds = 'Tone', channel = 'AMBIENT1', active = false }   -- not started: owns nothing
 AR:Timer{ duration = 0.3, OnDone = function(self)
   s.volume = 0.5
   Log:Write(string.format('volume %.3f', Sound:GetVolume('AMBIENT1'))) end }", @"
