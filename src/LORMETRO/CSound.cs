@@ -105,6 +105,8 @@ namespace LORMETRO
             { "SILENCE_SFX", 1 }
         };
         public float[] MasterVolume = new float[(int)ChannelType.NUM_CHANNELTYPES];
+        // Each channel's own level, 0 to 1, before the master volume of its type is applied.
+        private double[] channelVolume = Enumerable.Repeat(1.0, DS_MAXCHANNELS).ToArray();
 
         public CSound()
         {
@@ -127,9 +129,9 @@ namespace LORMETRO
             MasterVolume[(int)ChannelType.MUSIC_CHANNEL] = GetVolumeAbsolute((int)ChannelType.MUSIC_CHANNEL) * 0.01f;
             MasterVolume[(int)ChannelType.SPECIAL_EFFECTS_CHANNEL] = GetVolumeAbsolute((int)ChannelType.SPECIAL_EFFECTS_CHANNEL) * 0.01f;
 
-            SetVolumeAbsolute((int)(MasterVolume[(int)ChannelType.VOICE_CHANNEL] * 100f), (int)ChannelType.VOICE_CHANNEL);
-            SetVolumeAbsolute((int)(MasterVolume[(int)ChannelType.MUSIC_CHANNEL] * 100f), (int)ChannelType.MUSIC_CHANNEL);
-            SetVolumeAbsolute((int)(MasterVolume[(int)ChannelType.SPECIAL_EFFECTS_CHANNEL] * 100f), (int)ChannelType.SPECIAL_EFFECTS_CHANNEL);
+            SetVolumeAbsolute((int)Math.Round(MasterVolume[(int)ChannelType.VOICE_CHANNEL] * 100f), (int)ChannelType.VOICE_CHANNEL);
+            SetVolumeAbsolute((int)Math.Round(MasterVolume[(int)ChannelType.MUSIC_CHANNEL] * 100f), (int)ChannelType.MUSIC_CHANNEL);
+            SetVolumeAbsolute((int)Math.Round(MasterVolume[(int)ChannelType.SPECIAL_EFFECTS_CHANNEL] * 100f), (int)ChannelType.SPECIAL_EFFECTS_CHANNEL);
             return true;
         }
 
@@ -183,7 +185,7 @@ namespace LORMETRO
 
         /// <summary>
         /// Returns false when the channel is already playing and no restart was asked for. Silence
-        /// names return true without loading, so Play still plays on that channel.
+        /// names empty the channel and return false, so nothing plays on it.
         /// </summary>
         private bool Load(string file, int channel, int numLoops, int volume, bool restart)
         {
@@ -194,7 +196,7 @@ namespace LORMETRO
             string ext = file.AcroToUpper();
             foreach (var k in this.silenceNames.Keys)
             {
-                if (ext == k.AcroToUpper()) return true;
+                if (ext == k.AcroToUpper()) { UnloadChannel(channel); return false; }
             }
             return ExternalInterface.LoadSound(file, channel, numLoops, volume);
         } //Load
@@ -276,12 +278,13 @@ namespace LORMETRO
 
         public void SetVolume(int channel, double leftVol, double rightVol)
         {
+            channelVolume[channel] = (leftVol + rightVol) * 0.5;
             ExternalInterface.SetChannelVolume(channel, (float)leftVol, (float)rightVol, this.MasterVolume[ChannelToType(channel)]);
         }
 
         /// <summary>
         /// Clamps the master volume for one type to 0..1, then reapplies every channel of that
-        /// type. Each channel keeps its current volume on both sides.
+        /// type. Each channel keeps its own level on both sides.
         /// </summary>
         private void SetVolume(int soundtype)
         {
@@ -289,7 +292,7 @@ namespace LORMETRO
 
             for (int i = 0; i < DS_MAXCHANNELS; i++)
             {
-                if (ChannelToType(i) == soundtype) SetVolume(i, GetVolume((short)i), GetVolume((short)i));
+                if (ChannelToType(i) == soundtype) SetVolume(i, channelVolume[i], channelVolume[i]);
             }
         }
 
@@ -310,7 +313,7 @@ namespace LORMETRO
 
         public int GetVolumeAbsolute(int channelGroup)
         {
-            return (int)(ExternalInterface.GetSavedVolume(channelGroup) * 100);
+            return (int)Math.Round(ExternalInterface.GetSavedVolume(channelGroup) * 100);
         }
 
         private int GetDebugList(string[] strs)
@@ -324,13 +327,13 @@ namespace LORMETRO
         }
 
         /// <summary>
-        /// Effects channels 11 to 25 and the silence channel fall outside these ranges and return
-        /// the undefined type. Ambient channels count as effects.
+        /// Ambient and effects channels 3 to 25 are effects; the silence channel falls outside these
+        /// ranges and returns the undefined type.
         /// </summary>
         public static int ChannelToType(int channel)
         {
             if (channel >= (int)Channels.VOICE_CHANNEL_BEGIN && channel < (int)Channels.VOICE_CHANNEL_END) return (int)ChannelType.VOICE_CHANNEL;
-            if (channel >= (int)Channels.AMB_CHANNEL_BEGIN && channel < (int)Channels.AMB_CHANNEL_END) return (int)ChannelType.SPECIAL_EFFECTS_CHANNEL;
+            if (channel >= (int)Channels.AMBFX_CHANNEL_BEGIN && channel < (int)Channels.AMBFX_CHANNEL_END) return (int)ChannelType.SPECIAL_EFFECTS_CHANNEL;
             if (channel >= (int)Channels.MUSIC_CHANNEL_BEGIN && channel < (int)Channels.MUSIC_CHANNEL_END) return (int)ChannelType.MUSIC_CHANNEL;
 
             return (int)ChannelType.UNDEFINED_CHANNEL;
@@ -343,7 +346,7 @@ namespace LORMETRO
 
         public bool OwnsChannel(int channel, ref bool preemptFlag)
         {
-            return false;
+            return ExternalInterface.OwnsChannel(channel, ref preemptFlag);
         }
 
         public void Unregister(int channel, ref bool preemptFlag)
@@ -370,6 +373,7 @@ namespace LORMETRO
 
             if (Load(file, channel, numLoops, volume, restart))
             {
+                channelVolume[channel] = volume * 0.01;
                 toReturn = ExternalInterface.PlaySound(channel, restart);
             }
             else toReturn = false;
