@@ -96,7 +96,9 @@ static class Program
 		foreach (GameObject o in Host.Objects.Where(o => o.active))
 		{
 			Vector3 p = o.transform.position, s = o.transform.localScale;
-			Console.WriteLine("object {0} at ({1:0.##}, {2:0.##}, {3:0.##}) scale ({4:0.##}, {5:0.##}, {6:0.##})", o.name, p.x, p.y, p.z, s.x, s.y, s.z);
+			object c = Host.MaterialValue(o, "_Color"), a = Host.MaterialValue(o, "_Alpha");
+			Console.WriteLine("object {0} at ({1:0.##}, {2:0.##}, {3:0.##}) scale ({4:0.##}, {5:0.##}, {6:0.##}){7}{8}", o.name, p.x, p.y, p.z, s.x, s.y, s.z,
+				c is Color k ? string.Format(" color ({0:0.##}, {1:0.##}, {2:0.##})", k.r, k.g, k.b) : "", a is float f ? string.Format(" alpha {0:0.##}", f) : "");
 		}
 		foreach (Drawn d in Host.Drawn)
 			Console.WriteLine("{0} ({1:0}, {2:0}, {3:0}, {4:0}) \"{5}\"", d.Kind, d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height, d.Text);

@@ -973,9 +973,11 @@ public class PrefabMan
 			if(sum.obj.renderer != null)
 			{
 				sum.obj.renderer.material.SetFloat("_Alpha", color.a);
-				sum.obj.renderer.material.SetColor("_Color", new Color(color.r, color.g, color.b));
 			}
 		}
+		// A pooled rectangle may come back with another colour at the same alpha; channels arrive on 0..255.
+		if(sum.obj.renderer != null)
+			sum.obj.renderer.material.SetColor("_Color", new Color(color.r / 255f, color.g / 255f, color.b / 255f));
 		sum.shouldRender = true;
 		float z = DepthRender.GetNextRenderZ(false, false, true, false);
 		_UpdateUnityObjectUsingTRS(sum.obj.transform, trs, z, r, (LORMETRO.NancyRect.Width(r) / 100f), (LORMETRO.NancyRect.Height(r)/ 100f), false, false, false, isUI, sum.hasBeenModified, false);

@@ -77,7 +77,7 @@ namespace LORMETRO {
             freqTimer.SetFps(  1f / timeStep );
           }
           //ITERATION COUNT
-          Table.GetInt(luaState, "iterationCount", ref iterationCount, -4);
+          Table.GetInt(luaState, "iterationCount", ref iterationCount, -1);
         }
       
         public override bool OnIndex( string key ) {

@@ -79,7 +79,7 @@ namespace LORMETRO
                 {
 					// Set caching and hashcodes
 
-					hsHash = 0;
+					hs = null;
 					baseOvl = null;
 					knobOvl = null;
 

@@ -363,6 +363,8 @@ public class Transformer : Base {
   }
 
   private void Render() {
+      // MouseMove may not have run (a hub above took the mouse) or the script changed the clip.
+      newClip = isUI ? new NancyRect(clip.left-128, clip.top-16, clip.right, clip.bottom) : clip;
       if (!NancyRect.IsEmpty(newClip)) {
           NancyTRS trans = hub.Transform();
           NancyTRS.TRS trs = trans.GetTRS();

@@ -125,6 +125,17 @@ namespace UnityEngine.Hosting
             get { return Scene.objects.FindAll(go => !go.destroyed); }
         }
 
+        // What the object's renderer material holds under a property name, if it was set: a Color or a float.
+        public static object MaterialValue(GameObject go, string name)
+        {
+            Renderer r = go.GetComponent<Renderer>();
+            if (r == null) return null;
+            Color c;
+            float f;
+            if (r.material.colors.TryGetValue(name, out c)) return c;
+            return r.material.floats.TryGetValue(name, out f) ? (object)f : null;
+        }
+
         public static object ShaderGlobal(string name)
         {
             object value;
