@@ -301,13 +301,13 @@ public class PrefabMan
 		if(id == null)
 			return;
 		
+		// we have a lookup for overlays
+		// this is used to allow the same name with multiple overlays and still draw correctly
+		int hash = id.AcroToUpper().GetHashCode() + (sourceX * 10000).GetHashCode() + sourceY.GetHashCode();
+		if(multiOverlayLookup.ContainsKey(hash))
+			id = multiOverlayLookup[hash];
 		if(!prefabs.ContainsKey(id.AcroToUpper()))
 		{
-			// we have a lookup for overlays
-			// this is used to allow the same name with multiple overlays and still draw correctly
-			int hash = id.AcroToUpper().GetHashCode() + (sourceX * 10000).GetHashCode() + sourceY.GetHashCode();
-			if(multiOverlayLookup.ContainsKey(hash))
-				id = multiOverlayLookup[hash];
 			if(!Load(id, sourceX, sourceY, 0))
 				return;
 		}

@@ -33,7 +33,7 @@ namespace LORMETRO
                 freqTimer.Reset( Math.Max( 0, argMaxFrame - argMinFrame ) );
             }
             // A minFrame above maxFrame is lowered to maxFrame.
-            SetMinFrame( Math.Min(argMaxFrame, argMinFrame) );
+            SetMinFrame( argMaxFrame == INF_MAX_FRAME ? argMinFrame : Math.Min(argMaxFrame, argMinFrame) );
             SetMaxPlays( argMaxPlays );
             // Must come after SetMaxPlays, because curPlay is clamped against maxPlays.
             SetCurPlay( argCurPlay );
@@ -43,24 +43,21 @@ namespace LORMETRO
         {
             freqTimer.Update( argElapsedTime );
 
-            // Returns while the current play is still running, and on the last play of a finite
-            // count, so the timer stays finished.
-            if ( !freqTimer.GetDone() ||
-                 ((curPlay == maxPlays) && (maxPlays != INF_PLAYS)) )
+            // Stops while the current play is still running, and on the last play of a finite
+            // count, so the timer stays finished; an overshoot longer than a play loops again.
+            while ( freqTimer.GetDone() &&
+                    !((curPlay == maxPlays) && (maxPlays != INF_PLAYS)) )
             {
-                return;
+                // Loop the timer.
+                ++curPlay;
+                // Time already spent in the next play: the overshoot past the end of the last frame.
+                double frameleftoverTime = freqTimer.leftoverTime - freqTimer.frameDuration;
+                // Reset clears leftoverTime, so the overshoot has to be read first.
+                freqTimer.Reset();
+                ErrHand.ASSERT( freqTimer.GetMaxFrame() != INF_MAX_FRAME ); // This should NEVER happen. If it does, something is kahootied really bad.
+                // Feeding the overshoot back in keeps the timing smooth across the loop.
+                freqTimer.Update( frameleftoverTime );
             }
-
-            // Loop the timer.
-            ++curPlay;
-            // Time already spent in the next play: the overshoot past the end of the last frame.
-            double frameleftoverTime = freqTimer.leftoverTime - freqTimer.frameDuration;
-            // Reset clears leftoverTime, so the overshoot has to be read first.
-            freqTimer.Reset();
-            ErrHand.ASSERT( freqTimer.GetMaxFrame() != INF_MAX_FRAME ); // This should NEVER happen. If it does, something is kahootied really bad.
-            ErrHand.ASSERT( (freqTimer.GetFrames() == 1) || (frameleftoverTime < freqTimer.GetDuration()) );
-            // Feeding the overshoot back in keeps the timing smooth across the loop.
-            freqTimer.Update( frameleftoverTime );
         }
 
         public void SetFps( double argFps )
@@ -179,9 +176,8 @@ namespace LORMETRO
 
         public void Reset()
         {
-            // Passes the inner maxFrame, which is relative to minFrame, as an absolute max; with
-            // minFrame above zero the inner range shrinks.
-            Reset( minFrame, freqTimer.GetMaxFrame(), 1, maxPlays );
+            // The inner maxFrame is relative to minFrame, so the absolute max is passed.
+            Reset( minFrame, freqTimer.GetMaxFrame() == INF_MAX_FRAME ? INF_MAX_FRAME : GetMaxFrame(), 1, maxPlays );
         }
 
         public void Reset( int argMinFrame, int argMaxFrame, int argCurPlay, int argMaxPlays )

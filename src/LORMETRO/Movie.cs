@@ -10,6 +10,7 @@ namespace LORMETRO
         private bool m_paused;
         private int frameCount;
         private float z;
+        private int curFrame;           // The frame last shown; a new movie starts on frame 0.
 
         public Movie(string filename, bool loop)
         {
@@ -48,7 +49,7 @@ namespace LORMETRO
 
         public int GetLastFrame()
         {
-            return frameCount;
+            return frameCount - 1;
         }
 
         public int GetNumFrames()
@@ -94,12 +95,12 @@ namespace LORMETRO
 
         public int GetCurFrame()
         {
-            return 1;
+            return curFrame;
         }
 
         /// <summary>
         /// Only frame 0 does anything, and it restarts the movie; any other frame number is
-        /// ignored.
+        /// only recorded as the frame shown.
         /// </summary>
         public void GotoAndShow(int frame)
         {
@@ -107,6 +108,7 @@ namespace LORMETRO
             {
                 ExternalInterface.RestartMovie(id);
             }
+            curFrame = frame;
         }
 
         /// <summary>

@@ -100,28 +100,16 @@ namespace LORMETRO
                 if (time >= duration && loop && duration > 0)
                     time -= System.Math.Floor(time / duration) * duration;
                 if (time < 0 && loop && duration > 0)
-                    time += System.Math.Floor(time / duration) * duration;
+                    time -= System.Math.Floor(time / duration) * duration;
 
-                // Finds the last waypoint whose time is strictly below the requested time; stays 0
-                // if none is.
+                // Finds the last waypoint whose time is strictly below the requested time, short of
+                // the last one; stays 0 if none is.
                 int previousPos = 0;
-                for (int i = 0; i < waypoints.Count; i++)
+                for (int i = 0; i < waypoints.Count - 1; i++)
                     if (waypoints[i].time < time)
                         previousPos = i;
 
-                Waypoint previous, next;
-                if (previousPos == 0)
-                {
-                    previous = waypoints[0];
-                    // Here previous and next are the same waypoint, so interp is 0 divided by 0
-                    // and the blended values become NaN.
-                    next = waypoints[previousPos];
-                }
-                else
-                {
-                    previous = waypoints[previousPos - 1];
-                    next = waypoints[previousPos];
-                }
+                Waypoint previous = waypoints[previousPos], next = waypoints[previousPos + 1];
 
                 var values = new Dictionary<string, double>();
                 // This is the fraction of the way from previous to next. With previous at 2, next

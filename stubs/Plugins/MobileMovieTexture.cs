@@ -1,4 +1,5 @@
-// Stands in for the MobileMovieTexture video plug-in's player component; it plays nothing.
+// Stands in for the MobileMovieTexture video plug-in's player component; it plays nothing, and logs each
+// start of play.
 using UnityEngine;
 
 public class MobileMovieTexture : MonoBehaviour
@@ -7,5 +8,6 @@ public class MobileMovieTexture : MonoBehaviour
 
 	public void Play()
 	{
+		Debug.Log("movie " + gameObject.name + " plays, loop " + Loop);
 	}
 }
