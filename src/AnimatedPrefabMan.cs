@@ -389,7 +389,7 @@ public class AnimatedPrefabMan
 		// cut somehow, maybe make id include //
 		id = id.Substring(0,id.Length - 3);
 		
-        return GetClipLength(id);
+        return GetClipLength(id.AcroToUpper());
     }
 	
     public bool IsDone(string id)
