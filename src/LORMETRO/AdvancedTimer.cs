@@ -43,8 +43,8 @@ namespace LORMETRO
         {
             freqTimer.Update( argElapsedTime );
 
-            // Stops while the current play is still running, and on the last play of a finite
-            // count, so the timer stays finished; an overshoot longer than a play loops again.
+            // Loops while the current play has ended and more plays remain, so on the last play of
+            // a finite count the timer stays finished; an overshoot longer than a play loops again.
             while ( freqTimer.GetDone() &&
                     !((curPlay == maxPlays) && (maxPlays != INF_PLAYS)) )
             {
