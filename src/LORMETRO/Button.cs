@@ -10,6 +10,7 @@ namespace LORMETRO
 			/// <summary>
 			/// Push button made of a hotspot and optional up, down, over and base overlays and a
 			/// text, all enslaved to it. Releasing a mouse button over it calls OnClicked.
+			/// CheckBox derives from it.
 			/// </summary>
 			public class Button : CAR.Base
 			{
@@ -36,11 +37,22 @@ namespace LORMETRO
 				private int baseColorHash     = "baseColor".GetHashCode();
 				private int disabledColorHash = "disabledColor".GetHashCode();
 
+				// For the error messages: "Button" and "button", or the derived kind's names.
+				private string kindName;
+				private string kindText;
+
 				#region Constructor + Destructor
 
 				public Button(LuaState luaState, string localName, CScene.CInstance parent, Event.CHub parentHub)
-					: base("ND.ButtonAR", luaState, localName, parent, parentHub)
+					: this("ND.ButtonAR", "Button", "button", luaState, localName, parent, parentHub)
 				{
+				}
+
+				protected Button(string typeName, string kindName, string kindText, LuaState luaState, string localName, CScene.CInstance parent, Event.CHub parentHub)
+					: base(typeName, luaState, localName, parent, parentHub)
+				{
+					this.kindName = kindName;
+					this.kindText = kindText;
 					hs = null;
 					baseOvl = null;
 					upOvl = null;
@@ -84,7 +96,7 @@ namespace LORMETRO
 					// Load hotspot
 					if(!Lua.Table.HasField(luaState, "hs", true, -1))
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Button AR must have an 'hs' field");
+						KeraLua.Lua.LuaLError((IntPtr)luaState, kindName + " AR must have an 'hs' field");
 						return;
 					}
 					hs = Lua.Param.GetUD(luaState, "ND.Hotspot", -1) as CAR.Hotspot;
@@ -120,11 +132,14 @@ namespace LORMETRO
 						KeraLua.Lua.LuaPop(luaState, 1); // 1 ret var
 					}
 
+					LoadMoreParts();
+
 					Prepare(hs);
 					Prepare(upOvl);
 					Prepare(baseOvl);
 					Prepare(downOvl);
 					Prepare(overOvl);
+					PrepareMoreParts();
 					Prepare(text);
 
 					// Nil these out so the base class won't keep them around
@@ -162,6 +177,22 @@ namespace LORMETRO
 					hs.hotspot.mouseOver = MouseOver;
 					hs.hotspot.mouseLeave = MouseLeave;
 					hs.hotspot.loseMouseFocus = LoseMouseFocus;
+				}
+
+				/// <summary>
+				/// Reads a derived kind's own fields, after the parts above and before any is
+				/// prepared.
+				/// </summary>
+				protected virtual void LoadMoreParts()
+				{
+				}
+
+				/// <summary>
+				/// Prepares a derived kind's own parts, after the state overlays and before the
+				/// text, so the parts' hubs keep this order under this one.
+				/// </summary>
+				protected virtual void PrepareMoreParts()
+				{
 				}
 
 				#endregion
@@ -217,27 +248,27 @@ namespace LORMETRO
 
 					if(keyHash == hsHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'hs' of a button AR");
+						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'hs' of a " + kindText + " AR");
 					}
 					else if(keyHash == upOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'upOvl' of a button AR");
+						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'upOvl' of a " + kindText + " AR");
 					}
 					else if(keyHash == baseOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'baseOvl' of a button AR");
+						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'baseOvl' of a " + kindText + " AR");
 					}
 					else if(keyHash == downOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'downOvl' of a button AR");
+						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'downOvl' of a " + kindText + " AR");
 					}
 					else if(keyHash == overOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'overOvl' of a button AR");
+						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'overOvl' of a " + kindText + " AR");
 					}
 					else if(keyHash == textHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'text' of a button AR");
+						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'text' of a " + kindText + " AR");
 					}
 					else if(keyHash == baseColorHash)
 					{
@@ -290,7 +321,7 @@ namespace LORMETRO
 				/// <summary>
 				/// The hotspot calls this only when the button is released over it.
 				/// </summary>
-				void Up()
+				protected virtual void Up()
 				{
 					ChooseState();
 					CallOverride("OnClicked");
@@ -316,9 +347,9 @@ namespace LORMETRO
 
 				#endregion
 
-				#region Private Helper Functions
+				#region Helper Functions
 
-				private void PushPart(CAR.Base ar)
+				protected void PushPart(CAR.Base ar)
 				{
 					if(ar != null)
 					{
@@ -330,7 +361,7 @@ namespace LORMETRO
 					}
 				}
 
-				private void Prepare(CAR.Base ar)
+				protected void Prepare(CAR.Base ar)
 				{
 					if(ar == null)
 					{
@@ -345,7 +376,7 @@ namespace LORMETRO
 				/// <summary>
 				/// Down wins over over, and over wins over up; exactly one of the three is active.
 				/// </summary>
-				private void ChooseState()
+				protected virtual void ChooseState()
 				{
 					bool isOver = hs.hotspot.IsOver();
 					bool isFocused = hs.hotspot.IsFocused();
@@ -382,9 +413,10 @@ namespace LORMETRO
 				}
 
 				/// <summary>
-				/// The base overlay keeps its own colour.
+				/// The base overlay keeps its own colour. Returns the colour set, for a derived
+				/// kind's own parts.
 				/// </summary>
-				private void ChooseModColor()
+				protected virtual NancyColor ChooseModColor()
 				{
 					NancyColor useColor;
 					if(hub.Enabled())
@@ -412,6 +444,7 @@ namespace LORMETRO
 					{
 						text.SetModColor(useColor);
 					}
+					return useColor;
 				}
 				#endregion
 			}
