@@ -81,7 +81,7 @@ namespace LORMETRO
             public static void                   Unlock(string id)         { ExternalInterface.Unlock(id); }
             public static bool                   IsUnlocked(string id)     { return ExternalInterface.IsUnlocked(id); }
             
-            public static void                   ClearAll()                {}
+            public static void                   ClearAll()                { ExternalInterface.ClearAll(); }
             
             public class CForController
             {
