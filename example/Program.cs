@@ -39,8 +39,14 @@ static class Program
 		game.AddComponent<UnitySound>();
 		game.AddComponent<UnityText>();
 		game.AddComponent<UnityAchievements>();
-		game.AddComponent<UnityIAPs>();
-		game.AddComponent<UnityGame>();
+		UnityIAPs iaps = game.AddComponent<UnityIAPs>();
+		// Inspector references of the real scene, made from prefabs when the resources have them: the purchase
+		// menus (hidden) and the headphone screen.
+		iaps.nagMenu = SceneObject("Prefabs/IAP/NagMenu", game);
+		iaps.expiredMenu = SceneObject("Prefabs/IAP/ExpiredMenu", game);
+		iaps.waitIcon = SceneObject("Prefabs/IAP/WaitIcon", game);
+		iaps.errorMenu = SceneObject("Prefabs/IAP/ErrorMenu", game);
+		game.AddComponent<UnityGame>().headphonesScreen = Resources.Load("Prefabs/UI_Headphones_OVL") as GameObject;
 		new GameObject("CAM_Background").AddComponent<Camera>();
 
 		string line;
@@ -79,6 +85,21 @@ static class Program
 		return 0;
 	}
 
+	// A hidden scene object made from the prefab at path, named as the prefab, its IAPMenuButtons sending to
+	// receiver; null when there is no such prefab.
+	static GameObject SceneObject(string path, GameObject receiver)
+	{
+		UnityEngine.Object prefab = Resources.Load(path);
+		if (prefab == null)
+			return null;
+		GameObject o = UnityEngine.Object.Instantiate(prefab) as GameObject;
+		o.name = prefab.name;
+		foreach (IAPMenuButton b in o.GetComponentsInChildren<IAPMenuButton>())
+			b.eventReceiver = receiver;
+		o.SetActive(false);
+		return o;
+	}
+
 	static void Frames(int n)
 	{
 		for (int i = 0; i < n; i++)
@@ -96,7 +117,16 @@ static class Program
 		foreach (GameObject o in Host.Objects.Where(o => o.active))
 		{
 			Vector3 p = o.transform.position, s = o.transform.localScale;
-			Console.WriteLine("object {0} at ({1:0.##}, {2:0.##}, {3:0.##}) scale ({4:0.##}, {5:0.##}, {6:0.##})", o.name, p.x, p.y, p.z, s.x, s.y, s.z);
+			Quaternion q = o.transform.localRotation;
+			Vector2 t = o.renderer != null ? o.renderer.material.mainTextureOffset : new Vector2(0f, 0f);
+			Console.WriteLine("object {0} at ({1:0.##}, {2:0.##}, {3:0.##}) scale ({4:0.##}, {5:0.##}, {6:0.##}){7}{8}", o.name, p.x, p.y, p.z, s.x, s.y, s.z,
+				q.w < 1f ? string.Format(" rotation ({0:0.##}, {1:0.##}, {2:0.##}, {3:0.##})", q.x, q.y, q.z, q.w) : "",
+				t.x != 0f || t.y != 0f ? string.Format(" texture offset ({0:0.###}, {1:0.###})", t.x, t.y) : "");
+		}
+		foreach (string name in Host.ShaderGlobalNames.OrderBy(n => n))
+		{
+			object v = Host.ShaderGlobal(name);
+			Console.WriteLine("shader global {0} = {1}", name, v is Color c ? string.Format("({0:0.##}, {1:0.##}, {2:0.##}, {3:0.##})", c.r, c.g, c.b, c.a) : string.Format("{0:0.##}", v));
 		}
 		foreach (Drawn d in Host.Drawn)
 			Console.WriteLine("{0} ({1:0}, {2:0}, {3:0}, {4:0}) \"{5}\"{6}", d.Kind, d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height, d.Text,

@@ -158,6 +158,7 @@ public class UnityIAPs : MonoBehaviour {
         Debug.Log("IAPs: " + message);
     }
     public void LockGame(bool shouldLock) {
+        isLocked = shouldLock;
         theGame.LockGame(shouldLock);
     }
     public void UnlockFullGame() {

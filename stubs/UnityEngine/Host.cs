@@ -132,5 +132,7 @@ namespace UnityEngine.Hosting
             object value;
             return Shader.globals.TryGetValue(name, out value) ? value : null;
         }
+
+        public static IEnumerable<string> ShaderGlobalNames { get { return Shader.globals.Keys; } }
     }
 }
