@@ -9,7 +9,7 @@ using UnityEngine.Hosting;
 static class Program
 {
 	const string Usage =
-		"usage: Example [--resources DIR] [--prefs FILE] [--size WxH] [COMMANDS-FILE]\n" +
+		"usage: Example [--resources DIR] [--prefs FILE] [--size WxH] [--device MODEL] [COMMANDS-FILE]\n" +
 		"commands: frames N | mouse X Y | press|release|click left|right | clickobj NAME |\n" +
 		"          type TEXT | pause | resume | screen | quit";
 
@@ -28,6 +28,7 @@ static class Program
 					string[] wh = args[++i].Split('x');
 					width = int.Parse(wh[0]); height = int.Parse(wh[1]);
 					break;
+				case "--device": Host.DeviceModel = args[++i]; break;
 				case "-h": case "--help": Console.WriteLine(Usage); return 0;
 				default: input = new StreamReader(args[i]); break;
 			}

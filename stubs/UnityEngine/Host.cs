@@ -43,6 +43,12 @@ namespace UnityEngine.Hosting
             SetScreen(1024, 768);
         }
 
+        public static string DeviceModel
+        {
+            get { return SystemInfo.deviceModel; }
+            set { SystemInfo.deviceModel = value; }
+        }
+
         public static void SetScreen(int w, int h)
         {
             Screen.width = w;

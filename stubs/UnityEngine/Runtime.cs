@@ -70,6 +70,7 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static string deviceModel { get { return "Stand-in PC"; } }
+        // Set by the host (Host.DeviceModel).
+        public static string deviceModel { get; internal set; } = "Stand-in PC";
     }
 }

@@ -42,6 +42,9 @@ namespace Game.Tests
 		/// <summary>Screen size of the next starts as "WxH"; null is the start's own 1024x768.</summary>
 		public string Size;
 
+		/// <summary>Device model of the next starts; null is the stand-in's own.</summary>
+		public string Device;
+
 		/// <summary>Starts the program, runs the commands (one a line) and returns its output.</summary>
 		public string Start(params string[] commands)
 		{
@@ -54,6 +57,9 @@ namespace Game.Tests
 				psi.ArgumentList.Add(a);
 			if (Size != null)
 				foreach (string a in new[] { "--size", Size })
+					psi.ArgumentList.Add(a);
+			if (Device != null)
+				foreach (string a in new[] { "--device", Device })
 					psi.ArgumentList.Add(a);
 			using (Process p = Process.Start(psi))
 			{
