@@ -118,16 +118,18 @@ static class Program
 		foreach (GameObject o in Host.Objects.Where(o => o.active))
 		{
 			Vector3 p = o.transform.position, s = o.transform.localScale;
+			object c = Host.MaterialValue(o, "_Color"), a = Host.MaterialValue(o, "_Alpha");
 			Quaternion q = o.transform.localRotation;
 			Vector2 t = o.renderer != null ? o.renderer.material.mainTextureOffset : new Vector2(0f, 0f);
-			Console.WriteLine("object {0} at ({1:0.##}, {2:0.##}, {3:0.##}) scale ({4:0.##}, {5:0.##}, {6:0.##}){7}{8}", o.name, p.x, p.y, p.z, s.x, s.y, s.z,
+			Console.WriteLine("object {0} at ({1:0.##}, {2:0.##}, {3:0.##}) scale ({4:0.##}, {5:0.##}, {6:0.##}){7}{8}{9}{10}", o.name, p.x, p.y, p.z, s.x, s.y, s.z,
+				c is Color k ? string.Format(" color ({0:0.##}, {1:0.##}, {2:0.##})", k.r, k.g, k.b) : "", a is float f ? string.Format(" alpha {0:0.##}", f) : "",
 				q.w < 1f ? string.Format(" rotation ({0:0.##}, {1:0.##}, {2:0.##}, {3:0.##})", q.x, q.y, q.z, q.w) : "",
 				t.x != 0f || t.y != 0f ? string.Format(" texture offset ({0:0.###}, {1:0.###})", t.x, t.y) : "");
 		}
 		foreach (string name in Host.ShaderGlobalNames.OrderBy(n => n))
 		{
 			object v = Host.ShaderGlobal(name);
-			Console.WriteLine("shader global {0} = {1}", name, v is Color c ? string.Format("({0:0.##}, {1:0.##}, {2:0.##}, {3:0.##})", c.r, c.g, c.b, c.a) : string.Format("{0:0.##}", v));
+			Console.WriteLine("shader global {0} = {1}", name, v is Color g ? string.Format("({0:0.##}, {1:0.##}, {2:0.##}, {3:0.##})", g.r, g.g, g.b, g.a) : string.Format("{0:0.##}", v));
 		}
 		foreach (Drawn d in Host.Drawn)
 			Console.WriteLine("{0} ({1:0}, {2:0}, {3:0}, {4:0}) \"{5}\"{6}", d.Kind, d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height, d.Text,

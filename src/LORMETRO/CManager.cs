@@ -134,14 +134,7 @@ namespace LORMETRO
 							streamSaveKeys.Add(strmSaveKey);
 						}
 					}
-
-					OutputBuffer buffer = new OutputBuffer(saveKey);
-					buffer.Write(streamSaveKeys.Count);
-					foreach (string key in streamSaveKeys)
-					{
-						buffer.Write(key);
-					}
-					Systems.Lever.Storage.Add(saveKey, buffer);
+					Systems.Lever.Scene.Manager.Save(streamSaveKeys);
 				}
 
 				/// <summary>

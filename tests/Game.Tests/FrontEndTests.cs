@@ -230,6 +230,9 @@ namespace Game.Tests
 				}
 				finally
 				{
+					// The game exits, which empties the core's systems for in-process tests that follow.
+					LORMETRO.Systems.Lever.Game.Exit();
+					Host.Frame();
 					GoogleIAB.ClearPurchasesForTest();
 					Host.Reset();
 				}
