@@ -20,7 +20,7 @@ namespace Game.Tests
 		// CSV/Prefabs with the boot pieces and one more piece at Prefabs/<name>.
 		static string Pieces(string name)
 		{
-			return "UI_Cursors,Prefabs/UI_Cursors\nS0_BG,Prefabs/S0_BG\n" + name + ",Prefabs/" + name + "\n";
+			return File.ReadAllText(Path.Combine(GameRun.RepoRoot, "src", "Resources", "CSV", "Prefabs.csv")).TrimEnd() + "\n" + name + ",Prefabs/" + name + "\n";
 		}
 
 		const string ClickLogger = "AR:Hotspot{ onScreen = Rect:LTWH(0, 0, 1024, 768), OnLeftUp = function(self) Log:Write(\"clicked\") end }\n";
