@@ -9,7 +9,7 @@ using UnityEngine.Hosting;
 static class Program
 {
 	const string Usage =
-		"usage: Example [--resources DIR] [--prefs FILE] [--size WxH] [COMMANDS-FILE]\n" +
+		"usage: Example [--resources DIR] [--prefs FILE] [--size WxH] [--device MODEL] [COMMANDS-FILE]\n" +
 		"commands: frames N | mouse X Y | press|release|click left|right | clickobj NAME |\n" +
 		"          type TEXT | pause | resume | screen | quit";
 
@@ -28,6 +28,7 @@ static class Program
 					string[] wh = args[++i].Split('x');
 					width = int.Parse(wh[0]); height = int.Parse(wh[1]);
 					break;
+				case "--device": Host.DeviceModel = args[++i]; break;
 				case "-h": case "--help": Console.WriteLine(Usage); return 0;
 				default: input = new StreamReader(args[i]); break;
 			}
@@ -39,8 +40,14 @@ static class Program
 		game.AddComponent<UnitySound>();
 		game.AddComponent<UnityText>();
 		game.AddComponent<UnityAchievements>();
-		game.AddComponent<UnityIAPs>();
-		game.AddComponent<UnityGame>();
+		UnityIAPs iaps = game.AddComponent<UnityIAPs>();
+		// Inspector references of the real scene, made from prefabs when the resources have them: the purchase
+		// menus (hidden) and the headphone screen.
+		iaps.nagMenu = SceneObject("Prefabs/IAP/NagMenu", game);
+		iaps.expiredMenu = SceneObject("Prefabs/IAP/ExpiredMenu", game);
+		iaps.waitIcon = SceneObject("Prefabs/IAP/WaitIcon", game);
+		iaps.errorMenu = SceneObject("Prefabs/IAP/ErrorMenu", game);
+		game.AddComponent<UnityGame>().headphonesScreen = Resources.Load("Prefabs/UI_Headphones_OVL") as GameObject;
 		new GameObject("CAM_Background").AddComponent<Camera>();
 
 		string line;
@@ -79,6 +86,21 @@ static class Program
 		return 0;
 	}
 
+	// A hidden scene object made from the prefab at path, named as the prefab, its IAPMenuButtons sending to
+	// receiver; null when there is no such prefab.
+	static GameObject SceneObject(string path, GameObject receiver)
+	{
+		UnityEngine.Object prefab = Resources.Load(path);
+		if (prefab == null)
+			return null;
+		GameObject o = UnityEngine.Object.Instantiate(prefab) as GameObject;
+		o.name = prefab.name;
+		foreach (IAPMenuButton b in o.GetComponentsInChildren<IAPMenuButton>())
+			b.eventReceiver = receiver;
+		o.SetActive(false);
+		return o;
+	}
+
 	static void Frames(int n)
 	{
 		for (int i = 0; i < n; i++)
@@ -97,8 +119,17 @@ static class Program
 		{
 			Vector3 p = o.transform.position, s = o.transform.localScale;
 			object c = Host.MaterialValue(o, "_Color"), a = Host.MaterialValue(o, "_Alpha");
-			Console.WriteLine("object {0} at ({1:0.##}, {2:0.##}, {3:0.##}) scale ({4:0.##}, {5:0.##}, {6:0.##}){7}{8}", o.name, p.x, p.y, p.z, s.x, s.y, s.z,
-				c is Color k ? string.Format(" color ({0:0.##}, {1:0.##}, {2:0.##})", k.r, k.g, k.b) : "", a is float f ? string.Format(" alpha {0:0.##}", f) : "");
+			Quaternion q = o.transform.localRotation;
+			Vector2 t = o.renderer != null ? o.renderer.material.mainTextureOffset : new Vector2(0f, 0f);
+			Console.WriteLine("object {0} at ({1:0.##}, {2:0.##}, {3:0.##}) scale ({4:0.##}, {5:0.##}, {6:0.##}){7}{8}{9}{10}", o.name, p.x, p.y, p.z, s.x, s.y, s.z,
+				c is Color k ? string.Format(" color ({0:0.##}, {1:0.##}, {2:0.##})", k.r, k.g, k.b) : "", a is float f ? string.Format(" alpha {0:0.##}", f) : "",
+				q.w < 1f ? string.Format(" rotation ({0:0.##}, {1:0.##}, {2:0.##}, {3:0.##})", q.x, q.y, q.z, q.w) : "",
+				t.x != 0f || t.y != 0f ? string.Format(" texture offset ({0:0.###}, {1:0.###})", t.x, t.y) : "");
+		}
+		foreach (string name in Host.ShaderGlobalNames.OrderBy(n => n))
+		{
+			object v = Host.ShaderGlobal(name);
+			Console.WriteLine("shader global {0} = {1}", name, v is Color g ? string.Format("({0:0.##}, {1:0.##}, {2:0.##}, {3:0.##})", g.r, g.g, g.b, g.a) : string.Format("{0:0.##}", v));
 		}
 		foreach (Drawn d in Host.Drawn)
 			Console.WriteLine("{0} ({1:0}, {2:0}, {3:0}, {4:0}) \"{5}\"{6}", d.Kind, d.Rect.x, d.Rect.y, d.Rect.width, d.Rect.height, d.Text,

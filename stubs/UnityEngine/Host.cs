@@ -43,6 +43,12 @@ namespace UnityEngine.Hosting
             SetScreen(1024, 768);
         }
 
+        public static string DeviceModel
+        {
+            get { return SystemInfo.deviceModel; }
+            set { SystemInfo.deviceModel = value; }
+        }
+
         public static void SetScreen(int w, int h)
         {
             Screen.width = w;
@@ -143,5 +149,7 @@ namespace UnityEngine.Hosting
             object value;
             return Shader.globals.TryGetValue(name, out value) ? value : null;
         }
+
+        public static IEnumerable<string> ShaderGlobalNames { get { return Shader.globals.Keys; } }
     }
 }
