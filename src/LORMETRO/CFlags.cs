@@ -116,11 +116,8 @@ namespace LORMETRO
                 public void Clear()
                 {
                     CFlags.flags.Clear();
-                    if (CFlags.scriptInterface != null)
-                    {
-                        CFlags.scriptInterface.ManualDestructor();
-                        CFlags.scriptInterface = null;
-                    }
+                    CFlags.scriptInterface.ManualDestructor();
+                    CFlags.scriptInterface = null;
                 }
 
                 /// <summary>
