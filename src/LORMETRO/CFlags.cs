@@ -102,17 +102,11 @@ namespace LORMETRO
             public CForController ForController;
             public CFlags()
             {
-                ForController = new CForController(this);
+                ForController = new CForController();
             }
 
             public class CForController
             {
-                private CFlags parent;
-                public CForController(CFlags parent)  // clear, load
-                {
-                    this.parent = parent;
-                }
-
                 public void Clear()
                 {
                     CFlags.flags.Clear();

@@ -11,17 +11,11 @@ namespace LORMETRO
             public CForController ForController;
             public CFonts()
             {
-                ForController = new CForController(this);
+                ForController = new CForController();
             }
 
             public class CForController
             {
-                private CFonts parent;
-                public CForController(CFonts parent)
-                {
-                    this.parent = parent;
-                }
-
                 public void Load()
                 {
                     // The controller's teardown has no fonts step, and FontsBoot appends to its

@@ -32,9 +32,9 @@ namespace LORMETRO
 
             public CGame()
             {
-                ForController = new CForController(this);
-                ForEventManager = new CForEventManager(this);
-                ForLog = new CForLog(this);
+                ForController = new CForController();
+                ForEventManager = new CForEventManager();
+                ForLog = new CForLog();
             }
 
             /// <summary>
@@ -159,12 +159,6 @@ namespace LORMETRO
 
             public class CForController
             {
-                private CGame parent;
-                public CForController(CGame parent)
-                {
-                    this.parent = parent;
-                }
-
                 public void ClearCrashed()                                  { crashed = false; }
                 public bool IsExitRequested()                               { return exitRequested; }
                 public void ClearExitRequest()                              { exitRequested = false; }
@@ -204,23 +198,11 @@ namespace LORMETRO
 
             public class CForEventManager
             {
-                private CGame parent;
-                public CForEventManager(CGame parent)
-                {
-                    this.parent = parent;
-                }
-
                 public void UpdateTime(float elapsed)                       { time += elapsed; }
             }
 
             public class CForLog
             {
-                private CGame parent;
-                public CForLog(CGame parent)
-                {
-                    this.parent = parent;
-                }
-
                 /// <summary>
                 /// Every logged error lands here; the controller tears down on its next tick.
                 /// </summary>
