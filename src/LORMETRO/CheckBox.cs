@@ -16,7 +16,6 @@ namespace LORMETRO
 				private CAR.Overlay checkedOvl;
 
 				private bool isChecked;
-				private bool initiallyChecked;
 
 				//Fields
 				private int checkedOvlHash    = "checkedOvl".GetHashCode();
@@ -61,6 +60,8 @@ namespace LORMETRO
 						checkedOvl.SetMouseZ(1.0);
 					}
 
+					bool initiallyChecked = false;
+					Lua.Table.GetBool(luaState, "initiallyChecked", ref initiallyChecked, -1);
 					if(initiallyChecked)
 					{
 						Check();
@@ -74,9 +75,6 @@ namespace LORMETRO
 						checkedOvl = Lua.Param.GetUD(luaState, "ND.Overlay", -1) as CAR.Overlay;
 						KeraLua.Lua.LuaPop(luaState, 1); // 1 ret var
 					}
-
-					initiallyChecked = false;
-					Lua.Table.GetBool(luaState, "initiallyChecked", ref initiallyChecked, -1);
 				}
 
 				protected override void PrepareMoreParts()
