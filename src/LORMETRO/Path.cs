@@ -96,10 +96,8 @@ namespace LORMETRO
 
                 double duration = waypoints.Last().time;
                 // Looping wraps the time into the range from zero to duration: with duration 4,
-                // time 9 becomes 1.
-                if (time >= duration && loop && duration > 0)
-                    time -= System.Math.Floor(time / duration) * duration;
-                if (time < 0 && loop && duration > 0)
+                // time 9 becomes 1 and time -1 becomes 3.
+                if (loop && duration > 0)
                     time -= System.Math.Floor(time / duration) * duration;
 
                 // Finds the last waypoint whose time is strictly below the requested time, short of
