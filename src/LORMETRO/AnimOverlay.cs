@@ -104,7 +104,6 @@ namespace LORMETRO
                     Lua.Table.GetString(luaState, "tree", ref tree, -1);
 
                     Lua.Table.GetInt(luaState, "frames", ref frames, -1);
-                    if (frames < 1) { KeraLua.Lua.LuaLError(luaState, "'frames' of an AnimOverlay AR must be 1 or more"); }
 
                     double fps = timer.GetFps();
                     Lua.Table.GetDouble(luaState, "fps", ref fps, -1);
