@@ -103,24 +103,14 @@ namespace UnityEngine
             foreach (Transform child in go.m_transform.children) Collect(child.owner, found);
         }
 
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            Scene.Send(this, methodName, value, options, false);
-        }
-
-        public void SendMessage(string methodName, SendMessageOptions options)
-        {
-            Scene.Send(this, methodName, null, options, false);
-        }
-
         public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
-            Scene.Send(this, methodName, parameter, options, true);
+            Scene.Send(this, methodName, parameter, options);
         }
 
         public void BroadcastMessage(string methodName, SendMessageOptions options)
         {
-            Scene.Send(this, methodName, null, options, true);
+            Scene.Send(this, methodName, null, options);
         }
 
         // Active objects only, as in Unity.

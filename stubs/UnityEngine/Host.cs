@@ -17,13 +17,11 @@ namespace UnityEngine.Hosting
     {
         public static string ResourcesPath
         {
-            get { return Resources.root; }
             set { Resources.root = value; Resources.Forget(); }
         }
 
         public static string PrefsPath
         {
-            get { return PlayerPrefs.path; }
             set { PlayerPrefs.path = value; PlayerPrefs.Forget(); }
         }
 
@@ -45,7 +43,6 @@ namespace UnityEngine.Hosting
 
         public static string DeviceModel
         {
-            get { return SystemInfo.deviceModel; }
             set { SystemInfo.deviceModel = value; }
         }
 

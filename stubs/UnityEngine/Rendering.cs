@@ -75,11 +75,9 @@ namespace UnityEngine
 
     public class Rigidbody2D : Component
     {
-        internal bool sleeping;
-
         public bool isKinematic { get; set; }
 
-        public void Sleep() { sleeping = true; }
+        public void Sleep() { }
 
         // Nothing is simulated, so nothing ever moves: every body is at rest.
         public bool IsSleeping() { return true; }

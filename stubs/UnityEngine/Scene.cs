@@ -100,13 +100,10 @@ namespace UnityEngine
         // ---- messages ------------------------------------------------------------------------------------
 
         // Reaches methods of any access with 0 or 1 parameters; inactive objects get no messages, as in Unity.
-        internal static void Send(GameObject go, string name, object value, SendMessageOptions options, bool broadcast)
+        internal static void Send(GameObject go, string name, object value, SendMessageOptions options)
         {
-            List<MonoBehaviour> targets = new List<MonoBehaviour>();
-            if (broadcast) targets.AddRange(go.GetComponentsInChildren<MonoBehaviour>());
-            else if (go.activeInHierarchy) foreach (Component c in go.components) if (c is MonoBehaviour mb) targets.Add(mb);
             bool received = false;
-            foreach (MonoBehaviour mb in targets)
+            foreach (MonoBehaviour mb in go.GetComponentsInChildren<MonoBehaviour>())
             {
                 MethodInfo one = FindMethod(mb.GetType(), name, 1), none = FindMethod(mb.GetType(), name, 0);
                 MethodInfo m = one != null && (value != null || none == null) ? one : none;
