@@ -3,7 +3,7 @@ using UnityEngine;
 /// <summary>
 /// Plays the clips of a 3-D character prefab for AnimatedPrefabMan. A clip runs at the xsheet
 /// rate of 15 frames a second for the length that CSV/Clips gives it, and then stops on its last
-/// frame, where the character falls back to fidgeting.
+/// frame.
 /// </summary>
 public class AnimationController : MonoBehaviour
 {
@@ -37,8 +37,6 @@ public class AnimationController : MonoBehaviour
 
 	private bool paused;
 
-	private bool fidgeting;
-
 	public void LoadAnimationClips()
 	{
 		if(!clipsLoaded)
@@ -66,15 +64,13 @@ public class AnimationController : MonoBehaviour
 		frameCount = FindObjectOfType<UnityGame>().AnimatedPrefabman.GetClipLength(clipId.AcroToUpper());
 		clipFrame = 0;
 		isPlaying = frameCount > 0;
-		fidgeting = false;
 	}
 
 	/// <summary>
-	/// Called on every render; once the clip has ended the character fidgets.
+	/// Called on every render; fidgeting is not played here.
 	/// </summary>
 	public void TurnOnFidget(string clipId)
 	{
-		fidgeting = !isPlaying;
 	}
 
 	public void Pause(string clipId)
