@@ -12,10 +12,6 @@ public class LuaMan
 	const string SCRIPT_FOLDER = "LuaScripts/";
 	const string SCRIPT_LIST = "LuaScriptList";
 
-	public LuaMan()
-	{
-	}
-
 	/// <summary>
 	/// Returns null when there is no source asset, so the caller falls back to the compiled bytes.
 	/// An empty script is returned as an empty string.
