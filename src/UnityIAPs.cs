@@ -226,7 +226,6 @@ public class UnityIAPs : MonoBehaviour {
         bool shouldLock = isWaiting || isExpired || isNagMenuShown;
         menuIsActive = shouldLock || isErrorMenuShown;
         if (shouldLock != isLocked) {
-            isLocked = shouldLock;
             LockGame(shouldLock);
         }
     }
