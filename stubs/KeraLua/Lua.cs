@@ -166,13 +166,10 @@ namespace KeraLua
 		{
 			FunctionKey key = new FunctionKey(function);
 			LuaNativeFunction guarded;
-			lock (s_functions)
+			if (!s_functions.TryGetValue(key, out guarded))
 			{
-				if (!s_functions.TryGetValue(key, out guarded))
-				{
-					guarded = Guard(function);
-					s_functions.Add(key, guarded);
-				}
+				guarded = Guard(function);
+				s_functions.Add(key, guarded);
 			}
 			// The thunk lives as long as the delegate, and the same delegate gives the same pointer.
 			IntPtr fn = Marshal.GetFunctionPointerForDelegate(guarded);
