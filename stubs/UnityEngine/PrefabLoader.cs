@@ -5,17 +5,15 @@
 // are ignored, and so are lines starting with '#'.
 //   - The root object is named after the file. "[A]" starts a child A of the root, "[A/B]" a child B of A
 //     (a parent must come before its children). The lines after it apply to that object.
-//   - Unindented "tag = InGameTag" / "active = false": the object's tag and active flag.
+//   - Unindented "tag = InGameTag": the object's tag.
 //   - Unindented word: a component of that type, added to the object. The type is looked up by name in the
 //     loaded assemblies (the game's classes live in assembly "Game"; "MeshRenderer", "Camera", ... are the
 //     engine's). "Transform" selects the object's own transform.
 //   - Indented "member = value": a public field or settable property of the component above it;
 //     "a.b = value" sets member b of the [Serializable] object (or struct) in member a.
-//   Values: text to the end of the line for strings; numbers; true/false; enum names; vectors, colours,
-//   rects as numbers separated by spaces or commas (a Quaternion also takes 3 Euler angles); arrays as
-//   values separated by ';'; for GameObject, component and asset members either "@path", an object of this
-//   file ("@" is the root, "@A/B" a child; for a component member, that object's component of the
-//   member's type), or a Resources path (loaded as the member's type). An empty value is null.
+//   Values: text to the end of the line for strings; numbers; true/false; vectors, colours, rects as
+//   numbers separated by spaces or commas; for GameObject members either "@path", an object of this file
+//   ("@" is the root, "@A/B" a child), or the Resources path of a prefab. An empty value is null.
 // Example (Prefabs/Stacking/StackingPuzzle.prefab):
 //   StackingPuzzle
 //     leftPost = @LeftPost
@@ -26,7 +24,6 @@
 //     localPosition = 1.5 0 0
 //   MeshRenderer
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -79,7 +76,6 @@ namespace UnityEngine
                         if (comp != null) sets.Add((comp, key, value, where));
                     }
                     else if (key == "tag") current.tag = value;
-                    else if (key == "active") current.activeSelf = bool.Parse(value);
                     else Debug.LogWarning(where + ": unknown object setting " + key);
                 }
             }
@@ -111,7 +107,6 @@ namespace UnityEngine
             else
             {
                 object inner = f != null ? f.GetValue(target) : p.GetValue(target);
-                if (inner == null) inner = Activator.CreateInstance(mt, true);
                 v = SetMember(inner, path.Substring(dot + 1), value, byPath, where);
             }
             if (f != null) f.SetValue(target, v);
@@ -124,49 +119,27 @@ namespace UnityEngine
             if (t == typeof(string)) return value;
             if (value.Length == 0 && !t.IsValueType) return null;
             if (t == typeof(bool)) return bool.Parse(value);
-            if (t.IsEnum) return Enum.Parse(t, value, true);
             if (t.IsPrimitive) return Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
-            if (t.IsArray || (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)))
+            if (t == typeof(GameObject))
             {
-                Type elem = t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0];
-                string[] parts = value.Split(';');
-                IList list = t.IsArray ? Array.CreateInstance(elem, parts.Length) : (IList)Activator.CreateInstance(t);
-                for (int i = 0; i < parts.Length; i++)
-                {
-                    object e = Parse(parts[i].Trim(), elem, byPath, where);
-                    if (t.IsArray) list[i] = e;
-                    else list.Add(e);
-                }
-                return list;
-            }
-            if (typeof(Object).IsAssignableFrom(t))
-            {
-                bool isObject = t == typeof(GameObject) || t == typeof(Object);
                 GameObject go;
                 if (value.StartsWith("@"))
                 {
                     if (!byPath.TryGetValue(value.Substring(1).Trim().Trim('/'), out go))
                         throw new FormatException(where + ": no object " + value + " in this file");
                 }
-                else if (isObject || typeof(Component).IsAssignableFrom(t))
-                {
-                    go = Resources.Load(value, typeof(GameObject)) as GameObject;
-                    if (go == null) { Debug.LogWarning(where + ": no prefab " + value + " in Resources"); return null; }
-                }
                 else
                 {
-                    Object asset = Resources.Load(value, t);
-                    if (asset == null) Debug.LogWarning(where + ": no " + t.Name + " " + value + " in Resources");
-                    return asset;
+                    go = Resources.Load(value, typeof(GameObject)) as GameObject;
+                    if (go == null) Debug.LogWarning(where + ": no prefab " + value + " in Resources");
                 }
-                return isObject ? go : go.GetComponent(t);
+                return go;
             }
             if (t.IsValueType)
             {
                 string[] parts = value.Split(new char[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                 object[] nums = new object[parts.Length];
                 for (int i = 0; i < parts.Length; i++) nums[i] = float.Parse(parts[i], CultureInfo.InvariantCulture);
-                if (t == typeof(Quaternion) && nums.Length == 3) return Quaternion.Euler((float)nums[0], (float)nums[1], (float)nums[2]);
                 foreach (ConstructorInfo c in t.GetConstructors())
                 {
                     ParameterInfo[] ps = c.GetParameters();
@@ -176,26 +149,14 @@ namespace UnityEngine
             throw new FormatException(where + ": cannot make a " + t.Name + " from \"" + value + "\"");
         }
 
-        // Full name first, then a component class with that simple name in any loaded assembly.
+        // An engine class first, then a class of that full name in any loaded assembly.
         private static Type FindType(string name)
         {
             Type found;
             if (types.TryGetValue(name, out found)) return found;
-            Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
             found = typeof(Object).Assembly.GetType("UnityEngine." + name);
-            foreach (Assembly a in assemblies)
+            foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
                 if (found == null) found = a.GetType(name);
-            // The game's assembly may not be loaded yet.
-            if (found == null) found = Type.GetType(name + ", Game");
-            foreach (Assembly a in assemblies)
-            {
-                if (found != null) break;
-                Type[] all;
-                try { all = a.GetTypes(); }
-                catch (ReflectionTypeLoadException e) { all = e.Types; }
-                foreach (Type k in all)
-                    if (k != null && k.Name == name && typeof(Component).IsAssignableFrom(k)) { found = k; break; }
-            }
             if (found != null && typeof(Component).IsAssignableFrom(found)) types[name] = found;
             else found = null;
             return found;
