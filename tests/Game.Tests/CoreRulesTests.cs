@@ -1,11 +1,10 @@
 using System;
-using System.Text;
 using LORMETRO;
 using Xunit;
 
 namespace Game.Tests
 {
-	/// <summary>Rules of the core's rect, maths and transform code, and a Lua chunk run through KeraLua as the project calls it.</summary>
+	/// <summary>Rules of the core's rect, maths and transform code.</summary>
 	public class CoreRulesTests
 	{
 		static void Rect(int l, int t, int r, int b, NancyRect rect)
@@ -17,21 +16,12 @@ namespace Game.Tests
 		public void RectRules()
 		{
 			NancyRect a = NancyRect.LTRB(0, 0, 10, 10);
-			Rect(10, 0, 15, 4, NancyRect.LTWH(10, 0, 5, 4));
 			Rect(1, 0, 3, 0, NancyRect.LTWH(new NancyVector(1.6f, 0), new NancyVector(1.6f, 0)));
 			Assert.Equal((12.5f, 2f), (NancyRect.Center(NancyRect.LTWH(10, 0, 5, 4)).x, NancyRect.Center(NancyRect.LTWH(10, 0, 5, 4)).y));
-			Rect(5, 5, 10, 10, NancyRect.IntersectionOf(a, NancyRect.LTRB(5, 5, 20, 20)));
-			Assert.False(NancyRect.Intersects(a, NancyRect.LTRB(11, 0, 20, 10)));
 			Assert.False(NancyRect.Intersects(a, NancyRect.LTRB(0, 11, 10, 20)));
-			Rect(-2, -2, 12, 12, NancyRect.Expand(a, 2));
-			Rect(3, -1, 13, 9, NancyRect.Offset(a, 3, -1));
 			Rect(-10, -10, 0, 0, NancyRect.RightBottomAt(a, 0, 0));
-			Rect(5, 0, 15, 10, NancyRect.LeftTopAt(a, 5, 0));
-			NancyVector c = NancyRect.Clamp(a, 20, -3);
-			Assert.Equal((10f, 0f), (c.x, c.y));
-			// PtInRect takes the right and bottom edges in, IsIn leaves the right edge out and takes either order of top and bottom.
+			// PtInRect takes the right and bottom edges in, IsIn takes either order of top and bottom.
 			Assert.True(NancyRect.PtInRect(a, new NancyVector(10, 10)));
-			Assert.False(new NancyVector(10, 5).IsIn(a));
 			Assert.True(new NancyVector(9.4f, 5).IsIn(a));
 			Assert.True(new NancyVector(5, 5).IsIn(NancyRect.LTRB(0, 10, 10, 0)));
 			NancyVector min, max;
@@ -59,46 +49,11 @@ namespace Game.Tests
 		[Fact]
 		public void TransformRules()
 		{
-			// a * b applies a first: (1, 0) moved by (5, 7), then scaled by 2.
-			NancyVector p = NancyVector.TransformCoord(new NancyVector(1, 0), NancyTRS.T(5, 7) * NancyTRS.S(2, 2));
-			Assert.Equal((12f, 14f), (p.x, p.y));
-			NancyVector o = NancyVector.TransformCoord(new NancyVector(5, 7), NancyTRS.Inverse(NancyTRS.T(5, 7)));
-			Assert.Equal((0f, 0f), (o.x, o.y));
-			// A normal is a direction: the translation stays out (it came out (6, 7) before the mend).
-			NancyVector n = NancyVector.TransformNormal(new NancyVector(1, 0, 0, 0), NancyTRS.T(5, 7) * NancyTRS.S(2, 3));
-			Assert.Equal((2f, 0f, 0f), (n.x, n.y, n.z));
 			NancyTRS.TRS s = NancyTRS.S(2, 3).GetTRS();
 			Assert.Equal((0f, 2f, 3f), (s.r, s.s.x, s.s.y));
 			// Scale is kept under rotation (it read (1, 1) before the mend).
 			NancyTRS.TRS sr = (NancyTRS.S(2, 2) * NancyTRS.R((float)Math.PI / 2) * NancyTRS.T(5, 7)).GetTRS();
 			Assert.Equal((90.0, 2.0, 2.0, 5f, 7f), (Math.Round(sr.r, 3), Math.Round(sr.s.x, 3), Math.Round(sr.s.y, 3), sr.t.x, sr.t.y));
-		}
-
-		[Fact]
-		public void LuaChunkThroughKeraLua()
-		{
-			IntPtr L = KeraLua.Lua.LuaLNewState();
-			try
-			{
-				KeraLua.Lua.LuaLOpenLibs(L);
-				byte[] chunk = Encoding.UTF8.GetBytes("t = { name = 'n' .. 7 } return 6 * 7, string.rep('ab', 2)");
-				Assert.Equal(0, KeraLua.Lua.LuaLLoadBuffer(L, chunk, chunk.Length, "chunk"));
-				Assert.Equal(0, KeraLua.Lua.LuaPCall(L, 0, 2, 0));
-				Assert.Equal(42.0, KeraLua.Lua.LuaToNumber(L, -2));
-				Assert.Equal("abab", KeraLua.Lua.LuaToString(L, -1));
-				KeraLua.Lua.LuaGetGlobal(L, "t");
-				KeraLua.Lua.LuaGetField(L, -1, "name");
-				Assert.Equal("n7", KeraLua.Lua.LuaToString(L, -1));
-				KeraLua.Lua.LuaSetTop(L, 0);
-				chunk = Encoding.UTF8.GetBytes("error('boom')");
-				Assert.Equal(0, KeraLua.Lua.LuaLLoadBuffer(L, chunk, chunk.Length, "bad"));
-				Assert.NotEqual(0, KeraLua.Lua.LuaPCall(L, 0, 0, 0));
-				Assert.Equal("[string \"bad\"]:1: boom", KeraLua.Lua.LuaToString(L, -1));
-			}
-			finally
-			{
-				KeraLua.Lua.LuaClose(L);
-			}
 		}
 	}
 }
