@@ -17,18 +17,7 @@ namespace Game.Tests
 			return new GameRun(scripts, files);
 		}
 
-		// CSV/Prefabs with the boot pieces and one more piece at Prefabs/<name>.
-		static string Pieces(string name)
-		{
-			return File.ReadAllText(Path.Combine(GameRun.RepoRoot, "src", "Resources", "CSV", "Prefabs.csv")).TrimEnd() + "\n" + name + ",Prefabs/" + name + "\n";
-		}
-
 		const string ClickLogger = "AR:Hotspot{ onScreen = Rect:LTWH(0, 0, 1024, 768), OnLeftUp = function(self) Log:Write(\"clicked\") end }\n";
-
-		static string[] Screens(string output)
-		{
-			return output.Split("--- screen ---");
-		}
 
 		[Fact]
 		public void AchievementsUnlockAndClearAllAreKeptInPlayerPrefsOverStarts()
@@ -56,7 +45,7 @@ namespace Game.Tests
 				" if n == 14 then Log:Write(\"unlocked after purchase \" .. tostring(Game.isFullGameUnlocked)) end end }"))
 			{
 				string output = run.Start("frames 15", "screen", "clickobj ErrorClose", "frames 60", "screen", "quit");
-				string[] screens = Screens(output);
+				string[] screens = GameRun.Screens(output);
 				Assert.Contains("unlocked after purchase false", output);
 				Assert.Contains("object ErrorMenu", screens[1]);
 				Assert.Contains("\"Purchase not completed: no payment (billing stand-in)\" color (1, 1, 1, 1)", screens[1]);
@@ -76,7 +65,7 @@ namespace Game.Tests
 				run.Write("prefs.txt", "f\tTrialTimeRemaining\t2\ni\tTrialNagsRemaining\t1\n");
 				string output = run.Start("frames 3", "screen", "clickobj NagClose", "mouse 100 400", "click left", "frames 70", "screen",
 					"clickobj ExpiredRestore", "frames 3", "mouse 900 400", "click left", "clickobj ErrorClose", "click left", "quit");
-				string[] screens = Screens(output);
+				string[] screens = GameRun.Screens(output);
 				Assert.Contains("object NagMenu", screens[1]);
 				Assert.DoesNotContain("ExpiredMenu", screens[1]);
 				Assert.Contains("left clicked", screens[1]);
@@ -90,12 +79,12 @@ namespace Game.Tests
 		public void AppPauseInGameStartsThePopupStreamAndPausesTheTrialUntilResumed()
 		{
 			using (GameRun run = Run("AR:Overlay{ ovl = \"INGAME\", source = Rect:LTWH(0, 0, 50, 50), onScreen = Rect:LTWH(0, 0, 50, 50) }\nGame:StartTrialTimer()",
-				new Dictionary<string, string> { { "CSV/Prefabs.csv", Pieces("INGAME") }, { "Prefabs/INGAME.prefab", "tag = InGameTag" } },
-				new Dictionary<string, string> { { "UI_Menu_SC", "AR:Summary{ env = \"UI\" }\nLog:Write(\"popup in \" .. Scene.streamName)\n" +
+				null, new Dictionary<string, string> { { "UI_Menu_SC", "AR:Summary{ env = \"UI\" }\nLog:Write(\"popup in \" .. Scene.streamName)\n" +
 					"AR:Hotspot{ onScreen = Rect:LTWH(0, 0, 1024, 768), OnLeftUp = function(self) Game:ResumeTrialTimer() end }" } }))
 			{
+				run.AddPiece("INGAME", "tag = InGameTag");
 				run.Write("prefs.txt", "f\tTrialTimeRemaining\t1\ni\tTrialNagsRemaining\t0\n");
-				string[] screens = Screens(run.Start("frames 5", "pause", "frames 60", "screen", "resume", "mouse 500 400", "click left", "frames 40", "screen", "quit"));
+				string[] screens = GameRun.Screens(run.Start("frames 5", "pause", "frames 60", "screen", "resume", "mouse 500 400", "click left", "frames 40", "screen", "quit"));
 				Assert.Contains("popup in MAINMENUPOPUP", screens[0]);
 				Assert.DoesNotContain("ExpiredMenu", screens[1]);
 				Assert.Contains("object ExpiredMenu", screens[2]);
@@ -109,7 +98,7 @@ namespace Game.Tests
 				"local done = false\nAR:Override{ Run = function(self) if Game.isHeadphoneScreenDone ~= done then done = true Log:Write(\"headphones done\") end end }"))
 			{
 				string output = run.Start("frames 3", "screen", "mouse 500 400", "click left", "frames 10", "screen", "frames 20", "screen", "click left", "quit");
-				string[] screens = Screens(output);
+				string[] screens = GameRun.Screens(output);
 				Assert.Contains("Label (205, 346, 614, 77) \"Headphones recommended\" color (1, 1, 1, 1)", screens[1]);
 				Assert.Contains("\"Headphones recommended\" color (1, 1, 1, 0.63)", screens[2]);
 				Assert.Contains("headphones done", screens[2]);
@@ -126,7 +115,7 @@ namespace Game.Tests
 				"AR:Override{ Run = function(self) n = n + 1\n if n == 10 then Game:ShowOnboardScreen(\"OB_Tasklist\") end\n if n == 20 then Game:New() end end }",
 				new Dictionary<string, string> { { "Prefabs/Onboarding/OB_Tasklist.prefab", "" } }))
 			{
-				string[] screens = Screens(run.Start("frames 3", "screen", "click left", "frames 10", "screen", "frames 12", "screen", "quit"));
+				string[] screens = GameRun.Screens(run.Start("frames 3", "screen", "click left", "frames 10", "screen", "frames 12", "screen", "quit"));
 				Assert.Contains("object OB_Tasklist(Clone)", screens[1]);
 				Assert.DoesNotContain("OB_Tasklist", screens[2]);
 				Assert.Contains("object OB_Tasklist(Clone)", screens[3]);
@@ -137,10 +126,10 @@ namespace Game.Tests
 		public void InteractionSparkleShowsTheSparkOnboardMessageAfterItsBurst()
 		{
 			using (GameRun run = Run("AR:Overlay{ ovl = \"SPARKLY\", source = Rect:LTWH(0, 0, 50, 50), onScreen = Rect:LTWH(100, 100, 50, 50) }",
-				new Dictionary<string, string> { { "CSV/Prefabs.csv", Pieces("SPARKLY") }, { "Prefabs/SPARKLY.prefab", "VfxInteractionScript\n  useManualRate = true" },
-					{ "Prefabs/VFX/vfx_interaction.prefab", "[Burst]\nParticleSystem" }, { "Prefabs/Onboarding/OB_SPARK.prefab", "" } }))
+				new Dictionary<string, string> { { "Prefabs/VFX/vfx_interaction.prefab", "[Burst]\nParticleSystem" }, { "Prefabs/Onboarding/OB_SPARK.prefab", "" } }))
 			{
-				string[] screens = Screens(run.Start("frames 20", "screen", "frames 30", "screen", "quit"));
+				run.AddPiece("SPARKLY", "VfxInteractionScript\n  useManualRate = true");
+				string[] screens = GameRun.Screens(run.Start("frames 20", "screen", "frames 30", "screen", "quit"));
 				Assert.Contains("object vfx_interaction(Clone)", screens[1]);
 				Assert.DoesNotContain("OB_SPARK", screens[1]);
 				Assert.Contains("object OB_SPARK(Clone)", screens[2]);
@@ -169,12 +158,12 @@ namespace Game.Tests
 		[Fact]
 		public void ColourControlsScrollTextureAndStepRotationSetTheirValuesEachFrame()
 		{
-			using (GameRun run = Run("AR:Overlay{ ovl = \"GRADE\", source = Rect:LTWH(0, 0, 50, 50), onScreen = Rect:LTWH(0, 0, 50, 50) }",
-				new Dictionary<string, string> { { "CSV/Prefabs.csv", Pieces("GRADE") }, { "Prefabs/GRADE.prefab",
+			using (GameRun run = Run("AR:Overlay{ ovl = \"GRADE\", source = Rect:LTWH(0, 0, 50, 50), onScreen = Rect:LTWH(0, 0, 50, 50) }"))
+			{
+				run.AddPiece("GRADE",
 					"BackgroundColorControls\n  Brightness = 0.1\n  Tint = 1 0.5 0.25 1\nCharacterColorControls\n  Contrast = 1.2\n" +
 					"GlobalColorControls\n  InGamma = 0.9\nMovieColorControls\n  OutGamma = 1.1\n  Tint = 0 1 0 1\n" +
-					"[Water]\nMeshRenderer\nScrollTexture\n  scrollSpeed = 50 10\n[Hand]\nIncrementalRotation\n  degreesToRotate = 30\n  rotationTick = 0.4" } }))
-			{
+					"[Water]\nMeshRenderer\nScrollTexture\n  scrollSpeed = 50 10\n[Hand]\nIncrementalRotation\n  degreesToRotate = 30\n  rotationTick = 0.4");
 				string output = run.Start("frames 32", "screen", "quit");
 				foreach (string s in new[] { "_bgBrightness = 0.1", "_bgTint = (1, 0.5, 0.25, 1)", "_bgContrast = 1", "_charContrast = 1.2",
 					"_inGamma = 0.9", "_movOutGamma = 1.1", "_movTint = (0, 1, 0, 1)" })

@@ -37,6 +37,19 @@ namespace Game.Tests
 			File.WriteAllText(p, text);
 		}
 
+		/// <summary>Adds the scene piece name: Prefabs/name.prefab holding the text, listed in CSV/Prefabs.</summary>
+		public void AddPiece(string name, string prefab)
+		{
+			Write("Prefabs/" + name + ".prefab", prefab);
+			File.AppendAllText(Path.Combine(Root, "CSV", "Prefabs.csv"), name + ",Prefabs/" + name + "\n");
+		}
+
+		/// <summary>The output cut at each printed screen: [0] is what came before the first.</summary>
+		public static string[] Screens(string output)
+		{
+			return output.Split("--- screen ---");
+		}
+
 		public string PrefsFile { get { return Path.Combine(Root, "prefs.txt"); } }
 
 		/// <summary>Screen size of the next starts as "WxH"; null is the start's own 1024x768.</summary>

@@ -54,7 +54,7 @@ namespace Game.Tests
 			{
 				string output = run.Start("frames 3", "mouse 30 38", "frames 1", "screen", "press left", "mouse 200 300", "frames 1", "screen",
 					"mouse 450 418", "frames 2", "release left", "frames 2", "screen", "quit");
-				string[] screens = output.Split("--- screen ---");
+				string[] screens = GameRun.Screens(output);
 				Assert.DoesNotContain("UI_Cursors", screens[1]);
 				Assert.Matches(@"object UI_Cursors\d* at \([0-9.]+, [0-9.]+, -600\)", screens[2]);
 				Assert.Matches(@"dropped KEY from Hub\d+", screens[2]);

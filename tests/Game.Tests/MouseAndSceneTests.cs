@@ -97,7 +97,7 @@ AR:Hotspot{ onScreen = Rect:LTWH(0, 700, 100, 68), OnLeftUp = function(self)
 				Assert.Contains("POP2 in POPUP", output);
 				Assert.Contains("popup paused true", output);
 				// The overlay named as tooltip manager is shown over the lamp and hidden after.
-				string[] screens = output.Split("--- screen ---");
+				string[] screens = GameRun.Screens(output);
 				Assert.Matches("object S0_BG[0-9]* at", screens[1]);
 				Assert.DoesNotMatch("object S0_BG[0-9]* at", screens[2]);
 				Assert.Contains("streams MANAGER,CHEAT,MAIN,UI:", output);
@@ -141,11 +141,8 @@ AR:Hotspot{ onScreen = Rect:LTWH(0, 700, 100, 68), OnLeftUp = function(self)
 			string s1 = "AR:Summary{ env = \"START\", bg = \"NODEA_SUMX\", isNode = true }\n" + string.Format(timer, "S1");
 			using (GameRun run = new GameRun(new Dictionary<string, string> { { "S0", s0 }, { "S1", s1 } }))
 			{
-				string prefabs = "";
 				foreach (string n in new[] { "NODEA_SUMX", "NODEA_SUMX00_BG", "NODEA_SUMX01_BG", "NODEA_SUMX02_BG", "NODEA_SUMX03_BG", "UI_Cursors_OVL" })
-					prefabs += n + ",Prefabs/Blank\n";
-				run.Write("CSV/Prefabs.csv", System.IO.File.ReadAllText(System.IO.Path.Combine(run.Root, "CSV/Prefabs.csv")) + prefabs);
-				run.Write("Prefabs/Blank.prefab", "");
+					run.AddPiece(n, "");
 				string[] swipes = { "mouse 600 368", "press left", "mouse 400 368", "frames 2", "release left", "frames 3",
 					"mouse 400 368", "press left", "mouse 700 368", "frames 2", "release left", "frames 3",
 					"mouse 500 20", "click left", "frames 3" };
@@ -156,7 +153,7 @@ AR:Hotspot{ onScreen = Rect:LTWH(0, 700, 100, 68), OnLeftUp = function(self)
 				cmds.Add("quit");
 				string output = run.Start(cmds.ToArray());
 				Assert.Matches("S0 frame 0(.|\n)*S0 frame 3(.|\n)*S0 frame 0(.|\n)*S0 frame 2", output);
-				string[] screens = output.Split("--- screen ---");
+				string[] screens = GameRun.Screens(output);
 				Assert.Matches("object UI_Cursors_OVL[0-9]* at", screens[1]);
 				Assert.DoesNotMatch("object UI_Cursors_OVL[0-9]* at", screens[2]);
 				Assert.Contains("S1 frame 0", output);

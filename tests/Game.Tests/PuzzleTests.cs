@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using Xunit;
 
 namespace Game.Tests
@@ -14,12 +13,11 @@ namespace Game.Tests
 		/// <summary>S0 with the named overlays drawn by a blank prefab that has a renderer (so colour and alpha print).</summary>
 		static GameRun Scene(string s0, params string[] ovls)
 		{
-			string csv = File.ReadAllText(Path.Combine(GameRun.RepoRoot, "src", "Resources", "CSV", "Prefabs.csv"));
+			GameRun run = new GameRun(new Dictionary<string, string> { { "S0", "AR:Summary{ env = \"START\" }\n" + s0 } },
+				new Dictionary<string, string> { { "Lua/Rectangle.prefab", "MeshRenderer\n" } });
 			foreach (string o in ovls)
-				csv += "\n" + o + ",Prefabs/Blank";
-			return new GameRun(new Dictionary<string, string> { { "S0", "AR:Summary{ env = \"START\" }\n" + s0 } },
-				new Dictionary<string, string> { { "CSV/Prefabs.csv", csv }, { "Prefabs/Blank.prefab", "MeshRenderer\n" },
-					{ "Lua/Rectangle.prefab", "MeshRenderer\n" } });
+				run.AddPiece(o, "MeshRenderer\n");
+			return run;
 		}
 
 		static void InOrder(string output, params string[] lines)

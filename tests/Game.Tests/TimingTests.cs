@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Text.RegularExpressions;
 using LORMETRO;
 using Xunit;
@@ -20,15 +19,9 @@ namespace Game.Tests
 			foreach (string p in (prefabs ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries))
 			{
 				string[] kv = p.Split('=');
-				run.Write("Prefabs/" + kv[0] + ".prefab", kv[1] + "\n");
-				File.AppendAllText(Path.Combine(run.Root, "CSV/Prefabs.csv"), kv[0] + ",Prefabs/" + kv[0] + "\n");
+				run.AddPiece(kv[0], kv[1] + "\n");
 			}
 			return run;
-		}
-
-		static string[] Screens(string output)
-		{
-			return output.Split("--- screen ---");
 		}
 
 		[Fact]
@@ -70,7 +63,7 @@ AR:Timer{ duration = 1.8, OnDone = function(self) Scene:Change('S1') end }",
 				"M1=MobileMovieTexture M2=MobileMovieTexture M3=MobileMovieTexture S0_BG=MobileMovieTexture",
 				new Dictionary<string, string> { { "CSV/Movies.csv", "M1,10\nM2,10\nM3,10\n" } }))
 			{
-				string[] screens = Screens(run.Start("frames 50", "screen", "frames 10", "screen", "quit"));
+				string[] screens = GameRun.Screens(run.Start("frames 50", "screen", "frames 10", "screen", "quit"));
 				Assert.Contains("M1 done at tick 20 frame 9 last 9 frames 10", screens[0]);
 				Assert.Contains("M3 paused at tick 20 frame 9", screens[0]);
 				// The looping movie starts once when first shown and again each time it comes round to frame 0.
@@ -99,7 +92,7 @@ AR:Timer{ duration = 0.5, OnDone = function(self) o1.active = true; o1.ovl = 'O2
 				"O1= O1_B= O2= A1_F0= A1_F1= A1_F2=",
 				new Dictionary<string, string> { { "CSV/MultiSourceOverlayMap.csv", "A1,0,0,A1_F0\nA1,40,0,A1_F1\nA1,80,0,A1_F2\nO1,100,0,O1_B\n" } }))
 			{
-				string[] screens = Screens(run.Start("frames 1", "screen", "frames 2", "screen", "frames 2", "screen", "frames 5", "screen", "frames 10", "screen", "quit"));
+				string[] screens = GameRun.Screens(run.Start("frames 1", "screen", "frames 2", "screen", "frames 2", "screen", "frames 5", "screen", "frames 10", "screen", "quit"));
 				Assert.Matches(@"object O1\d* at \(97.38, 5.65,", screens[1]);
 				Assert.Matches("object A1_F0", screens[1]);
 				Assert.Matches("object A1_F1", screens[2]);
@@ -128,7 +121,7 @@ AR:Xsheet{ xsheet = 'Jane_Wave2_xs',
 					{ "CSV/Clips.csv", "Jane_Wave,20,Jane\n" }, { "CSV/XSEXCEPTIONS.csv", "Jane_Wave2,Jane_Wave\n" },
 					{ "Prefabs/CharacterScenes/Jane.prefab", "AnimationController\n" } }))
 			{
-				string[] screens = Screens(run.Start("frames 60", "screen", "frames 30", "screen", "quit"));
+				string[] screens = GameRun.Screens(run.Start("frames 60", "screen", "frames 30", "screen", "quit"));
 				Assert.Contains("X1 paused at tick 40 frame 19 last 19", screens[0]);
 				Assert.Matches(@"object Jane\(Clone\)", screens[1]);
 				Assert.Contains("X1 paused at tick 80 frame 19 last 19", screens[1]);
