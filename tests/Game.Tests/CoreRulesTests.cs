@@ -51,7 +51,7 @@ namespace Game.Tests
 		{
 			NancyTRS.TRS s = NancyTRS.S(2, 3).GetTRS();
 			Assert.Equal((0f, 2f, 3f), (s.r, s.s.x, s.s.y));
-			// Scale is kept under rotation (it read (1, 1) before the mend).
+			// Scale is kept under rotation.
 			NancyTRS.TRS sr = (NancyTRS.S(2, 2) * NancyTRS.R((float)Math.PI / 2) * NancyTRS.T(5, 7)).GetTRS();
 			Assert.Equal((90.0, 2.0, 2.0, 5f, 7f), (Math.Round(sr.r, 3), Math.Round(sr.s.x, 3), Math.Round(sr.s.y, 3), sr.t.x, sr.t.y));
 		}
