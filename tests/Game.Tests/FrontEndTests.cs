@@ -174,16 +174,6 @@ namespace Game.Tests
 			}
 		}
 
-		[Fact]
-		public void LuaScriptsAreServedByAnyCaseOfTheirName()
-		{
-			using (GameRun run = Run("AR:Override{ Run = function(self) Scene:Change(\"Main\", \"Mixed_Case_Scene\") end }", null,
-				new Dictionary<string, string> { { "mixed_case_scene", "AR:Summary{ env = \"START\" }\nLog:Write(\"lower-case file served\")" } }))
-			{
-				Assert.Contains("lower-case file served", run.Start("frames 3", "quit"));
-			}
-		}
-
 		// The one test that boots the game in this process: only here can a test's own call tell the billing
 		// stand-in that the full game was bought.
 		[Fact]

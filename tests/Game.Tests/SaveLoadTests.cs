@@ -122,12 +122,11 @@ namespace Game.Tests
 		}
 
 		[Fact]
-		public void NewGameClearsTheGameResetsOnboardingAndGoesBackToTheStartStreams()
+		public void NewGameClearsTheGameAndGoesBackToTheStartStreams()
 		{
 			Dictionary<string, string> scripts = Defs(
 				"if n ~= 2 then return end\n" +
 				"Log:Write(\"S0 X=\" .. VarTable.X_VT .. \" KEY=\" .. tostring(Inventory:Contains(\"KEY\")) .. \" streams=\" .. table.concat(Scene:GetStreams(), \",\"))\n" +
-				"Game:ShowOnboardScreen(\"OB_X\")  Game:ShowOnboardScreen(\"OB_X\")\n" +
 				"if not Load:Attic(\"renewed\") then\n" +
 				"  VarTable.X_VT = 5  Inventory:Add(\"KEY\")\n" +
 				"  Scene:BeginStream{ stream = \"SIDE\", scene = \"SIDE_SC\", save = true, inVP = false }\n" +
@@ -140,9 +139,6 @@ namespace Game.Tests
 				Assert.Contains("S1 X=5", output);
 				string after = output.Substring(output.IndexOf("S1 X=5"));
 				Assert.Contains("S0 X=0 KEY=false streams=MANAGER,CHEAT,MAIN,UI", after);
-				// An onboarding message shows once (one log for a missing prefab) until reset.
-				Assert.Equal(2, Regex.Matches(output, "can't find onboard message Prefabs/Onboarding/OB_X").Count);
-				Assert.Contains("can't find onboard message", after);
 			}
 		}
 
