@@ -37,8 +37,6 @@ namespace Game.Tests
 				"  Log:Write(\"FOUND continue=\" .. tostring(Game:IsContinue{ name = \"slot1\", useAutotext = false }))\n" +
 				"  Game:Load{ name = \"slot1\", useAutotext = false }\n" +
 				"else\n" +
-				"  VarTable.X_VT = 7  StrTable.N_ST = \"hello\"  Flags.F1 = true  Brain.B1 = true\n" +
-				"  Inventory:Add(\"KEY\")\n" +
 				"  Save:Data(\"T\", { v = 0.1, big = 123456789 })\n" +
 				"  Scene:BeginStream{ stream = \"SIDE\", scene = \"SIDE_SC\", save = true, inVP = false }\n" +
 				"  Scene:Change(\"S1\")\n" +
@@ -48,18 +46,16 @@ namespace Game.Tests
 				"if n ~= 2 then return end\n" +
 				"if not Game:SaveExists(\"slot1\") then Game:Save{ name = \"slot1\", useAutotext = false } return end\n" +
 				"local d = Load:Data(\"T\")\n" +
-				"Log:Write(\"LOADED X=\" .. VarTable.X_VT .. \" N=\" .. StrTable.N_ST .. \" F1=\" .. tostring(Flags.F1) ..\n" +
-				"  \" KEY=\" .. tostring(Inventory:Contains(\"KEY\")) .. \" B1=\" .. tostring(Brain.B1) ..\n" +
+				"Log:Write(\"LOADED\" ..\n" +
 				"  \" side=\" .. tostring(Scene:IsStreamRunning(\"SIDE\")) .. \" v=\" .. tostring(d.v == 0.1) .. \" big=\" .. tostring(d.big))");
 			using (GameRun run = new GameRun(scripts))
 			{
 				Assert.DoesNotContain("LOADED", run.Start("frames 10", "quit"));
 				string output = run.Start("frames 10", "quit");
 				Assert.Contains("FOUND continue=true", output);
-				Assert.Contains("LOADED X=7 N=hello F1=true KEY=true", output);
-				// The brain value is saved under a name hash, the saving stream in the scene
-				// manager's list, Lua numbers as doubles.
-				Assert.Contains("B1=true side=true v=true big=123456789", output);
+				// The saving stream is kept in the scene manager's list, Lua numbers as doubles; the game's
+				// values through a save and a second start are GameStateTests' part.
+				Assert.Contains("LOADED side=true v=true big=123456789", output);
 			}
 		}
 
