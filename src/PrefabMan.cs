@@ -859,12 +859,27 @@ public class PrefabMan
 		return 0;
 	}
 	
+	// The piece's picture: the main texture of its renderer's material, or null.
+	Texture2D	_GetTexture(PrefabSummary sum)
+	{
+		if(sum.obj.renderer == null)
+			return null;
+		return sum.obj.renderer.material.mainTexture as Texture2D;
+	}
+	
+	// True when any pixel of the piece's picture is not fully opaque.
 	public bool 	GetGraphicsHasAlpha(string id, int sourceX, int sourceY)
 	{
 		PrefabSummary sum = _GetSum(id, sourceX, sourceY);
 		if(sum != null)
 		{
-			Debug.Log("GetGraphicsHasAlpha Implement me!");
+			Texture2D tex = _GetTexture(sum);
+			if(tex == null)
+				return false;
+			for(int y = 0; y < tex.height; y++)
+				for(int x = 0; x < tex.width; x++)
+					if(tex.GetPixel(x, y).a < 1f)
+						return true;
 			return false;
 		}
 		
@@ -877,8 +892,13 @@ public class PrefabMan
 		PrefabSummary sum = _GetSum(id, sourceX, sourceY);
 		if(sum != null)
 		{
-			Debug.Log("GetGraphicsColorAt Implement me!");
-			return new LORMETRO.NancyColor(0f, 0f, 0f, 0f);
+			Texture2D tex = _GetTexture(sum);
+			if(tex == null)
+				return new LORMETRO.NancyColor(0f, 0f, 0f, 0f);
+			// Callers count y from the top, while Texture2D counts from the bottom; channels go
+			// back to the 0-255 scale.
+			Color pixel = tex.GetPixel(x, tex.height - 1 - y);
+			return new LORMETRO.NancyColor(Mathf.Round(pixel.a * 255f), Mathf.Round(pixel.r * 255f), Mathf.Round(pixel.g * 255f), Mathf.Round(pixel.b * 255f));
 		}
 		
 		Debug.Log ("GetGraphicsColorAt can't find " + id + "@" + sourceX + "," + sourceY);

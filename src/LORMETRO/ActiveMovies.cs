@@ -15,12 +15,12 @@ namespace LORMETRO
         }
 
         /// <summary>
-        /// The rects and frame range are accepted but not used; every movie plays from its first
-        /// frame.
+        /// The frame range is accepted but not used; every movie plays from its first frame.
         /// </summary>
         public Movie Load(string fileName, NancyRect src, NancyRect dest, bool loops, int firstFrame, int lastFrame)
         {
             Movie movie = new Movie(fileName, loops);
+            movie.SetRects(src, dest);
             this.movieList.Add(movie);
 
             return movie;

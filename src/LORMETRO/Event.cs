@@ -44,6 +44,7 @@ namespace LORMETRO
                     alpha = 1.0f;
                     transformTRS = NancyTRS.identity;
                     invTransformTRS = NancyTRS.identity;
+                    name = string.Empty;
                 }
             }
 
@@ -755,8 +756,9 @@ namespace LORMETRO
             }
 
             /// <summary>
-            /// The full name is the parent's full name, then '/', then the local name. The root
-            /// "ALL" becomes "/ALL", and its child "FOO" becomes "/ALL/FOO". If that name is taken,
+            /// The full name is the parent's full name, then '/', then the local name. A root is
+            /// never named here and keeps an empty full name, so the child "FOO" of the root "ALL"
+            /// becomes "/FOO". If that name is taken,
             /// or the local name is empty or unacceptable, the per-parent counter supplies names
             /// until one is free.
             /// </summary>

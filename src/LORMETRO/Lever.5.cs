@@ -99,7 +99,7 @@ namespace LORMETRO
 						                   "DeregisterSound");
 					}
 					ClearCC();
-					Globals.SOUND.Unregister(channel, ref preempted);
+					ReleaseChannel();
 					base.ManualDestructor();
 				}
 
@@ -265,7 +265,7 @@ namespace LORMETRO
 						// The new volume goes to the channel only if this AR still owns it;
 						// otherwise it is stored and used on the next Play.
 						volume = KeraLua.Lua.LuaLCheckNumber(luaState, -1);
-						if (HasRun() && Globals.SOUND.OwnsChannel(channel, ref preempted))
+						if (OwnsChannel())
 						{
 							Globals.SOUND.SetVolume(channel, volume, volume);
 						}
@@ -322,7 +322,7 @@ namespace LORMETRO
 					{
 						// The old channel is released before the new one is read, so ownership
 						// never stays on a channel this AR no longer names.
-						Globals.SOUND.Unregister(channel, ref preempted);
+						ReleaseChannel();
 						channel = SoundChannel.PullAndConvert(luaState, -1);
 					}
 					else if (index == channelTypeHash)
@@ -382,6 +382,7 @@ namespace LORMETRO
 						if (Globals.SOUND.Play(playingSound, channel, type, loopAmount,
 											   percentVolume, true, ref preempted))
 						{
+							TakeChannel();
 							SetCC();
 							hub.TrySendAsAlias(hub.UniqueAlias(),
 							                   "Diagnostics",
@@ -408,10 +409,8 @@ namespace LORMETRO
 					BaseRun();
 
 					// The timer only moves while the channel is owned and not paused, so the
-					// elapsed time follows the time the sound has actually played. Owners are
-					// told apart only by their flag's value, so an AR that has not played since
-					// its last reset never counts as owner of a channel another AR plays on.
-					if (HasRun() && Globals.SOUND.OwnsChannel(channel, ref preempted))
+					// elapsed time follows the time the sound has actually played.
+					if (OwnsChannel())
 					{
 						if (hub.Paused())
 						{
@@ -433,6 +432,7 @@ namespace LORMETRO
 						if (Globals.SOUND.Play(playingSound, channel, type, loopAmount,
 											   percentVolume, true, ref preempted))
 						{
+							TakeChannel();
 							SetCC();
 							hub.TrySendAsAlias(hub.UniqueAlias(),
 							                   "Diagnostics",
@@ -477,7 +477,7 @@ namespace LORMETRO
 					                   "Diagnostics",
 					                   "DeregisterSound");
 					ClearCC();
-					Globals.SOUND.Unregister(channel, ref preempted);
+					ReleaseChannel();
 					isDone = true;
 					BaseDone();
 				}
@@ -489,7 +489,7 @@ namespace LORMETRO
 					// Reset chooses a new random sound and frees the channel, so the next Play
 					// starts clean.
 					playingSound = sounds[(int)(NancyRand.GetRandomInt() % sounds.Count)];
-					Globals.SOUND.Unregister(channel, ref preempted);
+					ReleaseChannel();
 					SetDuration();
 					ClearCC();
 					preempted = false;
@@ -538,6 +538,47 @@ namespace LORMETRO
 					}
 				}
 
+				/// <summary>
+				/// The AR that played last on each channel. The host keeps only the value of the
+				/// owner's flag, so the owner is told apart from other ARs on the channel here.
+				/// </summary>
+				private static Dictionary<int, Sound> channelOwners = new Dictionary<int, Sound>();
+
+				private bool OwnsChannel()
+				{
+					Sound owner;
+					return channelOwners.TryGetValue(channel, out owner) && owner == this &&
+					       Globals.SOUND.OwnsChannel(channel, ref preempted);
+				}
+
+				/// <summary>
+				/// Called once this AR plays on its channel: the previous owner is preempted, and is
+				/// done on its next run.
+				/// </summary>
+				private void TakeChannel()
+				{
+					Sound owner;
+					if (channelOwners.TryGetValue(channel, out owner) && owner != this)
+					{
+						owner.preempted = true;
+					}
+					channelOwners[channel] = this;
+				}
+
+				/// <summary>
+				/// Only the owner's release frees the channel, so another AR's reset or end leaves
+				/// the owner's registration alone.
+				/// </summary>
+				private void ReleaseChannel()
+				{
+					Sound owner;
+					if (channelOwners.TryGetValue(channel, out owner) && owner == this)
+					{
+						channelOwners.Remove(channel);
+						Globals.SOUND.Unregister(channel, ref preempted);
+					}
+				}
+
 				[MonoPInvokeCallback(typeof(LuaCallback))]
 				private static int LuaStopIfPlaying(IntPtr luaState)
 				{
@@ -547,7 +588,7 @@ namespace LORMETRO
 					if (Globals.SOUND.IsPlaying(sound.channel))
 					{
 						Globals.SOUND.StopChannel(sound.channel);
-						Globals.SOUND.Unregister(sound.channel, ref sound.preempted);
+						sound.ReleaseChannel();
 					}
 
 					return 0;

@@ -281,7 +281,22 @@ namespace LORMETRO
 			/// </summary>
 			private static Dictionary<object, int> s_UDStoreReverseLookup= new Dictionary<object, int>(ReferenceEqualityComparer.Instance);
 			private static Dictionary<int, object> s_ValueTypeUDStore= new Dictionary<int, object>();
+			/// <summary>
+			/// How many userdata blocks Lua holds for each id of the reference store: a known
+			/// object pushed again gets one more block with its id.
+			/// </summary>
+			private static Dictionary<int, int> s_UDLiveCount= new Dictionary<int, int>();
 			private static int s_countNotCountingColors;
+
+			/// <summary>
+			/// For the __gc of one userdata: the object leaves the store only with the last block
+			/// that carries its id.
+			/// </summary>
+			public static void CollectUD(object userdata) {
+				if(userdata != null && s_UDStoreReverseLookup.ContainsKey(userdata) && --s_UDLiveCount[s_UDStoreReverseLookup[userdata]] > 0)
+					return;
+				DestroyUD(userdata);
+			}
 
 			public static void DestroyUD(object userdata) {
 				if(userdata == null)
@@ -291,6 +306,7 @@ namespace LORMETRO
 					var uniqueID = s_UDStoreReverseLookup[userdata];
 					s_UDStoreReverseLookup.Remove(userdata);
 					s_UDStore.Remove(uniqueID);
+					s_UDLiveCount.Remove(uniqueID);
 					// Counts only reference-type entries; value types are never added to this
 					// count.
 					--s_countNotCountingColors;
@@ -378,12 +394,13 @@ namespace LORMETRO
 				// see if userdata has been seen before. For non valtypes only
 				bool exists = s_UDStoreReverseLookup.ContainsKey(userdata);
 				// A known object gets a new userdata block carrying its existing id. The stores
-				// are left unchanged.
+				// are left unchanged; only its count of blocks grows.
 				if(exists)
 				{
 					bool found = false;
 
 					var uniqueID = s_UDStoreReverseLookup[userdata];
+					s_UDLiveCount[uniqueID]++;
 					found = true;
 					var userdataPointer = KeraLua.Lua.LuaNewUserData(luaState, sizeof(int));
 					Marshal.WriteInt32(userdataPointer,uniqueID);
@@ -403,6 +420,7 @@ namespace LORMETRO
 				Marshal.WriteInt32(newUserdataPointer,newUniqueID);
 				s_UDStore.Add(newUniqueID, userdata);
 				s_UDStoreReverseLookup.Add(userdata, newUniqueID);
+				s_UDLiveCount.Add(newUniqueID, 1);
 				++s_countNotCountingColors;
 
 				return newUniqueID;

@@ -722,7 +722,7 @@ namespace LORMETRO
             private static int ACRO_OnGc( System.IntPtr luaState )
             {
                 NancyColor color = Param.GetUD( luaState, "ND.Color", 1 ) as NancyColor;
-                Param.DestroyUD( color );
+                Param.CollectUD( color );
                 return 0;
             }
 
@@ -738,7 +738,7 @@ namespace LORMETRO
                     Table.SetFunction( luaState, "__newindex", InstanceOnNewIndex );
                     Table.SetFunction( luaState, "__eq", OnIsEqual );
                     // Garbage collection of the Lua value releases the held colour through
-                    // Param.DestroyUD.
+                    // Param.CollectUD.
                     Table.SetFunction( luaState, "__gc", ACRO_OnGc );
                 }
 

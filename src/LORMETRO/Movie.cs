@@ -11,6 +11,8 @@ namespace LORMETRO
         private int frameCount;
         private float z;
         private int curFrame;           // The frame last shown; a new movie starts on frame 0.
+        private NancyRect src;
+        private NancyRect dest;
 
         public Movie(string filename, bool loop)
         {
@@ -59,16 +61,18 @@ namespace LORMETRO
 
         public void SetRects(NancyRect a, NancyRect b)
         {
+            src = a;
+            dest = b;
         }
 
         public NancyRect GetSrc()
         {
-            return new NancyRect(0, 0, 0, 0);
+            return src;
         }
 
         public NancyRect GetDest()
         {
-            return new NancyRect(0, 0, 0, 0);
+            return dest;
         }
 
         public string GetID()

@@ -111,8 +111,8 @@ namespace LORMETRO
 
                 var values = new Dictionary<string, double>();
                 // This is the fraction of the way from previous to next. With previous at 2, next
-                // at 6 and time 3, it is 0.25.
-                double interp = (time - previous.time) / (next.time - previous.time);
+                // at 6 and time 3, it is 0.25. Times outside the waypoints hold the end values.
+                double interp = System.Math.Min(1, System.Math.Max(0, (time - previous.time) / (next.time - previous.time)));
 
                 // Keys present in both waypoints are blended; keys present in only one are copied
                 // unchanged.

@@ -8,7 +8,7 @@ public static class GoogleIAB
 	/// <summary>
 	/// For tests only: billing reports this product as bought from now on.
 	/// </summary>
-	public static void SetPurchasedForTest(string productId)
+	internal static void SetPurchasedForTest(string productId)
 	{
 		purchased.Add(productId);
 	}
@@ -16,7 +16,7 @@ public static class GoogleIAB
 	/// <summary>
 	/// For tests only: billing reports nothing bought again.
 	/// </summary>
-	public static void ClearPurchasesForTest()
+	internal static void ClearPurchasesForTest()
 	{
 		purchased.Clear();
 	}

@@ -31,7 +31,6 @@ namespace UnityEngine.Hosting
         {
             Scene.Clear();
             Time.time = Time.deltaTime = Time.timeSinceLevelLoad = 0f;
-            Time.frameCount = 0;
             Input.Clear();
             GUI.drawn = new List<Drawn>();
             GUI.typed = null;
@@ -56,7 +55,6 @@ namespace UnityEngine.Hosting
         // OnGUI twice (layout and repaint; only the last pass is recorded), then pending Destroys happen.
         public static void Frame(float deltaTime = 1f / 30f)
         {
-            Time.frameCount++;
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.timeSinceLevelLoad += deltaTime;

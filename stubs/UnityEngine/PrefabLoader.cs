@@ -14,6 +14,7 @@
 //   Values: text to the end of the line for strings; numbers; true/false; vectors, colours, rects as
 //   numbers separated by spaces or commas; for GameObject members either "@path", an object of this file
 //   ("@" is the root, "@A/B" a child), or the Resources path of a prefab. An empty value is null.
+//   A texture member takes the Resources path of a picture: "material.mainTexture = REFS/Picture" on a renderer.
 // Example (Prefabs/Stacking/StackingPuzzle.prefab):
 //   StackingPuzzle
 //     leftPost = @LeftPost
@@ -135,6 +136,7 @@ namespace UnityEngine
                 }
                 return go;
             }
+            if (t == typeof(Texture)) return Resources.Load(value, typeof(Texture2D));
             if (t.IsValueType)
             {
                 string[] parts = value.Split(new char[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries);

@@ -107,7 +107,7 @@ namespace UnityEngine
 
     public class Texture : Object
     {
-        internal int w;
+        public int width { get; internal set; }
 
         public int height { get; internal set; }
     }
@@ -122,7 +122,7 @@ namespace UnityEngine
             StbImageSharp.ImageResult image = StbImageSharp.ImageResult.FromMemory(png, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
             Texture2D t = new Texture2D();
             t.rgba = image.Data;
-            t.w = image.Width;
+            t.width = image.Width;
             t.height = image.Height;
             return t;
         }
@@ -130,9 +130,9 @@ namespace UnityEngine
         // (0, 0) is the bottom-left pixel; coordinates outside are clamped to the edge.
         public Color GetPixel(int x, int y)
         {
-            x = Math.Clamp(x, 0, w - 1);
+            x = Math.Clamp(x, 0, width - 1);
             y = Math.Clamp(y, 0, height - 1);
-            int i = ((height - 1 - y) * w + x) * 4;
+            int i = ((height - 1 - y) * width + x) * 4;
             return new Color(rgba[i] / 255f, rgba[i + 1] / 255f, rgba[i + 2] / 255f, rgba[i + 3] / 255f);
         }
     }

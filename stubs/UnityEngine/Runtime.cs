@@ -48,8 +48,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static int frameCount;
-
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         // No level is ever loaded after the first, so this follows time.

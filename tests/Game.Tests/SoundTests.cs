@@ -101,6 +101,24 @@ AR:Timer{ duration = 2.4, OnDone = function(self) Message:Send('MAIN', 'Play') e
 		}
 
 		[Fact]
+		public void ASoundWhoseChannelAnotherArTakesIsPreemptedAndDone()
+		{
+			using (GameRun run = Run(@"
+a = AR:Sound{ sounds = 'Music', channel = 'THEME',
+  OnDone = function(self) Log:Write(string.format('music done %.1f preempted %s', Scene.time, tostring(self.preempted))) end }
+b = AR:Sound{ sounds = 'Tone', channel = 'THEME', active = false }
+AR:Timer{ duration = 1, OnDone = function(self) b.active = true end }
+AR:Timer{ duration = 1.2, OnDone = function(self)
+  a.volume = 0.2
+  Log:Write(string.format('tone %.2f', Sound:GetVolume('THEME'))) end }"))
+			{
+				string output = run.Start("frames 40", "quit");
+				Assert.Contains("music done 1.1 preempted true", output);
+				Assert.Contains("tone 0.75", output);   // the music's volume no longer reaches the channel
+			}
+		}
+
+		[Fact]
 		public void SilenceStopsWhatTheChannelPlays()
 		{
 			using (GameRun run = Run(@"

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using LORMETRO;
 using LORMETRO.Text;
 using UnityEngine;
+using UnityEngine.Hosting;
 using Xunit;
 
 namespace Game.Tests
@@ -124,12 +124,13 @@ namespace Game.Tests
 		}
 
 		// In process: the parsers measure with the font the text layer registers for id 4 (Tahoma20, 10 px a
-		// glyph, 20 high) and colour 0.
+		// glyph, 20 high) and colour 0, added through the slots UnityText registers when it starts.
 		static void RegisterFont()
 		{
-			UnityText text = new GameObject("text").AddComponent<UnityText>();
-			typeof(UnityText).GetMethod("AddFontDelegate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(text, new object[] { 4, "Tahoma20" });
-			typeof(UnityText).GetMethod("AddFontColorDelegate", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(text, new object[] { 0, new NancyColor(255, 255, 255, 255) });
+			new GameObject("text").AddComponent<UnityText>();
+			Host.Frame();
+			ExternalInterface.AddFont(4, "Tahoma20");
+			ExternalInterface.AddFontColor(0, new NancyColor(255, 255, 255, 255));
 		}
 
 		[Fact]
@@ -154,6 +155,10 @@ namespace Game.Tests
 			Assert.False(m.BackgroundBoxAt(1));
 			Assert.Equal(VertAlign.Bottom, m.VertAlign());
 
+			// Symbols are text as punctuation is.
+			m = new MarkupParser("Cost: $5 + 2 = 7 #1 <b|c>~^");
+			Assert.Equal("Cost: $5 + 2 = 7 #1 <b|c>~^", m.OutText().Substring(0, m.OutTextLen()));
+
 			m = new MarkupParser("");
 			Assert.Equal(0, m.OutTextLen());
 			Assert.Equal(4u, m.FontAt(5));
@@ -162,10 +167,10 @@ namespace Game.Tests
 		[Fact]
 		public void DelimiterParserSplitsWordsWhitespaceAndParagraphs()
 		{
-			DelimiterParser d = new DelimiterParser(new MarkupParser("well-known  fact<n><hr>next"));
-			Assert.Equal(new[] { "0,5,Word", "5,5,Word", "10,2,Whitespace", "12,4,Word", "17,4,Word" },
+			DelimiterParser d = new DelimiterParser(new MarkupParser("well-known  fact<n><hr>next $5+2"));
+			Assert.Equal(new[] { "0,5,Word", "5,5,Word", "10,2,Whitespace", "12,4,Word", "17,4,Word", "21,1,Whitespace", "22,4,Word" },
 				d.WordTags().Select(w => w.startIdx + "," + w.len + "," + w.type));
-			Assert.Equal(new[] { "0,4,Left", "4,1,Right" }, d.ParagraphTags().Select(p => p.startIdx + "," + p.len + "," + p.hAlign));
+			Assert.Equal(new[] { "0,4,Left", "4,3,Right" }, d.ParagraphTags().Select(p => p.startIdx + "," + p.len + "," + p.hAlign));
 		}
 
 		[Fact]

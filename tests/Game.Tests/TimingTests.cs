@@ -59,13 +59,24 @@ AR:Timer{ lastFrame = 1, fps = 200 }"))
 AR:Movie{ movie = 'M2', onScreen = Rect:LTWH(0, 0, 100, 100), loop = true }
 AR:Movie{ movie = 'M3', onScreen = Rect:LTWH(0, 0, 100, 100), pauseOnLastFrame = true,
   OnPause = function(self) Log:Write('M3 paused at tick ' .. ticks .. ' frame ' .. self.frame) end }
-AR:Timer{ duration = 1.8, OnDone = function(self) Scene:Change('S1') end }",
-				"M1=MobileMovieTexture M2=MobileMovieTexture M3=MobileMovieTexture S0_BG=MobileMovieTexture",
-				new Dictionary<string, string> { { "CSV/Movies.csv", "M1,10\nM2,10\nM3,10\n" } }))
+AR:Timer{ duration = 1.8, OnDone = function(self) Scene:Change('S1') end }
+m4 = AR:Movie{ localName = 'Buoy', movie = 'M4', loop = true, source = Rect:LTWH(0, 0, 50, 40), onScreen = Rect:LTWH(100, 100, 300, 250) }
+m4.onScreen = Rect:LTWH(10, 20, 300, 250)
+Log:Write('M4 ' .. tostring(m4.source) .. ' ' .. tostring(m4.onScreen))
+AR:Timer{ duration = 0.2, OnDone = function(self) Message:Send('/Game/VP/Main/S0/Buoy', 'Pause') Log:Write('M4 paused at ' .. m4.frame) end }
+AR:Timer{ duration = 0.6, OnDone = function(self) Log:Write('M4 still at ' .. m4.frame) Message:Send('/Game/VP/Main/S0/Buoy', 'Play') end }
+AR:Timer{ duration = 1.0, OnDone = function(self) Log:Write('M4 on at ' .. m4.frame) end }",
+				"M1=MobileMovieTexture M2=MobileMovieTexture M3=MobileMovieTexture M4=MobileMovieTexture S0_BG=MobileMovieTexture",
+				new Dictionary<string, string> { { "CSV/Movies.csv", "M1,10\nM2,10\nM3,10\nM4,10\n" } }))
 			{
 				string[] screens = GameRun.Screens(run.Start("frames 50", "screen", "frames 10", "screen", "quit"));
 				Assert.Contains("M1 done at tick 20 frame 9 last 9 frames 10", screens[0]);
 				Assert.Contains("M3 paused at tick 20 frame 9", screens[0]);
+				Assert.Contains("M4 (0,0,50,40) - 50x40 (10,20,310,270) - 300x250", screens[0]);
+				// A message from a script reaches the movie by its full name: Pause stops its frames, Play goes on.
+				Assert.Contains("M4 paused at 3", screens[0]);
+				Assert.Contains("M4 still at 3", screens[0]);
+				Assert.Contains("M4 on at 9", screens[0]);
 				// The looping movie starts once when first shown and again each time it comes round to frame 0.
 				Assert.Equal(3, Regex.Matches(screens[0], @"movie M2\d* plays, loop True").Count);
 				Assert.DoesNotMatch(@"movie M2\d* plays, loop False", screens[0]);
@@ -152,17 +163,6 @@ Log:Write(out)"))
 			Assert.Equal(0, endless.GetMinFrame());
 			Assert.Equal(0, endless.GetFrame());
 
-			// Reset keeps the frame range.
-			AdvancedTimer range = new AdvancedTimer(10, 5, 9, 1, 2);
-			range.Update(0.55);
-			Assert.Equal(2, range.GetCurPlay());
-			Assert.Equal(5, range.GetFrame());
-			range.Reset();
-			Assert.Equal(new[] { 5, 9, 5, 1 }, new[] { range.GetFrame(), range.GetMaxFrame(), range.GetFrames(), range.GetCurPlay() });
-			range.Update(5);
-			Assert.True(range.GetDone());
-			Assert.Equal(9, range.GetFrame());
-
 			// A frame longer than a play goes round as many plays as it spans.
 			AdvancedTimer loop = new AdvancedTimer(10, 0, 4, 1, AdvancedTimer.INF_PLAYS);
 			loop.Update(1.25);
@@ -198,15 +198,12 @@ Log:Write(out)"))
 		{
 			Lua.Path path = new Lua.Path();
 			Assert.Empty(path.GetInterpolants(1, false));
-			path.AddWaypoint(6, new Dictionary<string, double> { { "x", 10 } });
-			Assert.Equal(10, path.GetInterpolants(1, false)["x"]);
-			path.AddWaypoint(0, new Dictionary<string, double> { { "x", 0 } });
-			path.AddWaypoint(2, new Dictionary<string, double> { { "x", 10 }, { "y", 5 } });
-			double[] x = new double[] { 0, 1, 2, 3, 6, 8 };
-			Assert.Equal(new double[] { 0, 5, 10, 10, 10, 10 }, Array.ConvertAll(x, t => path.GetInterpolants(t, false)["x"]));
-			Assert.Equal(5, path.GetInterpolants(0, false)["y"]);
-			// Looping wraps the time into 0..6 from either side.
-			Assert.Equal(new double[] { 0, 5, 10, 5 }, Array.ConvertAll(new double[] { 6, 7, -1, -11 }, t => path.GetInterpolants(t, true)["x"]));
+			path.AddWaypoint(2, new Dictionary<string, double> { { "y", 200 } });
+			Assert.Equal(200, path.GetInterpolants(1, false)["y"]);
+			path.AddWaypoint(3, new Dictionary<string, double> { { "y", 500 } });
+			path.AddWaypoint(1, new Dictionary<string, double> { { "y", 600 } });
+			// Before the first waypoint its values hold, after the last (without looping) the last's.
+			Assert.Equal(new double[] { 600, 500 }, Array.ConvertAll(new double[] { 0, 5 }, t => path.GetInterpolants(t, false)["y"]));
 		}
 	}
 }

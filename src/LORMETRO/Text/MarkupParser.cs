@@ -175,6 +175,7 @@ namespace LORMETRO.Text {
 		private bool ReadRegular() {
 			char c = rawText[ rawTextIdx ];
 			if(	!Char.IsPunctuation( c ) &&
+				!Char.IsSymbol( c ) &&
 				!Char.IsLetterOrDigit( c ) &&
 				c != '\n' && c != '\t' && c != ' ' )
 				return false;

@@ -93,7 +93,8 @@ namespace LORMETRO.Text
                 char c = markupParser.OutText()[idx];
 
                 if (!Char.IsLetterOrDigit(c) &&
-                    !Char.IsPunctuation(c))
+                    !Char.IsPunctuation(c) &&
+                    !Char.IsSymbol(c))
                     break;
 
                 // A hyphen ends the word and stays with it, so "well-known" splits into "well-"
