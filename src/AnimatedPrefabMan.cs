@@ -259,12 +259,12 @@ public class AnimatedPrefabMan
 	
 	
 	public void PreUpdate(){
+		// PreUpdate clears every flag, even with no prefabs left, and Render sets them again for
+		// whatever is drawn this frame. Anything not rendered is then deactivated by UpdatePrefabs.
+		LORMETRO.Globals.APP.char3dInView = false;
 		foreach(Summary summary in prefabs.Values)
 		{
 			summary.shouldRender = false;		
-			// PreUpdate clears every flag, and Render sets them again for whatever is drawn this
-			// frame. Anything not rendered is then deactivated by UpdatePrefabs.
-			LORMETRO.Globals.APP.char3dInView = false;
 		}
 	}
 	
@@ -354,7 +354,12 @@ public class AnimatedPrefabMan
 			summary = _FindSumByClip(id);
 		}		
 		
-		// Throws if the summary is still not found after Render, or if it has no controllers.
+		if(summary == null)
+		{
+			Debug.LogError("REALLY can't find " + id + " anywhere in summary list");
+			return 0;
+		}
+		// Throws if the summary has no controllers.
 		int frame = summary.animationControllers[0].GetFrame();		
 		return frame;
     }	

@@ -838,15 +838,17 @@ public class PrefabMan
 			return animLength;
 		}
 		
-		if(!prefabs.ContainsKey(id.AcroToUpper()))
+		// The piece is looked up by the name it was loaded under, which the overlay table may
+		// have substituted.
+		if(!prefabs.ContainsKey(sum.shortName.AcroToUpper()))
 		{
 			return 0;
 		}
-		if(!lengths.ContainsKey(prefabs[id.AcroToUpper()].shortName.AcroToUpper()))
+		if(!lengths.ContainsKey(prefabs[sum.shortName.AcroToUpper()].shortName.AcroToUpper()))
 		{
 			return 0;
 		}
-		return lengths[prefabs[id.AcroToUpper()].shortName.AcroToUpper()];
+		return lengths[prefabs[sum.shortName.AcroToUpper()].shortName.AcroToUpper()];
 	}
 	
 	public int  RestartMovie(string id)

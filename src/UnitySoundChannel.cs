@@ -322,7 +322,7 @@ public class UnitySoundChannel
 
 	public bool IsPaused()
 	{
-		return isPaused && audioSource.isPlaying;
+		return isPaused;
 	}
 
 	public bool IsActive()

@@ -228,7 +228,9 @@ namespace LORMETRO
 				{
 					ErrHand.ASSERT(delayStarts == false);
 
-					while (delayedStarts.Count > 0)
+					// Only the starts queued so far are replayed; those that queue again wait for
+					// the next maintenance.
+					for (int count = delayedStarts.Count; count > 0; count--)
 					{
 						DelayedStart delayed = delayedStarts[0];
 						delayedStarts.RemoveAt(0);

@@ -237,7 +237,7 @@ namespace LORMETRO
 					buffer = new OutputBuffer(key);
 					buffer.Write((float)10);
 					buffer.Write(name);
-					buffer.Write(true);
+					buffer.Write(false);
 					buffer.Write(true);
 					buffer.Write("MANAGER_MAIN_SC");
 					buffer.Write(0);
@@ -351,8 +351,9 @@ namespace LORMETRO
 					}
 
 					StreamState prevState = state;
-					// It can happen that manual changing messages within the Maintenance() loop
-					if (state == StreamState.Changing || state == StreamState.Unloading)
+					// It can happen that manual changing messages within the Maintenance() loop. A
+					// stream ended while still Loading has no scene yet.
+					if ((state == StreamState.Changing || state == StreamState.Unloading) && scene != null)
 					{
 						scene.ForStream_Unload();
 						scene = null;

@@ -55,8 +55,10 @@ namespace LORMETRO
 							return KeraLua.Lua.LuaLError(luaState, "Expecting fields source and activePt");
 						}
 
-						// Dictionary.Add throws if two keys map to the same name after
-						// AcroToUpper, including two spellings that differ only in case.
+						// Two keys that map to the same name after AcroToUpper, including two
+						// spellings that differ only in case, are a Lua error.
+						if (p.cursors.ContainsKey(cursorName))
+							return KeraLua.Lua.LuaLError(luaState, "Cursor " + cursorName + " is defined twice");
 						p.cursors.Add(cursorName, cursorData);
 					}
 

@@ -43,8 +43,10 @@ namespace LORMETRO
 					// value at Lua stack -1
 					string value = Param.GetString(luaState, 4);
 
-					// Add throws on a duplicate key, and Lua table keys are already unique, so
-					// repeated Create calls on the same instance can still collide.
+					// Lua table keys are already unique, but repeated Create calls on the same
+					// instance can still collide, which is a Lua error.
+					if (p.envs.ContainsKey(key))
+						return KeraLua.Lua.LuaLError(luaState, "Environment " + key + " is defined twice");
 					p.envs.Add(key, value);
 
 					iter.Iterate();

@@ -566,12 +566,12 @@ namespace LORMETRO
 
                 public void Add(DelType del, double order)
                 {
-                    // The stored key is order*100 plus a counter that grows by 0.1 on each add.
-                    // Entries with equal z then sort by when they were added: two adds at z 1 give
-                    // keys 100.0 and 100.1. Distribute methods walk the list from the end, so on a
-                    // tie the later add is asked first.
+                    // The stored key is order*100 plus a counter that grows by 1e-9 on each add, far
+                    // below one z step however many adds a session makes. Entries with equal z then
+                    // sort by when they were added. Distribute methods walk the list from the end,
+                    // so on a tie the later add is asked first.
                     internalList.Add(new KeyValuePair<DelType, double>(del, order * 100.0 + tieBreaker));
-                    tieBreaker += 0.1f;
+                    tieBreaker += 1e-9;
                     isSorted = false;
                 }
 
@@ -1286,8 +1286,8 @@ namespace LORMETRO
                 public void OnLostMouseFocus() { }
                 public void OnGainedMouseFocus() { }
                 /// <summary>
-                /// The root's local name is normalized, so "All" is stored as "ALL" and its full
-                /// name is "/ALL".
+                /// The root's local name is normalized, so "All" is stored as "ALL"; as a root it
+                /// keeps an empty full name.
                 /// </summary>
                 public void OnDriverLoad()
                 {
@@ -1546,10 +1546,10 @@ namespace LORMETRO
 
                     if (!isMouseFocusEnabled)
                     {
-                        if (mouseOverHub != string.Empty)
+                        if (hubName != string.Empty)
                         {
                             KeraLua.Lua.LuaPushString((IntPtr)l, mouseFocusHub);
-                            mainHub.TrySend(mouseOverHub, "DragLeave", l);
+                            mainHub.TrySend(hubName, "DragLeave", l);
                             KeraLua.Lua.LuaSetTop((IntPtr)l, 0);
                         }
                         SetMouseFocus(string.Empty);

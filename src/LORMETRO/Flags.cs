@@ -71,7 +71,7 @@ namespace LORMETRO
 				}
 				else
 				{
-					return KeraLua.Lua.LuaLError(luaState, String.Format("There is no flag " + fstr));
+					return KeraLua.Lua.LuaLError(luaState, "There is no flag " + fstr);
 				}
 			}
 

@@ -93,7 +93,8 @@ namespace LORMETRO
             // Any explicit jump discards partial-frame progress.
             leftoverTime = 0;
 
-            if ( curFrame == argFrame )
+            // A finished timer set to its current frame goes on to clear done below.
+            if ( curFrame == argFrame && !done )
             {
                 curFrameF = curFrame;
                 return;

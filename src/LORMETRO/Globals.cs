@@ -17,8 +17,7 @@ namespace LORMETRO
         {
             APP = game;
             SOUND = game.SOUND;
-            // DX is stored only in a local, so Globals.DX is never set here.
-            RenderD3D9 dxNotSingleton = game.DX;
+            DX = game.DX;
             RENDERSETTINGS = game.RENDERSETTINGS;
             VIEWPORT = game.VIEWPORT;
             CIF = game.CIF;

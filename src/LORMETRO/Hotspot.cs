@@ -544,7 +544,8 @@ namespace LORMETRO
 				{	
 					if (hub.Visible())
 					{
-						if (ovl != null && Globals.APP.showNav)
+						// The spark of an interactable hotspot is drawn only by its own branch below.
+						if (ovl != null && !hasVfx && Globals.APP.showNav)
 						{
 							// Drawing is never scaled, so a size mismatch is logged and nothing is
 							// drawn for that frame.

@@ -39,7 +39,7 @@ namespace LORMETRO
 		private HotspotMode mode = HotspotMode.NoRef;
 		private int state = (int)HotspotState.None;
 		private string DefaultTooltipManager = "Tooltip";
-		private string tooltip;
+		private string tooltip = string.Empty;
 		private string tooltipManager;
 		private bool isUI;
 		private NancyRect dest = new NancyRect();

@@ -145,7 +145,8 @@ namespace LORMETRO
                         // Uses the current tree, so assigning 'tree' after 'ovl' has no effect
                         // until the graphics are rebuilt.
                         string newOvl = ExternalInterface.CreateGraphics(filename, tree, src.left, src.top);
-                        // Lose reference to the old one and use the new one
+                        // The old piece, under another name, is removed before the new one is used
+                        if (ovl != null && ovl != newOvl) ExternalInterface.RemoveGraphics(ovl, src.left, src.top);
                         ovl = newOvl;
                     }
                     else if (hash == treeHash)

@@ -145,8 +145,8 @@ namespace LORMETRO
 					if (KeraLua.Lua.LuaIsTable(luaState, -1))
 					{
 						// Each value of the table is taken as a sound name; a non-string value
-						// reaches Param.GetString as it stands.
-						Lua.Table.Iter it = new Lua.Table.Iter(luaState, -1, false);
+						// reaches Param.GetString as it stands. The iterator pops "sounds" at the end.
+						Lua.Table.Iter it = new Lua.Table.Iter(luaState, -1, true);
 						for (; !it.IsDone(); it.Iterate())
 						{
 							sounds.Add(Lua.Param.GetString(luaState, -1).AcroToUpper());
@@ -155,8 +155,6 @@ namespace LORMETRO
 					else
 					{
 						sounds.Add(Lua.Param.GetString(luaState, -1).AcroToUpper());
-						// Only this branch pops "sounds"; in the table branch the value is left on
-						// the stack.
 						KeraLua.Lua.LuaPop(luaState, 1);
 					}
 

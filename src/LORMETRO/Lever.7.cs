@@ -24,12 +24,12 @@ namespace LORMETRO
 
                 public void Clear()
                 {
-                    // Resetting both change counters lets any watcher that compares counts treat
-                    // the next change as new.
+                    // Emptying the inventory is a change, so both counters advance; a watcher that
+                    // kept a count never sees it come back.
                     items.Clear();
                     current.Clear();
-                    currentChangeCount = 0;
-                    inHandChangeCount = 0;
+                    currentChangeCount++;
+                    inHandChangeCount++;
                     inHand = NoItem;
                 }
             }

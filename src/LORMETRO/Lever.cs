@@ -262,7 +262,7 @@ namespace LORMETRO
 
             /// <summary>
             /// _Reader returns this field rather than its ud argument, so LoadDefinitions sets it
-            /// to the chunk buffer just before each LuaLoad.
+            /// to the chunk buffer just before each load.
             /// </summary>
             static IntPtr s_readerData;
 
@@ -327,9 +327,9 @@ namespace LORMETRO
                         System.Runtime.InteropServices.Marshal.Copy(logic, 0, writable, (int)logic.Length);
 
                         s_readerData = writable;
-                        int err = KeraLua.Lua.LuaLoad(emptyState, CBrain._Reader, writable, ser.name);
-                        // The buffer is freed as soon as LuaLoad returns, so it only has to live
-                        // while Lua reads the chunk inside that call.
+                        // The chunk's length goes with it, which _Reader cannot report.
+                        int err = KeraLua.Lua.LuaLLoadBuffer(emptyState, logic, logic.Length, ser.name);
+                        // The buffer is freed as soon as the load returns.
                         System.Runtime.InteropServices.Marshal.FreeHGlobal(writable);
                         ErrHand.ASSERT(err == 0);
 
@@ -622,7 +622,8 @@ namespace LORMETRO
                     // tick.
                     bool ranFromQuery = mustRefresh || Systems.Lever.Game.ForController.IsNewRequested() || Systems.Lever.Game.ForController.IsLoadRequested();
                     bool exitedFromFailureOrLeave = Systems.Lever.Game.IsCrashed() || Systems.Lever.Game.ForController.IsExitRequested();
-                    if(ranFromQuery || exitedFromFailureOrLeave)
+                    // Systems a crash has already torn down are not torn down again.
+                    if((ranFromQuery || exitedFromFailureOrLeave) && parent.isGameRunning)
                     {
                         // On a refresh, Storage stays locked while the systems are cleared and is
                         // unlocked before the reload.
@@ -865,7 +866,10 @@ namespace LORMETRO
                     }
                     ExternalInterface.RenderGraphics(invData.ovlID, NancyColor.Combine (this.hub.Alpha(), NancyColor.WhiteOpaque), transform, 0.0f, invData.source.left, invData.source.top, pos, false, interactive, false, flip);
         		}
-                CursorData data = cursors[currentCursor];   // The current cursor is already confirmed to be valid
+                // A default that Cursors_SC does not define leaves no cursor to draw.
+                if(!CursorExists(currentCursor))
+                    return;
+                CursorData data = cursors[currentCursor];
                 NancyRect bounds = NancyRect.LTWH
                 (
     				(int)(this.lastMousePt.x - data.activePt.x),
@@ -873,6 +877,7 @@ namespace LORMETRO
     				NancyRect.Width(data.source),
     				NancyRect.Height(data.source)
     			);
+                ExternalInterface.RenderGraphics(data.ovlID, NancyColor.Combine(this.hub.Alpha(), NancyColor.WhiteOpaque), this.hub.Transform(), 0.0f, data.source.left, data.source.top, bounds);
             }
             
             public bool                   Exists(string cursor)                             { return CursorExists(cursor); }

@@ -437,10 +437,10 @@ namespace LORMETRO
             {
                 KeraLua.Lua.LuaNewTable(luaState);
                 Int32 idx = FixIndex(stackIdx);
-                // SetField pops the new table, so it is fetched again. The caller gets it on top
-                // and must pop it.
+                // SetField pops the new table, so it is fetched again from the table, back at
+                // stackIdx. The caller gets it on top and must pop it.
                 KeraLua.Lua.LuaSetField(luaState, idx, key);  //will pop the stack
-                KeraLua.Lua.LuaGetField(luaState, idx, key);  //get the new value
+                KeraLua.Lua.LuaGetField(luaState, stackIdx, key);  //get the new value
             }
             /**
              * Set a new table as a new field
@@ -700,6 +700,7 @@ namespace LORMETRO
                         ok = Lua.Call.Function(luaState, 0, 0, ref error);
                         ErrHand.ASSERT(ok);
                     }
+                    KeraLua.Lua.LuaPop(luaState, 1);
                 }
 
                 //attach the elements that depend on our state
@@ -754,8 +755,9 @@ namespace LORMETRO
                 s_readerData = Marshal.AllocHGlobal(bytes.Length);
                 Marshal.Copy(bytes, 0, s_readerData, bytes.Length);
 
-                //load the bytes as chunk
-                status = KeraLua.Lua.LuaLoad(luaState, Reader, s_readerData, "dummy");
+                //load the bytes as chunk; the buffer load is given the chunk's length, which Reader
+                //cannot report
+                status = KeraLua.Lua.LuaLLoadBuffer(luaState, bytes, bytes.Length, "dummy");
 
                 //free unmanaged memory
                 Marshal.FreeHGlobal(s_readerData);
@@ -924,8 +926,9 @@ namespace LORMETRO
 
             /// <summary>
             /// This pushes one copy of src[srcIdx] onto destState and leaves srcState as it was. It
-            /// returns false without pushing anything for userdata without a metatable or a
-            /// __metatable name, and for functions, threads and light userdata.
+            /// returns false without pushing anything for userdata without a metatable, a
+            /// __metatable name or a helper for that name, and for functions, threads and light
+            /// userdata.
             /// </summary>
             private static bool CopyOne(LuaState srcState, Int32 srcIdx, LuaState destState)
             {
@@ -973,12 +976,17 @@ namespace LORMETRO
                             //for all srcTable elements, do:
                             while (!iter.IsDone())
                             {
-                                //index and value on the dest stack
-                                CopyOne(srcState, -2, destState);
-                                CopyOne(srcState, -1, destState);
-                                // The new table is at -3 under the copied key and value. SetTable
-                                // pops those two, leaving the table on top for the next pair.
-                                KeraLua.Lua.LuaSetTable(destState, -3);
+                                //index and value on the dest stack; a pair with a part that cannot
+                                //be copied is left out
+                                int destTop = KeraLua.Lua.LuaGetTop(destState);
+                                if (CopyOne(srcState, -2, destState) && CopyOne(srcState, -1, destState))
+                                {
+                                    // The new table is at -3 under the copied key and value. SetTable
+                                    // pops those two, leaving the table on top for the next pair.
+                                    KeraLua.Lua.LuaSetTable(destState, -3);
+                                }
+                                else
+                                    KeraLua.Lua.LuaSetTop(destState, destTop);
 
                                 iter.Iterate();
                             }
@@ -1025,7 +1033,7 @@ namespace LORMETRO
                                     break;
 
                                 default:
-                                    break;
+                                    return false;
                             }
                         }
                         break;

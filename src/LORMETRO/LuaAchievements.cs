@@ -372,13 +372,10 @@ namespace LORMETRO
                             sbe.byteStoreIndex = LuaByteStore.NewLuaByteStore(sbe.name);
                             IntPtr ptr = Marshal.AllocHGlobal(4);
                             Marshal.WriteInt32(ptr, sbe.byteStoreIndex);
-                            int dump = KeraLua.Lua.LuaDump(luaState, LuaByteStore.LuaWriter, ptr);
-                            // The function pushed by the field 7 check is popped only after a
-                            // successful dump.
-                            if (dump == 0)
-                            {
-                                KeraLua.Lua.LuaPop(luaState, 1);
-                            }
+                            KeraLua.Lua.LuaDump(luaState, LuaByteStore.LuaWriter, ptr);
+                            // The function pushed by the field 7 check is popped whatever the
+                            // dump returned.
+                            KeraLua.Lua.LuaPop(luaState, 1);
                             // The memory is freed whatever the dump returned, so the writer must
                             // not keep the pointer.
                             Marshal.FreeHGlobal(ptr);

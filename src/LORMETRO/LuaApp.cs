@@ -332,8 +332,9 @@ namespace LORMETRO
 				Table.Iter invIter = new Table.Iter(luaState, 2, true);
 				while (!invIter.IsDone())
 				{
-					// Dictionary.Add throws on a key that is already present, so a second Create
-					// call that repeats a key will fail.
+					// A key that is already present, from a second Create call, is a Lua error.
+					if (initer.invItems.ContainsKey(Param.GetString(luaState, 3)))
+						return KeraLua.Lua.LuaLError(luaState, "Inventory item " + Param.GetString(luaState, 3) + " is defined twice");
 					initer.invItems.Add(Param.GetString(luaState, 3), Param.GetString(luaState, 4));
 					invIter.Iterate();
 				}

@@ -220,9 +220,10 @@ namespace LORMETRO
 				if(LuaGetMetatable(luaState, stackIdx) != 0)
 				{
 					string metatableName = string.Empty;
-					if(!Table.GetString(luaState, "__metatable", ref metatableName, stackIdx)) return false;
+					bool named = Table.GetString(luaState, "__metatable", ref metatableName, stackIdx);
 					// Pops the metatable that LuaGetMetatable pushed.
 					LuaPop(luaState, 1);
+					if(!named) return false;
 					if(serializationMap.ContainsKey(metatableName))
 					{
 						serializationMap[metatableName](luaState, stackIdx, output);

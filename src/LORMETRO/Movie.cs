@@ -116,11 +116,13 @@ namespace LORMETRO
         }
 
         /// <summary>
-        /// Replaces the movie in place with a new non-looping graphic. The previous id is not
-        /// removed here, and the depth offset is cleared so the next SetZ takes a new one.
+        /// Replaces the movie in place with a new non-looping graphic. The previous id is
+        /// removed, and the depth offset is cleared so the next SetZ takes a new one.
         /// </summary>
         public void GotoAndShowNode(int frame, string filename)
         {
+            ExternalInterface.RemoveGraphics(id, 0, 0);
+            shouldLoop = false;
             this.filename = filename;
             id = ExternalInterface.CreateGraphics(filename, System.String.Empty, 0, 0, false);
             frameCount = ExternalInterface.GetMovieLength(id);

@@ -27,8 +27,7 @@ namespace LORMETRO
 
         public static NancyColor MakeOpaque(NancyColor color)
         {
-            // Alpha is set to 1.0, not 255, so the result uses a 0-1 scale.
-            return new NancyColor(1.0f, color.r, color.g, color.b);
+            return new NancyColor(255f, color.r, color.g, color.b);
         }
 
         /// <summary>

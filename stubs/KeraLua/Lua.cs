@@ -25,14 +25,11 @@ namespace KeraLua
 			LUA_TUSERDATA = 7,
 		}
 
-		// The project's reader returns the whole chunk and never sets a size; see LuaLoad.
+		// Named by the project's readers' attributes; chunks are loaded with LuaLLoadBuffer.
 		public delegate IntPtr LuaReaderCallback(IntPtr luaState, IntPtr ud, int sz);
 		public delegate int LuaWriterCallback(IntPtr luaState, IntPtr p, int sz, IntPtr ud);
 
-		// The native shapes: lua_Reader is const char* (*)(lua_State*, void*, size_t*), lua_Writer is
-		// int (*)(lua_State*, const void*, size_t, void*).
-		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-		private delegate IntPtr NativeReader(IntPtr luaState, IntPtr ud, out nuint size);
+		// The native shape of lua_Writer: int (*)(lua_State*, const void*, size_t, void*).
 		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		private delegate int NativeWriter(IntPtr luaState, IntPtr p, nuint sz, IntPtr ud);
 
@@ -77,7 +74,6 @@ namespace KeraLua
 		[DllImport(LIB, CallingConvention = CallingConvention.Cdecl)] private static extern int lua_setmetatable(IntPtr L, int idx);
 		[DllImport(LIB, CallingConvention = CallingConvention.Cdecl)] private static extern int lua_next(IntPtr L, int idx);
 		[DllImport(LIB, CallingConvention = CallingConvention.Cdecl)] private static extern int lua_pcall(IntPtr L, int nargs, int nresults, int errfunc);
-		[DllImport(LIB, CallingConvention = CallingConvention.Cdecl)] private static extern int lua_load(IntPtr L, NativeReader reader, IntPtr data, byte[] chunkname);
 		[DllImport(LIB, CallingConvention = CallingConvention.Cdecl)] private static extern int lua_dump(IntPtr L, NativeWriter writer, IntPtr data);
 		[DllImport(LIB, CallingConvention = CallingConvention.Cdecl)] private static extern int luaL_loadbuffer(IntPtr L, byte[] buff, nuint sz, byte[] name);
 		// Variadic in C; always called as luaL_error(L, "%s", msg).
@@ -89,7 +85,6 @@ namespace KeraLua
 		[DllImport(LIB, CallingConvention = CallingConvention.Cdecl)] private static extern IntPtr luaL_checkudata(IntPtr L, int ud, byte[] tname);
 		[DllImport(LIB, CallingConvention = CallingConvention.Cdecl)] private static extern int luaL_newmetatable(IntPtr L, byte[] tname);
 		// glibc: the usable size of a malloc'd block (Marshal.AllocHGlobal is malloc).
-		[DllImport("libc.so.6")] private static extern nuint malloc_usable_size(IntPtr p);
 		#endregion
 
 		private static readonly byte[] PercentS = { (byte)'%', (byte)'s', 0 };
@@ -253,29 +248,6 @@ namespace KeraLua
 		public static int LuaLLoadBuffer(IntPtr L, byte[] buff, int len, string name)
 		{
 			return luaL_loadbuffer(L, buff, (nuint)len, Z(name));
-		}
-
-		// The project's readers hand back the whole chunk, an AllocHGlobal'd block, and leave the
-		// size unset. The size given to Lua is the block's usable size (at least the chunk's length);
-		// the chunks loaded here are binary, and Lua's undump reads no byte past the chunk's end.
-		// The second call ends the stream.
-		public static int LuaLoad(IntPtr L, LuaReaderCallback reader, IntPtr data, string chunkname)
-		{
-			bool done = false;
-			NativeReader native = (IntPtr luaState, IntPtr ud, out nuint size) =>
-			{
-				size = 0;
-				if (done)
-					return IntPtr.Zero;
-				done = true;
-				IntPtr chunk = reader(luaState, ud, 0);
-				if (chunk != IntPtr.Zero)
-					size = malloc_usable_size(chunk);
-				return chunk;
-			};
-			int status = lua_load(L, native, data, Z(chunkname));
-			GC.KeepAlive(native);
-			return status;
 		}
 
 		public static int LuaDump(IntPtr L, LuaWriterCallback writer, IntPtr data)

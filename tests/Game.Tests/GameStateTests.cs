@@ -55,10 +55,12 @@ namespace Game.Tests
 				string output = run.Start("frames 3", "mouse 30 38", "frames 1", "screen", "press left", "mouse 200 300", "frames 1", "screen",
 					"mouse 450 418", "frames 2", "release left", "frames 2", "screen", "quit");
 				string[] screens = GameRun.Screens(output);
-				Assert.DoesNotContain("UI_Cursors", screens[1]);
-				Assert.Matches(@"object UI_Cursors\d* at \([0-9.]+, [0-9.]+, -600\)", screens[2]);
+				// The arrow is drawn at the mouse; the item in hand is drawn at twice its size.
+				Assert.Matches(@"object UI_Cursors\d* at \([0-9.-]+, [0-9.-]+, -600\) scale \(1, 1, 1\)", screens[1]);
+				Assert.DoesNotContain("scale (2, 2, 1)", screens[1]);
+				Assert.Matches(@"object UI_Cursors\d* at \([0-9.]+, [0-9.]+, -600\) scale \(2, 2, 1\)", screens[2]);
 				Assert.Matches(@"dropped KEY from Hub\d+", screens[2]);
-				Assert.DoesNotContain("UI_Cursors", screens[3]);
+				Assert.DoesNotContain("scale (2, 2, 1)", screens[3]);
 			}
 		}
 
