@@ -13,6 +13,27 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void MouseHandlersAreAskedByZThenByTheLaterAddAfterManyAdds()
+		{
+			Event.CHub root = Event.CHub.CreateRoot("ZORDER");
+			Event.CHub high = root.CreateLeaf("HIGH", 2), filler = root.CreateLeaf("FILLER", 0);
+			high.SetMouseMove((ref string s) => { s = "HIGH"; return true; });
+			Event.CHub.MouseMoveDel fill = (ref string s) => false;
+			for (int i = 0; i < 1200; i++)
+				filler.SetMouseMove(fill);
+			Event.CHub low = root.CreateLeaf("LOW", 1), later = root.CreateLeaf("LATER", 2);
+			low.SetMouseMove((ref string s) => { s = "LOW"; return true; });
+			string name = string.Empty;
+			root.DistributeMouseMove(ref name);
+			Assert.Equal("HIGH", name);
+			later.SetMouseMove((ref string s) => { s = "LATER"; return true; });
+			root.DistributeMouseMove(ref name);
+			Assert.Equal("LATER", name);
+			foreach (Event.CHub hub in new[] { high, filler, low, later, root })
+				hub.ManualDestructor();
+		}
+
+		[Fact]
 		public void RectRules()
 		{
 			NancyRect a = NancyRect.LTRB(0, 0, 10, 10);

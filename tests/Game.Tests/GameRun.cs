@@ -77,9 +77,12 @@ namespace Game.Tests
 			using (Process p = Process.Start(psi))
 			{
 				var err = p.StandardError.ReadToEndAsync();
-				string output = p.StandardOutput.ReadToEnd();
-				Assert.True(p.WaitForExit(60000), "the program did not end");
-				return output + err.Result;
+				var output = p.StandardOutput.ReadToEndAsync();
+				bool ended = p.WaitForExit(60000);
+				if (!ended)
+					p.Kill(true);
+				Assert.True(ended, "the program did not end");
+				return output.Result + err.Result;
 			}
 		}
 

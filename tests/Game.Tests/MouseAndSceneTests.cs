@@ -88,7 +88,8 @@ AR:Hotspot{ onScreen = Rect:LTWH(0, 700, 100, 68), OnLeftUp = function(self)
     Scene:EndStream(""Popup"")
     Scene:Change(""Main"", ""S1"")
   end }";
-			string s1 = "AR:Summary{ env = \"START\" }\nLog:Write(\"streams \" .. table.concat(Scene:GetStreams(), \",\"))";
+			string s1 = "AR:Summary{ env = \"START\" }\nLog:Write(\"streams \" .. table.concat(Scene:GetStreams(), \",\"))\n" +
+				"Log:Write(\"manager in UI \" .. tostring((Message:Send(\"/GAME/UI/MANAGER\", \"IsPaused\"))) .. \" in VP \" .. tostring((Message:Send(\"/GAME/VP/MANAGER\", \"IsPaused\"))))";
 			using (GameRun run = new GameRun(new Dictionary<string, string> { { "S0", s0 }, { "POP1", pop1 }, { "POP2", pop2 }, { "S1", s1 } }))
 			{
 				string output = run.Start("frames 10", "mouse 250 718", "click left", "mouse 650 418", "frames 2", "screen",
@@ -101,6 +102,23 @@ AR:Hotspot{ onScreen = Rect:LTWH(0, 700, 100, 68), OnLeftUp = function(self)
 				Assert.Matches("object S0_BG[0-9]* at", screens[1]);
 				Assert.DoesNotMatch("object S0_BG[0-9]* at", screens[2]);
 				Assert.Contains("streams MANAGER,CHEAT,MAIN,UI:", output);
+				Assert.Contains("manager in UI false in VP nil", output);
+			}
+		}
+
+		[Fact]
+		public void AStreamThatALaterStreamsSceneEndsAndBeginsAgainStartsOnTheNextTick()
+		{
+			// S1 loads in a maintenance pass, so its starts are queued; B's scene then ends and begins A.
+			using (GameRun run = new GameRun(new Dictionary<string, string> {
+				{ "S0", "AR:Summary{ env = \"START\" }\nAR:Timer{ duration = 0.05, OnDone = function(self) Scene:Change(\"S1\") end }" },
+				{ "S1", "AR:Summary{ env = \"START\" }\nScene:BeginStream{ stream = \"A\", scene = \"A_SC\", inVP = false }\n" +
+					"Scene:BeginStream{ stream = \"B\", scene = \"B_SC\", inVP = false }" },
+				{ "A_SC", "AR:Summary{ env = \"UI\" }\nLog:Write(\"A loaded\")" },
+				{ "B_SC", "AR:Summary{ env = \"UI\" }\nScene:EndStream(\"A\")\nScene:BeginStream{ stream = \"A\", scene = \"A_SC\", inVP = false }" } }))
+			{
+				string output = run.Start("frames 6", "quit");
+				Assert.Equal(2, Regex.Matches(output, "A loaded:").Count);
 			}
 		}
 
@@ -136,12 +154,13 @@ AR:Hotspot{ onScreen = Rect:LTWH(0, 700, 100, 68), OnLeftUp = function(self)
 			string s0 = "AR:Summary{ env = \"START\", bg = \"NODEA_SUMX\", isNode = true, nodeFrames = 4 }\nGame:ShowNavigation(true)\n" +
 				string.Format(timer, "S0") +
 				"AR:Hotspot{ onScreen = Rect:LTWH(400, 300, 100, 100), cursor = \"Left\", scene = \"S1\" }\n" +
-				"AR:Hotspot{ onScreen = Rect:LTWH(600, 300, 100, 100), OnLeftUp = function(self) Game:ShowNavigation(false) end }";
+				"AR:Hotspot{ onScreen = Rect:LTWH(600, 300, 100, 100), OnLeftUp = function(self) Game:ShowNavigation(false) end }\n" +
+				"AR:Hotspot{ onScreen = Rect:LTWH(100, 100, 50, 50), cursor = \"Manipulate\", allowVfx = false }";
 			// A node without nodeFrames: swipes and U-turns keep frame 0.
 			string s1 = "AR:Summary{ env = \"START\", bg = \"NODEA_SUMX\", isNode = true }\n" + string.Format(timer, "S1");
 			using (GameRun run = new GameRun(new Dictionary<string, string> { { "S0", s0 }, { "S1", s1 } }))
 			{
-				foreach (string n in new[] { "NODEA_SUMX", "NODEA_SUMX00_BG", "NODEA_SUMX01_BG", "NODEA_SUMX02_BG", "NODEA_SUMX03_BG", "UI_Cursors_OVL" })
+				foreach (string n in new[] { "NODEA_SUMX", "NODEA_SUMX00_BG", "NODEA_SUMX01_BG", "NODEA_SUMX02_BG", "NODEA_SUMX03_BG", "UI_Cursors_OVL", "VFX_Spark" })
 					run.AddPiece(n, "");
 				string[] swipes = { "mouse 600 368", "press left", "mouse 400 368", "frames 2", "release left", "frames 3",
 					"mouse 400 368", "press left", "mouse 700 368", "frames 2", "release left", "frames 3",
@@ -155,6 +174,8 @@ AR:Hotspot{ onScreen = Rect:LTWH(0, 700, 100, 68), OnLeftUp = function(self)
 				Assert.Matches("S0 frame 0(.|\n)*S0 frame 3(.|\n)*S0 frame 0(.|\n)*S0 frame 2", output);
 				string[] screens = GameRun.Screens(output);
 				Assert.Matches("object UI_Cursors_OVL[0-9]* at", screens[1]);
+				// The arrows show; an interactable hotspot's spark is its own switch's, off here.
+				Assert.DoesNotMatch("object VFX_Spark", screens[1]);
 				Assert.DoesNotMatch("object UI_Cursors_OVL[0-9]* at", screens[2]);
 				Assert.Contains("S1 frame 0", output);
 				Assert.DoesNotContain("S1 frame 1", output);

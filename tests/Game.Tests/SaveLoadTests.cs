@@ -60,6 +60,27 @@ namespace Game.Tests
 		}
 
 		[Fact]
+		public void AStreamEndedByAnEarlierStreamWhileALoadBringsItBackEnds()
+		{
+			Dictionary<string, string> scripts = Defs(
+				"if n ~= 2 then return end\n" +
+				"if Game:SaveExists(\"slot1\") then Game:Load{ name = \"slot1\", useAutotext = false }\n" +
+				"else Scene:BeginStream{ stream = \"SIDE\", scene = \"SIDE_SC\", save = true, inVP = false } Scene:Change(\"S1\") end");
+			// The main stream is loaded before SIDE, so S1 ends SIDE while it is still loading.
+			scripts["S1"] = "if Game:SaveExists(\"slot1\") then Scene:EndStream(\"SIDE\") end\n" + Scene(
+				"if n ~= 2 then return end\n" +
+				"if not Game:SaveExists(\"slot1\") then Game:Save{ name = \"slot1\", useAutotext = false } return end\n" +
+				"Log:Write(\"LOADED side=\" .. tostring(Scene:IsStreamRunning(\"SIDE\")))");
+			using (GameRun run = new GameRun(scripts))
+			{
+				run.Start("frames 10", "quit");
+				string output = run.Start("frames 10", "quit");
+				Assert.Contains("LOADED side=false", output);
+				Assert.DoesNotContain("Exception", output);
+			}
+		}
+
+		[Fact]
 		public void SaveLoadsIntoTheSameVarsAndInventoryAndDeleteSaveRemovesIt()
 		{
 			using (GameRun run = new GameRun(Defs(

@@ -93,7 +93,8 @@ AR:Timer{ duration = 1.0, OnDone = function(self) Log:Write('M4 on at ' .. m4.fr
 		public void OverlayAndAnimOverlayAreDrawnMovedSwitchedAndHidden()
 		{
 			using (GameRun run = Run(@"drawing = false
-o1 = AR:Overlay{ ovl = 'O1', source = Rect:LTWH(0, 0, 100, 50), onScreen = Rect:LTWH(200, 100, 100, 50) }
+o1 = AR:Overlay{ ovl = 'O1', source = Rect:LTWH(0, 0, 100, 50), onScreen = Rect:LTWH(200, 100, 100, 50), modColor = Color:New(128, 10, 20, 30) }
+Log:Write('modColor a ' .. o1.modColor.a .. ' r ' .. o1.modColor.r)
 AR:AnimOverlay{ ovl = 'A1', source = Rect:LTWH(0, 0, 40, 40), onScreen = Rect:LTWH(500, 300, 40, 40), frames = 3, loop = 2,
   OnDone = function(self) Log:Write('A1 done at tick ' .. ticks .. ' frame ' .. self.frame) end }
 AR:Timer{ lastFrame = 100000, Run = function(self) if drawing then o1:Draw{ onScreen = Rect:LTWH(600, 100, 100, 50) } end end }
@@ -104,6 +105,8 @@ AR:Timer{ duration = 0.5, OnDone = function(self) o1.active = true; o1.ovl = 'O2
 				new Dictionary<string, string> { { "CSV/MultiSourceOverlayMap.csv", "A1,0,0,A1_F0\nA1,40,0,A1_F1\nA1,80,0,A1_F2\nO1,100,0,O1_B\n" } }))
 			{
 				string[] screens = GameRun.Screens(run.Start("frames 1", "screen", "frames 2", "screen", "frames 2", "screen", "frames 5", "screen", "frames 10", "screen", "quit"));
+				// The overlay's colour is opaque; its alpha comes from the hub.
+				Assert.Contains("modColor a 255 r 10", screens[0]);
 				Assert.Matches(@"object O1\d* at \(97.38, 5.65,", screens[1]);
 				Assert.Matches("object A1_F0", screens[1]);
 				Assert.Matches("object A1_F1", screens[2]);
