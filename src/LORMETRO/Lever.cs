@@ -549,6 +549,8 @@ namespace LORMETRO
                         brain.ClearDefinitions();
                         brain.scriptInterface.ManualDestructor();
                         brain.scriptInterface = null;
+                        // The key block Load allocated is freed with the functions stored under it.
+                        System.Runtime.InteropServices.Marshal.FreeHGlobal(brain.scriptInterfaceUniquePointer);
                     }
                 }
             }
