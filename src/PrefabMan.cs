@@ -838,17 +838,13 @@ public class PrefabMan
 			return animLength;
 		}
 		
-		// The piece is looked up by the name it was loaded under, which the overlay table may
-		// have substituted.
-		if(!prefabs.ContainsKey(sum.shortName.AcroToUpper()))
+		// The length is looked up by the name the piece was loaded under, which the overlay table
+		// may have substituted.
+		if(!lengths.ContainsKey(sum.shortName.AcroToUpper()))
 		{
 			return 0;
 		}
-		if(!lengths.ContainsKey(prefabs[sum.shortName.AcroToUpper()].shortName.AcroToUpper()))
-		{
-			return 0;
-		}
-		return lengths[prefabs[sum.shortName.AcroToUpper()].shortName.AcroToUpper()];
+		return lengths[sum.shortName.AcroToUpper()];
 	}
 	
 	public int  RestartMovie(string id)

@@ -260,12 +260,6 @@ namespace LORMETRO
             Lua.CBrain                        scriptInterface;
             IntPtr                             scriptInterfaceUniquePointer;
 
-            /// <summary>
-            /// _Reader returns this field rather than its ud argument, so LoadDefinitions sets it
-            /// to the chunk buffer just before each load.
-            /// </summary>
-            static IntPtr s_readerData;
-
             public CForController ForController;
 
             public CBrain()
@@ -322,15 +316,7 @@ namespace LORMETRO
                         ErrHand.ASSERT(ser.byteStoreIndex != -1);
                         byte[] logic = LuaByteStore.GetByteData(ser.byteStoreIndex);
 
-                        // Writing to IntPtr...
-                        IntPtr writable = System.Runtime.InteropServices.Marshal.AllocHGlobal((int)logic.Length);
-                        System.Runtime.InteropServices.Marshal.Copy(logic, 0, writable, (int)logic.Length);
-
-                        s_readerData = writable;
-                        // The chunk's length goes with it, which _Reader cannot report.
                         int err = KeraLua.Lua.LuaLLoadBuffer(emptyState, logic, logic.Length, ser.name);
-                        // The buffer is freed as soon as the load returns.
-                        System.Runtime.InteropServices.Marshal.FreeHGlobal(writable);
                         ErrHand.ASSERT(err == 0);
 
                         // The stack goes from [chunk] to [hash, chunk]. Persist.Store then gets
@@ -344,12 +330,6 @@ namespace LORMETRO
                     ignores.Add(ser.guid);
                     elements.Add(hash, newElement);
                 }
-            }
-            
-            [AOT.MonoPInvokeCallback(typeof(KeraLua.Lua.LuaReaderCallback))]
-            public static System.IntPtr _Reader(System.IntPtr luaState, System.IntPtr ud, int sz)
-            {
-                return s_readerData;
             }
             
             public void ClearDefinitions()

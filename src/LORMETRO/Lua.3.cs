@@ -732,35 +732,12 @@ namespace LORMETRO
                 return ExternalInterface.DoesFileExist(fileName);
             }
 
-            /// <summary>
-            /// delegate for Reader
-            /// </summary>
-            /// <param name="luaState">The lua state</param>
-            /// <param name="ud">userdata pointer</param>
-            /// <param name="sz">ignored</param>
-            /// <returns>the prepared reader data</returns>
-            [MonoPInvokeCallback(typeof(LuaReaderCallback))]
-            public static IntPtr Reader(IntPtr luaState, IntPtr ud, int sz)
-            {
-                // The whole chunk is handed over from the static buffer prepared by LoadBytes, so
-                // only one load can use it at a time.
-                return s_readerData;
-            }
-
             private static bool LoadBytes(LuaState luaState, byte[] bytes, String fileName, ref string error)
             {
                 int status = 0;
 
-                //copy to unmanaged memory, setup the bytes to be used in the next call
-                s_readerData = Marshal.AllocHGlobal(bytes.Length);
-                Marshal.Copy(bytes, 0, s_readerData, bytes.Length);
-
-                //load the bytes as chunk; the buffer load is given the chunk's length, which Reader
-                //cannot report
+                //load the bytes as chunk, with its length
                 status = KeraLua.Lua.LuaLLoadBuffer(luaState, bytes, bytes.Length, "dummy");
-
-                //free unmanaged memory
-                Marshal.FreeHGlobal(s_readerData);
 
                 //was there some error by chance?
                 if (status != 0)
@@ -1181,7 +1158,6 @@ namespace LORMETRO
             private static LuaState sortLuaState;
             private static bool initializedLuaDll = false;
             private static int s_count = 0;
-            private static IntPtr s_readerData = IntPtr.Zero;
             /// <summary>
             /// comparison helper for table.sort
             /// </summary>

@@ -25,8 +25,6 @@ namespace KeraLua
 			LUA_TUSERDATA = 7,
 		}
 
-		// Named by the project's readers' attributes; chunks are loaded with LuaLLoadBuffer.
-		public delegate IntPtr LuaReaderCallback(IntPtr luaState, IntPtr ud, int sz);
 		public delegate int LuaWriterCallback(IntPtr luaState, IntPtr p, int sz, IntPtr ud);
 
 		// The native shape of lua_Writer: int (*)(lua_State*, const void*, size_t, void*).
@@ -84,7 +82,6 @@ namespace KeraLua
 		[DllImport(LIB, CallingConvention = CallingConvention.Cdecl)] private static extern void luaL_checktype(IntPtr L, int narg, int t);
 		[DllImport(LIB, CallingConvention = CallingConvention.Cdecl)] private static extern IntPtr luaL_checkudata(IntPtr L, int ud, byte[] tname);
 		[DllImport(LIB, CallingConvention = CallingConvention.Cdecl)] private static extern int luaL_newmetatable(IntPtr L, byte[] tname);
-		// glibc: the usable size of a malloc'd block (Marshal.AllocHGlobal is malloc).
 		#endregion
 
 		private static readonly byte[] PercentS = { (byte)'%', (byte)'s', 0 };
