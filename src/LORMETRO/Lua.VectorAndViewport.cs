@@ -25,7 +25,6 @@ namespace LORMETRO
 	{
 		private delegate void SerializeCallback(LuaState luaState, int stackIdx, OutputBuffer output);
 		private delegate void DeserializeCallback(LuaState luaState, OutputBuffer input);
-		private static class PExtendedType { public const int Table = (int)KeraLua.LuaType.Table; }
 
 		public partial class VarTableInit : InstanceAPI
 		{
@@ -33,7 +32,7 @@ namespace LORMETRO
 			private static int Create(System.IntPtr luaState)
 			{
 				VarTableInit self = Param.GetUD(luaState, "ND.VarTableInit") as VarTableInit;
-				PfLua.LuaLCheckType(luaState, 2, PExtendedType.Table);
+				PfLua.LuaLCheckType(luaState, 2, (int)LuaType.Table);
 
 				// Cuts the stack to the userdata and the table so the iterator's key and value
 				// land at known slots, with the key used below at index 4.
