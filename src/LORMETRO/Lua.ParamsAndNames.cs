@@ -79,7 +79,7 @@ namespace LORMETRO
 				var self = Param.GetUD((LuaState)luaState, MetatableNames.StrTableInit, 1) as StrTableInit;
 				// Argument 2 must be a table (type 5). Trimming the stack to 2 makes the
 				// iterator's key and value land at indexes 3 and 4.
-				KeraLua.Lua.LuaLCheckType (luaState, 2, 5);
+				KeraLua.Lua.LuaLCheckType (luaState, 2, (int)LuaType.Table);
 				KeraLua.Lua.LuaSetTop (luaState, 2);
 
 				Table.Iter iter = new Table.Iter((LuaState)luaState, 2, true);
@@ -194,7 +194,7 @@ namespace LORMETRO
 			// Functions designed to append to GetX - Used on function calls
 			public static bool GetBool(KeraLua.LuaState luaState, int stackIdx)
 			{
-				KeraLua.Lua.LuaLCheckType(luaState, stackIdx, 1);
+				KeraLua.Lua.LuaLCheckType(luaState, stackIdx, (int)LuaType.Boolean);
 				return KeraLua.Lua.LuaToBoolean(luaState, stackIdx) != 0;
 			}
 			/// <summary>
@@ -206,7 +206,7 @@ namespace LORMETRO
 			{
 				// LuaLCheckType raises a Lua error unless the argument is a string (type 4), so
 				// the code below always sees a string. Numbers are rejected, not converted.
-				KeraLua.Lua.LuaLCheckType(luaState, stackIdx, 4);
+				KeraLua.Lua.LuaLCheckType(luaState, stackIdx, (int)LuaType.String);
 				KeraLua.Lua.LuaToUserData(luaState, stackIdx);
 				UInt32 length;
 				IntPtr dat = KeraLua.Lua.LuaToLString (luaState, stackIdx, out length);
