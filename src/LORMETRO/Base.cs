@@ -286,7 +286,7 @@ namespace LORMETRO
                     {
                         // Key at -2, value at -1. The key is only read as a string when it is one,
                         // since converting it in place would upset the traversal.
-                        if (KeraLua.Lua.LuaType(luaState, -2) != (int)KeraLua.Lua.Type.LUA_TSTRING
+                        if (KeraLua.Lua.LuaType(luaState, -2) != (int)KeraLua.LuaType.String
                             || !cantLoadFields.Contains(KeraLua.Lua.LuaToString(luaState, -2)))
                         {
                             KeraLua.Lua.LuaPushValue(luaState, -2);

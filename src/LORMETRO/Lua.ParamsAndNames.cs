@@ -827,7 +827,7 @@ namespace LORMETRO
 			{
 				// On success the field value is popped after reading, so the stack is unchanged.
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key); // push key to top
-				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TBOOLEAN)) // check to see if data is there & correct
+				if (!_ConfirmType(luaState, KeraLua.LuaType.Boolean)) // check to see if data is there & correct
 					return false;
 
 				val = ToBoolean(luaState, -1); // assign the value at -1
@@ -838,7 +838,7 @@ namespace LORMETRO
 			{
 				KeraLua.Lua.LuaPushInteger(luaState, key);
 				KeraLua.Lua.LuaGetTable(luaState, FixIndex(stackIdx));
-				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TBOOLEAN))
+				if (!_ConfirmType(luaState, KeraLua.LuaType.Boolean))
 					return false;
 
 				val = ToBoolean(luaState, -1);
@@ -849,7 +849,7 @@ namespace LORMETRO
 			public static bool GetDouble(KeraLua.LuaState luaState, string key, ref double val, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
-				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TNUMBER))
+				if (!_ConfirmType(luaState, KeraLua.LuaType.Number))
 					return false;
 
 				val = KeraLua.Lua.LuaToNumber(luaState, -1);
@@ -860,7 +860,7 @@ namespace LORMETRO
 			{
 				KeraLua.Lua.LuaPushInteger(luaState, key);
 				KeraLua.Lua.LuaGetTable(luaState, FixIndex(stackIdx));
-				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TNUMBER))
+				if (!_ConfirmType(luaState, KeraLua.LuaType.Number))
 					return false;
 
 				val = KeraLua.Lua.LuaToNumber(luaState, -1);
@@ -871,7 +871,7 @@ namespace LORMETRO
 			public static bool GetInt(KeraLua.LuaState luaState, string key, ref int val, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
-				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TNUMBER))
+				if (!_ConfirmType(luaState, KeraLua.LuaType.Number))
 					return false;
 
 				// The number is truncated toward zero: 2.9 becomes 2, and -2.9 becomes -2.
@@ -883,7 +883,7 @@ namespace LORMETRO
 			{
 				KeraLua.Lua.LuaPushInteger(luaState, key);
 				KeraLua.Lua.LuaGetTable(luaState, FixIndex(stackIdx));
-				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TNUMBER))
+				if (!_ConfirmType(luaState, KeraLua.LuaType.Number))
 					return false;
 
 				val = (int) KeraLua.Lua.LuaToNumber(luaState, -1);
@@ -894,7 +894,7 @@ namespace LORMETRO
 			public static bool GetString(KeraLua.LuaState luaState, string key, ref string val, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
-				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TSTRING))
+				if (!_ConfirmType(luaState, KeraLua.LuaType.String))
 					return false;
 
 				val = ToString(luaState, -1);
@@ -905,7 +905,7 @@ namespace LORMETRO
 			{
 				KeraLua.Lua.LuaPushInteger(luaState, key);
 				KeraLua.Lua.LuaGetTable(luaState, FixIndex(stackIdx));
-				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TSTRING))
+				if (!_ConfirmType(luaState, KeraLua.LuaType.String))
 					return false;
 
 				val = ToString(luaState, -1);
@@ -918,7 +918,7 @@ namespace LORMETRO
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
 				// Only userdata passes this check; the ColorHelper metatable itself is not checked
 				// here, but inside Pull.
-				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TUSERDATA))
+				if (!_ConfirmType(luaState, KeraLua.LuaType.UserData))
 					return false;
 
 				val = ToColor(luaState, -1);
@@ -929,7 +929,7 @@ namespace LORMETRO
 			{
 				KeraLua.Lua.LuaPushInteger(luaState, key);
 				KeraLua.Lua.LuaGetTable(luaState, FixIndex(stackIdx));
-				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TUSERDATA))
+				if (!_ConfirmType(luaState, KeraLua.LuaType.UserData))
 					return false;
 
 				val = ToColor(luaState, -1);
@@ -940,7 +940,7 @@ namespace LORMETRO
 			public static bool GetRect(KeraLua.LuaState luaState, string key, ref NancyRect val, int stackIdx = -1)
 			{
 				KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
-				if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TUSERDATA))
+				if (!_ConfirmType(luaState, KeraLua.LuaType.UserData))
 					return false;
 
 				val = ToRect(luaState, -1);

@@ -116,7 +116,7 @@ namespace LORMETRO
                 // the table before pushing.
                 KeraLua.Lua.LuaGetTable(luaState, FixIndex(stackIdx));
                 //get type
-                if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TUSERDATA))
+                if (!_ConfirmType(luaState, KeraLua.LuaType.UserData))
                 {
                     return false;
                 }
@@ -135,7 +135,7 @@ namespace LORMETRO
             {
                 KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
                 //get type
-                if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TUSERDATA))
+                if (!_ConfirmType(luaState, KeraLua.LuaType.UserData))
                 {
                     return false;
                 }
@@ -155,7 +155,7 @@ namespace LORMETRO
                 KeraLua.Lua.LuaPushInteger(luaState, key);
                 KeraLua.Lua.LuaGetTable(luaState, FixIndex(stackIdx));
                 //get type
-                if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TUSERDATA))
+                if (!_ConfirmType(luaState, KeraLua.LuaType.UserData))
                 {
                     return false;
                 }
@@ -212,7 +212,7 @@ namespace LORMETRO
             {
                 KeraLua.Lua.LuaGetField(luaState, stackIdx, key);
                 //get type
-                if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TUSERDATA))
+                if (!_ConfirmType(luaState, KeraLua.LuaType.UserData))
                 {
                     return false;
                 }
@@ -232,7 +232,7 @@ namespace LORMETRO
                 KeraLua.Lua.LuaPushInteger(luaState, key);
                 KeraLua.Lua.LuaGetTable(luaState, FixIndex(stackIdx));
                 //get type
-                if (!_ConfirmType(luaState, KeraLua.Lua.Type.LUA_TUSERDATA))
+                if (!_ConfirmType(luaState, KeraLua.LuaType.UserData))
                 {
                     return false;
                 }
@@ -481,17 +481,17 @@ namespace LORMETRO
                 KeraLua.Lua.LuaSetTable(luaState, FixIndex(stackIdx, 2));
             }
 
-            private static bool _ConfirmType(LuaState luaState, KeraLua.Lua.Type type)
+            private static bool _ConfirmType(LuaState luaState, KeraLua.LuaType type)
             {
                 //get type
-                KeraLua.Lua.Type gotType = (KeraLua.Lua.Type)KeraLua.Lua.LuaType(luaState, -1);
+                KeraLua.LuaType gotType = (KeraLua.LuaType)KeraLua.Lua.LuaType(luaState, -1);
                 //handle typecheck success
                 if (gotType == type)
                 {
                     return true;
                 }
                 //handle nil
-                if (gotType == KeraLua.Lua.Type.LUA_TNIL)
+                if (gotType == KeraLua.LuaType.Nil)
                 {
                     KeraLua.Lua.LuaPop(luaState, 1);
                     return false;
@@ -909,13 +909,13 @@ namespace LORMETRO
             /// </summary>
             private static bool CopyOne(LuaState srcState, Int32 srcIdx, LuaState destState)
             {
-                KeraLua.Lua.Type gotType;
+                KeraLua.LuaType gotType;
 
-                gotType = (KeraLua.Lua.Type)KeraLua.Lua.LuaType(srcState, srcIdx);    //get element type
+                gotType = (KeraLua.LuaType)KeraLua.Lua.LuaType(srcState, srcIdx);    //get element type
 
                 switch (gotType)
                 {
-                    case KeraLua.Lua.Type.LUA_TNUMBER:
+                    case KeraLua.LuaType.Number:
                         {
                             // Numbers pass through as doubles, so integers are kept exactly up to
                             // 2^53.
@@ -923,25 +923,25 @@ namespace LORMETRO
                         }
                         break;
 
-                    case KeraLua.Lua.Type.LUA_TSTRING:
+                    case KeraLua.LuaType.String:
                         {
                             KeraLua.Lua.LuaPushString(destState, KeraLua.Lua.LuaToString(srcState, srcIdx));
                         }
                         break;
 
-                    case KeraLua.Lua.Type.LUA_TBOOLEAN:
+                    case KeraLua.LuaType.Boolean:
                         {
                             KeraLua.Lua.LuaPushBoolean(destState, KeraLua.Lua.LuaToBoolean(srcState, srcIdx));
                         }
                         break;
 
-                    case KeraLua.Lua.Type.LUA_TNIL:
+                    case KeraLua.LuaType.Nil:
                         {
                             KeraLua.Lua.LuaPushNil(destState);
                         }
                         break;
 
-                    case KeraLua.Lua.Type.LUA_TTABLE:
+                    case KeraLua.LuaType.Table:
                         {
                             // Tables are copied deeply by recursing on every key and value. Nested
                             // tables reach Iter with a relative index, which Iter converts before
@@ -970,7 +970,7 @@ namespace LORMETRO
                         }
                         break;
 
-                    case KeraLua.Lua.Type.LUA_TUSERDATA:
+                    case KeraLua.LuaType.UserData:
                         {
                             //check if has pseudometatable __metatable and what it says
                             if (KeraLua.Lua.LuaGetMetatable(srcState, srcIdx) == 0)
@@ -1038,8 +1038,8 @@ namespace LORMETRO
                 int n;
                 List<int> tempArray;      //where we put positions of stuff
 
-                KeraLua.Lua.LuaLCheckType(luaState, 1, (int)KeraLua.Lua.Type.LUA_TTABLE);
-                KeraLua.Lua.LuaLCheckType(luaState, 2, (int)KeraLua.Lua.Type.LUA_TFUNCTION);
+                KeraLua.Lua.LuaLCheckType(luaState, 1, (int)KeraLua.LuaType.Table);
+                KeraLua.Lua.LuaLCheckType(luaState, 2, (int)KeraLua.LuaType.Function);
                 // Extra arguments are dropped so that every later absolute index (1 = table, 2 =
                 // callback) holds.
                 KeraLua.Lua.LuaSetTop(luaState, 2);

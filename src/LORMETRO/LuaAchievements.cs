@@ -336,7 +336,7 @@ namespace LORMETRO
                 // through the scene constructor this would fail on a null reference.
                 s_singleton.Copy( (Param.GetUD(luaState, "ND.BrainInit", 1) as CBrainInit) );
                 int nElementsToGet = 0;
-                KeraLua.Lua.LuaLCheckType(luaState, 2, (int) (KeraLua.Lua.Type.LUA_TTABLE) );
+                KeraLua.Lua.LuaLCheckType(luaState, 2, (int) (KeraLua.LuaType.Table) );
                 // Drops any extra arguments so the table sits at index 2 and the iterator's key
                 // and value land at known indices.
                 KeraLua.Lua.LuaSetTop(luaState, 2);

@@ -14,17 +14,6 @@ namespace KeraLua
 		private const int LUA_REGISTRYINDEX = -10000;
 		private const int LUA_GLOBALSINDEX = -10002;
 
-		public enum Type
-		{
-			LUA_TNIL = 0,
-			LUA_TBOOLEAN = 1,
-			LUA_TNUMBER = 3,
-			LUA_TSTRING = 4,
-			LUA_TTABLE = 5,
-			LUA_TFUNCTION = 6,
-			LUA_TUSERDATA = 7,
-		}
-
 		public delegate int LuaWriterCallback(IntPtr luaState, IntPtr p, int sz, IntPtr ud);
 
 		// The native shape of lua_Writer: int (*)(lua_State*, const void*, size_t, void*).
@@ -218,10 +207,10 @@ namespace KeraLua
 		public static int LuaIsString(IntPtr L, int idx) { return lua_isstring(L, idx); }
 		public static bool LuaIsCFunction(IntPtr L, int idx) { return lua_iscfunction(L, idx) != 0; }
 		public static bool LuaIsUserData(IntPtr L, int idx) { return lua_isuserdata(L, idx) != 0; }
-		public static bool LuaIsNil(IntPtr L, int idx) { return lua_type(L, idx) == (int)Type.LUA_TNIL; }
-		public static bool LuaIsBoolean(IntPtr L, int idx) { return lua_type(L, idx) == (int)Type.LUA_TBOOLEAN; }
-		public static bool LuaIsTable(IntPtr L, int idx) { return lua_type(L, idx) == (int)Type.LUA_TTABLE; }
-		public static bool LuaIsFunction(IntPtr L, int idx) { return lua_type(L, idx) == (int)Type.LUA_TFUNCTION; }
+		public static bool LuaIsNil(IntPtr L, int idx) { return lua_type(L, idx) == (int)KeraLua.LuaType.Nil; }
+		public static bool LuaIsBoolean(IntPtr L, int idx) { return lua_type(L, idx) == (int)KeraLua.LuaType.Boolean; }
+		public static bool LuaIsTable(IntPtr L, int idx) { return lua_type(L, idx) == (int)KeraLua.LuaType.Table; }
+		public static bool LuaIsFunction(IntPtr L, int idx) { return lua_type(L, idx) == (int)KeraLua.LuaType.Function; }
 		public static bool LuaIsNoneOrNil(IntPtr L, int idx) { return lua_type(L, idx) <= 0; }
 		public static bool LuaRawEqual(IntPtr L, int idx1, int idx2) { return lua_rawequal(L, idx1, idx2) != 0; }
 		#endregion

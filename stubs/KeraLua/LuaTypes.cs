@@ -9,6 +9,7 @@ namespace KeraLua
 		Number = 3,
 		String = 4,
 		Table = 5,
+		Function = 6,
 		UserData = 7,
 	}
 
