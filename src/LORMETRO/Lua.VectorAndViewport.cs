@@ -1,6 +1,5 @@
 using UnityEngine;
 using KeraLua;
-using PfLua = KeraLua.Lua;
 
 using System;
 using System.Collections.Generic;
@@ -32,11 +31,11 @@ namespace LORMETRO
 			private static int Create(System.IntPtr luaState)
 			{
 				VarTableInit self = Param.GetUD(luaState, "ND.VarTableInit") as VarTableInit;
-				PfLua.LuaLCheckType(luaState, 2, (int)LuaType.Table);
+				KeraLua.Lua.LuaLCheckType(luaState, 2, (int)LuaType.Table);
 
 				// Cuts the stack to the userdata and the table so the iterator's key and value
 				// land at known slots, with the key used below at index 4.
-				PfLua.LuaSetTop(luaState, 2);
+				KeraLua.Lua.LuaSetTop(luaState, 2);
 				Table.Iter iterator = new Table.Iter(luaState, 2, true);
 				while (iterator.IsDone() == false)
 				{
@@ -82,7 +81,7 @@ namespace LORMETRO
 				}
 				else
 				{
-					return PfLua.LuaLError(luaState, "VarTable does not have variable " + sKey);
+					return KeraLua.Lua.LuaLError(luaState, "VarTable does not have variable " + sKey);
 				}
 			}
 			[MonoPInvokeCallback(typeof(LuaCallback))]
@@ -96,24 +95,24 @@ namespace LORMETRO
 				{
 					// The Lua number is cast to float, so values lose double precision when
 					// stored.
-					Systems.Lever.Vars.Set(sKey, (float)PfLua.LuaLCheckNumber(luaState, 3));
+					Systems.Lever.Vars.Set(sKey, (float)KeraLua.Lua.LuaLCheckNumber(luaState, 3));
 					return 0;
 				}
-				return PfLua.LuaLError(luaState, "VarTable does not have variable " + sKey);
+				return KeraLua.Lua.LuaLError(luaState, "VarTable does not have variable " + sKey);
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			static int LuaAll(System.IntPtr luaState)
 			{
 				VarTable self = Param.GetUD(luaState, "ND.VarTable") as VarTable;
-				PfLua.LuaNewTable(luaState);
+				KeraLua.Lua.LuaNewTable(luaState);
 				// Builds a new table each call, so changes made to it by a script do not reach the
 				// game variables.
 				foreach (KeyValuePair<string, double> kvp in Systems.Lever.Vars.All())
 				{
-					PfLua.LuaPushString(luaState, kvp.Key);
-					PfLua.LuaPushNumber(luaState, kvp.Value);
-					PfLua.LuaSetTable(luaState, -3);
+					KeraLua.Lua.LuaPushString(luaState, kvp.Key);
+					KeraLua.Lua.LuaPushNumber(luaState, kvp.Value);
+					KeraLua.Lua.LuaSetTable(luaState, -3);
 				}
 				return 1;
 			}
@@ -216,13 +215,13 @@ namespace LORMETRO
 			static int New(System.IntPtr luaState)
 			{
 				VectorHelper self = Param.GetUD(luaState, "ND.VectorHelper") as VectorHelper;
-				int stackTop = PfLua.LuaGetTop(luaState);
+				int stackTop = KeraLua.Lua.LuaGetTop(luaState);
 				// Stack slot 1 holds the helper itself, so Vector.New(1, 2) arrives with a top of
 				// 3 and an argCount of 2.
 				int argCount = stackTop - 1;
 				if (argCount < 1 || argCount > 4)
 				{
-					return PfLua.LuaLError(luaState, "Only 2D, 3D and 4D vectors are supported");
+					return KeraLua.Lua.LuaLError(luaState, "Only 2D, 3D and 4D vectors are supported");
 				}
 
 				NancyVector v;
@@ -245,24 +244,24 @@ namespace LORMETRO
 				{
 					// Two and three argument vectors get w set to 1, the same as the Push
 					// overloads.
-					v = new NancyVector((float)PfLua.LuaLCheckNumber(luaState, 2), (float)PfLua.LuaLCheckNumber(luaState, 3), 0.0f, 1.0f);
+					v = new NancyVector((float)KeraLua.Lua.LuaLCheckNumber(luaState, 2), (float)KeraLua.Lua.LuaLCheckNumber(luaState, 3), 0.0f, 1.0f);
 				}
 				else if (argCount == 3)
 				{
 					v = new NancyVector(
-						(float)PfLua.LuaLCheckNumber(luaState, 2),
-						(float)PfLua.LuaLCheckNumber(luaState, 3),
-						(float)PfLua.LuaLCheckNumber(luaState, 4),
+						(float)KeraLua.Lua.LuaLCheckNumber(luaState, 2),
+						(float)KeraLua.Lua.LuaLCheckNumber(luaState, 3),
+						(float)KeraLua.Lua.LuaLCheckNumber(luaState, 4),
 						1.0f
 					);
 				}
 				else
 				{
 					v = new NancyVector(
-						(float)PfLua.LuaLCheckNumber(luaState, 2),
-						(float)PfLua.LuaLCheckNumber(luaState, 3),
-						(float)PfLua.LuaLCheckNumber(luaState, 4),
-						(float)PfLua.LuaLCheckNumber(luaState, 5)
+						(float)KeraLua.Lua.LuaLCheckNumber(luaState, 2),
+						(float)KeraLua.Lua.LuaLCheckNumber(luaState, 3),
+						(float)KeraLua.Lua.LuaLCheckNumber(luaState, 4),
+						(float)KeraLua.Lua.LuaLCheckNumber(luaState, 5)
 					);
 				}
 
@@ -303,7 +302,7 @@ namespace LORMETRO
 
 				// Uses the metatable left on the stack by NeedsInit, whether it was just filled or
 				// already existed, and binds it to the userdata just under it.
-				PfLua.LuaSetMetatable(luaState, -2);
+				KeraLua.Lua.LuaSetMetatable(luaState, -2);
 				return 1;
 			}
 			public static int Push(LuaState luaState, float x, float y)
@@ -343,9 +342,9 @@ namespace LORMETRO
 
 				// Numeric keys 1 to 4 map to x, y, z and w in that order, so v[1] is the same as
 				// v.x.
-				if (PfLua.LuaIsNumber(luaState, 2))
+				if (KeraLua.Lua.LuaIsNumber(luaState, 2))
 				{
-					int index = PfLua.LuaLCheckInteger(luaState, 2);
+					int index = KeraLua.Lua.LuaLCheckInteger(luaState, 2);
 					switch (index)
 					{
 						case 1: return Return.Float(luaState, v.x);
@@ -353,7 +352,7 @@ namespace LORMETRO
 						case 3: return Return.Float(luaState, v.z);
 						case 4: return Return.Float(luaState, v.w);
 					}
-					return PfLua.LuaLArgError(luaState, 2, "Number must be [1, 4]");
+					return KeraLua.Lua.LuaLArgError(luaState, 2, "Number must be [1, 4]");
 				}
 
 				string key = Param.GetString(luaState, 2);
@@ -389,21 +388,21 @@ namespace LORMETRO
 			static int InstanceOnNewIndex(System.IntPtr luaState)
 			{
 				NancyVector v = Pull(luaState, 1);
-				float value = (float)PfLua.LuaLCheckNumber(luaState, 3);
+				float value = (float)KeraLua.Lua.LuaLCheckNumber(luaState, 3);
 
-				if (PfLua.LuaIsNumber(luaState, 2))
+				if (KeraLua.Lua.LuaIsNumber(luaState, 2))
 				{
-					int index = PfLua.LuaLCheckInteger(luaState, 2);
+					int index = KeraLua.Lua.LuaLCheckInteger(luaState, 2);
 					switch (index)
 					{
 						case 1: v.x = value; break;
 						case 2: v.y = value; break;
 						case 3: v.z = value; break;
 						case 4: v.w = value; break;
-						default: return PfLua.LuaLArgError(luaState, 2, "Number must be [1, 4]");
+						default: return KeraLua.Lua.LuaLArgError(luaState, 2, "Number must be [1, 4]");
 					}
 				}
-				else if (PfLua.LuaIsString(luaState, 2) != 0)
+				else if (KeraLua.Lua.LuaIsString(luaState, 2) != 0)
 				{
 					string key = Param.GetString(luaState, 2);
 					int hash = key.GetHashCode();
@@ -425,12 +424,12 @@ namespace LORMETRO
 					}
 					else
 					{
-						return PfLua.LuaLArgError(luaState, 2, "Field must be one of: x, y, z, w, r, g, b, a");
+						return KeraLua.Lua.LuaLArgError(luaState, 2, "Field must be one of: x, y, z, w, r, g, b, a");
 					}
 				}
 				else
 				{
-					return PfLua.LuaLArgError(luaState, 2, "key must be a string or a number");
+					return KeraLua.Lua.LuaLArgError(luaState, 2, "key must be a string or a number");
 				}
 
 				// Writes the changed copy back under its id; Pull returns a copy, so without this
@@ -443,21 +442,21 @@ namespace LORMETRO
 			static int OnNewIndex(System.IntPtr luaState)
 			{
 				NancyVector v = Pull(luaState, 1);
-				float value = (float)PfLua.LuaLCheckNumber(luaState, 3);
+				float value = (float)KeraLua.Lua.LuaLCheckNumber(luaState, 3);
 
-				if (PfLua.LuaIsNumber(luaState, 2))
+				if (KeraLua.Lua.LuaIsNumber(luaState, 2))
 				{
-					int index = PfLua.LuaLCheckInteger(luaState, 2);
+					int index = KeraLua.Lua.LuaLCheckInteger(luaState, 2);
 					switch (index)
 					{
 						case 1: v.x = value; break;
 						case 2: v.y = value; break;
 						case 3: v.z = value; break;
 						case 4: v.w = value; break;
-						default: return PfLua.LuaLArgError(luaState, 2, "Number must be [1, 4]");
+						default: return KeraLua.Lua.LuaLArgError(luaState, 2, "Number must be [1, 4]");
 					}
 				}
-				else if (PfLua.LuaIsString(luaState, 2) != 0)
+				else if (KeraLua.Lua.LuaIsString(luaState, 2) != 0)
 				{
 					string key = Param.GetString(luaState, 2);
 					int hash = key.GetHashCode();
@@ -479,12 +478,12 @@ namespace LORMETRO
 					}
 					else
 					{
-						return PfLua.LuaLArgError(luaState, 2, "Field must be one of: x, y, z, w, r, g, b, a");
+						return KeraLua.Lua.LuaLArgError(luaState, 2, "Field must be one of: x, y, z, w, r, g, b, a");
 					}
 				}
 				else
 				{
-					return PfLua.LuaLArgError(luaState, 2, "key must be a string or a number");
+					return KeraLua.Lua.LuaLArgError(luaState, 2, "key must be a string or a number");
 				}
 				return 0;
 			}
@@ -522,12 +521,12 @@ namespace LORMETRO
 				else if (leftIsVector && !rightIsVector)
 				{
 					NancyVector v = Pull(luaState, 1);
-					float scalar = (float)PfLua.LuaLCheckNumber(luaState, 2);
+					float scalar = (float)KeraLua.Lua.LuaLCheckNumber(luaState, 2);
 					return Push(luaState, scalar * v);
 				}
 				else if (!leftIsVector && rightIsVector)
 				{
-					float scalar = (float)PfLua.LuaLCheckNumber(luaState, 1);
+					float scalar = (float)KeraLua.Lua.LuaLCheckNumber(luaState, 1);
 					NancyVector v = Pull(luaState, 2);
 					return Push(luaState, scalar * v);
 				}
@@ -551,13 +550,13 @@ namespace LORMETRO
 				else if (leftIsVector && !rightIsVector)
 				{
 					NancyVector v = Pull(luaState, 1);
-					float scalar = (float)PfLua.LuaLCheckNumber(luaState, 2);
+					float scalar = (float)KeraLua.Lua.LuaLCheckNumber(luaState, 2);
 					return Push(luaState, v / scalar);
 				}
 
 				// Reached for a scalar divided by a vector, since a scalar on the left has no
 				// meaning here.
-				return PfLua.LuaLError(luaState, "Cannot divide a scalar by a vector");
+				return KeraLua.Lua.LuaLError(luaState, "Cannot divide a scalar by a vector");
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
@@ -610,7 +609,7 @@ namespace LORMETRO
 			{
 				NancyVector from = Pull(luaState, 1);
 				NancyVector to = Pull(luaState, 2);
-				float t = (float)PfLua.LuaLCheckNumber(luaState, 3);
+				float t = (float)KeraLua.Lua.LuaLCheckNumber(luaState, 3);
 				return Push(luaState, NancyVector.Lerp(from, to, t));
 			}
 
@@ -749,7 +748,7 @@ namespace LORMETRO
 				{
 					// LuaLError does not return; it raises a Lua error, so the following return is
 					// reached only when title was found.
-					PfLua.LuaLError(luaState, "Input table must have a 'title' field");
+					KeraLua.Lua.LuaLError(luaState, "Input table must have a 'title' field");
 				}
 				return 0;
 			}
@@ -804,13 +803,13 @@ namespace LORMETRO
 			static int Closer(System.IntPtr luaState)
 			{
 				ZHelper self = Param.GetUD(luaState, "ND.ZHelper") as ZHelper;
-				double amount = PfLua.LuaLCheckNumber(luaState, 2);
+				double amount = KeraLua.Lua.LuaLCheckNumber(luaState, 2);
 				// With no third argument the start depth is 0, which is also what Z.middle
 				// returns.
 				double begin = 0.0;
-				if (PfLua.LuaGetTop(luaState) > 2)
+				if (KeraLua.Lua.LuaGetTop(luaState) > 2)
 				{
-					begin = PfLua.LuaLCheckNumber(luaState, 3);
+					begin = KeraLua.Lua.LuaLCheckNumber(luaState, 3);
 				}
 				return Return.Double(luaState, Closer(amount, begin));
 			}
@@ -818,11 +817,11 @@ namespace LORMETRO
 			static int Farther(System.IntPtr luaState)
 			{
 				ZHelper self = Param.GetUD(luaState, "ND.ZHelper") as ZHelper;
-				double amount = PfLua.LuaLCheckNumber(luaState, 2);
+				double amount = KeraLua.Lua.LuaLCheckNumber(luaState, 2);
 				double begin = 0.0;
-				if (PfLua.LuaGetTop(luaState) > 2)
+				if (KeraLua.Lua.LuaGetTop(luaState) > 2)
 				{
-					begin = PfLua.LuaLCheckNumber(luaState, 3);
+					begin = KeraLua.Lua.LuaLCheckNumber(luaState, 3);
 				}
 				return Return.Double(luaState, Farther(amount, begin));
 			}
