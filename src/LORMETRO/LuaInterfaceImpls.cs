@@ -399,7 +399,7 @@ namespace LORMETRO
                 }
                 else if (KeraLua.Lua.LuaGetTop(luaState) == 3)
                 {
-                    if (KeraLua.Lua.LuaType(luaState, 3) == 4)
+                    if (KeraLua.Lua.LuaType(luaState, 3) == (int)KeraLua.LuaType.String)
                     {
                         stream = Param.GetString(luaState, 2);
                         sceneStr = Param.GetString(luaState, 3);
