@@ -84,7 +84,7 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			static int OnIndex(IntPtr luaState)
 			{
-				Game p = Param.GetUD(luaState, "ND.Game", 1) as Game;
+				Game game = Param.GetUD(luaState, "ND.Game", 1) as Game;
 				string field = Param.GetString(luaState, 2);
 
 				// compare against our prehashed fields, avoiding all unnecessary comparison
@@ -286,7 +286,7 @@ namespace LORMETRO
 			{
 				// Only cheatMode, diags and DebugControl are settable; anything else raises an
 				// error.
-				Game sys = Param.GetUD(luaState, "ND.Game", 1) as Game;
+				Game game = Param.GetUD(luaState, "ND.Game", 1) as Game;
 				string field = Param.GetString(luaState, 2);
 				int hash = field.GetHashCode();
 				// you can SET these
@@ -313,7 +313,7 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			static int ShowLink(IntPtr luaState)
 			{
-				Game lo = Param.GetUD(luaState, "ND.Game", 1) as Game;
+				Game game = Param.GetUD(luaState, "ND.Game", 1) as Game;
 				// Always returns true and opens nothing.
 				KeraLua.Lua.LuaPushBoolean(luaState, 1);
 				return 1;
@@ -336,7 +336,7 @@ namespace LORMETRO
 			static int New(IntPtr luaState)
 			{
 				// Onboard messages are reset before the game restarts.
-				Game lo = Param.GetUD(luaState, "ND.Game", 1) as Game;
+				Game game = Param.GetUD(luaState, "ND.Game", 1) as Game;
 				ExternalInterface.ResetOnboardMessages();
 				CGame.StartOver();
 				return 0;
@@ -345,7 +345,7 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			static int DeleteSave(IntPtr luaState)
 			{
-				Game lo = Param.GetUD(luaState, "ND.Game", 1) as Game;
+				Game game = Param.GetUD(luaState, "ND.Game", 1) as Game;
 
 				// Onboard messages are reset even when the argument check below then fails.
 				ExternalInterface.ResetOnboardMessages();
@@ -398,7 +398,7 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			static int Save(IntPtr luaState)
 			{
-				Game lo = Param.GetUD(luaState, "ND.Game", 1) as Game;
+				Game game = Param.GetUD(luaState, "ND.Game", 1) as Game;
 
 				KeraLua.Lua.LuaLArgCheck(luaState, KeraLua.Lua.LuaIsTable(luaState, 2), 2,
 					"Game:Save expects a table as a parameter");
