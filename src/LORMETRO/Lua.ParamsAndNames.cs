@@ -218,8 +218,7 @@ namespace LORMETRO
 				// exactly `length` bytes are copied and decoded as UTF-8 rather than read up to a
 				// terminator.
 				Marshal.Copy(dat, get_string_buffer, 0, (int) length);
-				string rs = System.Text.Encoding.UTF8.GetString(get_string_buffer, 0, (int) length);
-				return rs;
+				return System.Text.Encoding.UTF8.GetString(get_string_buffer, 0, (int) length);
 			}
 
 			public static void GetXY(KeraLua.LuaState luaState, ref double x, ref double y, int stackIdx, bool allowTwoNumbers)

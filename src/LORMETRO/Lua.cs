@@ -120,9 +120,7 @@ namespace LORMETRO
 			/// </summary>
 			public static NancyVector Pull(LuaState luaState, int stackIdx)
 			{
-				NancyVector pt = (NancyVector)Param.GetUD(luaState, "ND.Point", stackIdx);
-
-				return pt;
+				return (NancyVector)Param.GetUD(luaState, "ND.Point", stackIdx);
 			}
 
 			#endregion Static Methods

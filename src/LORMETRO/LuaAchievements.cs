@@ -115,9 +115,7 @@ namespace LORMETRO
             {
                 Achievements achievements = Param.GetUD( luaState, "ND.Achievements", 1 ) as Achievements;
 
-                List<string> returnIDs = new List<string>();
-
-                returnIDs = Systems.Lever.Achievements.GetIDs();
+                List<string> returnIDs = Systems.Lever.Achievements.GetIDs();
 
                 //sends the achievements from the achievements system to Lua
                 KeraLua.Lua.LuaNewTable( luaState ); //pushes an empty table onto the stack

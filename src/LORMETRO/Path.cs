@@ -142,9 +142,7 @@ namespace LORMETRO
                 var time = LuaApi.LuaLCheckNumber(luaState, 2);
                 var loop = Param.GetBool(luaState, 3);
 
-                var interps = new Dictionary<string, double>();
-
-                interps = path.GetInterpolants(time, loop);
+                var interps = path.GetInterpolants(time, loop);
 
                 LuaApi.LuaNewTable(luaState);
                 foreach (var i in interps)
