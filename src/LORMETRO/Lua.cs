@@ -31,7 +31,7 @@ namespace LORMETRO
 				// away from the static class first.
 				PointHelper instance = Param.GetUD((LuaState) luaState, "ND.PointHelper", 1) as PointHelper;
 
-				NancyVector local = new NancyVector(0f, 0f);
+				NancyVector pt = new NancyVector(0f, 0f);
 
 				// Argument count without the helper in slot 1. Point:New(3, 4) gives 2 and
 				// Point:New(v) gives 1.
@@ -44,13 +44,13 @@ namespace LORMETRO
 					double x = 0.0;
 					double y = 0.0;
 					Param.GetXY((LuaState) luaState, ref x, ref y, 2, false);
-					local.x = (float) x;
-					local.y = (float) y;
+					pt.x = (float) x;
+					pt.y = (float) y;
 				}
 				else if (top == 2)
 				{
-					local.x = (float) KeraLua.Lua.LuaLCheckNumber(luaState, 2);
-					local.y = (float) KeraLua.Lua.LuaLCheckNumber(luaState, 3);
+					pt.x = (float) KeraLua.Lua.LuaLCheckNumber(luaState, 2);
+					pt.y = (float) KeraLua.Lua.LuaLCheckNumber(luaState, 3);
 				}
 				else
 				{
@@ -59,7 +59,7 @@ namespace LORMETRO
 					return KeraLua.Lua.LuaLError(luaState, "Points can only be made from 2 numbers or a vector or point, " + top + " parameters.");
 				}
 
-				return Push((LuaState) luaState, local);
+				return Push((LuaState) luaState, pt);
 			}
 
 			#endregion MCS Methods
