@@ -96,7 +96,7 @@ namespace LORMETRO
 					// Load hotspot
 					if(!Lua.Table.HasField(luaState, "hs", true, -1))
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, kindName + " AR must have an 'hs' field");
+						KeraLua.Lua.LuaLError(luaState, kindName + " AR must have an 'hs' field");
 						return;
 					}
 					hs = Lua.Param.GetUD(luaState, "ND.Hotspot", -1) as CAR.Hotspot;
@@ -248,27 +248,27 @@ namespace LORMETRO
 
 					if(keyHash == hsHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'hs' of a " + kindText + " AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'hs' of a " + kindText + " AR");
 					}
 					else if(keyHash == upOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'upOvl' of a " + kindText + " AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'upOvl' of a " + kindText + " AR");
 					}
 					else if(keyHash == baseOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'baseOvl' of a " + kindText + " AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'baseOvl' of a " + kindText + " AR");
 					}
 					else if(keyHash == downOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'downOvl' of a " + kindText + " AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'downOvl' of a " + kindText + " AR");
 					}
 					else if(keyHash == overOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'overOvl' of a " + kindText + " AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'overOvl' of a " + kindText + " AR");
 					}
 					else if(keyHash == textHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'text' of a " + kindText + " AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'text' of a " + kindText + " AR");
 					}
 					else if(keyHash == baseColorHash)
 					{
@@ -357,7 +357,7 @@ namespace LORMETRO
 					}
 					else
 					{
-						KeraLua.Lua.LuaPushNil((IntPtr)luaState);
+						KeraLua.Lua.LuaPushNil(luaState);
 					}
 				}
 

@@ -96,7 +96,7 @@ namespace LORMETRO
 					}
 					else if(keyHash == isCheckedHash)
 					{
-						KeraLua.Lua.LuaPushBoolean((IntPtr)luaState, isChecked ? 1 : 0);
+						KeraLua.Lua.LuaPushBoolean(luaState, isChecked ? 1 : 0);
 					}
 					else
 					{
@@ -111,12 +111,12 @@ namespace LORMETRO
 
 					if(keyHash == checkedOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'checkedOvl' of a check box AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'checkedOvl' of a check box AR");
 					}
 					else if(keyHash == isCheckedHash)
 					{
 						// Any truthy Lua value checks, while nil or false unchecks.
-						if(KeraLua.Lua.LuaToBoolean((IntPtr)luaState, -1) != 0)
+						if(KeraLua.Lua.LuaToBoolean(luaState, -1) != 0)
 						{
 							Check();
 						}

@@ -154,11 +154,10 @@ namespace LORMETRO
 				return;
 
 			var luaState = Event.CHub.GetEmptyLuaState();
-			System.IntPtr l = (System.IntPtr)luaState;
 
 			// Show receives the tooltip text, the dest rect and the world transform in that order
 			// on the Lua stack.
-			KeraLua.Lua.LuaPushString(l, tooltip);
+			KeraLua.Lua.LuaPushString(luaState, tooltip);
 			Lua.RectHelper.Push(luaState, dest);
 			Lua.MatrixHelper.Push(luaState, hub.Transform());
 			hub.TrySendAsAlias(hub.UniqueAlias(), tooltipManager, "Show", luaState);
@@ -611,7 +610,7 @@ namespace LORMETRO
 			{
 				// Answers the query by pushing the result onto the supplied Lua stack instead of
 				// returning it.
-				KeraLua.Lua.LuaPushBoolean((System.IntPtr)luaState, hub.Enabled() ? 1 : 0);
+				KeraLua.Lua.LuaPushBoolean(luaState, hub.Enabled() ? 1 : 0);
 			}
 			else if (actionHash == DragEnterHash)
 			{
@@ -619,7 +618,7 @@ namespace LORMETRO
 				state |= (int)HotspotState.Drag;
 				// The dragged item's name is expected as a string at stack index 1; the same slot
 				// is read for leave and drop.
-				ErrHand.ASSERT(KeraLua.Lua.LuaIsString((System.IntPtr)luaState, 1) != 0);
+				ErrHand.ASSERT(KeraLua.Lua.LuaIsString(luaState, 1) != 0);
 				if (dragEnter != null)
 					dragEnter(KeraLua.Lua.LuaToString(luaState, 1));
 			}

@@ -36,7 +36,7 @@ namespace LORMETRO
 					// Load hotspot
 					if(!Lua.Table.HasField(luaState, "hs", true, -1))
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "RadioButton AR must have an 'hs' field");
+						KeraLua.Lua.LuaLError(luaState, "RadioButton AR must have an 'hs' field");
 						return;
 					}
 					hs = Lua.Param.GetUD(luaState, "ND.Hotspot", -1) as CAR.Hotspot;
@@ -93,7 +93,7 @@ namespace LORMETRO
 							ref groupName,
 							-1))
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "RadioButton AR must have a 'groupName' field");
+						KeraLua.Lua.LuaLError(luaState, "RadioButton AR must have a 'groupName' field");
 						return;
 					}
 
@@ -189,7 +189,7 @@ namespace LORMETRO
 						}
 						else
 						{
-							KeraLua.Lua.LuaPushNil((IntPtr)luaState);
+							KeraLua.Lua.LuaPushNil(luaState);
 						}
 					}
 					else if(keyHash == baseOvlHash)
@@ -200,7 +200,7 @@ namespace LORMETRO
 						}
 						else
 						{
-							KeraLua.Lua.LuaPushNil((IntPtr)luaState);
+							KeraLua.Lua.LuaPushNil(luaState);
 						}
 					}
 					else if(keyHash == downOvlHash)
@@ -211,7 +211,7 @@ namespace LORMETRO
 						}
 						else
 						{
-							KeraLua.Lua.LuaPushNil((IntPtr)luaState);
+							KeraLua.Lua.LuaPushNil(luaState);
 						}
 					}
 					else if(keyHash == overOvlHash)
@@ -222,7 +222,7 @@ namespace LORMETRO
 						}
 						else
 						{
-							KeraLua.Lua.LuaPushNil((IntPtr)luaState);
+							KeraLua.Lua.LuaPushNil(luaState);
 						}
 					}
 					else if(keyHash == selectedOvlHash)
@@ -233,7 +233,7 @@ namespace LORMETRO
 						}
 						else
 						{
-							KeraLua.Lua.LuaPushNil((IntPtr)luaState);
+							KeraLua.Lua.LuaPushNil(luaState);
 						}
 					}
 					else if(keyHash == textHash)
@@ -244,7 +244,7 @@ namespace LORMETRO
 						}
 						else
 						{
-							KeraLua.Lua.LuaPushNil((IntPtr)luaState);
+							KeraLua.Lua.LuaPushNil(luaState);
 						}
 					}
 					else if(keyHash == baseColorHash)
@@ -261,11 +261,11 @@ namespace LORMETRO
 					}
 					else if(keyHash == groupNameHash)
 					{
-						KeraLua.Lua.LuaPushString((IntPtr)luaState, groupName);
+						KeraLua.Lua.LuaPushString(luaState, groupName);
 					}
 					else if(keyHash == isSelectedHash)
 					{
-						KeraLua.Lua.LuaPushBoolean((IntPtr)luaState, isSelected ? 1 : 0);
+						KeraLua.Lua.LuaPushBoolean(luaState, isSelected ? 1 : 0);
 					}
 					else
 					{
@@ -287,31 +287,31 @@ namespace LORMETRO
 					// Strings
 					if(keyHash == hsHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'hs' of a radio button AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'hs' of a radio button AR");
 					}
 					else if(keyHash == upOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'upOvl' of a radio button AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'upOvl' of a radio button AR");
 					}
 					else if(keyHash == baseOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'baseOvl' of a radio button AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'baseOvl' of a radio button AR");
 					}
 					else if(keyHash == downOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'downOvl' of a radio button AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'downOvl' of a radio button AR");
 					}
 					else if(keyHash == overOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'overOvl' of a radio button AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'overOvl' of a radio button AR");
 					}
 					else if(keyHash == selectedOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'selectedOvl' of a radio button AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'selectedOvl' of a radio button AR");
 					}
 					else if(keyHash == textHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'text' of a radio button AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'text' of a radio button AR");
 					}
 					else if(keyHash == baseColorHash)
 					{
@@ -327,12 +327,12 @@ namespace LORMETRO
 					}
 					else if(keyHash == groupNameHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'groupName' of a radio button AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'groupName' of a radio button AR");
 					}
 					else if(keyHash == isSelectedHash)
 					{
 						// Any truthy Lua value selects, while nil or false deselects.
-						if(KeraLua.Lua.LuaToBoolean((IntPtr)luaState, -1) != 0)
+						if(KeraLua.Lua.LuaToBoolean(luaState, -1) != 0)
 						{
 							SelectSelf();
 						}

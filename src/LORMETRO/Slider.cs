@@ -155,7 +155,7 @@ namespace LORMETRO
 					// Load the hotspot
 					if(!Lua.Table.HasField(luaState, "hs", true, -1))
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Slider AR must have an 'hs' field");
+						KeraLua.Lua.LuaLError(luaState, "Slider AR must have an 'hs' field");
 						return;
 					}
                     hs = Lua.Param.GetUD(luaState, "ND.Hotspot", -1) as CAR.Hotspot;
@@ -164,7 +164,7 @@ namespace LORMETRO
 					// Load the knob
 					if(!Lua.Table.HasField(luaState, "knobOvl", true, -1))
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Slider AR must have a 'knobOvl' field");
+						KeraLua.Lua.LuaLError(luaState, "Slider AR must have a 'knobOvl' field");
 						return;
 					}
                     knobOvl = Lua.Param.GetUD(luaState, "ND.Overlay", -1) as CAR.Overlay;
@@ -190,7 +190,7 @@ namespace LORMETRO
 					// This check needs either source. Without one the range would be empty.
 					if(NancyRect.IsEmpty(knobArea))
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Slider AR must be given a baseOvl or a manually specified knobArea field");
+						KeraLua.Lua.LuaLError(luaState, "Slider AR must be given a baseOvl or a manually specified knobArea field");
 					}
 
 					// Load isUI
@@ -268,7 +268,7 @@ namespace LORMETRO
 						}
 						else
 						{
-							KeraLua.Lua.LuaPushNil((IntPtr)luaState);
+							KeraLua.Lua.LuaPushNil(luaState);
 						}
 					}
 					// *************************************
@@ -340,23 +340,23 @@ namespace LORMETRO
 					// Required stuff
 					if(keyHash == hsHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'hs' of a slider AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'hs' of a slider AR");
 					}
 					else if(keyHash == knobOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'knobOvl' of a slider AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'knobOvl' of a slider AR");
 					}
 					// *************************************
 					// Optional stuff
 					else if(keyHash == baseOvlHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'baseOvl' of a slider AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'baseOvl' of a slider AR");
 					}
 					// *************************************
 					// Calculated stuff
 					else if(keyHash == percentHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'percent' of a slider AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'percent' of a slider AR");
 					}
 					// *************************************
 					// Table params
@@ -392,11 +392,11 @@ namespace LORMETRO
 					}
 					else if(keyHash == knobMaxHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'knobMax' of a slider AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'knobMax' of a slider AR");
 					}
 					else if(keyHash == knobAreaHash)
 					{
-						KeraLua.Lua.LuaLError((IntPtr)luaState, "Cannot set field 'knobArea' of a slider AR");
+						KeraLua.Lua.LuaLError(luaState, "Cannot set field 'knobArea' of a slider AR");
 					}
 					else
 					{
