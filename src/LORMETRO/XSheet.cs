@@ -43,7 +43,7 @@ namespace LORMETRO {
         /// Static, so the count of consecutive paused renders is shared by every XSheet in every
         /// scene.
         /// </summary>
-        static int pcount = 0;
+        static int pausedRenderCount = 0;
         public override void ManualDestructor() {
           Clear();
           base.ManualDestructor();
@@ -67,25 +67,25 @@ namespace LORMETRO {
         }
 
         public override bool OnIndex(string key) {
-          int code = key.GetHashCode();
-          if (code == frameHash) {
+          int hash = key.GetHashCode();
+          if (hash == frameHash) {
             // Any unknown key returns false so the base class can resolve it.
             Lua.Return.Int(luaState, freqTimer.GetFrame());
-          } else if (code == lastFrameHash) {
+          } else if (hash == lastFrameHash) {
             Lua.Return.Int(luaState, freqTimer.GetMaxFrame());
-          } else if (code == xsheetHash) {
+          } else if (hash == xsheetHash) {
             Lua.Return.String(luaState, xsheetFile);
-          } else if (code == ResetHash) {
+          } else if (hash == ResetHash) {
             Lua.Return.Function(luaState, LuaReset);
-          } else if (code == RestartHash) {
+          } else if (hash == RestartHash) {
             Lua.Return.Function(luaState, LuaRestart);
           } else { return false; }
           return true;
         }
 
         public override bool OnNewIndex(string key) {
-          int code = key.GetHashCode();
-          if (code == frameHash) {
+          int hash = key.GetHashCode();
+          if (hash == frameHash) {
             int prevFrame = freqTimer.GetFrame();
             // Argument 3 is the assigned value (1 is the userdata, 2 the key); LuaLCheckInteger
             // raises a Lua error on a non-integer.
@@ -95,16 +95,16 @@ namespace LORMETRO {
             // frame, or one the timer leaves unchanged, costs nothing.
             if (prevFrame != curFrame)
               SetFrame(curFrame);
-          } else if (code == xsheetHash) {
+          } else if (hash == xsheetHash) {
             xsheetFile = Lua.Param.GetString(luaState, 3);
             // Before the first run the sheet is loaded at once; afterwards the new name only takes
             // effect on Reset or Restart.
             if (!HasRun()) Initialize();
-          } else if (code == lastFrameHash) {
+          } else if (hash == lastFrameHash) {
             KeraLua.Lua.LuaLError(luaState, "Cannot set field 'lastFrame' of an Xsheet AR");
-          } else if (code == ResetHash) {
+          } else if (hash == ResetHash) {
             KeraLua.Lua.LuaLError(luaState, "Cannot set field 'Reset' of an Xsheet AR");
-          } else if (code == RestartHash) {
+          } else if (hash == RestartHash) {
             KeraLua.Lua.LuaLError(luaState, "Cannot set field 'Restart' of an Xsheet AR");
           } else { return false; }
           return true;
@@ -134,12 +134,12 @@ namespace LORMETRO {
             return;
           ExternalInterface.Render3DAnimation(
             xsheetFile,
-            pcount > 0
+            pausedRenderCount > 0
           );
           if (hub.Paused())
-            ++pcount;
+            ++pausedRenderCount;
           else
-            pcount = 0;
+            pausedRenderCount = 0;
         }
 
         void Receive(string sender, string action, LuaState msgState) {
@@ -158,7 +158,7 @@ namespace LORMETRO {
 
         void Initialize() {
           // Resets the shared paused-render count even when the sheet is unchanged.
-          pcount = 0;
+          pausedRenderCount = 0;
           // Reloading the same file or an empty name is skipped, so a Reset keeps the loaded frame
           // range.
           if (loadedXsheetFile.CompareTo(xsheetFile) == 0
@@ -185,18 +185,18 @@ namespace LORMETRO {
 
         #region lua
         [MonoPInvokeCallback(typeof(LuaCallback))]
-        static int LuaReset(System.IntPtr msgState) {
+        static int LuaReset(System.IntPtr luaState) {
           // Argument 1 must be an ND.XsheetAR userdata; the callback is only exposed through
           // OnIndex, so scripts call it with method syntax.
-          XSheet thisAR = Lua.Param.GetUD((LuaState)msgState, "ND.XsheetAR"
+          XSheet thisAR = Lua.Param.GetUD(luaState, "ND.XsheetAR"
               , 1) as XSheet;
           thisAR.Reset();
           return 0;
         }
 
         [MonoPInvokeCallback(typeof(LuaCallback))]
-        static int LuaRestart(System.IntPtr msgState) {
-          XSheet thisAR = Lua.Param.GetUD((LuaState)msgState, "ND.XsheetAR"
+        static int LuaRestart(System.IntPtr luaState) {
+          XSheet thisAR = Lua.Param.GetUD(luaState, "ND.XsheetAR"
               , 1) as XSheet;
           // Restart differs from Reset only in reactivating the element first.
           thisAR.SetActive(true);
