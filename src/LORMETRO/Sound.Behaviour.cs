@@ -173,29 +173,29 @@ namespace LORMETRO
 
 				public override bool OnIndex(string key)
 				{
-					int index = key.GetHashCode();
-					if (index == channelHash)
+					int hash = key.GetHashCode();
+					if (hash == channelHash)
 					{
 						SoundChannel.Push(luaState, channel);
 					}
-					else if (index == channelTypeHash)
+					else if (hash == channelTypeHash)
 					{
 						Lua.Return.String(luaState,
 						                  SoundChannel.TypeToStr(channelType));
 					}
-					else if (index == volumeHash)
+					else if (hash == volumeHash)
 					{
 						Lua.Return.Double(luaState, volume);
 					}
-					else if (index == loopHash)
+					else if (hash == loopHash)
 					{
 						Lua.Return.Bool(luaState, loop);
 					}
-					else if (index == useCCHash)
+					else if (hash == useCCHash)
 					{
 						Lua.Return.Bool(luaState, useCC);
 					}
-					else if (index == endTimeHash)
+					else if (hash == endTimeHash)
 					{
 						// A looping sound reports an end time of 1e8 so that it reads as never
 						// ending; otherwise the end is start plus duration, for example 2.5 + 4.0
@@ -203,35 +203,35 @@ namespace LORMETRO
 						Lua.Return.Double(luaState,
 						                  loop ? 1e8 : timer.GetDuration() + startTime);
 					}
-					else if (index == preemptedHash)
+					else if (hash == preemptedHash)
 					{
 						Lua.Return.Bool(luaState, preempted);
 					}
-					else if (index == durationHash)
+					else if (hash == durationHash)
 					{
 						Lua.Return.Double(luaState, timer.GetDuration());
 					}
-					else if (index == doneHash)
+					else if (hash == doneHash)
 					{
 						Lua.Return.Bool(luaState, isDone);
 					}
-					else if (index == StopIfPlayingHash)
+					else if (hash == StopIfPlayingHash)
 					{
 						Lua.Return.Function(luaState, LuaStopIfPlaying);
 					}
-					else if (index == ResetHash)
+					else if (hash == ResetHash)
 					{
 						Lua.Return.Function(luaState, LuaReset);
 					}
-					else if (index == ResetInactiveHash)
+					else if (hash == ResetInactiveHash)
 					{
 						Lua.Return.Function(luaState, LuaResetInactive);
 					}
-					else if (index == RestartHash)
+					else if (hash == RestartHash)
 					{
 						Lua.Return.Function(luaState, LuaRestart);
 					}
-					else if (index == soundsHash)
+					else if (hash == soundsHash)
 					{
 						if (sounds.Count == 1)
 						{
@@ -257,8 +257,8 @@ namespace LORMETRO
 
 				public override bool OnNewIndex(string key)
 				{
-					int index = key.GetHashCode();
-					if (index == volumeHash)
+					int hash = key.GetHashCode();
+					if (hash == volumeHash)
 					{
 						// The new volume goes to the channel only if this AR still owns it;
 						// otherwise it is stored and used on the next Play.
@@ -268,62 +268,62 @@ namespace LORMETRO
 							Globals.SOUND.SetVolume(channel, volume, volume);
 						}
 					}
-					else if (index == useCCHash)
+					else if (hash == useCCHash)
 					{
 						useCC = Lua.Param.GetBool(luaState, -1);
 					}
-					else if (index == loopHash)
+					else if (hash == loopHash)
 					{
 						loop = Lua.Param.GetBool(luaState, -1);
 					}
-					else if (index == endTimeHash)
+					else if (hash == endTimeHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Field 'endTime' of sound AR is not settable");
 					}
-					else if (index == preemptedHash)
+					else if (hash == preemptedHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Field 'preempted' of sound AR is not settable");
 					}
-					else if (index == durationHash)
+					else if (hash == durationHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Field 'duration' of sound AR is not settable");
 					}
-					else if (index == doneHash)
+					else if (hash == doneHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Field 'done' of sound AR is not settable");
 					}
-					else if (index == StopIfPlayingHash)
+					else if (hash == StopIfPlayingHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Field 'StopIfPlaying' of sound AR is not settable");
 					}
-					else if (index == ResetHash)
+					else if (hash == ResetHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Field 'Reset' of sound AR is not settable");
 					}
-					else if (index == ResetInactiveHash)
+					else if (hash == ResetInactiveHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Field 'ResetInactive' of sound AR is not settable");
 					}
-					else if (index == RestartHash)
+					else if (hash == RestartHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Field 'Restart' of sound AR is not settable");
 					}
-					else if (index == channelHash)
+					else if (hash == channelHash)
 					{
 						// The old channel is released before the new one is read, so ownership
 						// never stays on a channel this AR no longer names.
 						ReleaseChannel();
 						channel = SoundChannel.PullAndConvert(luaState, -1);
 					}
-					else if (index == channelTypeHash)
+					else if (hash == channelTypeHash)
 					{
 						if (KeraLua.Lua.LuaIsNoneOrNil(luaState, -1))
 						{
@@ -335,7 +335,7 @@ namespace LORMETRO
 							channelType = SoundChannel.TypeToInt(channelTypeStr);
 						}
 					}
-					else if (index == soundsHash)
+					else if (hash == soundsHash)
 					{
 						// The list is cleared before it is refilled; if the new value is empty an
 						// error is raised, and the list is then left empty.

@@ -244,8 +244,8 @@ namespace LORMETRO
 
 				public override bool OnNewIndex(string key)
 				{
-					int index = key.GetHashCode();
-					if (index == onScreenHash)
+					int hash = key.GetHashCode();
+					if (hash == onScreenHash)
 					{
 						// The rectangle is pulled from stack index 3, the assigned value in a
 						// __newindex call.
@@ -255,36 +255,36 @@ namespace LORMETRO
 							bg.SetRects(new NancyRect(0, 0, 0, 0), nr);
 						}
 					}
-					else if (index == modColorHash)
+					else if (hash == modColorHash)
 					{
 						modColor = Lua.ColorHelper.Pull(luaState, -1);
 					}
-					else if (index == onScreenHash)
+					else if (hash == onScreenHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Cannot set the onScreen field of a summary AR");
 					}
-					else if (index == frameHash)
+					else if (hash == frameHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Cannot set the frame field of a summary AR");
 					}
-					else if (index == wrapHash)
+					else if (hash == wrapHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Cannot set the wrap field of a summary AR");
 					}
-					else if (index == envHash)
+					else if (hash == envHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Cannot set the env field of a summary AR");
 					}
-					else if (index == bgHash)
+					else if (hash == bgHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Cannot set the bg field of a summary AR");
 					}
-					else if (index == enableUturnHash)
+					else if (hash == enableUturnHash)
 					{
 						KeraLua.Lua.LuaLError(luaState,
 						                      "Cannot set the enableUturn field of a summary AR");
@@ -298,16 +298,16 @@ namespace LORMETRO
 
 				public override bool OnIndex(string key)
 				{
-					int index = key.GetHashCode();
-					if (index == frameHash)
+					int hash = key.GetHashCode();
+					if (hash == frameHash)
 					{
 						Lua.Return.Int(luaState, curFrame);
 					}
-					else if (index == modColorHash)
+					else if (hash == modColorHash)
 					{
 						Lua.ColorHelper.Push(luaState, modColor);
 					}
-					else if (index == onScreenHash)
+					else if (hash == onScreenHash)
 					{
 						NancyRect nr = new NancyRect();
 						if (bg != null)
