@@ -387,10 +387,10 @@ namespace LORMETRO.Text {
 
 		private int DigitsAt( int idx ) {
 			for( int i = idx; i < rawTextLen; i++ ) {
-				int o;
+				int digit;
 				// Each character is parsed on its own, so only the characters that Int32.TryParse
 				// accepts as a single digit count.
-				if( !Int32.TryParse( rawText[ i ].ToString(), out o ) )
+				if( !Int32.TryParse( rawText[ i ].ToString(), out digit ) )
 					return i - idx;//break early
 			}
 			return rawTextLen - idx;//end

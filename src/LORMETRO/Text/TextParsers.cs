@@ -5,7 +5,7 @@ namespace LORMETRO.Text
 {
     public class DelimiterParser
     {
-        private delegate void AdvanceFoo();
+        private delegate void AdvanceDel();
         
         List<WordTag> wordTags = new List<WordTag>();
         List<ParagraphTag> paragraphTags = new List<ParagraphTag>();
@@ -73,10 +73,9 @@ namespace LORMETRO.Text
             }
             return false;
         }
-        private bool Consume(AdvanceFoo advance, WordType type)
+        private bool Consume(AdvanceDel advance, WordType type)
         {
             int start = idx;
-            var text = markupParser.OutText();
             advance();
             int len = idx - start;
             if (len > 0)
@@ -150,57 +149,57 @@ namespace LORMETRO.Text
         {
             // A zero-height dest forces top alignment (value 0), since there is no height to
             // centre or bottom-align within.
-            VertAlign a = (VertAlign)(NancyRect.Height(_dest) == 0 ? 0 : (int)_markup.VertAlign());
-            bool b = NancyRect.Width(_dest) == 0;
+            VertAlign vAlign = NancyRect.Height(_dest) == 0 ? VertAlign.Top : _markup.VertAlign();
+            bool noWrap = NancyRect.Width(_dest) == 0;
             // A zero-width dest means no wrapping and left alignment.
-            float e = b ? float.MaxValue : NancyRect.Width(_dest); // destWidth
+            float destWidth = noWrap ? float.MaxValue : NancyRect.Width(_dest);
 
-            var g = _lineSize.Heights();
-            float totalHeight = 0f; // f
+            var lineHeights = _lineSize.Heights();
+            float totalHeight = 0f;
             //  H* Determine the height*
-            foreach(var i in g)
-                totalHeight += i;
+            foreach(var lineHeight in lineHeights)
+                totalHeight += lineHeight;
             
             //  V* Determine intial cursor position*
             NancyVector cursor = new NancyVector(0f, 0f);
-            if (a == 0)
+            if (vAlign == VertAlign.Top)
                 cursor.y = _dest.top;
-            else if (a == VertAlign.Center)
+            else if (vAlign == VertAlign.Center)
             {
-                var n = NancyRect.Center(_dest);
-                cursor.y = (float)Math.Round(n.y - .5f * totalHeight);
+                var center = NancyRect.Center(_dest);
+                cursor.y = (float)Math.Round(center.y - .5f * totalHeight);
             }
-            else if (a == VertAlign.Bottom)
+            else if (vAlign == VertAlign.Bottom)
                 cursor.y = _dest.bottom - totalHeight;
             else
                 cursor.y = _dest.top;
 
             // *H Determine the horizontal position*
-            var o = _lineSize.Lines();
+            var lines = _lineSize.Lines();
             // Left and right start inverted so the first line's Min and Max replace them.
             _bounds = NancyRect.LTRB(Int32.MaxValue, (int)cursor.y, Int32.MinValue, (int)(cursor.y + totalHeight));
-            HorzAlign p;
+            HorzAlign firstHAlign;
             // With no lines the bounds shrink to a zero-width rect at the x where an aligned line
             // would start.
-            if (o.Count == 0)
+            if (lines.Count == 0)
             {
-                p = _markup.HorzAlignAt(0);
-                if (p == 0 || b)
+                firstHAlign = _markup.HorzAlignAt(0);
+                if (firstHAlign == HorzAlign.Left || noWrap)
                     _bounds.left = _bounds.right = _dest.left;
-                else if (p == HorzAlign.Center)
+                else if (firstHAlign == HorzAlign.Center)
                     _bounds.left = _bounds.right = (int)NancyRect.Center(_dest).x;
-                else if (p == HorzAlign.Right)
+                else if (firstHAlign == HorzAlign.Right)
                     _bounds.left = _bounds.right = _dest.right;
                 else
                     _bounds.left = _bounds.right = _dest.left;
             }
             var lineWidths = _lineSize.Widths();
-            var g2 = _wordSize.Advances();
-            for (int i = 0; i < o.Count; i++)
+            var advances = _wordSize.Advances();
+            for (int i = 0; i < lines.Count; i++)
             {
-                var lineX = o[i];
-                HorzAlign hAlign = lineX.hAlign;
-                if (hAlign == 0 || b)
+                var line = lines[i];
+                HorzAlign hAlign = line.hAlign;
+                if (hAlign == HorzAlign.Left || noWrap)
                     cursor.x = _dest.left;
                 else if (hAlign == HorzAlign.Center)
                     cursor.x = (float)Math.Round(NancyRect.Center(_dest).x - .5f * lineWidths[i]);
@@ -210,14 +209,14 @@ namespace LORMETRO.Text
                     cursor.x = _dest.left;
                 _bounds.left = Math.Min(_bounds.left, (int)cursor.x);
                 _bounds.right = Math.Max(_bounds.right, (int)(cursor.x + lineWidths[i]));
-                for (int word = lineX.startIdx; word < lineX.startIdx + lineX.len; word++)
+                for (int word = line.startIdx; word < line.startIdx + line.len; word++)
                 {
                     // Cursor is a value copy, so each stored start is the position before the
                     // advance.
                     _wordStarts.Add(cursor);
-                    cursor.x += g2[word];
+                    cursor.x += advances[word];
                 }
-                cursor.y += g[i];
+                cursor.y += lineHeights[i];
             }
         }
     }
@@ -267,19 +266,19 @@ namespace LORMETRO.Text
 
             for (_curParagraphIdx = 0; _curParagraphIdx < paragraphs.Count; _curParagraphIdx++)
             {
-                var x = paragraphs[_curParagraphIdx];
-                _startWordIdx = x.startIdx;
-                for (_curWordIdx = x.startIdx; _curWordIdx < x.startIdx + x.len; )
+                var paragraph = paragraphs[_curParagraphIdx];
+                _startWordIdx = paragraph.startIdx;
+                for (_curWordIdx = paragraph.startIdx; _curWordIdx < paragraph.startIdx + paragraph.len; )
                 {
                     // A word that would reach or pass the width starts a new line, unless it is
                     // whitespace or already the first word of its line, so trailing spaces hang
                     // and a long word is never left alone on an empty line.
-                    bool flag = _lineAdvance + widths[_curWordIdx] >= destWidth;
-                    bool flag2 = _startWordIdx == _curWordIdx;
-                    bool flag3 = words[_curWordIdx].type == WordType.Whitespace;
-                    if (flag)
+                    bool overflows = _lineAdvance + widths[_curWordIdx] >= destWidth;
+                    bool isFirstWordOfLine = _startWordIdx == _curWordIdx;
+                    bool isWhitespace = words[_curWordIdx].type == WordType.Whitespace;
+                    if (overflows)
                     {
-                        if (flag3 || flag2)
+                        if (isWhitespace || isFirstWordOfLine)
                             AdvanceWord();
                         else
                         {
