@@ -10,9 +10,9 @@ namespace LORMETRO
 		public delegate void DownDel();
 		public delegate void UpDel();
 
-		public delegate void DragEnterDel(string a);
-		public delegate void DragLeaveDel(string a);
-		public delegate void DragDropDel(string a);
+		public delegate void DragEnterDel(string dragSource);
+		public delegate void DragLeaveDel(string dragSource);
+		public delegate void DragDropDel(string dragSource);
 
 		public MouseOverDel     mouseOver = null;
 		public MouseLeaveDel    mouseLeave = null;
@@ -324,17 +324,17 @@ namespace LORMETRO
 					currentMousePt.x /= mouseScale;
 					currentMousePt.y /= mouseScale;
 
-					float scaleX = 12;
-					float scaleY = 0;
+					float offsetX = 12;
+					float offsetY = 0;
 
-					// With the UI frame on the right the horizontal offset is 93 instead of scaleX
-					// (12); scaleY is 0, so y only gets the divide by mouseScale.
+					// With the UI frame on the right the horizontal offset is 93 instead of offsetX
+					// (12); offsetY is 0, so y only gets the divide by mouseScale.
 					if (Globals.APP.uiFrameRight)
 						currentMousePt.x += 93;
 					else
-						currentMousePt.x += scaleX;
+						currentMousePt.x += offsetX;
 
-					currentMousePt.y += scaleY;
+					currentMousePt.y += offsetY;
 				}
 
 				// Mouse position is brought into the hotspot's local space before the rect test,
@@ -369,15 +369,15 @@ namespace LORMETRO
 					currentMousePt.x /= mouseScale;
 					currentMousePt.y /= mouseScale;
 
-					float scaleX = 12;
-					float scaleY = 0;
+					float offsetX = 12;
+					float offsetY = 0;
 
 					if (Globals.APP.uiFrameRight)
 						currentMousePt.x += 93;
 					else
-						currentMousePt.x += scaleX;
+						currentMousePt.x += offsetX;
 
-					currentMousePt.y += scaleY;
+					currentMousePt.y += offsetY;
 				}
 
 				var ptXfmd = currentMousePt.Transform(hub.InvTransform());
@@ -402,11 +402,11 @@ namespace LORMETRO
                   
 					var currentMousePt = Event.CManager.MousePt();
 
-                    float mouseScaleX = 100f;
-                    float mouseScaleY = 0f;
+                    float mouseOffsetX = 100f;
+                    float mouseOffsetY = 0f;
 
-                    currentMousePt.x += mouseScaleX;
-                    currentMousePt.y += mouseScaleY;
+                    currentMousePt.x += mouseOffsetX;
+                    currentMousePt.y += mouseOffsetY;
 
 				    float widthScale = 1.0457517f;
 				    float heightScale = 1.0416666f;
@@ -429,15 +429,15 @@ namespace LORMETRO
 					currentMousePt.x /= mouseScale;
 					currentMousePt.y /= mouseScale;
 
-					float scaleX = 12;
-					float scaleY = 0;
+					float offsetX = 12;
+					float offsetY = 0;
 
 					if (Globals.APP.uiFrameRight)
 						currentMousePt.x += 93;
 					else
-						currentMousePt.x += scaleX;
+						currentMousePt.x += offsetX;
 
-					currentMousePt.y += scaleY;
+					currentMousePt.y += offsetY;
 
 					if (currentMousePt.Transform(hub.InvTransform()).IsIn(dest))
 					{
