@@ -54,8 +54,8 @@ namespace LORMETRO
 				
 				int UIModeHash = "UIMode".GetHashCode();
 				
-				public Hotspot(KeraLua.LuaState luaState, string localName, Lever.CScene.CInstance parent, Event.CHub parenthub)
-					: base("ND.Hotspot", luaState, localName, parent, parenthub)
+				public Hotspot(KeraLua.LuaState luaState, string localName, Lever.CScene.CInstance parent, Event.CHub parentHub)
+					: base("ND.Hotspot", luaState, localName, parent, parentHub)
 				{
 					hub.SetNewFrame(NewFrame);
 					hub.SetRender(Render);
@@ -143,12 +143,12 @@ namespace LORMETRO
 					
 					string refName = String.Empty;
 					bool watchAlpha = true;
-					NancyColor colr = NancyColor.WhiteOpaque;
+					NancyColor refColor = NancyColor.WhiteOpaque;
 					NancyRect source = new NancyRect();
 					Lua.Table.GetString(luaState, "ref", ref refName, -1);
 					// Giving an explicit refColor switches hit testing from the reference's alpha
 					// to matching against that colour.
-					if (Lua.Table.GetColor(luaState, "refColor", ref colr, -1)) { watchAlpha = false; }
+					if (Lua.Table.GetColor(luaState, "refColor", ref refColor, -1)) { watchAlpha = false; }
 					Lua.Table.GetRect(luaState, "source", ref source, -1);
 
 					
@@ -176,8 +176,7 @@ namespace LORMETRO
 					|| cursor == "RightNode" || cursor == "LeftNode" || cursor == "RightCorner"
 					|| cursor == "LeftCorner" || cursor == "Uturn")
 					{
-						string name = "UI_Cursors_OVL";
-						ovl = ExternalInterface.CreateGraphics(name, string.Empty, 0, 0, false);
+						ovl = ExternalInterface.CreateGraphics("UI_Cursors_OVL", string.Empty, 0, 0, false);
 						renderable = true;
 						navColor = new NancyColor(0.6f, 255, 255, 255);
 						renderSrc = GetRenderSrc(cursor);
@@ -200,8 +199,7 @@ namespace LORMETRO
 					|| cursor == "Grab" || cursor == "GrabHot")
 					{
 						hasVfx = true;
-						string name = "VFX_Spark";
-						ovl = ExternalInterface.CreateGraphics(name, string.Empty, 0, 0, false);
+						ovl = ExternalInterface.CreateGraphics("VFX_Spark", string.Empty, 0, 0, false);
 						renderable = true;
 						navColor = new NancyColor(1.0f, 255, 255, 255);
 						renderSrc = GetRenderSrc(cursor);
@@ -224,7 +222,7 @@ namespace LORMETRO
 					
 					hotspot.SetRef(refName);
 					hotspot.SetWatchAlpha(watchAlpha);
-					hotspot.SetColor(colr);
+					hotspot.SetColor(refColor);
 					hotspot.SetSource(source);
 					
 					hotspot.SetWatchLeft(left);
@@ -453,10 +451,10 @@ namespace LORMETRO
 					{
 						// Writing 'cursor' works the same way as loading it: one cursor for both
 						// before and pressing, with both drag cursors cleared.
-						string s = Lua.Param.GetString(luaState, 3);
+						string cursor = Lua.Param.GetString(luaState, 3);
 						
-						hotspot.SetOverNotFocusedNotDragCursor(s);
-						hotspot.SetOverFocusedCursor(s);
+						hotspot.SetOverNotFocusedNotDragCursor(cursor);
+						hotspot.SetOverFocusedCursor(cursor);
 						hotspot.SetNotOverFocusedCursor(string.Empty);
 						hotspot.SetOverNotFocusedDragCursor(string.Empty);
 					}		
