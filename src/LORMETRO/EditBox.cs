@@ -481,13 +481,13 @@ namespace LORMETRO
 				{
 					// Colours are picked when the text is formatted, so changing the enabled state
 					// has no visible effect until the text is formatted again.
-					int colorIdx = hub.Enabled() ? selectedColor : disabledSelectedColor;
-					int bgColorIdx = hub.Enabled() ? unselectedColor : disabledUnselectedColor;
+					int selectedColorIdx = hub.Enabled() ? selectedColor : disabledSelectedColor;
+					int unselectedColorIdx = hub.Enabled() ? unselectedColor : disabledUnselectedColor;
 					// The text hub receives "<f{fontIdx}><c{color}>" followed by the raw text. For
 					// example, with fontIdx 2 and colour 7, "hi" becomes "<f2><c7>hi". The colour
-					// tag uses the unselected (or disabled unselected) colour, and colorIdx is
+					// tag uses the unselected (or disabled unselected) colour, and selectedColorIdx is
 					// computed but never written into the string.
-					string formattedText = "<f" + fontIdx + ">" + "<c" + bgColorIdx + ">" + unformattedText;
+					string formattedText = "<f" + fontIdx + ">" + "<c" + unselectedColorIdx + ">" + unformattedText;
 					textHub.SetText(formattedText);
 				}
 				
