@@ -39,7 +39,7 @@ public class Text : Base {
        cantLoadFields.Add("bounds");
        BaseLoad();
        NancyRect onScreen    = new NancyRect();
-       string text2         = string.Empty;
+       string textString    = string.Empty;
        bool useAutotext       = true;
        bool allowRender        = true;
        int renderStartIdx     = 0;
@@ -49,7 +49,7 @@ public class Text : Base {
        bool hasOverrideFontColor = false;
        NancyColor color = NancyColor.WhiteOpaque;
        Lua.Table.GetRect(luaState, "onScreen", ref onScreen);
-       Lua.Table.GetString(luaState, "text", ref text2);
+       Lua.Table.GetString(luaState, "text", ref textString);
        Lua.Table.GetBool(luaState, "useAutotext", ref useAutotext);
        Lua.Table.GetInt(luaState, "renderStartIdx", ref renderStartIdx);
        Lua.Table.GetInt(luaState, "renderLen", ref renderLen);
@@ -63,7 +63,7 @@ public class Text : Base {
        text.SetRenderStartIdx(renderStartIdx);
        text.SetRenderLen(renderLen);
        text.SetDest(onScreen);
-       text.SetText(text2);
+       text.SetText(textString);
        text.SetModColor(color);
        if (hasOverrideFontColor) {
            text.SetOverrideFontColor(overrideFontColor);
