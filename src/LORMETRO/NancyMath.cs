@@ -20,9 +20,9 @@ namespace LORMETRO {
 			// Rounds half away from zero: 2.5 gives 3, -2.5 gives -3. Zero takes the else branch
 			// and still yields 0.
 			if(f > 0.0f){
-				return (int)Math.Floor((double)(f + 0.5f));
+				return (int)Math.Floor(f + 0.5f);
 			}else{
-				return (int)Math.Ceiling((double)(f - 0.5f));
+				return (int)Math.Ceiling(f - 0.5f);
 			}
 		}
 
@@ -71,27 +71,27 @@ namespace LORMETRO {
 			// 交わり矩形の幅は、左端と右端の値の中心にある値が幅になっている
 			// 高さも同様
 
-			List<int> list = new List<int>();
-			List<int> list2 = new List<int>();
-			list.Add(r1.left);
-			list.Add(r2.left);
-			list.Add(r1.right);
-			list.Add(r2.right);
+			List<int> xEdges = new List<int>();
+			List<int> yEdges = new List<int>();
+			xEdges.Add(r1.left);
+			xEdges.Add(r2.left);
+			xEdges.Add(r1.right);
+			xEdges.Add(r2.right);
 
-			list2.Add(r1.top);
-			list2.Add(r2.top);
-			list2.Add(r1.bottom);
-			list2.Add(r2.bottom);
+			yEdges.Add(r1.top);
+			yEdges.Add(r2.top);
+			yEdges.Add(r1.bottom);
+			yEdges.Add(r2.bottom);
 
-			list.Sort();
-			list2.Sort();
+			xEdges.Sort();
+			yEdges.Sort();
 
 			// After sorting, the middle two values bound the overlap: spans 0..10 and 5..20 sort
 			// to 0,5,10,20, giving 5..10.
-			outRect.left = list[1];
-			outRect.right = list[2];
-			outRect.top = list2[1];
-			outRect.bottom = list2[2];
+			outRect.left = xEdges[1];
+			outRect.right = xEdges[2];
+			outRect.top = yEdges[1];
+			outRect.bottom = yEdges[2];
 
 			return true;
 		}
