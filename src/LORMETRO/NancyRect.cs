@@ -48,8 +48,7 @@ namespace LORMETRO
         /// </summary>
         public static NancyRect LTWH(int left, int top, int width, int height)
         {
-            NancyRect rect = new NancyRect( left, top, left+width, top+height );
-            return rect;
+            return new NancyRect( left, top, left+width, top+height );
         }
 
         /// <summary>
@@ -59,8 +58,7 @@ namespace LORMETRO
         {
             // Each value is truncated to int after the addition. Example: x 1.6 with width 1.6
             // gives left 1 and right 3.
-            NancyRect rect = new NancyRect((int)leftTop.x, (int)leftTop.y, (int)(leftTop.x + size.x), (int)(leftTop.y + size.y));
-            return rect;
+            return new NancyRect((int)leftTop.x, (int)leftTop.y, (int)(leftTop.x + size.x), (int)(leftTop.y + size.y));
         }
 
         /// <summary>
@@ -68,14 +66,12 @@ namespace LORMETRO
         /// </summary>
         public static NancyRect LTRB(int left, int top, int right, int bottom)
         {
-            NancyRect rect = new NancyRect( left, top, right, bottom );
-            return rect;
+            return new NancyRect( left, top, right, bottom );
         }
 
         public static NancyRect LTRB(NancyVector leftTop, NancyVector rightBottom)
         {
-            NancyRect rect = new NancyRect((int)leftTop.x, (int)leftTop.y, (int)rightBottom.x, (int)rightBottom.y);
-            return rect;
+            return new NancyRect((int)leftTop.x, (int)leftTop.y, (int)rightBottom.x, (int)rightBottom.y);
         }
 
         /// <summary>
@@ -116,7 +112,7 @@ namespace LORMETRO
 
         public static NancyVector SizeF(NancyRect r)
         {
-            return new NancyVector((float)Width(r), (float) Height(r));
+            return new NancyVector(Width(r), Height(r));
         }
 
         /// <summary>
@@ -155,7 +151,7 @@ namespace LORMETRO
         {
             int retX = NancyMath.Clamp(r.left, x, r.right);
             int retY = NancyMath.Clamp(r.top, y, r.bottom);
-            return new NancyVector((float)retX, (float)retY);
+            return new NancyVector(retX, retY);
         }
 
         /// <summary>
