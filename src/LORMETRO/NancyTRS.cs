@@ -46,23 +46,20 @@ namespace LORMETRO
 			UnityEngine.Vector4 mU = affine * ptU;
 			UnityEngine.Vector4 mD = affine * ptD;
 			UnityEngine.Vector4 dR = mD - mL;	// r as a direction vector
-			float angle = 57.29578f * UnityEngine.Mathf.Atan2(dR.y, dR.x);
+			float angle = NancyMath.Rad2Deg() * UnityEngine.Mathf.Atan2(dR.y, dR.x);
 			// For S(2,3), mD-mL is (2,0), so the angle is 0 and the scale is (2,3).
 			NancyVector scale = new NancyVector((mD - mL).magnitude, (mU - mL).magnitude, 1.0f);
-			TRS t = new TRS(new NancyVector(affine.m03, affine.m13, 0.0f), angle, scale);
-			return t;
+			return new TRS(new NancyVector(affine.m03, affine.m13, 0.0f), angle, scale);
 		}
 
 		public static NancyTRS T(float x, float y)
 		{
-			NancyTRS nancyTRS = new NancyTRS(UnityEngine.Matrix4x4.TRS(new UnityEngine.Vector3(x, y, 0.0f), UnityEngine.Quaternion.identity, new UnityEngine.Vector3(1.0f, 1.0f, 1.0f)));
-			return nancyTRS;
+			return new NancyTRS(UnityEngine.Matrix4x4.TRS(new UnityEngine.Vector3(x, y, 0.0f), UnityEngine.Quaternion.identity, new UnityEngine.Vector3(1.0f, 1.0f, 1.0f)));
 		}
 
 		public static NancyTRS T(float x, float y, float z)
 		{
-			NancyTRS nancyTRS = new NancyTRS(UnityEngine.Matrix4x4.TRS(new UnityEngine.Vector3(x, y, z), UnityEngine.Quaternion.identity, new UnityEngine.Vector3(1.0f, 1.0f, 1.0f)));
-			return nancyTRS;
+			return new NancyTRS(UnityEngine.Matrix4x4.TRS(new UnityEngine.Vector3(x, y, z), UnityEngine.Quaternion.identity, new UnityEngine.Vector3(1.0f, 1.0f, 1.0f)));
 		}
 
 		/// <summary>
@@ -70,26 +67,22 @@ namespace LORMETRO
 		/// </summary>
 		public static NancyTRS R(float radians)
 		{
-			NancyTRS nancyTRS = new NancyTRS(UnityEngine.Matrix4x4.TRS(new UnityEngine.Vector3(0.0f, 0.0f, 0.0f), UnityEngine.Quaternion.Euler(0.0f, 0.0f, radians * 57.29578f), new UnityEngine.Vector3(1.0f, 1.0f, 1.0f)));
-			return nancyTRS;
+			return new NancyTRS(UnityEngine.Matrix4x4.TRS(new UnityEngine.Vector3(0.0f, 0.0f, 0.0f), UnityEngine.Quaternion.Euler(0.0f, 0.0f, radians * NancyMath.Rad2Deg()), new UnityEngine.Vector3(1.0f, 1.0f, 1.0f)));
 		}
 
 		public static NancyTRS S(float x, float y)
 		{
-			NancyTRS nancyTRS = new NancyTRS(UnityEngine.Matrix4x4.TRS(new UnityEngine.Vector3(0.0f, 0.0f, 0.0f), UnityEngine.Quaternion.identity, new UnityEngine.Vector3(x, y, 1.0f)));
-			return nancyTRS;
+			return new NancyTRS(UnityEngine.Matrix4x4.TRS(new UnityEngine.Vector3(0.0f, 0.0f, 0.0f), UnityEngine.Quaternion.identity, new UnityEngine.Vector3(x, y, 1.0f)));
 		}
 
 		public static NancyTRS S(float x, float y, float z)
 		{
-			NancyTRS nancyTRS = new NancyTRS(UnityEngine.Matrix4x4.TRS(new UnityEngine.Vector3(0.0f, 0.0f, 0.0f), UnityEngine.Quaternion.identity, new UnityEngine.Vector3(x, y, z)));
-			return nancyTRS;
+			return new NancyTRS(UnityEngine.Matrix4x4.TRS(new UnityEngine.Vector3(0.0f, 0.0f, 0.0f), UnityEngine.Quaternion.identity, new UnityEngine.Vector3(x, y, z)));
 		}
 
 		public static NancyTRS Inverse(NancyTRS a)
 		{
-			NancyTRS nancyTRS = new NancyTRS(a.affine.inverse);
-			return nancyTRS;
+			return new NancyTRS(a.affine.inverse);
 		}
 
 		/// <summary>
@@ -131,8 +124,7 @@ namespace LORMETRO
 		public static NancyTRS operator*(NancyTRS a, NancyTRS b)
 		{
 			// (aᵀ·bᵀ)ᵀ equals b·a, so a*b applies a first and then b to a column vector.
-			NancyTRS nancyTRS = new NancyTRS((a.affine.transpose * b.affine.transpose).transpose);
-			return nancyTRS;
+			return new NancyTRS((a.affine.transpose * b.affine.transpose).transpose);
 		}
 	}
 }
