@@ -214,17 +214,17 @@ namespace LORMETRO
                             List<NancyRect> clipping = Lever.CAR.Transformer.ClipStack;
                             if (clipping.Count > 0)
                             {
-                                NancyVector topLeft = new NancyVector((float)dest.left, (float)dest.top);
-                                NancyVector bottomRt = new NancyVector((float)dest.right, (float)dest.bottom);
+                                NancyVector topLeft = new NancyVector(dest.left, dest.top);
+                                NancyVector bottomRt = new NancyVector(dest.right, dest.bottom);
 
                                 topLeft = topLeft.Transform(hub.Transform());
                                 bottomRt = bottomRt.Transform(hub.Transform());
 
-                                NancyRect top = NancyRect.LTRB((int)topLeft.x, (int)topLeft.y, (int)bottomRt.x, (int)bottomRt.y);
+                                NancyRect transformedDest = NancyRect.LTRB((int)topLeft.x, (int)topLeft.y, (int)bottomRt.x, (int)bottomRt.y);
                                 NancyRect extents = clipping[0];
 
-                                if (top.left < extents.left || top.top < extents.top ||
-                                    top.right > extents.right || top.bottom > extents.bottom)
+                                if (transformedDest.left < extents.left || transformedDest.top < extents.top ||
+                                    transformedDest.right > extents.right || transformedDest.bottom > extents.bottom)
                                 {
                                     // If any part of this piece is partly off the visible area, don't render it
                                     return;
