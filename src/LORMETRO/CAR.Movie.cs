@@ -413,8 +413,7 @@ namespace LORMETRO
                     {
                         // The script's volume is scaled by a master volume slot. For example, 0.85
                         // with a master value of 0.5 gives 0.425.
-                        double masterVolume = percent * Globals.SOUND.MasterVolume[2];
-                        movie.SetVolume(masterVolume);
+                        movie.SetVolume(percent * Globals.SOUND.MasterVolume[(int)CSound.ChannelType.SPECIAL_EFFECTS_CHANNEL]);
                     }
                 }
 
