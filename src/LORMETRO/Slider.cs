@@ -277,8 +277,8 @@ namespace LORMETRO
 					{
 						// Per-axis fraction of travel. A 0 in knobMax would divide by zero, and
 						// ZeroErrorCodes is applied to that result before pushing.
-						NancyVector retVal = knobPos / knobMax;
-						Lua.PointHelper.Push(luaState, retVal.ZeroErrorCodes());
+						NancyVector percent = knobPos / knobMax;
+						Lua.PointHelper.Push(luaState, percent.ZeroErrorCodes());
 					}
 					// *************************************
 					// Table params
@@ -420,7 +420,7 @@ namespace LORMETRO
 						hs.hotspot.IsOver())
 					{
 						// One wheel step moves the knob by scrollAmount, clamped by SetPos.
-						SetPos(knobPos + ((float)delta * scrollAmount));
+						SetPos(knobPos + (delta * scrollAmount));
 						return true;
 					}
 					return false;
