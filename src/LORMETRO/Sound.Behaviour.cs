@@ -167,7 +167,7 @@ namespace LORMETRO
 
 					// A random sound is picked now, so duration and endTime are known before the
 					// sound plays.
-					playingSound = sounds[(int)(NancyRand.GetRandomInt() % sounds.Count)];
+					playingSound = sounds[NancyRand.GetRandomInt() % sounds.Count];
 					SetDuration();
 				}
 
@@ -486,7 +486,7 @@ namespace LORMETRO
 					timer.Reset();
 					// Reset chooses a new random sound and frees the channel, so the next Play
 					// starts clean.
-					playingSound = sounds[(int)(NancyRand.GetRandomInt() % sounds.Count)];
+					playingSound = sounds[NancyRand.GetRandomInt() % sounds.Count];
 					ReleaseChannel();
 					SetDuration();
 					ClearCC();
