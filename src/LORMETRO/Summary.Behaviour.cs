@@ -249,10 +249,10 @@ namespace LORMETRO
 					{
 						// The rectangle is pulled from stack index 3, the assigned value in a
 						// __newindex call.
-						NancyRect nr = Lua.RectHelper.Pull(luaState, 3);
+						NancyRect onScreen = Lua.RectHelper.Pull(luaState, 3);
 						if (bg != null)
 						{
-							bg.SetRects(new NancyRect(0, 0, 0, 0), nr);
+							bg.SetRects(new NancyRect(0, 0, 0, 0), onScreen);
 						}
 					}
 					else if (hash == modColorHash)
@@ -309,12 +309,12 @@ namespace LORMETRO
 					}
 					else if (hash == onScreenHash)
 					{
-						NancyRect nr = new NancyRect();
+						NancyRect onScreen = new NancyRect();
 						if (bg != null)
 						{
-							nr = bg.GetDest();
+							onScreen = bg.GetDest();
 						}
-						Lua.RectHelper.Push(luaState, nr);
+						Lua.RectHelper.Push(luaState, onScreen);
 					}
 					else
 					{
@@ -448,8 +448,8 @@ namespace LORMETRO
 								{
 									float angle = NormalizeAngle((float)Math.Atan2(deltaDragVector.y, deltaDragVector.x) * NancyMath.Rad2Deg());
 
-									SwipeDirection swipeAngle = GetSwipeDirection(angle);
-									if (swipeAngle == SwipeDirection.Left)
+									SwipeDirection swipeDirection = GetSwipeDirection(angle);
+									if (swipeDirection == SwipeDirection.Left)
 									{
 										// A left drag turns the view right and a right drag turns
 										// it left; restarting from the current point lets one long
@@ -457,7 +457,7 @@ namespace LORMETRO
 										TryRotateFrameRight();
 										mouseDownPos = new NancyVector(pt.x, pt.y);
 									}
-									else if (swipeAngle == SwipeDirection.Right)
+									else if (swipeDirection == SwipeDirection.Right)
 									{
 										TryRotateFrameLeft();
 										mouseDownPos = new NancyVector(pt.x, pt.y);
@@ -472,13 +472,13 @@ namespace LORMETRO
 								{
 									float angle = NormalizeAngle((float)Math.Atan2(deltaDragVector.y, deltaDragVector.x) * NancyMath.Rad2Deg());
 
-									SwipeDirection swipeAngle = GetSwipeDirection(angle);
-									if (swipeAngle == SwipeDirection.Left)
+									SwipeDirection swipeDirection = GetSwipeDirection(angle);
+									if (swipeDirection == SwipeDirection.Left)
 									{
 										TryRotateFrameRight();
 										mouseDownPos = new NancyVector(pt.x, pt.y);
 									}
-									else if (swipeAngle == SwipeDirection.Right)
+									else if (swipeDirection == SwipeDirection.Right)
 									{
 										TryRotateFrameLeft();
 										mouseDownPos = new NancyVector(pt.x, pt.y);
