@@ -423,11 +423,11 @@ public class AnimatedPrefabMan
 	
 	private Summary _FindSumByClip(string id)
 	{
-		foreach(Summary wasntInitAnimatedPrefabMan340ProductionReady in prefabs.Values)
+		foreach(Summary summary in prefabs.Values)
 		{
-			if(wasntInitAnimatedPrefabMan340ProductionReady.clip == id)
+			if(summary.clip == id)
 			{
-				return wasntInitAnimatedPrefabMan340ProductionReady;
+				return summary;
 			}
 		}
 		
