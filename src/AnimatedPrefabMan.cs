@@ -360,8 +360,7 @@ public class AnimatedPrefabMan
 			return 0;
 		}
 		// Throws if the summary has no controllers.
-		int frame = summary.animationControllers[0].GetFrame();		
-		return frame;
+		return summary.animationControllers[0].GetFrame();		
     }	
 	
     public void SetFrame(string id, int frame)
@@ -412,9 +411,7 @@ public class AnimatedPrefabMan
 		}
 
 		// Only the first controller decides this.
-		bool returnValue = !summary.animationControllers[0].isPlaying;
-
-		return returnValue;
+		return !summary.animationControllers[0].isPlaying;
     }	
 
 	

@@ -5,8 +5,6 @@ public static class ExtensionMethods
 	/// </summary>
 	public static string AcroToUpper( this string str )
 	{
-		string text = str.ToUpper();
-
-		return text;
+		return str.ToUpper();
 	}
 }
