@@ -4,7 +4,7 @@ using LORMETRO;
 
 public class RefMan
 {
-	Dictionary<string, Texture2D>	id_to_gameobject = new Dictionary<string, Texture2D>();
+	Dictionary<string, Texture2D>	id_to_texture = new Dictionary<string, Texture2D>();
 	Dictionary<string, string>		name_to_id = new Dictionary<string, string>();
 	
 	public RefMan()
@@ -26,7 +26,7 @@ public class RefMan
 			if(tex != null)
 			{
 				name_to_id.Add(name, name);
-				id_to_gameobject.Add(name, tex);
+				id_to_texture.Add(name, tex);
 				return name;
 			}
 			Debug.Log ("can't find ref image in REFS/" + name);
@@ -38,10 +38,10 @@ public class RefMan
 	
 	public bool	 DoesRefPixelMatchColor(string id, int x, int y, NancyColor color)
 	{
-		if(!id_to_gameobject.ContainsKey(id))
+		if(!id_to_texture.ContainsKey(id))
 			return false;
 		
-		Texture2D tex = id_to_gameobject[id];
+		Texture2D tex = id_to_texture[id];
 		// Callers count y from the top, while Texture2D counts from the bottom.
 		y = tex.height - 1 - y;
 		Color pixel = tex.GetPixel(x, y);
@@ -63,10 +63,10 @@ public class RefMan
 
 	public bool  IsRefOpaqueAt(string id, int x, int y)
 	{
-		if(!id_to_gameobject.ContainsKey(id))
+		if(!id_to_texture.ContainsKey(id))
 			return false;
 		
-		Texture2D tex = id_to_gameobject[id];
+		Texture2D tex = id_to_texture[id];
 		y = tex.height - 1 - y;
 		Color pixel = tex.GetPixel(x, y);
 		
