@@ -85,7 +85,7 @@ public class UnityGame : MonoBehaviour
 				tbi.cb(ns);
 			}
 		}
-		string vd = GUI.TextField(new Rect(0, 0, 200, 25), m_visualDebug);
+		GUI.TextField(new Rect(0, 0, 200, 25), m_visualDebug);
 	}
 
 	public static short[] WillYouCrash(System.IntPtr luaState, System.IntPtr ud, int sz)
@@ -281,8 +281,7 @@ public class UnityGame : MonoBehaviour
 			return null;
 		}
 
-		byte[] c = ta.bytes;
-		return c;
+		return ta.bytes;
 	}
 
 	string _GetFileContents(string filename)
@@ -613,8 +612,7 @@ public class UnityGame : MonoBehaviour
 		
 		if(PlayerPrefs.HasKey(k))
 		{
-			string value = PlayerPrefs.GetString(k);
-			return value;
+			return PlayerPrefs.GetString(k);
 		}
 		return null;
 	}
