@@ -561,7 +561,7 @@ public class PrefabMan
 		}
 		
 		
-		Vector3 off =(Vector3) new Vector4(xoff, yoff, 0f, 0f);
+		Vector3 off = new Vector4(xoff, yoff, 0f, 0f);
 		
 		LORMETRO.NancyTRS.TRS trs2 = matrix.GetTRS();
 		// Yikes... you need another kluge to help it overwrite the math when you need to turn off rotation (from the editor to nancy interop)
@@ -581,7 +581,7 @@ public class PrefabMan
 		}
 		if(diffSep)
 		{
-			off = (Vector3) new Vector4(0f, 0f, 0f, 0f);
+			off = new Vector4(0f, 0f, 0f, 0f);
 		}
 		
 		
