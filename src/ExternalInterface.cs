@@ -46,7 +46,7 @@ internal static class ExternalInterface
 	public delegate int GetGraphicsWidthDelegate(string id, int sourceX, int sourceY);
 	public delegate int GetGraphicsHeightDelegate(string id, int sourceX, int sourceY);
 	public delegate bool GetGraphicsHasAlphaDelegate(string id, int sourceX, int sourceY);
-	public delegate void DebugDumpLuaStackDelegate(System.IntPtr luaStack);
+	public delegate void DebugDumpLuaStackDelegate(System.IntPtr luaState);
 	public delegate void PauseMovieDelegate(string id);
 	public delegate void UnpauseMovieDelegate(string id);
 	public delegate bool IsMoviePlayingDelegate(string id);
