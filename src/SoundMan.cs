@@ -78,8 +78,7 @@ public class SoundMan
 
 		if (ac != null)
 		{
-			 bool result = source.Load(ac, numLoops, volume);
-			return result;
+			return source.Load(ac, numLoops, volume);
 		}
 		else
 		{
@@ -118,9 +117,7 @@ public class SoundMan
 
 			if (ac != null)
 			{
-				float a = ac.length;
-
-				return a;
+				return ac.length;
 			}
 		}
 		Debug.LogError("Unable to get length of clip '" + fileName + "'!");
