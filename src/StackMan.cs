@@ -35,20 +35,20 @@ public class StackMan
 		UnityEngine.Object resource = UnityEngine.Resources.Load("Prefabs/Stacking/StackingPuzzle", typeof(UnityEngine.GameObject));
 		// Instantiate is given no position, so the prefab's own position is kept unless the
 		// wide-screen branch below overrides it.
-		UnityEngine.GameObject temp = UnityEngine.Object.Instantiate(resource) as UnityEngine.GameObject;
+		UnityEngine.GameObject puzzleObject = UnityEngine.Object.Instantiate(resource) as UnityEngine.GameObject;
 		
 		//if we are wide screen, move the puzzle over a bit.
 		if(!Globals.APP.fourByThree){
 		    if(Globals.APP.uiFrameRight)
-			    temp.transform.position = new UnityEngine.Vector3(99.58f,-0.935f,198.5f);
+			    puzzleObject.transform.position = new UnityEngine.Vector3(99.58f,-0.935f,198.5f);
 		    else
-				temp.transform.position = new UnityEngine.Vector3(100.462f,-0.935f,198.5f);
+				puzzleObject.transform.position = new UnityEngine.Vector3(100.462f,-0.935f,198.5f);
 			// also need to scale, to accommodate wider aspect ratio
-			temp.transform.localScale = new UnityEngine.Vector3(1.1611f, 1.1594f, 1f);
+			puzzleObject.transform.localScale = new UnityEngine.Vector3(1.1611f, 1.1594f, 1f);
 		}
 		
 		//get component for later reference
-		stackingPuzzle = temp.GetComponent<StackingPuzzle>();
+		stackingPuzzle = puzzleObject.GetComponent<StackingPuzzle>();
 		// SetIsSenior runs right after Instantiate, so the posts follow difficulty before the
 		// first frame.
 		if(stackingPuzzle != null)
