@@ -35,7 +35,7 @@ public class UnitySound : MonoBehaviour
 	{
 		// Channel indices 0 to 31 are polled every frame; an index outside this range is never
 		// updated from here.
-		for (int i = 0; i < 32; ++i)
+		for (int i = 0; i < LORMETRO.CSound.DS_MAXCHANNELS; ++i)
 		{
 			soundMan.UpdateChannel(i);
 		}
