@@ -49,8 +49,8 @@ public class UnitySoundChannel
 		// looping clip is played as on any other channel, since PlayOneShot ignores loop.
 		if
 		(
-			(index >= 11) &&
-			(index <= 18)
+			(index >= (int)LORMETRO.CSound.Channels.SS_SPEC_EFFECT_CHAN0) &&
+			(index <= (int)LORMETRO.CSound.Channels.SS_SPEC_EFFECT_CHAN7)
 		)
 		{
 			playOneShot = true;
