@@ -340,14 +340,12 @@ public class UnitySoundChannel
 	/// </summary>
 	public bool OwnsChannel(ref bool preempt)
 	{
-		bool? p = preemptFlag;
-		return (p == preempt) && (preemptFlag != null);
+		return (preemptFlag == preempt) && (preemptFlag != null);
 	}
 
 	public void Unregister(ref bool preempt)
 	{
-		bool? p = preemptFlag;
-		if ((p == preempt) && (preemptFlag != null))
+		if ((preemptFlag == preempt) && (preemptFlag != null))
 		{
 			preemptFlag = null;
 		}
