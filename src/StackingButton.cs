@@ -28,8 +28,8 @@ public class StackingButton : MonoBehaviour
 		// No sound is loaded or played when clickSound is left empty.
 		if(clickSound != string.Empty)	
 		{
-			ExternalInterface.LoadSound(clickSound,11,1,85);
-			ExternalInterface.PlaySound(11, true);	
+			ExternalInterface.LoadSound(clickSound,(int)LORMETRO.CSound.Channels.SS_SPEC_EFFECT_CHAN0,1,85);
+			ExternalInterface.PlaySound((int)LORMETRO.CSound.Channels.SS_SPEC_EFFECT_CHAN0, true);	
 		}
 	}
 	

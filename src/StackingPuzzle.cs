@@ -81,8 +81,8 @@ public class StackingPuzzle : MonoBehaviour
 				isPuzzleComplete = true;
 				winTimer = 0;
 				
-				ExternalInterface.LoadSound("StackAllStacked_SFX",17,1,85);
-				ExternalInterface.PlaySound(17, true);
+				ExternalInterface.LoadSound("StackAllStacked_SFX",(int)LORMETRO.CSound.Channels.SS_SPEC_EFFECT_CHAN6,1,85);
+				ExternalInterface.PlaySound((int)LORMETRO.CSound.Channels.SS_SPEC_EFFECT_CHAN6, true);
 				
 				foreach(StackablePhysicsObject item in currentObjects)
 				{
@@ -325,21 +325,21 @@ public class StackingPuzzle : MonoBehaviour
 		// hits make no sound.
 		if(sqrMagnitude >= 225)
 		{
-			ExternalInterface.LoadSound(highCollisionSound, 11, 1, 100);
-			ExternalInterface.PlaySound(11, true);
+			ExternalInterface.LoadSound(highCollisionSound, (int)LORMETRO.CSound.Channels.SS_SPEC_EFFECT_CHAN0, 1, 100);
+			ExternalInterface.PlaySound((int)LORMETRO.CSound.Channels.SS_SPEC_EFFECT_CHAN0, true);
 		}
 		else if(sqrMagnitude >= 25)
 		{
-			ExternalInterface.LoadSound(mediumCollisionSound, 11, 1, 75);
-			ExternalInterface.PlaySound(11, true);
+			ExternalInterface.LoadSound(mediumCollisionSound, (int)LORMETRO.CSound.Channels.SS_SPEC_EFFECT_CHAN0, 1, 75);
+			ExternalInterface.PlaySound((int)LORMETRO.CSound.Channels.SS_SPEC_EFFECT_CHAN0, true);
 		}
 		else if(sqrMagnitude >= 1)
 		{
 		    // The int Range overload excludes the maximum, so every index is valid.
 		    string pickedSound = lowCollisionSounds[UnityEngine.Random.Range(0, lowCollisionSounds.Length)];
 		    
-			ExternalInterface.LoadSound(pickedSound, 11, 1, 50);
-			ExternalInterface.PlaySound(11, true);
+			ExternalInterface.LoadSound(pickedSound, (int)LORMETRO.CSound.Channels.SS_SPEC_EFFECT_CHAN0, 1, 50);
+			ExternalInterface.PlaySound((int)LORMETRO.CSound.Channels.SS_SPEC_EFFECT_CHAN0, true);
 		}
 	}
 }
