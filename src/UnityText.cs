@@ -225,8 +225,7 @@ public class UnityText : MonoBehaviour {
 
     private static Color CombineColor(Color c1, Color c2)
     {
-        Color result = new Color(c1.r * c2.r, c1.g*c2.g, c1.b*c2.b, c1.a*c2.a);
-        return result;
+        return new Color(c1.r * c2.r, c1.g*c2.g, c1.b*c2.b, c1.a*c2.a);
     }
 
     /// <summary>
