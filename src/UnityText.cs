@@ -260,11 +260,11 @@ public class UnityText : MonoBehaviour {
 		
 		uint preColor = 0;
 		bool box = false;
-		int moveThroughLines = -1;
+		int lineIndex = -1;
 
 		/* For each line */    
 		foreach (LineTag line in layout.Lines()) {
-			moveThroughLines++;
+			lineIndex++;
 			if (line.len == 0) continue;
 			
 			int word_starti = line.startIdx;
@@ -272,15 +272,15 @@ public class UnityText : MonoBehaviour {
 			int startIdx = tags[word_starti].startIdx;
 		    // This is a length, not an end index: it runs from the first word's start to the end
 		    // of the last word on the line.
-		    int endIdx = tags[word_starti+line.len -1].startIdx - startIdx
+		    int lineLength = tags[word_starti+line.len -1].startIdx - startIdx
 						+tags[word_starti+line.len -1].len ;
 		
 			
 			
-			GUIContent content = new GUIContent(line_string.Substring(startIdx, endIdx));
+			GUIContent content = new GUIContent(line_string.Substring(startIdx, lineLength));
 			// Only the characters from renderStartIdx on, renderLen of them (-1: all), are drawn, where the whole line would put them.
 			int shownStart = Math.Max(startIdx, request.text.RenderStartIdx());
-			int shownEnd = request.text.RenderLen() < 0 ? startIdx + endIdx : Math.Min(startIdx + endIdx, request.text.RenderStartIdx() + request.text.RenderLen());
+			int shownEnd = request.text.RenderLen() < 0 ? startIdx + lineLength : Math.Min(startIdx + lineLength, request.text.RenderStartIdx() + request.text.RenderLen());
 			if (shownEnd <= shownStart) continue;
 			UInt32 colorid = request.override_color == -1 ?
 								markup.ColorAt(word.startIdx) : (UInt32)request.override_color;
@@ -299,10 +299,10 @@ public class UnityText : MonoBehaviour {
             // A line is skipped unless its 20%–80% span lies inside the clip in both directions,
             // so lines that are mostly cut off are not drawn.
             if (!NancyRect.IsEmpty(request.clip)) {
-                if (y + line_heights[moveThroughLines]*0.2f < request.clip.top) continue;
-                if (y + line_heights[moveThroughLines]*0.8f >= request.clip.bottom) continue;
-                if (x + widths[moveThroughLines]*0.8f >= request.clip.right) continue;
-                if (x + widths[moveThroughLines]*0.2f < request.clip.left) continue;
+                if (y + line_heights[lineIndex]*0.2f < request.clip.top) continue;
+                if (y + line_heights[lineIndex]*0.8f >= request.clip.bottom) continue;
+                if (x + widths[lineIndex]*0.8f >= request.clip.right) continue;
+                if (x + widths[lineIndex]*0.2f < request.clip.left) continue;
             }
 			
 			// Off 4:3, a 1280x800 reference is used instead of the 1024x768 one.
@@ -352,9 +352,9 @@ public class UnityText : MonoBehaviour {
 			// The modulating colour is multiplied into the line's colour for this label only. The
 			// face's own colour is then put back.
 			if (request.mod_color != null) { 
-                Color left = colors[colorid];
+                Color lineColor = colors[colorid];
                 var modcolor = ConvertNancyColor(request.mod_color);
-                Color combo = CombineColor(left, modcolor);
+                Color combo = CombineColor(lineColor, modcolor);
                 var previous_color = fd.GetColor();
 
 				fd.SetColor (combo);
