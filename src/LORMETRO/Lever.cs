@@ -454,8 +454,8 @@ namespace LORMETRO
                 SaveToStorage();
             }
             
-            public bool IsCached(string name)           { bool T = true; string upper = name.AcroToUpper(); ElementData i; elements.TryGetValue(upper.GetHashCode(), out i); return i != null && i.isCached == T; }
-            public bool IsWritable(string name)         { bool T = true; string upper = name.AcroToUpper(); ElementData i; elements.TryGetValue(upper.GetHashCode(), out i); return i != null && i.isWritable == T; }
+            public bool IsCached(string name)           { string upper = name.AcroToUpper(); ElementData i; elements.TryGetValue(upper.GetHashCode(), out i); return i != null && i.isCached; }
+            public bool IsWritable(string name)         { string upper = name.AcroToUpper(); ElementData i; elements.TryGetValue(upper.GetHashCode(), out i); return i != null && i.isWritable; }
             
             public string Logic(string name)            { string upper = name.AcroToUpper(); ElementData i; elements.TryGetValue(upper.GetHashCode(), out i); return i == null ? string.Empty : i.logic; }
 
