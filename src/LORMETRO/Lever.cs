@@ -392,11 +392,11 @@ namespace LORMETRO
                 }
             }
                     
-            void InternalUpdate(string upperName, ElementData i)
+            void InternalUpdate(string upperName, ElementData element)
             {
-                ErrHand.ASSERT(i != null);
+                ErrHand.ASSERT(element != null);
                 ErrHand.ASSERT(upperName == upperName.AcroToUpper());
-                ErrHand.ASSERT(!i.isWritable);
+                ErrHand.ASSERT(!element.isWritable);
                 ErrHand.ASSERT(scriptInterface != null);
                 KeraLua.LuaState emptyState = Event.CHub.GetEmptyLuaState();
                 KeraLua.Lua.LuaPushNumber(emptyState, upperName.GetHashCode());
@@ -409,12 +409,12 @@ namespace LORMETRO
                     return;
                 }
                 int conditional = KeraLua.Lua.LuaToBoolean(emptyState, -1);
-                i.cachedValue = ToState(conditional == 1 ? true : false);
+                element.cachedValue = ToState(conditional == 1 ? true : false);
                 KeraLua.Lua.LuaPop(emptyState, 1);
                 
                 // Each evaluation of a cached element rebuilds the whole Brains buffer from all
                 // elements.
-                if(i.isCached)
+                if(element.isCached)
                     SaveToStorage();
             }
             
@@ -429,35 +429,35 @@ namespace LORMETRO
                     return false;
 
                 string upper = name.AcroToUpper();
-                ElementData i = elements[upper.GetHashCode()];
-                if(i == null)
+                ElementData element = elements[upper.GetHashCode()];
+                if(element == null)
                     return false;
 
                 // Writable elements return their stored value. Computed non-cached ones run their
                 // Lua function on every Get. Cached ones run it once and keep the result until
                 // Update, Override or a reload.
-                if(!i.isWritable)
-                    if(!i.isCached || i.cachedValue == ElementState.Uninitialized)
-                        InternalUpdate(upper, i);
+                if(!element.isWritable)
+                    if(!element.isCached || element.cachedValue == ElementState.Uninitialized)
+                        InternalUpdate(upper, element);
 
-                return ToBool(i.cachedValue);
+                return ToBool(element.cachedValue);
             }
             
             public void Set(string name, bool val)
             {
                 string upper = name.AcroToUpper();
-                ElementData i; elements.TryGetValue(upper.GetHashCode(), out i);
+                ElementData element; elements.TryGetValue(upper.GetHashCode(), out element);
                 // Unknown names and computed elements are ignored without any log.
-                if(i == null || !i.isWritable)
+                if(element == null || !element.isWritable)
                     return;
-                i.cachedValue = ToState(val);
+                element.cachedValue = ToState(val);
                 SaveToStorage();
             }
             
-            public bool IsCached(string name)           { string upper = name.AcroToUpper(); ElementData i; elements.TryGetValue(upper.GetHashCode(), out i); return i != null && i.isCached; }
-            public bool IsWritable(string name)         { string upper = name.AcroToUpper(); ElementData i; elements.TryGetValue(upper.GetHashCode(), out i); return i != null && i.isWritable; }
+            public bool IsCached(string name)           { string upper = name.AcroToUpper(); ElementData element; elements.TryGetValue(upper.GetHashCode(), out element); return element != null && element.isCached; }
+            public bool IsWritable(string name)         { string upper = name.AcroToUpper(); ElementData element; elements.TryGetValue(upper.GetHashCode(), out element); return element != null && element.isWritable; }
             
-            public string Logic(string name)            { string upper = name.AcroToUpper(); ElementData i; elements.TryGetValue(upper.GetHashCode(), out i); return i == null ? string.Empty : i.logic; }
+            public string Logic(string name)            { string upper = name.AcroToUpper(); ElementData element; elements.TryGetValue(upper.GetHashCode(), out element); return element == null ? string.Empty : element.logic; }
 
             public List<string> GetNames()
             {
@@ -475,13 +475,13 @@ namespace LORMETRO
             /// Forces re-evaluation even when a cached value exists. Writable elements and unknown
             /// names are ignored.
             /// </summary>
-            public void                          Update(string name)                                    { string upper = name.AcroToUpper(); ElementData i; elements.TryGetValue(upper.GetHashCode(), out i); if(i != null && !i.isWritable) InternalUpdate(upper, i); }
+            public void                          Update(string name)                                    { string upper = name.AcroToUpper(); ElementData element; elements.TryGetValue(upper.GetHashCode(), out element); if(element != null && !element.isWritable) InternalUpdate(upper, element); }
             /// <summary>
             /// Applies to cached elements and to computed non-cached ones. For a computed
             /// non-cached element, the value lasts only until the next Get recomputes it. Writable
             /// non-cached elements and unknown names are left unchanged.
             /// </summary>
-            public void                          Override(string name, bool val)                       { string upper = name.AcroToUpper(); ElementData i; elements.TryGetValue(upper.GetHashCode(), out i); if(i == null) return; if(!i.isCached && i.isWritable) return; i.cachedValue = ToState(val); SaveToStorage(); }
+            public void                          Override(string name, bool val)                       { string upper = name.AcroToUpper(); ElementData element; elements.TryGetValue(upper.GetHashCode(), out element); if(element == null) return; if(!element.isCached && element.isWritable) return; element.cachedValue = ToState(val); SaveToStorage(); }
 
             class ElementData
             {
