@@ -6,13 +6,6 @@ namespace LORMETRO {
   public partial class Lever {
     public partial class CScene {
       public partial class CInstance : Lua.ISerializeToLua {
-        /// <summary>
-        /// Opcodes passed to lua_gc: stop, restart and full collect.
-        /// </summary>
-        const int GC_STOP = 0;
-        const int GC_RESTART = 1;
-        const int GC_COLLECT = 2;
-
         string name;
         int frame;
         CScene.CStream stream;
@@ -96,7 +89,7 @@ namespace LORMETRO {
 
           // The collector stays off for the scene's lifetime; memory is reclaimed only through
           // LuaGC.
-          KeraLua.Lua.LuaGC(luaState, GC_STOP, 0);
+          KeraLua.Lua.LuaGC(luaState, (int)GCOptions.LUA_GCSTOP, 0);
           ExposeSelf();
 
           if (!Lua.State.AddStandardFiles(luaState, ref err, string.Empty)) {
@@ -404,9 +397,9 @@ namespace LORMETRO {
         /// state set at load.
         /// </summary>
         public void LuaGC() {
-          KeraLua.Lua.LuaGC(luaState, GC_RESTART, 0);
-          KeraLua.Lua.LuaGC(luaState, GC_COLLECT, 0);
-          KeraLua.Lua.LuaGC(luaState, GC_STOP, 0);
+          KeraLua.Lua.LuaGC(luaState, (int)GCOptions.LUA_GCRESTART, 0);
+          KeraLua.Lua.LuaGC(luaState, (int)GCOptions.LUA_GCCOLLECT, 0);
+          KeraLua.Lua.LuaGC(luaState, (int)GCOptions.LUA_GCSTOP, 0);
         }
         #endregion public
 
