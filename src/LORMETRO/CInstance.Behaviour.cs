@@ -357,7 +357,7 @@ namespace LORMETRO {
 
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Summary(System.IntPtr luaState) {
-          CInstance thisAR = Lua.Param.GetUD((LuaState)luaState, "ND.AR"
+          CInstance thisAR = Lua.Param.GetUD(luaState, "ND.AR"
               , 1)
               as CInstance;
           // A second Summary call raises a Lua error, which unwinds the script.
@@ -377,13 +377,13 @@ namespace LORMETRO {
 
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int GetActualField(System.IntPtr luaState) {
-          CInstance thisAR = Lua.Param.GetUD((LuaState)luaState, "ND.AR"
+          CInstance thisAR = Lua.Param.GetUD(luaState, "ND.AR"
               , 1) as CInstance;
           // Argument 2 is read without a metatable check, so any userdata that is not a BaseI
           // gives null here.
-          CAR.BaseI proxyAR = Lua.Param.UncheckedGetUD((LuaState)luaState, 2)
+          CAR.BaseI proxyAR = Lua.Param.UncheckedGetUD(luaState, 2)
               as CAR.BaseI;
-          string luaField = Lua.Param.GetString((LuaState)luaState, 3);
+          string luaField = Lua.Param.GetString(luaState, 3);
           Lua.Persist.Retrieve(luaState
               , proxyAR.GetUniqueIDUsedForThePersistStuff()
               , luaField);

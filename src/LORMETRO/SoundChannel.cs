@@ -100,7 +100,7 @@ namespace LORMETRO
         /// </summary>
         public static string Pull(IntPtr luaState, int stackIdx)
         {
-            var ext = Lua.Param.GetString((LuaState)luaState, stackIdx).AcroToUpper();
+            var ext = Lua.Param.GetString(luaState, stackIdx).AcroToUpper();
             return channelNames.ContainsKey(ext) ? ext : String.Empty;
         }
 
