@@ -193,8 +193,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Hotspot(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Hotspot>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Hotspot(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Hotspot(state, localName, parent, parentHub)
           );
           // Each constructor returns one value, presumably the new element left on the stack by
           // CreateAR.
@@ -204,8 +204,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Overlay(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Overlay>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Overlay(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Overlay(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -213,8 +213,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Movie(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Movie>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Movie(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Movie(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -222,8 +222,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Sound(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Sound>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Sound(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Sound(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -231,8 +231,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Xsheet(System.IntPtr luaState) {
           ARCreator<Lever.CAR.XSheet>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.XSheet(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.XSheet(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -240,8 +240,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Override(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Override>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Override(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Override(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -250,8 +250,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Particle(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Particle>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Particle(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Particle(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -259,8 +259,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Physics(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Physics>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Physics(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Physics(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -268,8 +268,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int AnimOverlay(System.IntPtr luaState) {
           ARCreator<Lever.CAR.AnimOverlay>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.AnimOverlay(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.AnimOverlay(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -277,8 +277,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Transformer(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Transformer>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Transformer(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Transformer(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -286,8 +286,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Timer(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Timer>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Timer(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Timer(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -295,8 +295,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Text(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Text>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Text(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Text(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -304,8 +304,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Sink(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Sink>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Sink(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Sink(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -313,8 +313,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Button(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Button>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Button(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Button(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -322,8 +322,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int EditBox(System.IntPtr luaState) {
           ARCreator<Lever.CAR.EditBox>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.EditBox(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.EditBox(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -331,8 +331,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int RadioButton(System.IntPtr luaState) {
           ARCreator<Lever.CAR.RadioButton>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.RadioButton(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.RadioButton(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -340,8 +340,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int CheckBox(System.IntPtr luaState) {
           ARCreator<Lever.CAR.CheckBox>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.CheckBox(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.CheckBox(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -349,8 +349,8 @@ namespace LORMETRO {
         [MonoPInvokeCallback(typeof(LuaCallback))]
         static int Slider(System.IntPtr luaState) {
           ARCreator<Lever.CAR.Slider>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Slider(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Slider(state, localName, parent, parentHub)
           );
           return 1;
         }
@@ -366,8 +366,8 @@ namespace LORMETRO {
                 , "There can be only one summary AR per scene");
 
           ARCreator<Lever.CAR.Summary>.CreateAR(luaState,
-              (a, b, c, d) =>
-              new Lever.CAR.Summary(a, b, c, d)
+              (state, localName, parent, parentHub) =>
+              new Lever.CAR.Summary(state, localName, parent, parentHub)
           );
           // Depends on CreateAR having appended the new element to ars.
           thisAR.summary = (thisAR.ars[thisAR.ars.Count - 1] as Lever.CAR
