@@ -863,9 +863,9 @@ namespace LORMETRO
             {
                 if (scratchState == null)
                     return;
-                KeraLua.Lua.LuaGC((IntPtr)scratchState, (int)(GCOptions.LUA_GCRESTART), 0);
-                KeraLua.Lua.LuaGC((IntPtr)scratchState, (int)(GCOptions.LUA_GCCOLLECT), 0);
-                KeraLua.Lua.LuaGC((IntPtr)scratchState, (int)(GCOptions.LUA_GCSTOP), 0);
+                KeraLua.Lua.LuaGC(scratchState, (int)(GCOptions.LUA_GCRESTART), 0);
+                KeraLua.Lua.LuaGC(scratchState, (int)(GCOptions.LUA_GCCOLLECT), 0);
+                KeraLua.Lua.LuaGC(scratchState, (int)(GCOptions.LUA_GCSTOP), 0);
             }
             #endregion
 
@@ -886,7 +886,7 @@ namespace LORMETRO
             {
                 if (scratchState == null)
                     return;
-                KeraLua.Lua.LuaClose((IntPtr)scratchState);
+                KeraLua.Lua.LuaClose(scratchState);
                 scratchState = null;
             }
 
@@ -904,11 +904,11 @@ namespace LORMETRO
                 if (scratchState == null)
                 {
                     scratchState = Lua.State.Create();
-                    KeraLua.Lua.LuaGC((IntPtr)scratchState, (int)(GCOptions.LUA_GCSTOP), 0);
+                    KeraLua.Lua.LuaGC(scratchState, (int)(GCOptions.LUA_GCSTOP), 0);
                     GlobalAPI.Init(scratchState);
                 }
                 //removes garbage
-                KeraLua.Lua.LuaSetTop((IntPtr)scratchState, 0);
+                KeraLua.Lua.LuaSetTop(scratchState, 0);
                 return scratchState;
             }
 
@@ -933,10 +933,10 @@ namespace LORMETRO
             /// </summary>
             public bool TrySend(string recipient, string action)
             {
-                KeraLua.Lua.LuaSetTop((IntPtr)scratchState, 0);
+                KeraLua.Lua.LuaSetTop(scratchState, 0);
                 if (TrySend(recipient, action, scratchState))
                 {
-                    KeraLua.Lua.LuaSetTop((IntPtr)scratchState, 0);
+                    KeraLua.Lua.LuaSetTop(scratchState, 0);
                     return true;
                 }
                 return false;
@@ -952,10 +952,10 @@ namespace LORMETRO
 
             public bool TrySendAsAlias(string alias, string recipient, string action)
             {
-                KeraLua.Lua.LuaSetTop((IntPtr)scratchState, 0);
+                KeraLua.Lua.LuaSetTop(scratchState, 0);
                 if (TrySendAsAlias(alias, recipient, action, scratchState))
                 {
-                    KeraLua.Lua.LuaSetTop((IntPtr)scratchState, 0);
+                    KeraLua.Lua.LuaSetTop(scratchState, 0);
                     return true;
                 }
                 return false;
@@ -1510,9 +1510,9 @@ namespace LORMETRO
                         if (mouseFocusHub != string.Empty)
                         {
                             LuaState l = CHub.GetEmptyLuaState();
-                            KeraLua.Lua.LuaPushString((IntPtr)l, mouseFocusHub);
+                            KeraLua.Lua.LuaPushString(l, mouseFocusHub);
                             mainHub.TrySend(mouseOverHub, "DragLeave", l);
-                            KeraLua.Lua.LuaSetTop((IntPtr)l, 0);
+                            KeraLua.Lua.LuaSetTop(l, 0);
                         }
                     }
                 }
@@ -1525,9 +1525,9 @@ namespace LORMETRO
                         if (mouseFocusHub != string.Empty)
                         {
                             LuaState l = CHub.GetEmptyLuaState();
-                            KeraLua.Lua.LuaPushString((IntPtr)l, mouseFocusHub);
+                            KeraLua.Lua.LuaPushString(l, mouseFocusHub);
                             mainHub.TrySend(hubName, "DragEnter", l);
-                            KeraLua.Lua.LuaSetTop((IntPtr)l, 0);
+                            KeraLua.Lua.LuaSetTop(l, 0);
                         }
                     }
                 }
@@ -1540,17 +1540,17 @@ namespace LORMETRO
                 {
                     LuaState l = CHub.GetEmptyLuaState();
                     bool wasISent = mainHub.TrySend(mouseFocusHub, "IsEnabled", l);
-                    ErrHand.ASSERT((wasISent && KeraLua.Lua.LuaGetTop((IntPtr)l) == 1) || (!wasISent && KeraLua.Lua.LuaGetTop((IntPtr)l) == 0));
-                    bool isMouseFocusEnabled = (wasISent) && (KeraLua.Lua.LuaToBoolean((IntPtr)l, 1) != 0);
-                    KeraLua.Lua.LuaSetTop((IntPtr)l, 0);
+                    ErrHand.ASSERT((wasISent && KeraLua.Lua.LuaGetTop(l) == 1) || (!wasISent && KeraLua.Lua.LuaGetTop(l) == 0));
+                    bool isMouseFocusEnabled = (wasISent) && (KeraLua.Lua.LuaToBoolean(l, 1) != 0);
+                    KeraLua.Lua.LuaSetTop(l, 0);
 
                     if (!isMouseFocusEnabled)
                     {
                         if (hubName != string.Empty)
                         {
-                            KeraLua.Lua.LuaPushString((IntPtr)l, mouseFocusHub);
+                            KeraLua.Lua.LuaPushString(l, mouseFocusHub);
                             mainHub.TrySend(hubName, "DragLeave", l);
-                            KeraLua.Lua.LuaSetTop((IntPtr)l, 0);
+                            KeraLua.Lua.LuaSetTop(l, 0);
                         }
                         SetMouseFocus(string.Empty);
                     }
@@ -1619,9 +1619,9 @@ namespace LORMETRO
                         if ((oldMouseFocusHub != string.Empty) && dragActive)
                         {
                             LuaState l = CHub.GetEmptyLuaState();
-                            KeraLua.Lua.LuaPushString((IntPtr)l, oldMouseFocusHub);
+                            KeraLua.Lua.LuaPushString(l, oldMouseFocusHub);
                             mainHub.TrySend(mouseOverHub, "DragDrop", l);
-                            KeraLua.Lua.LuaSetTop((IntPtr)l, 0);
+                            KeraLua.Lua.LuaSetTop(l, 0);
                         }
                     }
                     dragActive = false;
@@ -1664,9 +1664,9 @@ namespace LORMETRO
                         if ((oldMouseFocusHub != string.Empty) && dragActive)
                         {
                             LuaState l = CHub.GetEmptyLuaState();
-                            KeraLua.Lua.LuaPushString((IntPtr)l, oldMouseFocusHub);
+                            KeraLua.Lua.LuaPushString(l, oldMouseFocusHub);
                             mainHub.TrySend(mouseOverHub, "DragDrop", l);
-                            KeraLua.Lua.LuaSetTop((IntPtr)l, 0);
+                            KeraLua.Lua.LuaSetTop(l, 0);
                         }
                     }
                     dragActive = false;
