@@ -462,21 +462,21 @@ namespace LORMETRO
 
             public delegate void ExitRequestDel();
             public delegate void NewFrameDel();
-            public delegate bool MouseMoveDel(ref string s);
-            public delegate bool MouseBlockDel(ref string s);
-            public delegate bool ChangeCursorDel(ref string s1, ref string s2);
-            public delegate bool LeftDownDel(ref string s);
-            public delegate bool LeftUpDel(ref string s);
-            public delegate bool RightDownDel(ref string s);
-            public delegate bool RightUpDel(ref string s);
-            public delegate bool MouseScrollDel(int i);
-            public delegate bool KeyMoveDel(string s);
-            public delegate bool KeyDownDel(int i);
-            public delegate bool CharDel(int i);
+            public delegate bool MouseMoveDel(ref string hubName);
+            public delegate bool MouseBlockDel(ref string hubName);
+            public delegate bool ChangeCursorDel(ref string hubName, ref string cursor);
+            public delegate bool LeftDownDel(ref string hubName);
+            public delegate bool LeftUpDel(ref string hubName);
+            public delegate bool RightDownDel(ref string hubName);
+            public delegate bool RightUpDel(ref string hubName);
+            public delegate bool MouseScrollDel(int delta);
+            public delegate bool KeyMoveDel(string hubName);
+            public delegate bool KeyDownDel(int key);
+            public delegate bool CharDel(int key);
             public delegate void RunDel();
             public delegate void RenderDel();
-            public delegate void ReceiveDel(string s1, string s2, LuaState ls);
-            public delegate void SaveDel(string s);
+            public delegate void ReceiveDel(string sender, string action, LuaState luaState);
+            public delegate void SaveDel(string name);
 
 
             private class NullableDelegates<DelType>
