@@ -1539,9 +1539,9 @@ namespace LORMETRO
                 if (mouseFocusHub != string.Empty)//check here not in InputMgr
                 {
                     LuaState l = CHub.GetEmptyLuaState();
-                    bool wasISent = mainHub.TrySend(mouseFocusHub, "IsEnabled", l);
-                    ErrHand.ASSERT((wasISent && KeraLua.Lua.LuaGetTop(l) == 1) || (!wasISent && KeraLua.Lua.LuaGetTop(l) == 0));
-                    bool isMouseFocusEnabled = (wasISent) && (KeraLua.Lua.LuaToBoolean(l, 1) != 0);
+                    bool wasSent = mainHub.TrySend(mouseFocusHub, "IsEnabled", l);
+                    ErrHand.ASSERT((wasSent && KeraLua.Lua.LuaGetTop(l) == 1) || (!wasSent && KeraLua.Lua.LuaGetTop(l) == 0));
+                    bool isMouseFocusEnabled = (wasSent) && (KeraLua.Lua.LuaToBoolean(l, 1) != 0);
                     KeraLua.Lua.LuaSetTop(l, 0);
 
                     if (!isMouseFocusEnabled)
