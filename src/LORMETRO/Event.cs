@@ -1448,13 +1448,11 @@ namespace LORMETRO
 
             private void UpdateTime()
             {
-                float newTime = ExternalInterface.GetDeltaTime();
-                Systems.Lever.Game.ForEventManager.UpdateTime(newTime);
+                Systems.Lever.Game.ForEventManager.UpdateTime(ExternalInterface.GetDeltaTime());
             }
             public static float ElapsedTime()
             {
-                float newTime = ExternalInterface.GetDeltaTime();
-                return newTime;
+                return ExternalInterface.GetDeltaTime();
             }
             public int Frame()
             {
