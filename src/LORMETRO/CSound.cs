@@ -306,8 +306,8 @@ namespace LORMETRO
             MasterVolume[channelGroup] = (WholeMasterVolume / 100.0f);
             ExternalInterface.SetSavedVolume(channelGroup, WholeMasterVolume / 100f);
             SetVolume(channelGroup);
-            if (channelGroup == 0) {
-                SetVolumeAbsolute(WholeMasterVolume, 3);
+            if (channelGroup == (int)ChannelType.VOICE_CHANNEL) {
+                SetVolumeAbsolute(WholeMasterVolume, (int)ChannelType.UNDEFINED_CHANNEL);
             }
         }
 
