@@ -193,10 +193,10 @@ namespace LORMETRO
             //into a buffer associated with a channel
 
             if (!restart && IsPlaying(channel)) return false;
-            string ext = file.AcroToUpper();
+            string upperName = file.AcroToUpper();
             foreach (var k in this.silenceNames.Keys)
             {
-                if (ext == k.AcroToUpper()) { UnloadChannel(channel); return false; }
+                if (upperName == k.AcroToUpper()) { UnloadChannel(channel); return false; }
             }
             return ExternalInterface.LoadSound(file, channel, numLoops, volume);
         } //Load
@@ -399,18 +399,18 @@ namespace LORMETRO
         /// </summary>
         public float Duration(string fileName)
         {
-            var ext = fileName.AcroToUpper();
-            if (this.durations.ContainsKey(ext)) {
-                return this.durations[ext];
+            var upperName = fileName.AcroToUpper();
+            if (this.durations.ContainsKey(upperName)) {
+                return this.durations[upperName];
             }
             foreach (var k in this.silenceNames.Keys)
             {
-                if (ext == k.AcroToUpper())
+                if (upperName == k.AcroToUpper())
                     return 0.0f;
             }
 
             float duration = ExternalInterface.GetSoundDuration(fileName);
-            this.durations.Add(ext, duration);
+            this.durations.Add(upperName, duration);
             return duration;
         } //Duration
 

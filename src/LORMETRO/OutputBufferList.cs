@@ -36,22 +36,22 @@ namespace LORMETRO
                 return;
             }
 
-            string ext = key.AcroToUpper();
+            string upperKey = key.AcroToUpper();
 
-            if (buffers.ContainsKey(ext))
-                this.buffers[ext] = output;
+            if (buffers.ContainsKey(upperKey))
+                this.buffers[upperKey] = output;
             else
-                this.buffers.Add(ext, output);
+                this.buffers.Add(upperKey, output);
 
             hasUpdate = true;
         }
 
         public OutputBuffer Find(string key)
         {
-            string ext = key.AcroToUpper();
-            if (this.buffers.ContainsKey(ext))
+            string upperKey = key.AcroToUpper();
+            if (this.buffers.ContainsKey(upperKey))
             {
-                return this.buffers[ext];
+                return this.buffers[upperKey];
             }
             return null;
         }
@@ -83,8 +83,8 @@ namespace LORMETRO
 
         public void Remove(string key)
         {
-            string ext = key.AcroToUpper();
-            this.buffers.Remove(ext);
+            string upperKey = key.AcroToUpper();
+            this.buffers.Remove(upperKey);
             hasUpdate = true;
         }
 

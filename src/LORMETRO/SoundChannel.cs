@@ -90,8 +90,8 @@ namespace LORMETRO
 
         public static int Convert(String name)
         {
-            var ext = name.AcroToUpper();
-            return channelNames.ContainsKey(ext) ? channelNames[ext] : (int)CSound.Channels.SS_NO_CHANNEL;
+            var upperName = name.AcroToUpper();
+            return channelNames.ContainsKey(upperName) ? channelNames[upperName] : (int)CSound.Channels.SS_NO_CHANNEL;
         }
 
         /// <summary>
@@ -100,8 +100,8 @@ namespace LORMETRO
         /// </summary>
         public static string Pull(IntPtr luaState, int stackIdx)
         {
-            var ext = Lua.Param.GetString(luaState, stackIdx).AcroToUpper();
-            return channelNames.ContainsKey(ext) ? ext : String.Empty;
+            var upperName = Lua.Param.GetString(luaState, stackIdx).AcroToUpper();
+            return channelNames.ContainsKey(upperName) ? upperName : String.Empty;
         }
 
         public static int TypeToInt(string channelType)
