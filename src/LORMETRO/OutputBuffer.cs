@@ -99,7 +99,7 @@ namespace LORMETRO
             // The read position is not reset; InitIterator has to be called before reading.
             data = new List<string>();
 
-            bool DONE = false;
+            bool done = false;
             do
             {
                 int loc = inString.IndexOf(SEPARATION_TOKEN);
@@ -108,14 +108,14 @@ namespace LORMETRO
                     string thisChunk = inString.Substring(0,loc);
                     data.Add(thisChunk);
                     inString = inString.Substring(loc + SEPARATION_TOKEN.Length);
-                    DONE = false;
+                    done = false;
                 }
                 else
                 {
-                    DONE = true;
+                    done = true;
                 }
             
-            }while(!DONE);
+            }while(!done);
         }
 
         public void SaveToFile( string file, int index)
