@@ -120,11 +120,11 @@ namespace LORMETRO
             for (int i = 0; i < count; ++i)
             {
                 string bufName = ExternalInterface.LoadDataString(file, "BufName" + i);
-                var b = new OutputBuffer(bufName);
+                var buffer = new OutputBuffer(bufName);
 
                 string bufData = ExternalInterface.LoadDataString(file, "BufData" + i);
-                b.DeserializeFromString(bufData);
-                this.buffers.Add(bufName.AcroToUpper(), b);
+                buffer.DeserializeFromString(bufData);
+                this.buffers.Add(bufName.AcroToUpper(), buffer);
             }
 
             hasUpdate = false;
