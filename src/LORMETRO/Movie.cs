@@ -59,10 +59,10 @@ namespace LORMETRO
             return frameCount;
         }
 
-        public void SetRects(NancyRect a, NancyRect b)
+        public void SetRects(NancyRect source, NancyRect destination)
         {
-            src = a;
-            dest = b;
+            src = source;
+            dest = destination;
         }
 
         public NancyRect GetSrc()
