@@ -30,13 +30,13 @@ namespace LORMETRO
                     if (key.Substring(key.Length - 3, 3) != "_ST")
                         Systems.Lever.Log.Error("Strs", "Str " + key + " is not properly tagged");
 
-                    string val = key.AcroToUpper();
+                    string upperKey = key.AcroToUpper();
                     // Two names that differ only in case collide after upper-casing and are
                     // reported as a duplicate.
-                    if (!strs.ContainsKey(val))
-                        strs[val] = string.Empty;
+                    if (!strs.ContainsKey(upperKey))
+                        strs[upperKey] = string.Empty;
                     else
-                        Systems.Lever.Log.Error("Strs", "Str " + val + " is specified twice (check case)");
+                        Systems.Lever.Log.Error("Strs", "Str " + upperKey + " is specified twice (check case)");
                 }
             }
 

@@ -24,11 +24,11 @@ namespace LORMETRO
                     if (key.Substring(key.Length - 3, 3) != "_VT")
                         Systems.Lever.Log.Error("Vars", "Var " + key + " is not properly tagged");
 
-                    string val = key.AcroToUpper();
-                    if (!vars.ContainsKey(val))
-                        vars[val] = 0.0;
+                    string upperKey = key.AcroToUpper();
+                    if (!vars.ContainsKey(upperKey))
+                        vars[upperKey] = 0.0;
                     else
-                        Systems.Lever.Log.Error("Vars", "Var " + val + " is specified twice (check case)");
+                        Systems.Lever.Log.Error("Vars", "Var " + upperKey + " is specified twice (check case)");
                 }
             }
 
