@@ -281,9 +281,9 @@ namespace LORMETRO
 				public static void LuaGC()
 				{
 					List<string> allStrms = GetStreams();
-					foreach (string strmInfo in allStrms)
+					foreach (string streamName in allStrms)
 					{
-						string name = strmInfo.AcroToUpper();
+						string name = streamName.AcroToUpper();
 						CStream strm = GetActiveStream(name);
 						ErrHand.ASSERT(strm != null);
 						CInstance instance = strm.Instance();
