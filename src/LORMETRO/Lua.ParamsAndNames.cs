@@ -16,19 +16,19 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int GetVolume(IntPtr luaState)
 			{
-				var self = Param.GetUD((LuaState)luaState, MetatableNames.Sound, 1) as Sound;
+				var self = Param.GetUD(luaState, MetatableNames.Sound, 1) as Sound;
 				var bit = SoundChannel.PullAndConvert (luaState, 2);
 				var mixerIdx = SoundChannel.GetFirstChannel (bit);
 				var mixerEndIdx = SoundChannel.GetLastChannel (bit);
 				// Only a single channel is accepted, that is when the first and last channel
 				// differ by exactly 1. Groups span more than that.
 				if (NancyMath.Abs(mixerIdx - mixerEndIdx) == 1) {
-					return Return.Double ((LuaState)luaState, Globals.SOUND.GetVolume ((short)bit));
+					return Return.Double (luaState, Globals.SOUND.GetVolume ((short)bit));
 				} else {
 					// -1 is what PullAndConvert produced for an unknown channel name, so the
 					// original argument is echoed in the error.
 					if (bit == -1)
-						return KeraLua.Lua.LuaLError (luaState, "Channel " + KeraLua.Lua.LuaToString ((LuaState)luaState, 2) + " does not exist!");
+						return KeraLua.Lua.LuaLError (luaState, "Channel " + KeraLua.Lua.LuaToString (luaState, 2) + " does not exist!");
 					else
 						return KeraLua.Lua.LuaLError (luaState, "Passed in Channel Group to GetVolume!");
 				}
@@ -37,15 +37,15 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int Duration(IntPtr luaState)
 			{
-				var self = Param.GetUD((LuaState)luaState, MetatableNames.Sound, 1) as Sound;
-				var path = Param.GetString ((LuaState)luaState, 2);
-				return Return.Double ((LuaState)luaState, Globals.SOUND.Duration(path));
+				var self = Param.GetUD(luaState, MetatableNames.Sound, 1) as Sound;
+				var path = Param.GetString (luaState, 2);
+				return Return.Double (luaState, Globals.SOUND.Duration(path));
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int PauseAbandoned(IntPtr luaState)
 			{
-				var self = Param.GetUD((LuaState)luaState, MetatableNames.Sound, 1) as Sound;
+				var self = Param.GetUD(luaState, MetatableNames.Sound, 1) as Sound;
 				Globals.SOUND.PauseAbandoned ();
 				return 0;
 			}
@@ -53,7 +53,7 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int UnpauseAbandoned(IntPtr luaState)
 			{
-				var self = Param.GetUD((LuaState)luaState, MetatableNames.Sound, 1) as Sound;
+				var self = Param.GetUD(luaState, MetatableNames.Sound, 1) as Sound;
 				Globals.SOUND.UnpauseAbandoned ();
 				return 0;
 			}
@@ -76,19 +76,19 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int Create(IntPtr luaState)
 			{
-				var self = Param.GetUD((LuaState)luaState, MetatableNames.StrTableInit, 1) as StrTableInit;
+				var self = Param.GetUD(luaState, MetatableNames.StrTableInit, 1) as StrTableInit;
 				// Argument 2 must be a table (type 5). Trimming the stack to 2 makes the
 				// iterator's key and value land at indexes 3 and 4.
 				KeraLua.Lua.LuaLCheckType (luaState, 2, (int)LuaType.Table);
 				KeraLua.Lua.LuaSetTop (luaState, 2);
 
-				Table.Iter iter = new Table.Iter((LuaState)luaState, 2, true);
+				Table.Iter iter = new Table.Iter(luaState, 2, true);
 
 				while (!iter.IsDone()) {
 					// Each table value (index 4) must be a string, otherwise GetString raises a
 					// Lua error part way through. Strings add in iteration order and append to any
 					// added by earlier Create calls.
-					self.strs.Add(Param.GetString((LuaState) luaState, 4));
+					self.strs.Add(Param.GetString(luaState, 4));
 					iter.Iterate();
 				}
 				return 0;
@@ -111,14 +111,14 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int OnIndex(IntPtr luaState)
 			{
-				var self = Param.GetUD((LuaState)luaState, MetatableNames.StrTable, 1) as StrTable;
-				var key = Param.GetString ((LuaState) luaState, 2);
+				var self = Param.GetUD(luaState, MetatableNames.StrTable, 1) as StrTable;
+				var key = Param.GetString (luaState, 2);
 				// Real string-table keys are checked before "All", so a table entry named "All"
 				// hides the All function.
 				if (Systems.Lever.Strs.Contains (key)) {
-					return Return.String((LuaState) luaState, Systems.Lever.Strs.Get (key));
+					return Return.String(luaState, Systems.Lever.Strs.Get (key));
 				} else if (key.CompareTo ("All") == 0) {
-					return Return.Function ((LuaState) luaState, LuaAll);
+					return Return.Function (luaState, LuaAll);
 				} else {
 					return KeraLua.Lua.LuaLError (luaState, "StrTable does not have variable " + key);
 				}
@@ -127,11 +127,11 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int OnNewIndex(IntPtr luaState)
 			{
-				var self = Param.GetUD((LuaState)luaState, MetatableNames.StrTable, 1) as StrTable;
-				var key = Param.GetString ((LuaState) luaState, 2);
+				var self = Param.GetUD(luaState, MetatableNames.StrTable, 1) as StrTable;
+				var key = Param.GetString (luaState, 2);
 				// Only existing keys may be assigned; scripts cannot add new keys.
 				if (Systems.Lever.Strs.Contains (key)) {
-					Systems.Lever.Strs.Set (key, Param.GetString((LuaState)luaState, 3));
+					Systems.Lever.Strs.Set (key, Param.GetString(luaState, 3));
 					return 0;
 				} else {
 					return KeraLua.Lua.LuaLError (luaState, "StrTable does not have variable " + key);
@@ -141,10 +141,10 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int LuaAll(IntPtr luaState)
 			{
-				var self = Param.GetUD((LuaState)luaState, MetatableNames.StrTable, 1) as StrTable;
+				var self = Param.GetUD(luaState, MetatableNames.StrTable, 1) as StrTable;
 				// Returns a fresh plain table with a copy of every key and value. Writing to it
 				// does not change the string table.
-				KeraLua.Lua.LuaNewTable((LuaState) luaState);
+				KeraLua.Lua.LuaNewTable(luaState);
 				foreach (KeyValuePair<string, string> kvp in Systems.Lever.Strs.All()) {
 					KeraLua.Lua.LuaPushString (luaState, kvp.Key);
 					KeraLua.Lua.LuaPushString (luaState, kvp.Value);
@@ -634,7 +634,7 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			static public int OnIndex(IntPtr luaState)
 			{
-				return Return.StaticData((LuaState) luaState, true);
+				return Return.StaticData(luaState, true);
 			}
 		}
 

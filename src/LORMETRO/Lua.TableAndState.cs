@@ -628,7 +628,7 @@ namespace LORMETRO
                 s_count++;
 
                 //create a new state
-                luaState = (LuaState)KeraLua.Lua.LuaLNewState();
+                luaState = KeraLua.Lua.LuaLNewState();
                 ErrHand.ASSERT(luaState != null);
 
                 //open up std lib functions

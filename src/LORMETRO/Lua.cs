@@ -29,7 +29,7 @@ namespace LORMETRO
 				// is the ugly static class itself, which is sometimes
 				// called the metatable.  So we need to pull the instance
 				// away from the static class first.
-				PointHelper instance = Param.GetUD((LuaState) luaState, "ND.PointHelper", 1) as PointHelper;
+				PointHelper instance = Param.GetUD(luaState, "ND.PointHelper", 1) as PointHelper;
 
 				NancyVector pt = new NancyVector(0f, 0f);
 
@@ -43,7 +43,7 @@ namespace LORMETRO
 				{
 					double x = 0.0;
 					double y = 0.0;
-					Param.GetXY((LuaState) luaState, ref x, ref y, 2, false);
+					Param.GetXY(luaState, ref x, ref y, 2, false);
 					pt.x = (float) x;
 					pt.y = (float) y;
 				}
@@ -59,7 +59,7 @@ namespace LORMETRO
 					return KeraLua.Lua.LuaLError(luaState, "Points can only be made from 2 numbers or a vector or point, " + top + " parameters.");
 				}
 
-				return Push((LuaState) luaState, pt);
+				return Push(luaState, pt);
 			}
 
 			#endregion MCS Methods
@@ -101,7 +101,7 @@ namespace LORMETRO
 				}
 
 				// Link to its metatable
-				KeraLua.Lua.LuaSetMetatable((IntPtr) luaState, -2);
+				KeraLua.Lua.LuaSetMetatable(luaState, -2);
 
 				// not counting the metatable, we placed 1 thing on the lua stack (the instance)
 				return 1;
@@ -134,27 +134,27 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int ACRO_OnGc(IntPtr luaState)
 			{
-				Param.DestroyValueTypeUD(((NancyVector) Param.GetUD((LuaState) luaState, "ND.Point", 1)).uniqueLuaID);
+				Param.DestroyValueTypeUD(((NancyVector) Param.GetUD(luaState, "ND.Point", 1)).uniqueLuaID);
 				return 0;
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int InstanceOnIndex(IntPtr luaState)
 			{
-				NancyVector pt = Pull((LuaState) luaState, 1);
-				string field = Param.GetString((LuaState) luaState, 2);
+				NancyVector pt = Pull(luaState, 1);
+				string field = Param.GetString(luaState, 2);
 
 				if (field.CompareTo("x") == 0)
 				{
-					return Return.Double((LuaState) luaState, pt.x);
+					return Return.Double(luaState, pt.x);
 				}
 				else if (field.CompareTo("y") == 0)
 				{
-					return Return.Double((LuaState) luaState, pt.y);
+					return Return.Double(luaState, pt.y);
 				}
 
 				// Not found on instance, defer to static metatable for inherited methods.
-				return Return.StaticData((LuaState) luaState, true);
+				return Return.StaticData(luaState, true);
 			}
 
 			/// <summary>
@@ -164,8 +164,8 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int InstanceOnNewIndex(IntPtr luaState)
 			{
-				NancyVector pt = Pull((LuaState) luaState, 1);
-				string field = Param.GetString((LuaState) luaState, 2);
+				NancyVector pt = Pull(luaState, 1);
+				string field = Param.GetString(luaState, 2);
 
 				if (field.CompareTo("x") == 0)
 				{
@@ -188,19 +188,19 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int OnIsEqual(IntPtr luaState)
 			{
-				NancyVector pt1 = Pull((LuaState) luaState, 1);
-				NancyVector pt2 = Pull((LuaState) luaState, 2);
+				NancyVector pt1 = Pull(luaState, 1);
+				NancyVector pt2 = Pull(luaState, 2);
 
-				return Return.Bool((LuaState) luaState, pt1 == pt2);
+				return Return.Bool(luaState, pt1 == pt2);
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int OnAdd(IntPtr luaState)
 			{
-				NancyVector pt1 = Pull((LuaState) luaState, 1);
-				NancyVector pt2 = Pull((LuaState) luaState, 2);
+				NancyVector pt1 = Pull(luaState, 1);
+				NancyVector pt2 = Pull(luaState, 2);
 
-				return Push((LuaState) luaState, pt1 + pt2);
+				return Push(luaState, pt1 + pt2);
 			}
 
 			/// <summary>
@@ -223,7 +223,7 @@ namespace LORMETRO
 				}
 				else
 				{
-					pt1 = Pull((LuaState) luaState, 1);
+					pt1 = Pull(luaState, 1);
 				}
 
 				if (KeraLua.Lua.LuaIsNumber(luaState, 2))
@@ -234,10 +234,10 @@ namespace LORMETRO
 				}
 				else
 				{
-					pt2 = Pull((LuaState) luaState, 2);
+					pt2 = Pull(luaState, 2);
 				}
 
-				return Push((LuaState) luaState, pt1 * pt2);
+				return Push(luaState, pt1 * pt2);
 			}
 
 			/// <summary>
@@ -250,7 +250,7 @@ namespace LORMETRO
 				NancyVector pt1 = new NancyVector(0, 0);
 				NancyVector pt2 = new NancyVector(0, 0);
 
-				pt1 = Pull((LuaState) luaState, 1);
+				pt1 = Pull(luaState, 1);
 
 				if (KeraLua.Lua.LuaIsNumber(luaState, 2))
 				{
@@ -260,34 +260,34 @@ namespace LORMETRO
 				}
 				else
 				{
-					pt2 = Pull((LuaState) luaState, 2);
+					pt2 = Pull(luaState, 2);
 				}
 
-				return Push((LuaState) luaState, pt1 / pt2);
+				return Push(luaState, pt1 / pt2);
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int OnSubtract(IntPtr luaState)
 			{
-				NancyVector pt1 = Pull((LuaState) luaState, 1);
-				NancyVector pt2 = Pull((LuaState) luaState, 2);
+				NancyVector pt1 = Pull(luaState, 1);
+				NancyVector pt2 = Pull(luaState, 2);
 
-				return Push((LuaState) luaState, pt1 - pt2);
+				return Push(luaState, pt1 - pt2);
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int OnNegate(IntPtr luaState)
 			{
-				NancyVector pt = Pull((LuaState) luaState, 1);
+				NancyVector pt = Pull(luaState, 1);
 
-				return Push((LuaState) luaState, -pt);
+				return Push(luaState, -pt);
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int OnToString(IntPtr luaState)
 			{
-				NancyVector pt = Pull((LuaState) luaState, 1);
-				return Return.String((LuaState) luaState, NancyVector.ToString(pt));
+				NancyVector pt = Pull(luaState, 1);
+				return Return.String(luaState, NancyVector.ToString(pt));
 			}
 
 			/// <summary>
@@ -297,21 +297,21 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int Rounded(IntPtr luaState)
 			{
-				NancyVector pt = Pull((LuaState) luaState, 1);
+				NancyVector pt = Pull(luaState, 1);
 				NancyVector newPT = pt;
 				newPT.Round();
 
-				return Push((LuaState) luaState, newPT);
+				return Push(luaState, newPT);
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int Floored(IntPtr luaState)
 			{
-				NancyVector pt = Pull((LuaState) luaState, 1);
+				NancyVector pt = Pull(luaState, 1);
 				NancyVector newPT = pt;
 				newPT.Floor();
 
-				return Push((LuaState) luaState, newPT);
+				return Push(luaState, newPT);
 			}
 
 			#endregion MonoPInvokeCallback Methods
@@ -424,24 +424,24 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int HelperOnIndex(IntPtr luaState)
 			{
-				RectHelper _this = Param.GetUD((LuaState) luaState, "ND.RectHelper", 1) as RectHelper;
-				string fieldName = Param.GetString((LuaState) luaState, 2);
+				RectHelper _this = Param.GetUD(luaState, "ND.RectHelper", 1) as RectHelper;
+				string fieldName = Param.GetString(luaState, 2);
 
 				// Rect.empty builds a new default rectangle on every access. Changing one
 				// therefore never affects the next.
 				if (fieldName == "empty")
 				{
-					return Push((LuaState) luaState, new NancyRect());
+					return Push(luaState, new NancyRect());
 				}
 
 				// Not found on instance, defer to static metatable for inherited methods.
-				return Return.StaticData((LuaState) luaState, true);
+				return Return.StaticData(luaState, true);
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int New(IntPtr luaState)
 			{
-				RectHelper helper = Param.GetUD((LuaState) luaState, "ND.RectHelper", 1) as RectHelper;
+				RectHelper helper = Param.GetUD(luaState, "ND.RectHelper", 1) as RectHelper;
 
 				// Argument count without the helper in slot 1.
 				int top = KeraLua.Lua.LuaGetTop(luaState) - 1;
@@ -449,7 +449,7 @@ namespace LORMETRO
 				{
 					// Copying through Pull and Push gives a separate userdata, so later changes to
 					// the copy leave the source untouched.
-					return Push((LuaState) luaState, Pull((LuaState) luaState, 2));
+					return Push(luaState, Pull(luaState, 2));
 				}
 				else if (top == 4)
 				{
@@ -466,22 +466,22 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int LTRB(IntPtr luaState)
 			{
-				RectHelper helper = Param.GetUD((LuaState) luaState, "ND.RectHelper", 1) as RectHelper;
+				RectHelper helper = Param.GetUD(luaState, "ND.RectHelper", 1) as RectHelper;
 
 				// Three stack slots means the helper plus two points. Any other count is read as
 				// four integers, and LuaLCheckInteger raises an error when one is missing.
 				if (KeraLua.Lua.LuaGetTop(luaState) == 3)
 				{
 					return PushLTRB(
-						(LuaState) luaState,
-						PointHelper.Pull((LuaState) luaState, 2),
-						PointHelper.Pull((LuaState) luaState, 3)
+						luaState,
+						PointHelper.Pull(luaState, 2),
+						PointHelper.Pull(luaState, 3)
 					);
 				}
 				else
 				{
 					return PushLTRB(
-						(LuaState) luaState,
+						luaState,
 						KeraLua.Lua.LuaLCheckInteger(luaState, 2),
 						KeraLua.Lua.LuaLCheckInteger(luaState, 3),
 						KeraLua.Lua.LuaLCheckInteger(luaState, 4),
@@ -493,22 +493,22 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int LTWH(IntPtr luaState)
 			{
-				RectHelper helper = Param.GetUD((LuaState) luaState, "ND.RectHelper", 1) as RectHelper;
+				RectHelper helper = Param.GetUD(luaState, "ND.RectHelper", 1) as RectHelper;
 
 				// Same shape as LTRB, but the second point or the last two integers are treated as
 				// a width and height, not a corner.
 				if (KeraLua.Lua.LuaGetTop(luaState) == 3)
 				{
 					return PushLTWH(
-						(LuaState) luaState,
-						PointHelper.Pull((LuaState) luaState, 2),
-						PointHelper.Pull((LuaState) luaState, 3)
+						luaState,
+						PointHelper.Pull(luaState, 2),
+						PointHelper.Pull(luaState, 3)
 					);
 				}
 				else
 				{
 					return PushLTWH(
-						(LuaState) luaState,
+						luaState,
 						KeraLua.Lua.LuaLCheckInteger(luaState, 2),
 						KeraLua.Lua.LuaLCheckInteger(luaState, 3),
 						KeraLua.Lua.LuaLCheckInteger(luaState, 4),
@@ -557,7 +557,7 @@ namespace LORMETRO
 				}
 
 				// Link to its metatable
-				KeraLua.Lua.LuaSetMetatable((IntPtr) luaState, -2);
+				KeraLua.Lua.LuaSetMetatable(luaState, -2);
 
 				// not counting the metatable, we placed 1 thing on the lua stack (the instance)
 				return 1;
@@ -577,76 +577,76 @@ namespace LORMETRO
 			private static int ACRO_OnGc(IntPtr luaState)
 			{
 				// Get userdata
-				Param.DestroyValueTypeUD(((NancyRect) Param.GetUD((LuaState) luaState, "ND.Rect", 1)).uniqueLuaID);
+				Param.DestroyValueTypeUD(((NancyRect) Param.GetUD(luaState, "ND.Rect", 1)).uniqueLuaID);
 				return 0;
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int InstanceOnIndex(IntPtr luaState)
 			{
-				NancyRect rect = Pull((LuaState) luaState, 1);
+				NancyRect rect = Pull(luaState, 1);
 				// Only hashes are compared, so the key string is not kept.
-				int fieldHash = Param.GetString((LuaState) luaState, 2).GetHashCode();
+				int fieldHash = Param.GetString(luaState, 2).GetHashCode();
 
 				if (fieldHash == leftHash)
 				{
-					return Return.Int((LuaState) luaState, rect.left);
+					return Return.Int(luaState, rect.left);
 				}
 				else if (fieldHash == rightHash)
 				{
-					return Return.Int((LuaState) luaState, rect.right);
+					return Return.Int(luaState, rect.right);
 				}
 				else if (fieldHash == topHash)
 				{
-					return Return.Int((LuaState) luaState, rect.top);
+					return Return.Int(luaState, rect.top);
 				}
 				else if (fieldHash == bottomHash)
 				{
-					return Return.Int((LuaState) luaState, rect.bottom);
+					return Return.Int(luaState, rect.bottom);
 				}
 				else if (fieldHash == widthHash)
 				{
-					return Return.Int((LuaState) luaState, NancyRect.Width(rect));
+					return Return.Int(luaState, NancyRect.Width(rect));
 				}
 				else if (fieldHash == heightHash)
 				{
-					return Return.Int((LuaState) luaState, NancyRect.Height(rect));
+					return Return.Int(luaState, NancyRect.Height(rect));
 				}
 				else if (fieldHash == centerHash)
 				{
-					return PointHelper.Push((LuaState) luaState, NancyRect.Center(rect));
+					return PointHelper.Push(luaState, NancyRect.Center(rect));
 				}
 				else if (fieldHash == centerVHash)
 				{
 					// centerV is pushed as a vector and center as a point. Scripts pick the type
 					// by the key they use.
-					return VectorHelper.Push((LuaState) luaState, NancyRect.CenterV(rect));
+					return VectorHelper.Push(luaState, NancyRect.CenterV(rect));
 				}
 				else if (fieldHash == sizeHash)
 				{
-					return PointHelper.Push((LuaState) luaState, NancyRect.SizeF(rect));
+					return PointHelper.Push(luaState, NancyRect.SizeF(rect));
 				}
 				else if (fieldHash == leftTopHash)
 				{
 					// The four corner keys build new points from the integer edges. Assigning to
 					// the returned point does not move the rectangle.
-					return PointHelper.Push((LuaState) luaState, (float) rect.left, (float) rect.top);
+					return PointHelper.Push(luaState, (float) rect.left, (float) rect.top);
 				}
 				else if (fieldHash == rightTopHash)
 				{
-					return PointHelper.Push((LuaState) luaState, (float) rect.right, (float) rect.top);
+					return PointHelper.Push(luaState, (float) rect.right, (float) rect.top);
 				}
 				else if (fieldHash == leftBottomHash)
 				{
-					return PointHelper.Push((LuaState) luaState, (float) rect.left, (float) rect.bottom);
+					return PointHelper.Push(luaState, (float) rect.left, (float) rect.bottom);
 				}
 				else if (fieldHash == rightBottomHash)
 				{
-					return PointHelper.Push((LuaState) luaState, (float) rect.right, (float) rect.bottom);
+					return PointHelper.Push(luaState, (float) rect.right, (float) rect.bottom);
 				}
 
 				// Not found on instance, defer to static metatable for inherited methods.
-				return Return.StaticData((LuaState) luaState, true);
+				return Return.StaticData(luaState, true);
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
@@ -654,8 +654,8 @@ namespace LORMETRO
 			{
 				// Pull returns a copy, so every accepted key writes the result back under the
 				// rectangle's own id.
-				NancyRect rect = Pull((LuaState) luaState, 1);
-				string field = Param.GetString((LuaState) luaState, 2);
+				NancyRect rect = Pull(luaState, 1);
+				string field = Param.GetString(luaState, 2);
 				int fieldHash = field.GetHashCode();
 
 				if (fieldHash == leftHash)
@@ -702,57 +702,57 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int OnIsEqual(IntPtr luaState)
 			{
-				NancyRect rect1 = Pull((LuaState) luaState, 1);
-				NancyRect rect2 = Pull((LuaState) luaState, 2);
-				return Return.Bool((LuaState) luaState, rect1 == rect2);
+				NancyRect rect1 = Pull(luaState, 1);
+				NancyRect rect2 = Pull(luaState, 2);
+				return Return.Bool(luaState, rect1 == rect2);
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int Contains(IntPtr luaState)
 			{
-				NancyRect rect = Pull((LuaState) luaState, 1);
+				NancyRect rect = Pull(luaState, 1);
 
 				double x = 0.0;
 				double y = 0.0;
-				Param.GetXY((LuaState) luaState, ref x, ref y, 2, true);
+				Param.GetXY(luaState, ref x, ref y, 2, true);
 
-				return Return.Bool((LuaState) luaState, new NancyVector((float) x, (float) y).IsIn(rect));
+				return Return.Bool(luaState, new NancyVector((float) x, (float) y).IsIn(rect));
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int Offset(IntPtr luaState)
 			{
-				NancyRect rect = Pull((LuaState) luaState, 1);
+				NancyRect rect = Pull(luaState, 1);
 
 				double x = 0.0;
 				double y = 0.0;
-				Param.GetXY((LuaState) luaState, ref x, ref y, 2, true);
+				Param.GetXY(luaState, ref x, ref y, 2, true);
 
 				// The coordinates are cut to int toward zero, so an offset of (2.7, -2.7) moves by
 				// (2, -2). The receiver is not changed; a moved copy is returned.
-				return Push((LuaState) luaState, NancyRect.Offset(rect, (int) x, (int) y));
+				return Push(luaState, NancyRect.Offset(rect, (int) x, (int) y));
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int Expand(IntPtr luaState)
 			{
-				NancyRect rect = Pull((LuaState) luaState, 1);
+				NancyRect rect = Pull(luaState, 1);
 
 				int expandBy = KeraLua.Lua.LuaLCheckInteger(luaState, 2);
 
-				return Push((LuaState) luaState, NancyRect.Expand(rect, expandBy));
+				return Push(luaState, NancyRect.Expand(rect, expandBy));
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int Intersect(IntPtr luaState)
 			{
-				NancyRect r1 = Pull((LuaState) luaState, 1);
-				NancyRect r2 = Pull((LuaState) luaState, 2);
+				NancyRect r1 = Pull(luaState, 1);
+				NancyRect r2 = Pull(luaState, 2);
 
 				// Returns two values: whether the rectangles overlap, then the intersection
 				// rectangle. The rectangle is pushed even when the first value is false.
 				KeraLua.Lua.LuaPushBoolean(luaState, NancyRect.Intersects(r1, r2) ? 1 : 0);
-				Push((LuaState) luaState, NancyRect.IntersectionOf(r1, r2));
+				Push(luaState, NancyRect.IntersectionOf(r1, r2));
 
 				return 2;
 			}
@@ -760,104 +760,104 @@ namespace LORMETRO
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int CenterSet(IntPtr luaState)
 			{
-				NancyRect rect = Pull((LuaState) luaState, 1);
+				NancyRect rect = Pull(luaState, 1);
 
 				double x = 0.0;
 				double y = 0.0;
-				Param.GetXY((LuaState) luaState, ref x, ref y, 2, true);
+				Param.GetXY(luaState, ref x, ref y, 2, true);
 
 				// Unlike the corner setters, the center keeps fractional coordinates because it is
 				// passed as a vector.
-				return Push((LuaState) luaState, NancyRect.CenterAt(rect, new NancyVector((float) x, (float) y)));
+				return Push(luaState, NancyRect.CenterAt(rect, new NancyVector((float) x, (float) y)));
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int LeftTopSet(IntPtr luaState)
 			{
-				NancyRect rect = Pull((LuaState) luaState, 1);
+				NancyRect rect = Pull(luaState, 1);
 
 				double x = 0.0;
 				double y = 0.0;
-				Param.GetXY((LuaState) luaState, ref x, ref y, 2, true);
+				Param.GetXY(luaState, ref x, ref y, 2, true);
 
 				// Returns a new rectangle placed by this corner. The receiver is left as it was,
 				// and the same holds for the other corner setters.
-				return Push((LuaState) luaState, NancyRect.LeftTopAt(rect, (int) x, (int) y));
+				return Push(luaState, NancyRect.LeftTopAt(rect, (int) x, (int) y));
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int RightTopSet(IntPtr luaState)
 			{
-				NancyRect rect = Pull((LuaState) luaState, 1);
+				NancyRect rect = Pull(luaState, 1);
 
 				double x = 0.0;
 				double y = 0.0;
-				Param.GetXY((LuaState) luaState, ref x, ref y, 2, true);
+				Param.GetXY(luaState, ref x, ref y, 2, true);
 
-				return Push((LuaState) luaState, NancyRect.RightTopAt(rect, (int) x, (int) y));
+				return Push(luaState, NancyRect.RightTopAt(rect, (int) x, (int) y));
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int LeftBottomSet(IntPtr luaState)
 			{
-				NancyRect rect = Pull((LuaState) luaState, 1);
+				NancyRect rect = Pull(luaState, 1);
 
 				double x = 0.0;
 				double y = 0.0;
-				Param.GetXY((LuaState) luaState, ref x, ref y, 2, true);
+				Param.GetXY(luaState, ref x, ref y, 2, true);
 
-				return Push((LuaState) luaState, NancyRect.LeftBottomAt(rect, (int) x, (int) y));
+				return Push(luaState, NancyRect.LeftBottomAt(rect, (int) x, (int) y));
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int RightBottomSet(IntPtr luaState)
 			{
-				NancyRect rect = Pull((LuaState) luaState, 1);
+				NancyRect rect = Pull(luaState, 1);
 
 				double x = 0.0;
 				double y = 0.0;
-				Param.GetXY((LuaState) luaState, ref x, ref y, 2, true);
+				Param.GetXY(luaState, ref x, ref y, 2, true);
 
-				return Push((LuaState) luaState, NancyRect.RightBottomAt(rect, (int) x, (int) y));
+				return Push(luaState, NancyRect.RightBottomAt(rect, (int) x, (int) y));
 			}
 
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int Print(IntPtr luaState)
 			{
-				NancyRect rect = Pull((LuaState) luaState, 1);
-				return Return.String((LuaState) luaState, NancyRect.ToString(rect));
+				NancyRect rect = Pull(luaState, 1);
+				return Return.String(luaState, NancyRect.ToString(rect));
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int Transform(IntPtr luaState)
 			{
-				NancyRect rect = (NancyRect) Param.GetUD((LuaState) luaState, "ND.Rect", 1);
-				NancyTRS matrix = Lua.MatrixHelper.Pull((LuaState) luaState, 2);
+				NancyRect rect = (NancyRect) Param.GetUD(luaState, "ND.Rect", 1);
+				NancyTRS matrix = Lua.MatrixHelper.Pull(luaState, 2);
 				NancyVector transformedMin, transformedMax;
 
 				// Returns the min and max corners of the transformed rectangle's bounds as two
 				// vectors, not as a rectangle.
 				NancyRect.BoundsAfterTransform(rect, matrix, out transformedMin, out transformedMax);
 
-				Lua.VectorHelper.Push((LuaState) luaState, transformedMin);
-				Lua.VectorHelper.Push((LuaState) luaState, transformedMax);
+				Lua.VectorHelper.Push(luaState, transformedMin);
+				Lua.VectorHelper.Push(luaState, transformedMax);
 				return 2;
 			}
 
 			[MonoPInvokeCallback(typeof(LuaCallback))]
 			private static int Clamp(IntPtr luaState)
 			{
-				NancyRect rect = (NancyRect) Param.GetUD((LuaState) luaState, "ND.Rect", 1);
+				NancyRect rect = (NancyRect) Param.GetUD(luaState, "ND.Rect", 1);
 
 				double x = 0.0, y = 0.0;
-				Param.GetXY((LuaState) luaState, ref x, ref y, 2, true);
+				Param.GetXY(luaState, ref x, ref y, 2, true);
 
 				// The point is cut to int before clamping, so a fractional input comes back on
 				// whole coordinates.
 				NancyVector transformedPoint = NancyRect.Clamp(rect, (int) x, (int) y);
 
-				return Lua.VectorHelper.Push((LuaState) luaState, transformedPoint);
+				return Lua.VectorHelper.Push(luaState, transformedPoint);
 			}
 
 			#endregion MonoPInvokeCallback Methods
@@ -914,7 +914,7 @@ namespace LORMETRO
 			{
 				// All options are read by name from a table argument, which is why an unknown mode
 				// is reported against argument 2.
-				RefHelper _this = Param.GetUD((LuaState) luaState, "ND.RefHelper", 1) as RefHelper;
+				RefHelper _this = Param.GetUD(luaState, "ND.RefHelper", 1) as RefHelper;
 
 				// read in the optional parameters
 				Ref.SampleMode mode = Ref.SampleMode.Clamp;
@@ -922,7 +922,7 @@ namespace LORMETRO
 				// Mode defaults to Clamp when the key is absent. The match ignores case, so "wrap"
 				// and "WRAP" are the same, while any other text is an error.
 				string modeStr = string.Empty;
-				if (Table.GetString((LuaState) luaState, "mode", ref modeStr))
+				if (Table.GetString(luaState, "mode", ref modeStr))
 				{
 					string upperStr = modeStr.AcroToUpper();
 
@@ -942,7 +942,7 @@ namespace LORMETRO
 
 				// This default is used unless the table gives borderColor.
 				NancyColor borderColor = new NancyColor(127, 255, 255, 255);
-				Table.GetColor((LuaState) luaState, "borderColor", ref borderColor);
+				Table.GetColor(luaState, "borderColor", ref borderColor);
 
 
 				// create the object to return
@@ -955,10 +955,10 @@ namespace LORMETRO
 				// though the optional ref entry below is only added when "ref" is given. "tree"
 				// defaults to an empty string.
 				string refStr = string.Empty;
-				if (Table.GetString((LuaState) luaState, "ref", ref refStr))
+				if (Table.GetString(luaState, "ref", ref refStr))
 				{
 					string tree = string.Empty;
-					Table.GetString((LuaState) luaState, "tree", ref tree);
+					Table.GetString(luaState, "tree", ref tree);
 
 					ourObj.Add(refStr, tree, new NancyRect());
 				}

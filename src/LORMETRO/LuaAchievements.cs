@@ -738,7 +738,7 @@ namespace LORMETRO
                 }
 
                 // Attaches the metatable at the top to the userdata just beneath it at -2.
-                KeraLua.Lua.LuaSetMetatable( (IntPtr)luaState, -2 );
+                KeraLua.Lua.LuaSetMetatable( luaState, -2 );
 
                 return 1;
             }
