@@ -1045,12 +1045,12 @@ namespace LORMETRO
 
             public void DistributeNewFrame()
             {
-                var list0 = newFrames.GetList();
+                var registered = newFrames.GetList();
                 // The list is copied first, so a new-frame handler may create, move or destroy
                 // hubs during dispatch.
                 List<NewFrameDel> list = new List<NewFrameDel>();
-                foreach (var a in list0)
-                    list.Add(a);
+                foreach (var handler in registered)
+                    list.Add(handler);
                 foreach (var x in list)
                     if (x != null)
                         x();
